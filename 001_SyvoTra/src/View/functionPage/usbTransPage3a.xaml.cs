@@ -1,0 +1,41 @@
+using System.Windows;
+using System.Windows.Controls;
+
+namespace SyvoTra.View.functionPage
+{
+    /// <summary>
+    /// usbTransPage3a.xaml 的交互逻辑
+    /// </summary>
+    public partial class usbTransPage3a : Page
+    {
+        public usbTransPage3a()
+        {
+            InitializeComponent();
+        }
+
+        private void btnRetry_Click(object sender, RoutedEventArgs e)
+        {
+
+            // The stored result is only cleared when there is an active server, since it is keyed
+            // by that server's uuid.
+            if (SyvoTra.Model.serverInfoManager.instance.ActiveServer != null)
+            {
+                Module.SettingMgr.SettingMgrDB.set_setting_toDB(
+                    Model.serverInfoManager.instance.ActiveServer.uuid, "usbtransresult", "");
+            }
+            Page page1 = pageManager.Instance.getPageByType(pageManager.PAGE_TYPE.PREFERENCES);
+            NavigationService.Navigate(page1);
+        }
+
+        private string _usbName = "";
+
+        public string UsbName
+        {
+            get
+            {
+                return SyvoTra.Module.USBMgr.USBMgr.instance.NameUSBDevice;
+            }
+        }
+
+    }
+}
