@@ -33,7 +33,6 @@ using SyvoTra.Module.ClaimDevice;
 using SyvoTra.Module.DllMgr;
 using SyvoTra.Module.Webdav;
 using SyvoTra.Helpers;
-using SyvoTra.Module.Webdav.WaveMaker;
 using SyvoTra.Model;
 
 

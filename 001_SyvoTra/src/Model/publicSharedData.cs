@@ -3,7 +3,7 @@ using System;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 
 namespace SyvoTra.Model
 {

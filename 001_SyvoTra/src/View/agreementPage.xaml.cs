@@ -1,20 +1,13 @@
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Commons;
 using SyvoTra.Module;
 using SyvoTra.Model;
-using SyvoTra.Modules.Helpers;
-using SyvoTra.Modules.httpAPI;
-using SyvoTra.Modules.VirtualPort;
-using SyvoTra.Translation;
 using SyvoTra.ViewModel;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Windows;
 using SyvoTra.Module.Dialog;
-using SyvoTra.Modules.httpAPI.PubAPI;
 using System.Windows.Controls;
-using Vlc.DotNet.Core.Medias;
 using SyvoTra.Properties;
 using System.Threading;
 

@@ -14,7 +14,6 @@ using CommonClass;
 using SyvoTra.Model;
 using SyvoTra.Module;
 using System.Data;
-using SyvoTra.Module.Logger;
 
 namespace SyvoTra.View
 {

@@ -3,11 +3,9 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Vlc.DotNet.Core.Interops.Signatures;
 using SyvoTra.Model;
 using SyvoTra.ViewModel;
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Commons;
 using SyvoTra.Module;
 using System.Windows.Navigation;
 

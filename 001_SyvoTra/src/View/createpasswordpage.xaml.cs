@@ -20,8 +20,6 @@ using SyvoTra.Module.httpAPI;
 using SyvoTra.Module.ClaimDevice;
 using SyvoTra.Module.EZLink;
 using SyvoTra.Module.Dialog;
-using SyvoTra.Model.announcement;
-using SyvoTra.Module.WorkList;
 
 namespace SyvoTra.View
 {

@@ -4,7 +4,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Navigation;
 using SyvoTra.ViewModel;
-using SyvoTra.Module.ServiceMgr;
 
 namespace SyvoTra.View
 {

@@ -8,7 +8,6 @@ using SyvoTra.Helpers;
 using SyvoTra.Module;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Module.httpAPI;
-using SyvoTra.Module.thread;
 using SyvoTra.Model;
 using SyvoTra.ViewModel;
 using CommonClass;

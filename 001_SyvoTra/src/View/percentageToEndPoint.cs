@@ -2,7 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows.Data;
 using System.Windows;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 namespace SyvoTra.View
 {
     public class percentageToEndPoint : IValueConverter

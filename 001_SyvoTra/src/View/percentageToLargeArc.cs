@@ -1,7 +1,7 @@
 using System;
 using System.Globalization;
 using System.Windows.Data;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 namespace SyvoTra.View
 {
 	public class percentageToLargeArc : IValueConverter

@@ -13,8 +13,6 @@ using System.Net.Http.Headers;
 using SyvoTra.Helpers;
 using System.Windows;
 using SyvoTra.Properties;
-using SyvoTra.Module.FileMgr;
-using SyvoTra.Module.TransferJob;
 
 namespace SyvoTra.ViewModel
 {

@@ -1,15 +1,10 @@
-using SyvoTra.Controller;
 using SyvoTra.Model;
-using SyvoTra.Module.Factory;
 using SyvoTra.Module.httpAPI;
-using SyvoTra.Module.Session;
-using SyvoTra.View.ContextMenu;
 using CommonClass;
 using System.ComponentModel;
 using System.Runtime.CompilerServices;
 using System.Windows;
 using SyvoTra.Module.SettingMgr;
-using SyvoTra.Client.i18n;
 
 namespace SyvoTra.ViewModel
 {

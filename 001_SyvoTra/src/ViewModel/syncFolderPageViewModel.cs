@@ -11,13 +11,10 @@ namespace SyvoTra.ViewModel
     using Helpers;
     using CommonClass;
     using Model;
-    using Model.msgDataMgr;
     using Model.baseModel;
-    using Model.msgData.msgATData;
     using Module.httpAPI;
     using Newtonsoft.Json.Linq;
     using Module.SyncAgent;
-    using View.login;
     using System.Windows;
     using View.dialog;
     using Properties;

@@ -9,7 +9,7 @@ using System.ComponentModel;
 using ZetaLongPaths;
 using SyvoTra.Module.NotificationMgr;
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using SyvoTra.Module.httpAPI;
 
 namespace SyvoTra.Model.baseModel

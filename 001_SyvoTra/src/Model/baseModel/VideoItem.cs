@@ -1,14 +1,10 @@
 using SyvoTra.Helpers;
 using CommonClass;
-using HandlertoJson.SimpleV3;
 using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
 using System.Text.RegularExpressions;
-using uGoCloudGen1.Model.User;
-using uGoCloudGen2.Model;
-using uGoCloudModel.Model.User;
 using ZetaLongPaths;
 
 namespace SyvoTra.Model.baseModel

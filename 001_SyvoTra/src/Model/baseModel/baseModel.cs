@@ -2,24 +2,11 @@ namespace SyvoTra.Model.baseModel
 {
     using SyvoTra.Helpers;
     using SyvoTra.Model;
-    using SyvoTra.Module.APP_Control;
-    using SyvoTra.Module.FileOperationMgr;
-    using SyvoTra.Module.GlobalMgr;
-    using SyvoTra.Module.GlobalMgr.ExceptionMgr;
-    using SyvoTra.Module.LocalCacheMgr;
-    using SyvoTra.Module.LocalCacheMgr.Task;
     using SyvoTra.Module.MemoryMgr;
-    using SyvoTra.Module.memberClassMgr;
-    using SyvoTra.Module.PeerMgr;
-    using SyvoTra.Module.PeerMgr.@class;
-    using SyvoTra.Pages.MessageWindows.ShortCutWindow;
-    using SyvoTra.Pages.Widget;
     using CefSharp;
     using CefSharp.Wpf;
     using CommonClass;
-    using Dapper;
     using ExifLib;
-    using LiveCharts;
     using LiveCharts.Configurations;
     using Microsoft.Win32;
     using Microsoft.WindowsAPICodePack.Shell;

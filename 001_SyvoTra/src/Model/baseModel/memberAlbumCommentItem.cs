@@ -1,6 +1,6 @@
 namespace SyvoTra.Model.baseModel
 {
-    using SyvoTra.Helpers.Utilities;
+    using static SyvoTra.Helpers.Utilities;
     using CommonClass;
     using Newtonsoft.Json.Linq;
 

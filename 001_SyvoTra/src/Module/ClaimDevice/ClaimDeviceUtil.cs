@@ -8,7 +8,7 @@ using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
 using SyvoTra.Module;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using System.Runtime.CompilerServices;
 using System.Net.Http.Headers;
 namespace SyvoTra.Module.ClaimDevice

@@ -1,5 +1,5 @@
 using CommonClass;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -7,7 +7,7 @@ using System.Text.RegularExpressions;
 using CommonClass;
 using SyvoTra.Module.ConnectionMgr;
 using SyvoTra.Model;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 
 namespace SyvoTra.Module.EZLink
 {

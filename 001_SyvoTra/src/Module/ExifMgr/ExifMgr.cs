@@ -1,5 +1,5 @@
 using ExifLib;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using ZetaLongPaths;
 
 namespace SyvoTra.Module.ExifMgr

@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Data;
 using System.Data.SQLite;
-using SyvoTra.Helpers.MessageBox;
 using CommonClass;
 
 namespace SyvoTra.Module.LoginDevice {

@@ -6,7 +6,6 @@ using CommonClass;
 using ZetaLongPaths;
 using System.Net;
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
 
 namespace SyvoTra.Module.httpAPI
 {

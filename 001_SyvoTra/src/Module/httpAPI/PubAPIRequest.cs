@@ -1,4 +1,3 @@
-using SyvoTra.Module.types;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using System;
@@ -6,12 +5,11 @@ using System.Collections.Generic;
 
 using System.Net;
 using ZetaLongPaths;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using System.IO.Compression;
 using System.Windows;
 using Microsoft.Win32;
 using System.Linq;
-using SyvoTra.Module.start_up;
 using SyvoTra.Helpers;
 using Newtonsoft.Json;
 

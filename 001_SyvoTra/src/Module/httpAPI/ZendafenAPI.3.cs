@@ -1,5 +1,4 @@
 using SyvoTra.Helpers;
-using SyvoTra.Module.Zendafen;
 using SyvoTra.Module.ConnectionMgr;
 using CommonClass;
 using Newtonsoft.Json.Linq;

@@ -1,4 +1,3 @@
-using SyvoTra.Module.AgentMgr;
 using SyvoTra.Module.ConnectionMgr;
 using CommonClass;
 using Newtonsoft.Json.Linq;

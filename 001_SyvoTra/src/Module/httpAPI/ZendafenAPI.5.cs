@@ -1,5 +1,4 @@
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using System;

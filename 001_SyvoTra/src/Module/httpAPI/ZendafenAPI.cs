@@ -6,7 +6,6 @@ using CommonClass;
 using SyvoTra.Helpers;
 using SyvoTra.Model;
 using SyvoTra.Module.PublicCloudMgr;
-using SyvoTra.Log;
 
 
 namespace SyvoTra.Module.httpAPI

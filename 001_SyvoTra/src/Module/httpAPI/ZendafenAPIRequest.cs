@@ -1,5 +1,5 @@
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using System;

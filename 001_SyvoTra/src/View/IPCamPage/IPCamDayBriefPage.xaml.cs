@@ -12,12 +12,8 @@ using Vlc.DotNet.Wpf;
 using static SyvoTra.Helpers.Utilities;
 using SyvoTra.ViewModel;
 using SyvoTra.ViewModel.IPCamPage;
-using SyvoTra.ViewModel.ApolloUIManager;
 using System.ComponentModel;
-using SyvoTra.NetRequests;
 using ZetaLongPaths;
-using SyvoTra.View.Common.Playback.CustomControl;
-using SyvoTra.ViewModel.Common.Playback;
 using System.Windows.Threading;
 using static SyvoTra.Helpers.mainWindowHelper;
 using static SyvoTra.Helpers.applicationHelper;
@@ -29,11 +25,8 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using SyvoTra.Helpers.customControl;
 using SyvoTra.Module.httpAPI;
 using System.IO;
-using SyvoTra.Module.ErrorLog;
-using SyvoTra.Module.Dbase;
 using SyvoTra.Module.MemoryMgr;
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.converter;
 
 namespace SyvoTra.View.IPCamPage
 {

@@ -5,8 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using CommonClass;
-using SyvoTra.Model.Job;
-using SyvoTra.ConfigMgr;
 using SyvoTra.ViewModel;
 
 using SyvoTra.Helpers;

@@ -8,10 +8,8 @@ using System.Windows.Threading;
 
 using SyvoTra.Model;
 
-using SyvoTra.ConfigMgr;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Properties;
-using SyvoTra.Model.Job;
 using System.ComponentModel;
 
 namespace SyvoTra.View.Preferences

@@ -10,7 +10,6 @@ using SyvoTra.Helpers;
 using SyvoTra.Helpers.customControl;
 using SyvoTra.ViewModel;
 using SyvoTra.View.dialog;
-using SyvoTra.Helpers.manager;
 using SyvoTra.Properties;
 
 namespace SyvoTra.View.Preferences

@@ -8,8 +8,6 @@ using SyvoTra.Helpers;
 using SyvoTra.Helpers.customControl;
 using SyvoTra.ViewModel;
 using SyvoTra.View.dialog;
-using SyvoTra.Helpers.manager;
-using SyvoTra.Helpers.api;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Properties;
 

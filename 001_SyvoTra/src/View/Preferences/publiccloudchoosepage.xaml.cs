@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using SyvoTra.Helpers;
 using SyvoTra.Model;
-using SyvoTra.Module.Dialog.viewModel;
 
 namespace SyvoTra.View.Preferences
 {

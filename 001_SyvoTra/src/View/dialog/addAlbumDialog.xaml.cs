@@ -6,16 +6,12 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Input;
 
-using SyvoTra.Module.Logs;
 using SyvoTra.ViewModel;
 using System;
 using SyvoTra.Module.MemoryMgr;
 using System.Windows.Controls;
-using SyvoTra.Module.Settings;
-using SyvoTra.View.cloud;
 using System.Text.RegularExpressions;
 using CommonClass;
-using CommonClass.Model.ResponseModel;
 
 
 namespace SyvoTra.View.dialog

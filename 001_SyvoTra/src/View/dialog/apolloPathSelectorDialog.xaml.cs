@@ -9,13 +9,10 @@ using System.Windows.Documents;
 using System.Windows.Input;
 using SyvoTra.Model;
 using SyvoTra.ViewModel;
-using CommonClass.Model.ResponseModel;
 using SyvoTra.Model.baseModel;
-using SyvoTra.Module.Settings;
 using SyvoTra.ViewModel.dialog;
 using ZetaLongPaths;
 using System.Security.Cryptography.X509Certificates;
-using SyvoTra.View.control;
 using SyvoTra.Properties;
 
 namespace SyvoTra.View.dialog

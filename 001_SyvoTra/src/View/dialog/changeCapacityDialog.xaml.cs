@@ -1,9 +1,7 @@
 using SyvoTra.Model;
-using SyvoTra.Model.serverModel;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
-using CommonClass.Model.ResponseModel;
 using SyvoTra.Properties;
 
 

@@ -4,7 +4,6 @@ using System.Windows.Interop;
 using Microsoft.Win32;
 using System.ComponentModel;
 using System.Windows.Input;
-using SyvoTra.Object;
 
 namespace SyvoTra.View.dialog
 {

@@ -1,5 +1,4 @@
 using SyvoTra.Module.Webdav;
-using SyvoTra.UIComponent.UC;
 using SyvoTra.ViewModel.dialog;
 using System.ComponentModel;
 using System.Windows;

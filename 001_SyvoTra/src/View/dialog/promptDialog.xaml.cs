@@ -6,7 +6,6 @@ using Microsoft.Win32;
 using System.ComponentModel;
 using System.Windows.Input;
 using System.Text.RegularExpressions;
-using SyvoTra.Object;
 
 namespace SyvoTra.View.dialog
 {

@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.ComponentModel;
 using System.Windows.Forms;
 using SyvoTra.ViewModel.dialog;
-using Home_Cloud_System;
 using System.Windows.Media.Animation;
 using SyvoTra.ResourceMgr.Entity;
 

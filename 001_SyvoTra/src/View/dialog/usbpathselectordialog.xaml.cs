@@ -9,7 +9,6 @@ using System.Windows.Input;
 using System.ComponentModel;
 using System.Windows.Forms;
 using SyvoTra.ViewModel.dialog;
-using Home_Cloud_System;
 using System.Windows.Media.Animation;
 using SyvoTra.ResourceMgr.Entity;
 

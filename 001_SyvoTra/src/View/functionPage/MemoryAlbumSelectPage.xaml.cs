@@ -1,15 +1,10 @@
-using SyvoTra.Model.collectionModel;
 using SyvoTra.Helpers;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
 using SyvoTra.Module;
-using SyvoTra.Module.BackgroundUploadModuleFolder;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Module.httpAPI;
 using SyvoTra.Module.MemoryMgr;
-using SyvoTra.Module.Uploader;
-using SyvoTra.Resources;
-using SyvoTra.Resources.View;
 using SyvoTra.View.dialog;
 using SyvoTra.ViewModel;
 using System;

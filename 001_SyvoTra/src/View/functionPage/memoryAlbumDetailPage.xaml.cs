@@ -12,7 +12,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using SyvoTra.Module;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Module.DownloadMgr;
@@ -27,7 +27,6 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 using Newtonsoft.Json.Linq;
 using Alphaleonis.Win32.Filesystem;
 using System.Windows.Controls.Primitives;
-using SyvoTra.View.control;
 using System.Windows.Media.Effects;
 
 #endregion

@@ -1,17 +1,12 @@
-using SyvoTra.Events.Message;
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
 using SyvoTra.Module;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Module.httpAPI;
-using SyvoTra.Module.imageScale;
 using SyvoTra.Module.MemoryMgr;
-using SyvoTra.Module.Util.puller;
-using SyvoTra.Module.ViewCacheMgr;
 using SyvoTra.Properties;
-using SyvoTra.View.menu;
 using SyvoTra.ViewModel;
 using CefSharp;
 using CefSharp.Wpf;

@@ -1,5 +1,5 @@
 using SyvoTra.Helpers;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
 using SyvoTra.Module.Dialog;

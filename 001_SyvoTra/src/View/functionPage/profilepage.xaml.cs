@@ -9,7 +9,6 @@ using SyvoTra.Model;
 using SyvoTra.Module.Dialog;
 using SyvoTra.Module.httpAPI;
 using SyvoTra.Helpers;
-using SyvoTra.Module.Request;
 using Newtonsoft.Json.Linq;
 
 namespace SyvoTra.View.functionPage

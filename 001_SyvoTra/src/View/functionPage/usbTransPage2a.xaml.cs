@@ -8,7 +8,7 @@ using SyvoTra.Model;
 using SyvoTra.Module.httpAPI;
 using CommonClass;
 using Newtonsoft.Json.Linq;
-using SyvoTra.Helpers.Utilities;
+using static SyvoTra.Helpers.Utilities;
 using SyvoTra.Module;
 using SyvoTra.Module.NotificationMgr;
 using SyvoTra.Properties;
