@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Concurrent;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Windows.Controls;
 using System.Drawing.Imaging;
 using WPFToolTip = System.Windows.Controls.ToolTip;

@@ -1,4 +1,3 @@
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Collections.Concurrent;
 using System.Drawing.Imaging;
 using System.Windows.Controls;

@@ -9,7 +9,6 @@ namespace SyvoTra.Model.baseModel
     using ExifLib;
     using LiveCharts.Configurations;
     using Microsoft.Win32;
-    using Microsoft.WindowsAPICodePack.Shell;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
     using System;

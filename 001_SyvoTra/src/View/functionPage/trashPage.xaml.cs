@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Microsoft.WindowsAPICodePack.Shell;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
