@@ -48,8 +48,8 @@ namespace SyvoTra.Model
             {
                 serverUid = sid,
                 userId = jObj.GetValue("user", ""),
-                used_size = jObj.GetValue("used_size", (long)0),
-                quota = jObj.GetValue("quota", (long)0)
+                used_size = jObj.GetValue<long>("used_size", 0),
+                quota = jObj.GetValue<long>("quota", 0)
             };
             return info;
         }
@@ -63,12 +63,12 @@ namespace SyvoTra.Model
             {
                 serverUid = sid,
                 userId = jObj.GetValue("user", ""),
-                used_size = jObj.GetValue("used_size", (long)0),
-                video = jObj.GetValue("video", (long)0),
-                photo = jObj.GetValue("photo", (long)0),
-                music = jObj.GetValue("music", (long)0),
-                other = jObj.GetValue("other", (long)0),
-                quota = jObj.GetValue("quota", (long)0)
+                used_size = jObj.GetValue<long>("used_size", 0),
+                video = jObj.GetValue<long>("video", 0),
+                photo = jObj.GetValue<long>("photo", 0),
+                music = jObj.GetValue<long>("music", 0),
+                other = jObj.GetValue<long>("other", 0),
+                quota = jObj.GetValue<long>("quota", 0)
             };
             return info;
         }

@@ -1111,14 +1111,14 @@ namespace SyvoTra.ViewModel
             string s_relay = "";
             // A LAN connection shows the LAN address. A relay connection shows the relay alias,
             // and other modes show only the mode name.
-            if (_info.isLanMode() || _info.tutk.mode == TutkMode.TUTK_MODE_LAN)
+            if (_info.isLanMode() || _info.tutk.mode == TutkMode.TCS_TUTKMODE_LAN)
             {
-                s_relay = TutkMode.TUTK_MODE_LAN + " , " + _info.lanIP;
+                s_relay = TutkMode.TCS_TUTKMODE_LAN + " , " + _info.lanIP;
             }
             else
             {
                 s_relay = _info.tutk.mode.ToString();
-                if (_info.tutk.mode == TutkMode.TUTK_MODE_RELAY)
+                if (_info.tutk.mode == TutkMode.TCS_TUTKMODE_RELAY)
                     s_relay += " , " + _info.relay_ip_alias;
             }
 

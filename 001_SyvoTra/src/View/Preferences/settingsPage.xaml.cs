@@ -149,11 +149,11 @@ namespace SyvoTra.View.Preferences
                 else
                 {
                     string str = "";
-                    // Gives e.g. more_online + "(LAN , " + lanIP + ")" for LAN mode. RELAY shows
+                    // Gives e.g. more_online + "(TCS_TUTKMODE_LAN , " + lanIP + ")" for LAN mode. RELAY shows
                     // relay_ip_alias, and any other mode shows only the mode name.
-                    if (target.tutk.mode == CommonClass.TutkMode.LAN)
+                    if (target.tutk.mode == CommonClass.TutkMode.TCS_TUTKMODE_LAN)
                         str = " , " + target.lanIP ?? "";
-                    else if(target.tutk.mode == CommonClass.TutkMode.RELAY)
+                    else if(target.tutk.mode == CommonClass.TutkMode.TCS_TUTKMODE_RELAY)
                         str = " , " + target.relay_ip_alias;
 
                     // With a null online value, the status text keeps its previous value even

@@ -127,7 +127,7 @@ namespace SyvoTra.View.functionPage
                 return;
             }
             FCInfo fcInfo = serverInfoManager.instance.ActiveServer.shallowCopy();
-            string strModel = fcInfo.modelID;
+            string strModel = fcInfo.modelID.ToString();
 
             mainWindowHelper.instance.showBusyIndicator();
             ZendafenAPI.getUSBProgress(fcInfo, (jObj, headers, wcHeaders) =>

@@ -156,8 +156,8 @@ namespace SyvoTra.View.functionPage
             }
 
             Editing = true;
-            string p1,p2;            
-            CommonClass.PathHelper.GetFileNameWithoutExtension(vm.ActiveItem.Name,out p1,out p2,false);
+            string p1 = "", p2 = "";            
+            CommonClass.PathHelper.GetFileNameWithoutExtension(vm.ActiveItem.Name,ref p1,ref p2,false);
             nameTxt.Text = p1;
             // ExtName must be set before Focus so that GotFocus records the full name.
             ExtName = p2;

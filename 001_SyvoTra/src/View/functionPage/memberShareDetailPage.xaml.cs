@@ -93,7 +93,7 @@ namespace SyvoTra.View.functionPage
             }
             else
             {
-                CommonClass.PathHelper.GetFileNameWithoutExtension(vm.ActiveItem.Name, out p1, out p2);
+                CommonClass.PathHelper.GetFileNameWithoutExtension(vm.ActiveItem.Name, ref p1, ref p2);
             }
 
 

@@ -267,18 +267,18 @@ namespace SyvoTra.ViewModel.Preferences
                 if (rtn == 0 && res_status != "")
                 {
                     Account.Status = jObj.GetValue("status", "");
-                    Account.TotalFile = jObj.GetValue("total_items", (long)0);
+                    Account.TotalFile = jObj.GetValue<long>("total_items", 0);
                     Account.TotalItems = Convert.ToString(Account.TotalFile);
-                    Account.TotalDLSize = jObj.GetValue("synced_size", (long)0);
-                    Account.TotalSize = jObj.GetValue("total_size", (long)0);
+                    Account.TotalDLSize = jObj.GetValue<long>("synced_size", 0);
+                    Account.TotalSize = jObj.GetValue<long>("total_size", 0);
                     Account.SyncedItems = jObj.GetValue("synced_items", "0");
                     Account.SyncedSize = Convert.ToString(Account.TotalDLSize);
-                    Account.Percentage = jObj.GetValue("percentage", (double)0);
+                    Account.Percentage = jObj.GetValue<double>("percentage", 0);
 
                     //Local
-                    Account.LocalItem = jObj.GetValue("apollo_items", (long)0);
+                    Account.LocalItem = jObj.GetValue<long>("apollo_items", 0);
                     Account.LocalItemString = Convert.ToString(Account.LocalItem);
-                    Account.LocalSize = jObj.GetValue("apollo_size", (long)0);
+                    Account.LocalSize = jObj.GetValue<long>("apollo_size", 0);
                     Account.LocalSizeString = Convert.ToString(Account.LocalSize);
 
                     // Syncing means preparing, downloading or resync at up to 100 percent. Only
@@ -370,18 +370,18 @@ namespace SyvoTra.ViewModel.Preferences
                 if (rtn == 0 && res_status != "")
                 {
                     Account.Status = res_status;
-                    Account.TotalFile = jObj.GetValue("total_items", (long)0);
+                    Account.TotalFile = jObj.GetValue<long>("total_items", 0);
                     Account.TotalItems = Convert.ToString(Account.TotalFile);
-                    Account.TotalDLSize = jObj.GetValue("synced_size", (long)0);
-                    Account.TotalSize = jObj.GetValue("total_size", (long)0);
+                    Account.TotalDLSize = jObj.GetValue<long>("synced_size", 0);
+                    Account.TotalSize = jObj.GetValue<long>("total_size", 0);
                     Account.SyncedItems = jObj.GetValue("synced_items", "0");
                     Account.SyncedSize = Convert.ToString(Account.TotalDLSize);
-                    Account.Percentage = jObj.GetValue("percentage", (double)0);
+                    Account.Percentage = jObj.GetValue<double>("percentage", 0);
 
                     //Local
-                    Account.LocalItem = jObj.GetValue("apollo_items", (long)0);
+                    Account.LocalItem = jObj.GetValue<long>("apollo_items", 0);
                     Account.LocalItemString = Convert.ToString(Account.LocalItem);
-                    Account.LocalSize = jObj.GetValue("apollo_size", (long)0);
+                    Account.LocalSize = jObj.GetValue<long>("apollo_size", 0);
                     Account.LocalSizeString = Convert.ToString(Account.LocalSize);
 
                     bool isSyncing = ((Account.Status == "preparing" || Account.Status == "downloading") && Account.Percentage <= 100) || (Account.Status == "resync" && Account.Percentage <= 100);
