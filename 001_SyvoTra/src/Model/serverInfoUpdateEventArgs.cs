@@ -10,7 +10,8 @@ namespace SyvoTra.Model
         public enum ServerInfoType
         {
             Unknown = -1,
-            Quota = 0
+            Quota = 0,
+            Firmware = 1
         }
 
         private string _serverId;
