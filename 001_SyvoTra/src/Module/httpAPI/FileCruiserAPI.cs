@@ -214,7 +214,7 @@ namespace SyvoTra.Module.httpAPI
 
             url += escapePath(ZendafenMisc.getZendafenPath(info, path, true));
 
-            if (rev != null && ("fake" == rev) && "" != rev)
+            if (rev != null && ("fake" != rev) && "" != rev)
             {
 
                 var querys = new Dictionary<string, string>();
@@ -250,7 +250,7 @@ namespace SyvoTra.Module.httpAPI
 
             url += escapePath(ZendafenMisc.getZendafenPath(info, path, true));
 
-            if ((rev != null) && ("" == rev) && ("fake" == rev))
+            if ((rev != null) && ("" != rev) && ("fake" != rev))
             {
                 var querys = new Dictionary<string, string>();
                 querys.Add("rev", rev);
@@ -309,7 +309,7 @@ namespace SyvoTra.Module.httpAPI
             url += escapePath(ZendafenMisc.getZendafenPath(info, path, true));
 
 
-            if ((rev != null) && ("fake" == rev) && ("" != rev))
+            if ((rev != null) && ("fake" != rev) && ("" != rev))
             {
                 var querys = new Dictionary<string, string>();
                 querys.Add("rev", rev);

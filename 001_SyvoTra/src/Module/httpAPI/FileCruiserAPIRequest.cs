@@ -560,11 +560,20 @@ namespace SyvoTra.Module.httpAPI
                         return;
                     }
                     byte[] aa = uploadTask.Result;
-                    // The response is decoded as ASCII and must be a JSON object; any non-ASCII
-                    // bytes turn into '?'.
-                    string responseStr = System.Text.Encoding.ASCII.GetString(aa);
+                    // The response is decoded as UTF-8 and must be a JSON object.
+                    string responseStr = System.Text.Encoding.UTF8.GetString(aa);
 
-                    json = JObject.Parse(responseStr);
+                    // A reply that is not a JSON object ends the chain as Fault.
+                    try
+                    {
+                        json = JObject.Parse(responseStr);
+                    }
+                    catch
+                    {
+                        json.Add("X-FC-Upload", "Fault");
+                        OnRequestCallback(json, null, null);
+                        return;
+                    }
 
                     // A non-empty upload_id means the server expects more chunks, so the next
                     // chunk (chunkIdx + 1) is sent on this same request object along with the
@@ -670,7 +679,7 @@ namespace SyvoTra.Module.httpAPI
                         else
                         {
                             byte[] aa = uploadTask.Result;
-                            string responseStr = System.Text.Encoding.ASCII.GetString(aa);
+                            string responseStr = System.Text.Encoding.UTF8.GetString(aa);
                             // If the response is not valid JSON, the exception is swallowed and
                             // the callback gets an empty JObject with no X-FC-Upload key.
                             try
@@ -850,6 +859,16 @@ namespace SyvoTra.Module.httpAPI
                                         FileCruiserAPI.downloadChunkFileWithSameRequest(this, chunkId, path, rev, destPath, fileSize, info, progressCallback, callback);
                                     }
                                 }
+                                else
+                                {
+                                    headerCollection.Add("X-FC-Download", "Fault");
+                                    OnRequestCallback(null, null, headerCollection);
+                                }
+                            }
+                            else
+                            {
+                                headerCollection.Add("X-FC-Download", "Fault");
+                                OnRequestCallback(null, null, headerCollection);
                             }
                         }
                     });
@@ -965,8 +984,7 @@ namespace SyvoTra.Module.httpAPI
                                 else
                                 {
                                     // A missing response object, or a missing reflected field, is
-                                    // reported as Fault, unlike the same case in
-                                    // getForChunkDownload.
+                                    // reported as Fault, as in getForChunkDownload.
                                     headerCollection.Add("X-FC-Download", "Fault");
                                     OnRequestCallback(null, null, headerCollection);
                                 }

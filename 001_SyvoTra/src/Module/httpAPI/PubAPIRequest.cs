@@ -255,9 +255,8 @@ namespace SyvoTra.Module.httpAPI
                     }
                     else
                     {
-                        // The response body is decoded as ASCII. Any non-ASCII bytes will not come
-                        // through as their original characters.
-                        string data = System.Text.Encoding.ASCII.GetString(uploadTask.Result);
+                        // The response body is decoded as UTF-8, so non-ASCII names come through.
+                        string data = System.Text.Encoding.UTF8.GetString(uploadTask.Result);
                         try
                         {
                             response = JObject.Parse(data);

@@ -149,7 +149,7 @@ namespace SyvoTra.Module.httpAPI
                 if (callback != null)
                     callback(jObj, headers, null);
             });
-            req.accessUrl = ZendafenMisc.getZendafenURL(info, zendafenUrl);
+            req.accessUrl = ZendafenMisc.getZendafenURL(info, zendafenUrl, "");
             req.post(newContent);
             return req;
         }
@@ -163,7 +163,7 @@ namespace SyvoTra.Module.httpAPI
 
             string zendafenUrl = String.Format("https://{0}:{1}/fbfileop/v1/CreateFolder", info.hostname, info.zendafenPort);
             var req = new ZendafenAPIRequest(info.zendafenToken, callback);
-            req.accessUrl = ZendafenMisc.getZendafenURL(info, zendafenUrl);
+            req.accessUrl = ZendafenMisc.getZendafenURL(info, zendafenUrl, "");
             req.post(content);
             return req;
         }
@@ -459,7 +459,7 @@ namespace SyvoTra.Module.httpAPI
             req.clearHeader();
             req.setHeaders(headerDic);
             req.isChunk = true;
-            req.postForChunkUpload(fromLocalPath, "");
+            req.postForChunkUpload(fromLocalPath, serverPath);
 
             return req;
         }
@@ -469,7 +469,7 @@ namespace SyvoTra.Module.httpAPI
             ZlpFileInfo fi = new ZlpFileInfo(fromLocalPath);
             // The size threshold for each host, from isChunkSize, decides between a chunked upload
             // and a single-request upload.
-            if(FileCruiserAPI.isChunkSize(info.hostname, fi.Length))
+            if(FileCruiserAPI.isChunkSize(info.hostname, fi.Length, false))
             {
                 return ZendafenAPI.smbUploadChunkFile(info, serverPath, rev, fromLocalPath, progressCallback, callback);
             }

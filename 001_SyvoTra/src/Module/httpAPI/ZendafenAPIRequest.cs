@@ -656,10 +656,11 @@ namespace SyvoTra.Module.httpAPI
 
                                     if (canReportProgress)
                                     {
-                                        // The percentage is relative to this response only. For
-                                        // example, 32768 read of a 65536 Content-Length gives 50,
-                                        // even when earlier segments already exist.
-                                        int percent = (int)((totalRead * 1d) / (total * 1d) * 100);
+                                        // The percentage covers the whole file: the bytes already
+                                        // on disk (processedSize) count as done. For example,
+                                        // 32768 read of a 65536 Content-Length after 65536 earlier
+                                        // bytes gives 75.
+                                        int percent = (int)(((processedSize + totalRead) * 1d) / ((processedSize + total) * 1d) * 100);
                                         this.OnProgressCallback(percent);
                                     }
                                 }
@@ -817,7 +818,7 @@ namespace SyvoTra.Module.httpAPI
             using (var wbc = new WebClient())
             {
                 wbc.Headers = this.webClient.Headers;
-                wbc.UploadDataCompleted += new UploadDataCompletedEventHandler(WebClient_UploadDataCompleted);
+                wbc.UploadFileCompleted += new UploadFileCompletedEventHandler(WebClient_UploadFileCompleted);
                 wbc.UploadProgressChanged += uploadProgressChanged;
 
                 wbc.UploadFileTaskAsync(urlObj, "PUT", localFilePath).ContinueWith(
@@ -847,7 +848,7 @@ namespace SyvoTra.Module.httpAPI
                         // counts as failure. If parsing fails, the callback gets an empty object
                         // with no X-SMB-Upload key.
                         byte[] s = uploadTask.Result;
-                        string jsonStr = Encoding.ASCII.GetString(s);
+                        string jsonStr = Encoding.UTF8.GetString(s);
                         try
                         {
                             rtnObject = JObject.Parse(jsonStr);
@@ -934,7 +935,7 @@ namespace SyvoTra.Module.httpAPI
                     }
 
                     byte[]  s = uploadTask.Result ;
-                    string jsonStr = Encoding.ASCII.GetString(s);
+                    string jsonStr = Encoding.UTF8.GetString(s);
                     try
                     {
                         retObj = JObject.Parse(jsonStr);
@@ -1153,7 +1154,7 @@ namespace SyvoTra.Module.httpAPI
                         }
 
                         byte[] s = uploadTask.Result;
-                        string jsonStr = Encoding.ASCII.GetString(s);
+                        string jsonStr = Encoding.UTF8.GetString(s);
                         // These server replies mean the server no longer holds a matching partial
                         // upload. Deleting the local state makes the next attempt start again at
                         // offset 0.

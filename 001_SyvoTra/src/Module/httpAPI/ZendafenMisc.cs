@@ -37,9 +37,9 @@ namespace SyvoTra.Module.httpAPI
                 new_path = "/team/zendafen_team" + new_path;
             }            
 
-            // The resource text is inserted into the pattern as is, so any regex characters in it
-            // act as regex syntax. Group 1 holds the "home_xxx/" part, up to the first slash.
-            Regex regImage = new Regex(@"\/(home_.+?\/)(" + SyvoTra.Properties.Resources.more_camerarolls + ")");
+            // The resource text is escaped, so it matches literally. Group 1 holds the "home_xxx/"
+            // part, up to the first slash.
+            Regex regImage = new Regex(@"\/(home_.+?\/)(" + Regex.Escape(SyvoTra.Properties.Resources.more_camerarolls) + ")");
             Match mImage = regImage.Match(new_path);
             if (mImage.Success)
             {

@@ -22,6 +22,11 @@ namespace SyvoTra.Module.httpAPI
         /// result in it.
         /// </summary>
         public delegate void requestHandler(JObject jsonObj, HttpResponseHeaders resHeader, WebHeaderCollection wcResHeader = null);
+
+        /// <summary>
+        /// Name of the header that carries the reply's status name, e.g. "OK".
+        /// </summary>
+        public static readonly string HEADER_STATUS = "X-Status-Code";
         public event httpBaseRequest.requestHandler requestCallback;
 
         public delegate void requestProgressHandler(int progreess);

@@ -13,7 +13,7 @@ namespace SyvoTra.Module.httpAPI
     /// Each method builds a JSON body and posts it at once, handing back the request so the caller
     /// can follow it.
     /// </summary>
-    public class ZendafenAPI
+    public partial class ZendafenAPI
     {
 
         /// <summary>
