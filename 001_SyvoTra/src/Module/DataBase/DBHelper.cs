@@ -39,6 +39,8 @@ namespace SyvoTra.Module.DataBase
 
         // common database: one row per key
         public const string CREATE_SETTING_TABLE = "CREATE TABLE settings (key TEXT PRIMARY KEY, value TEXT)";
+        // common database: settings of one box
+        public const string CREATE_DEVSETTING_TABLE = "CREATE TABLE devsettings (uuid TEXT, key TEXT, value TEXT, primary key (uuid , key))";
 
         // sync agent database
         public const string CREATE_SYNCAGENT_TABLE = "CREATE TABLE syncagent (id TEXT PRIMARY KEY, Email TEXT, Uuid TEXT, Cursor TEXT)";
