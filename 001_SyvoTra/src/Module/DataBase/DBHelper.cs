@@ -42,6 +42,10 @@ namespace SyvoTra.Module.DataBase
         // common database: settings of one box
         public const string CREATE_DEVSETTING_TABLE = "CREATE TABLE devsettings (uuid TEXT, key TEXT, value TEXT, primary key (uuid , key))";
 
+        // common database: the account's last connection table
+        public const string CREATE_CONNTABLE_TABLE = "CREATE TABLE conntable (Email TEXT, Idx INTEGER, Item TEXT, primary key (Email , Idx))";
+        public const string CREATE_CONNENCSTR_TABLE = "CREATE TABLE connencstr (Email TEXT PRIMARY KEY, EncStr TEXT)";
+
         // sync agent database
         public const string CREATE_SYNCAGENT_TABLE = "CREATE TABLE syncagent (id TEXT PRIMARY KEY, Email TEXT, Uuid TEXT, Cursor TEXT)";
         public const string CREATE_SELSYNC_TABLE = "CREATE TABLE selectsync (Email TEXT, Uuid TEXT, Folder TEXT, primary key (Email , Uuid , Folder))";
