@@ -1,10 +1,18 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using CommonClass;
 using SyvoTra.Module.DataBase;
+using SyvoTra.Module.LoginDevice;
+using SyvoTra.Module.SettingMgr;
 using Xunit;
 
 namespace SyvoTra.Tests
 {
+    /// <summary>
+    /// The local SQLite stores, on real files in a temporary folder (SYVOTRA_DATA_FOLDER). The
+    /// tests of this class run one after another, as they share the common database file.
+    /// </summary>
     public class DatabaseTests
     {
         static DatabaseTests()
@@ -16,12 +24,61 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void CommonSettingIsStoredInARealFile()
+        public void LoginIsSavedLowercasedWithTheUuidCutAndThePasswordEncrypted()
         {
-            CommonDBHelper.set_value("k", "v1");
-            CommonDBHelper.set_value("k", "v2");
-            Assert.Equal("v2", CommonDBHelper.get_value("k"));
-            Assert.True(File.Exists(DBHelper.Instance.getCommonDBPath()));
+            LoginDeviceDB.set_login_email("Ann@Example.COM");
+            LoginDeviceDB.set_active_uuid("ABCDEFGH12345678");
+            LoginDeviceDB.set_login_password("s3cret-pw");
+
+            Assert.Equal("ann@example.com", LoginDeviceDB.get_login_email());
+            Assert.Equal("ABCDEFGH", LoginDeviceDB.get_active_uuid());
+            Assert.Equal("s3cret-pw", LoginDeviceDB.get_login_password());
+            Assert.NotEqual("s3cret-pw", CommonDBHelper.get_value("password"));
+
+            // logout stores "": no password
+            LoginDeviceDB.set_login_password("");
+            Assert.Null(LoginDeviceDB.get_login_password());
+        }
+
+        [Fact]
+        public void SettingsAreKeptPerBoxAndCommonOnes()
+        {
+            SettingMgrDB.set_setting_toDB("BOX1", "ledmode", "darker");
+            SettingMgrDB.set_setting_toDB("BOX2", "ledmode", "normal");
+            SettingMgrDB.set_setting_toDB("BOX1", "ledmode", "bright");
+            SettingMgrDB.set_common_setting_toDB("popupmessage", "0");
+
+            Assert.Equal("bright", SettingMgrDB.get_setting_fromDB("BOX1", "ledmode"));
+            Assert.Equal("normal", SettingMgrDB.get_setting_fromDB("BOX2", "ledmode"));
+            Assert.Equal("", SettingMgrDB.get_setting_fromDB("BOX3", "ledmode"));
+            Assert.Equal("0", SettingMgrDB.get_common_setting_fromDB("popupmessage"));
+            Assert.Null(SettingMgrDB.get_common_setting_fromDB("never-set"));
+        }
+
+        [Fact]
+        public void ConnectionTableIsCachedPerAccountWithoutThePassword()
+        {
+            FCInfo box = new FCInfo { uuid = "UID0000000000000001", username = "ann", password = "pw", deviceAlias = "Home", modelID = 2, lanIP = "127.0.0.1" };
+            box.tutk.username = "ann";
+            box.tutk.password = "pw";
+            connectionTableHelper.instance.deleteConnectionItemsFromDB("ann@example.com");
+            connectionTableHelper.instance.saveConnectionItemToDB("ann@example.com", new List<FCInfo> { box, new FCInfo { uuid = "UID2" } });
+            connectionTableHelper.instance.saveEncStringToDB("ann@example.com", "enc");
+
+            List<FCInfo> read = connectionTableHelper.instance.getConnectionItemsFromDB("ANN@example.com");
+            Assert.Equal(new[] { "UID0000000000000001", "UID2" }, read.ConvertAll(i => i.uuid));
+            Assert.Equal("Home", read[0].deviceAlias);
+            Assert.Equal("127.0.0.1", read[0].lanIP);
+            Assert.Null(read[0].password);
+            Assert.Null(read[0].tutk.password);
+            connectionTableHelper.instance.fillTutkInfo(read[0], "typed");
+            Assert.Equal("typed", read[0].password);
+            Assert.Equal("typed", read[0].tutk.password);
+            Assert.Equal("enc", connectionTableHelper.instance.getEncStringFromDB("ann@example.com"));
+            Assert.Empty(connectionTableHelper.instance.getConnectionItemsFromDB("bob@example.com"));
+
+            connectionTableHelper.instance.deleteConnectionItemsFromDB("ann@example.com");
+            Assert.Empty(connectionTableHelper.instance.getConnectionItemsFromDB("ann@example.com"));
         }
     }
 }

@@ -171,10 +171,10 @@ namespace SyvoTra.Module.ConnectionMgr
                 if (!string.IsNullOrEmpty(fc.lanIP))
                 {
                     fc.hostname = fc.lanIP;
-                    if (fc.zendafenPort <= 0) fc.zendafenPort = (int)tutkBridge.Constants.ZENDAFEN_PORT;
-                    if (fc.webport <= 0) fc.webport = (int)tutkBridge.Constants.FILE_CRUISER_PORT;
-                    if (fc.httpPort <= 0) fc.httpPort = (int)tutkBridge.Constants.HTTP_PORT;
-                    if (fc.webdavPort <= 0) fc.webdavPort = (int)tutkBridge.Constants.WEBDAV_PORT;
+                    fc.zendafenPort = directPort("DirectZendafenPort", tutkBridge.Constants.ZENDAFEN_PORT);
+                    fc.webport = directPort("DirectFileCruiserPort", tutkBridge.Constants.FILE_CRUISER_PORT);
+                    fc.httpPort = directPort("DirectHttpPort", tutkBridge.Constants.HTTP_PORT);
+                    fc.webdavPort = directPort("DirectWebdavPort", tutkBridge.Constants.WEBDAV_PORT);
                     tbl.lan_checked_time = DateTime.Now;
                     tbl.is_lan_ok = signIn(tbl);
                     tbl.is_lan_mode = tbl.is_lan_ok;
@@ -203,6 +203,18 @@ namespace SyvoTra.Module.ConnectionMgr
                 tbl.p2p_fail_retry++;
                 tbl.error_cnt++;
             }
+        }
+
+        /// <summary>
+        /// A box's own port, as App.config sets it (a box stand-in on this machine), else the
+        /// box's default.
+        /// </summary>
+        private static int directPort(string key, uint port)
+        {
+            int value;
+            if (int.TryParse(System.Configuration.ConfigurationManager.AppSettings[key], out value))
+                return value;
+            return (int)port;
         }
 
         private static void stopP2P()

@@ -8,7 +8,8 @@ using CommonClass;
 
 namespace SyvoTra.Module.LoginDevice {
     public class LoginDeviceDB {
-        private static String hexpassword = "<AES_KEY_HEX>";
+        // The key comes from the LoginPasswordKey setting of App.config; the placeholder is the default.
+        private static String hexpassword { get { return System.Configuration.ConfigurationManager.AppSettings["LoginPasswordKey"] ?? "<AES_KEY_HEX>"; } }
         // settings
         public static String get_login_email() {
             string dbpath = DBHelper.Instance.getCommonDBPath();
@@ -258,7 +259,7 @@ namespace SyvoTra.Module.LoginDevice {
             if(dt != null && dt.Rows.Count > 0) {
                 string str = dt.Rows[0]["param_value"].ToString();
                 if(str != "") {
-                    const string key_string_old = "<OLD_AES_KEY_HEX>";
+                    string key_string_old = System.Configuration.ConfigurationManager.AppSettings["Gen1PasswordKey"] ?? "<OLD_AES_KEY_HEX>";
                     byte[] data_old = AESCryptHelper.StringToByteArray(key_string_old);
                     string aes_key_old = System.Text.Encoding.ASCII.GetString(data_old);
 

@@ -69,6 +69,7 @@ namespace SyvoTra.Module.LoginDevice
                 item.Remove("password");
                 item.Remove("zendafenToken");
                 item.Remove("authToken");
+                ((JObject)item["tutk"]).Remove("password");
                 SQLiteCommand cmd = new SQLiteCommand("INSERT OR REPLACE INTO conntable (Email,Idx,Item) VALUES (@email,@idx,@item)");
                 cmd.Parameters.AddWithValue("@email", (email ?? "").ToLower());
                 cmd.Parameters.AddWithValue("@idx", index++);
@@ -102,11 +103,14 @@ namespace SyvoTra.Module.LoginDevice
         }
 
         /// <summary>
-        /// Gives a box read from the cache the password the user signed in with.
+        /// Gives a box read from the cache the password the user signed in with, for the box and
+        /// for its tunnel (as FCInfo.getInfoFromObject does).
         /// </summary>
         public void fillTutkInfo(FCInfo info, string password)
         {
             info.password = password;
+            info.tutk.username = info.username;
+            info.tutk.password = password;
         }
 
         public void saveEncStringToDB(string email, string encstr)
