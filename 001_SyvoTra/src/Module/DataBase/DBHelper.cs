@@ -46,6 +46,9 @@ namespace SyvoTra.Module.DataBase
         public const string CREATE_CONNTABLE_TABLE = "CREATE TABLE conntable (Email TEXT, Idx INTEGER, Item TEXT, primary key (Email , Idx))";
         public const string CREATE_CONNENCSTR_TABLE = "CREATE TABLE connencstr (Email TEXT PRIMARY KEY, EncStr TEXT)";
 
+        // common database: WebDAV drives of the boxes
+        public const string CREATE_WEBDAV_TABLE = "CREATE TABLE webdav (Email TEXT, Uuid TEXT, Drive TEXT, Port TEXT, Mount INTEGER, primary key (Email , Uuid))";
+
         // sync agent database
         public const string CREATE_SYNCAGENT_TABLE = "CREATE TABLE syncagent (id TEXT PRIMARY KEY, Email TEXT, Uuid TEXT, Cursor TEXT)";
         public const string CREATE_SELSYNC_TABLE = "CREATE TABLE selectsync (Email TEXT, Uuid TEXT, Folder TEXT, primary key (Email , Uuid , Folder))";

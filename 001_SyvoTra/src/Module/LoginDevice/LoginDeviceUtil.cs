@@ -27,7 +27,7 @@ namespace SyvoTra.Module.LoginDevice {
             serverInfoManager.instance.login_password = "";
             ConnMgr.instance.remove_all_fcinfo();
             serverInfoManager.instance.removeAllServerInfo();
-            MusicMgr.instance.stop();
+            MusicMgr.MusicMgr.instance.stop();
             NotificaitonMgr.instance.activateEventTimer();
             pageManager.Instance.removePage(pageManager.PAGE_TYPE.PROFILE);
             pageManager.Instance.removePage(pageManager.PAGE_TYPE.HOME);
