@@ -7,7 +7,6 @@ namespace SyvoTra.Model.baseModel
     using CefSharp.Wpf;
     using CommonClass;
     using ExifLib;
-    using LiveCharts.Configurations;
     using Microsoft.Win32;
     using Newtonsoft.Json;
     using Newtonsoft.Json.Linq;
@@ -25,7 +24,6 @@ namespace SyvoTra.Model.baseModel
     using System.Reflection;
     using System.Security.Cryptography;
     using System.ServiceModel;
-    using System.ServiceProcess;
     using System.Text.RegularExpressions;
     using System.Windows;
 
