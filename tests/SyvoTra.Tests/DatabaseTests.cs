@@ -1,10 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using CommonClass;
 using SyvoTra.Module.DataBase;
 using SyvoTra.Module.LoginDevice;
+using SyvoTra.Model.baseModel;
 using SyvoTra.Module.SettingMgr;
+using SyvoTra.Module.SyncAgent;
 using Xunit;
 
 namespace SyvoTra.Tests
@@ -79,6 +82,55 @@ namespace SyvoTra.Tests
 
             connectionTableHelper.instance.deleteConnectionItemsFromDB("ann@example.com");
             Assert.Empty(connectionTableHelper.instance.getConnectionItemsFromDB("ann@example.com"));
+        }
+
+        [Fact]
+        public void SyncSelectionsAreKeptPerAccountAndBox()
+        {
+            SyncAgentDB.delete_select_sync("ann@example.com", "BOXUUID1");
+            SyncAgentDB.set_select_sync("Ann@Example.com", "BOXUUID1-full-uid", "\\docs");
+            SyncAgentDB.set_select_sync("ann@example.com", "BOXUUID1", "\\docs");
+            SyncAgentDB.set_multi_select_sync(new List<syncFolderItem> { new syncFolderItem { Email = "ANN@example.com", Uuid = "BOXUUID1-full-uid", Folder = "\\shared\\x" } });
+            SyncAgentDB.set_select_sync("ann@example.com", "BOXUUID2", "\\other");
+
+            Assert.Equal(new[] { "\\docs", "\\shared\\x" }, SyncAgentDB.get_select_sync("ann@example.com", "BOXUUID1").OrderBy(f => f));
+            Assert.Equal(2, SyncAgentDB.get_multi_select_sync("ann@example.com", "BOXUUID1").Count);
+            SyncAgentDB.delete_select_sync_folder("ann@example.com", "BOXUUID1", "\\docs");
+            Assert.Equal(new[] { "\\shared\\x" }, SyncAgentDB.get_select_sync("ann@example.com", "BOXUUID1"));
+            Assert.Equal(new[] { "\\other" }, SyncAgentDB.get_select_sync("ann@example.com", "BOXUUID2"));
+
+            SyncAgentDB.set_local_syncfolder("/tmp/sync");
+            Assert.Equal("/tmp/sync", SyncAgentDB.get_local_syncfolder());
+            Assert.Equal("-1", SyncAgentDB.get_sync_cursor("ann@example.com", "BOXUUID1"));
+            SyncAgentDB.set_sync_cursor("ANN@example.com", "BOXUUID1xyz", "c42");
+            Assert.Equal("c42", SyncAgentDB.get_sync_cursor("ann@example.com", "BOXUUID1"));
+        }
+
+        [Fact]
+        public void SelectionTableWithTheOldKeyIsRebuiltKeepingItsRows()
+        {
+            string db = DBHelper.Instance.getSyncAgentDBPath();
+            DBHelper.Instance.createSqliteDB(db);
+            DBHelper.Instance.createSqliteTable(db, "DROP TABLE IF EXISTS selectsync");
+            DBHelper.Instance.createSqliteTable(db, "CREATE TABLE selectsync (Email TEXT, Uuid TEXT, Folder TEXT, primary key (Email , Uuid))");
+            SyncAgentDB.set_select_sync("bob@example.com", "BOXUUID3", "\\a");
+
+            Assert.True(SyncAgentDB.get_old_selectsync_schema());
+            SyncAgentDB.set_select_sync("bob@example.com", "BOXUUID3", "\\b");
+            Assert.Equal(new[] { "\\a", "\\b" }, SyncAgentDB.get_select_sync("bob@example.com", "BOXUUID3").OrderBy(f => f));
+            Assert.False(SyncAgentDB.get_old_selectsync_schema());
+        }
+
+        [Theory]
+        [InlineData("0.02.0001.11", "0.02.0001.11", 0)]
+        [InlineData("0.02.0001.9", "0.02.0001.11", -1)]
+        [InlineData("0.02.0000.91", "0.01.0004.84", 1)]
+        [InlineData("0.02", "0.02.0000.00", 0)]
+        [InlineData(null, "0.01.0004.84", -1)]
+        [InlineData("0.01.0004.84", "", 1)]
+        public void FirmwareVersionsCompareByNumberPerPart(string a, string b, int sign)
+        {
+            Assert.Equal(sign, Math.Sign(SettingMgrUtil.FWverComp(a, b)));
         }
     }
 }

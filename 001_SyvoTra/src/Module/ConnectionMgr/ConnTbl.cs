@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 
 using CommonClass;
-using SyvoTra.Module.IPCamMgr;
 
 namespace SyvoTra.Module.ConnectionMgr
 {
