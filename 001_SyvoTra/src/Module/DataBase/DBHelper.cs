@@ -62,6 +62,8 @@ namespace SyvoTra.Module.DataBase
         public const string CREATE_DOWNLOADGUIITEM_TABLE = "CREATE TABLE DownloadGuiItem (ItemUID TEXT PRIMARY KEY, ServerUID TEXT, SourcePath TEXT, Name TEXT, DestinationFolder TEXT, IsDir INTEGER, FileSize INTEGER, DownloadedSize INTEGER, Revision TEXT, FileMtimeSt TEXT, Status INTEGER)";
         public const string CREATE_DOWNLOADTASKITEM_TABLE = "CREATE TABLE DownloadTaskItem (OwnerUID TEXT, ServerUID TEXT, SourcePath TEXT, DestinationPath TEXT, Revision TEXT, FileSize INTEGER, Progress INTEGER, Status INTEGER, FileMtimeSt TEXT, primary key (OwnerUID , SourcePath))";
 
+        public const string CREATE_MEMORY_TABLE = "CREATE TABLE memory (Uuid TEXT, Kind TEXT, Key1 TEXT, Key2 TEXT, Name TEXT, UpdateKey INTEGER, Sort REAL, Item TEXT, primary key (Uuid , Kind , Key1 , Key2))";
+
         // The inserts of the domain writes below; every name is a column of the table above.
         private const string INSERT_METADATA = "INSERT OR REPLACE INTO metadata (ServerUid,FolderPath,Name,FullPath,IsDir,FileSize,ModifiedTime,Favorite,IsShared,canWrite,OwnerStr,Revision) VALUES (@ServerUid,@FolderPath,@Name,@FullPath,@IsDir,@FileSize,@ModifiedTime,@Favorite,@IsShared,@canWrite,@OwnerStr,@Revision)";
         private const string DELETE_METADATA = "DELETE FROM metadata WHERE FolderPath=@FolderPath AND Name=@Name";
