@@ -140,8 +140,7 @@ namespace SyvoTra.Model
 
         /// <summary>
         /// modelID 2 reads share_list and checks rtn/status; modelID 1 reads list. Any other
-        /// modelID does nothing. Only the modelID 2 branch deletes the server's cached rows before
-        /// writing.
+        /// modelID does nothing. Both branches delete the server's cached rows before writing.
         /// </summary>
         public void updateDataWithAPI(FCInfo info, string serverUid)
         {
@@ -235,6 +234,7 @@ namespace SyvoTra.Model
 
                     if (writeToDBList.Count > 0)
                     {
+                        this.deleteDataFromDB(serverInfoManager.instance.login_email, info.uuid);
                         this.updateDataToDB(serverInfoManager.instance.login_email, writeToDBList);
                     }
                     Instance.applyPermissionListToFolderItem();
@@ -347,6 +347,7 @@ namespace SyvoTra.Model
 
                     if (writeToDBList.Count > 0)
                     {
+                        this.deleteDataFromDB(serverInfoManager.instance.login_email, info.uuid);
                         this.updateDataToDB(serverInfoManager.instance.login_email, writeToDBList);
                     }
                     Instance.applyPermissionListToFolderItem();

@@ -94,8 +94,12 @@ namespace SyvoTra.Model
 
             if (psdList != null && psdList.Count > 0)
             {
+                long now = TimeStamp.DateTime_UnixTimeStampUTCMS_FC(DateTime.Now);
                 foreach (publicSharedData psd in psdList)
                 {
+                    // A cached link that has expired since it was stored is not shown.
+                    if (0 != psd.expireDate && psd.expireDate < now)
+                        continue;
                     if (publicSharedData.DataType.FOLDER == psd.dataType || publicSharedData.DataType.FILE == psd.dataType)
                     {
                         lock (pathToObjDic)
@@ -189,9 +193,11 @@ namespace SyvoTra.Model
                             }
                         }
                     }
-                    // An empty response leaves the old cache rows in place.
+                    // An empty response leaves the old cache rows in place. Otherwise the
+                    // server's rows are replaced, so revoked links leave the cache.
                     if (responseList.Count > 0)
                     {
+                        this.deleteDataFromDB(serverInfoManager.instance.login_email, info.uuid);
                         this.updateDataToDB(serverInfoManager.instance.login_email, responseList);
                     }
                 }
@@ -218,6 +224,17 @@ namespace SyvoTra.Model
                 albumIdToObjDic.Clear();
                 PublicSharedAlbums.Clear();
             }
+        }
+
+        private void deleteDataFromDB(string mail, string serverId)
+        {
+            string dbPath = DBHelper.Instance.getShareDBPath(Utilities.getMd5tring(mail));
+            if (!DBHelper.Instance.isTableExists(dbPath, "publicShare"))
+                return;
+
+            SQLiteCommand command = new SQLiteCommand("DELETE FROM publicShare WHERE serverUid=@uuid");
+            command.Parameters.AddWithValue("@uuid", serverId ?? "");
+            DBHelper.Instance.OperationDB(dbPath, command);
         }
 
         private void updateDataToDB(string mail, List<publicSharedData> items)

@@ -102,12 +102,13 @@ namespace SyvoTra.Model.baseModel
             }
             // For share events the message starts with the member id in parentheses. For example,
             // "(abc)shared" becomes "abc)shared" after Substring(1), then "abc" after cutting from
-            // the first ")".
+            // the first ")". A message without ")" names no member.
             if (item.PatternID != "" && NotificaitonMgr.instance.SYS_SHARE_EVENT.Contains(Convert2.ToInt32(item.PatternID)))
             {
                 item.evntSubjMbrId = string.Copy(item.Name);
                 item.evntSubjMbrId = item.evntSubjMbrId.Substring(1);
-                item.evntSubjMbrId = item.evntSubjMbrId.Remove(item.evntSubjMbrId.IndexOf(")"));
+                int end = item.evntSubjMbrId.IndexOf(")");
+                item.evntSubjMbrId = end >= 0 ? item.evntSubjMbrId.Remove(end) : "";
             }
             item.serverUID = uid;
             return item;
@@ -178,6 +179,8 @@ namespace SyvoTra.Model.baseModel
             if (pid == NotificationEvent.EVENT_DMZ_REQ)
             {
                 // For DMZ requests the member id is the second parameter field.
+                if (this.ParameterEvent.Length < 2)
+                    return defaultImage;
                 target = this.ParameterEvent[1];
             }
             else

@@ -112,9 +112,10 @@ namespace SyvoTra.Model.baseModel
             citem.Path = path;
             citem.Exif = item.GetValue<double>("modified", 0);
             // Converts the listing's modified time to milliseconds, e.g. 1.5 becomes 1500, and
-            // Mtime shares that value.
+            // Mtime and the sort key share that value.
             citem.Exif *= 1000;
             citem.Mtime = citem.Exif;
+            citem.ExifSort = citem.Exif;
             citem.Size = item.GetValue<long>("size", 0);
             // A missing flag counts as "True", so absent fields switch these features on.
             citem.Comment = item.GetValue<string>("cm", "True") == "True" ? 1 : 0;
@@ -156,7 +157,11 @@ namespace SyvoTra.Model.baseModel
                 Aid = pi.Aid,
                 BinUuid = pi.BinUuid,
                 DuplicatedNum = pi.DuplicatedNum,
-                isSelect = pi.isSelect
+                isSelect = pi.isSelect,
+                ExifSort = pi.ExifSort,
+                uuid = pi.uuid,
+                FilePermission = pi.FilePermission,
+                AlbumPermission = pi.AlbumPermission
             };
         }
     }

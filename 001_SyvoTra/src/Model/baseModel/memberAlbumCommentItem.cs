@@ -38,9 +38,10 @@ namespace SyvoTra.Model.baseModel
             // author still has a numeric uid.
             item.uid = ((str == null) || ("" == str)) ? 0L : Convert2.ToInt64(str);
             item.mesg = obj.GetValue<string>("mesg", "");
-            // Time follows the same rule as uid: null or empty text gives 0.
+            // Time follows the same rule as uid: null or empty text gives 0. Album comments come
+            // in seconds, like the other album times, and TimeAgo reads milliseconds.
             string str2 = obj.GetValue<string>("time", "");
-            item.time = ((str2 == null) || ("" == str2)) ? 0L : Convert2.ToInt64(str2);
+            item.time = ((str2 == null) || ("" == str2)) ? 0L : Convert2.ToInt64(str2) * 1000;
             item.userId = obj.GetValue<string>("user", "");
             item.coverPath = obj.GetValue<string>("file_path", "");
             return item;

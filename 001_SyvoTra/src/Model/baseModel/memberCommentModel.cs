@@ -141,7 +141,7 @@ namespace SyvoTra.Model.baseModel
 
                 // time is held in milliseconds here; Gen2 seconds are scaled when the response is
                 // parsed.
-                TimeSpan diff = (DateTime.Now - TimeStamp.UnixTimeStampUTC_DataTime(time.ToString(), true));
+                TimeSpan diff = (DateTime.Now - TimeStamp.UnixTimeStampUTCMS_DataTime(time.ToString()));
                 // Buckets use whole units rounded down. For example, 50 h gives "2" days, 23.5 h
                 // gives "23" hours and 30.7 min gives "30" minutes. Exactly 24 h still falls in
                 // the hours bucket.
