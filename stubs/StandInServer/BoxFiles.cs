@@ -288,7 +288,7 @@ namespace StandInServer
             var r = new Reply { FilePath = local, ContentType = contentType };
             long size = new FileInfo(local).Length;
             string range = c.Header("Range");
-            if (range.StartsWith("bytes="))
+            if (range.StartsWith("bytes=") && size > 0)
             {
                 string[] ab = range.Substring(6).Split('-');
                 long a = long.TryParse(ab[0], out long x) ? x : 0, b = ab.Length > 1 && long.TryParse(ab[1], out long y) ? Math.Min(y, size - 1) : size - 1;

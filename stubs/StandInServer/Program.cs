@@ -71,9 +71,11 @@ namespace StandInServer
                 Console.WriteLine("stand-in server on 127.0.0.1: box https {0}, web https {1}, http {2}, cloud https {3}; certificate {4}",
                     server.BoxPort, server.WebPort, server.HttpPort, server.CloudPort, o.CertOut);
                 var done = new ManualResetEventSlim();
-                Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => done.Set();
-                done.Wait();
+                using (System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, e => { e.Cancel = true; done.Set(); }))
+                using (System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, e => { e.Cancel = true; done.Set(); }))
+                {
+                    done.Wait();
+                }
             }
             return 0;
         }

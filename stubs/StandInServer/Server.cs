@@ -12,6 +12,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Hosting.Server.Features;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Http.Features;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 namespace StandInServer
@@ -127,6 +128,8 @@ namespace StandInServer
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.Logging.ClearProviders();
+            // The caller (Program or a test) owns the process; the hosts do not catch Ctrl+C or SIGTERM.
+            builder.Services.AddSingleton<Microsoft.Extensions.Hosting.IHostLifetime>(new QuietLifetime());
             builder.WebHost.ConfigureKestrel(k =>
             {
                 k.Limits.MaxRequestBodySize = null;
@@ -165,6 +168,19 @@ namespace StandInServer
         }
     }
 
+    sealed class QuietLifetime : Microsoft.Extensions.Hosting.IHostLifetime
+    {
+        public Task WaitForStartAsync(CancellationToken cancellationToken)
+        {
+            return Task.CompletedTask;
+        }
+
+        public Task StopAsync(CancellationToken cancellationToken)
+        {
+            return Task.CompletedTask;
+        }
+    }
+
     /// <summary>One request as the handlers see it: raw path (undecoded), query, form or JSON body, headers.</summary>
     internal sealed class Ctx
     {
@@ -194,8 +210,16 @@ namespace StandInServer
                 }
             }
             string type = h.Request.ContentType ?? "";
-            if (h.Request.HasFormContentType)
+            h.Request.EnableBuffering();
+            using (var ms = new MemoryStream())
             {
+                await h.Request.Body.CopyToAsync(ms);
+                c.Body = ms.ToArray();
+            }
+            h.Request.Body.Position = 0;
+            if (type.StartsWith("multipart/form-data"))
+            {
+                // WebClient.UploadFile sends the file as a multipart part.
                 var form = await h.Request.ReadFormAsync();
                 foreach (var kv in form)
                 {
@@ -203,7 +227,6 @@ namespace StandInServer
                 }
                 if (form.Files.Count > 0)
                 {
-                    // WebClient.UploadFile sends the file as a multipart part.
                     using (var ms = new MemoryStream())
                     {
                         await form.Files[0].CopyToAsync(ms);
@@ -211,22 +234,22 @@ namespace StandInServer
                     }
                 }
             }
-            else
+            else if (type.StartsWith("application/x-www-form-urlencoded"))
             {
-                using (var ms = new MemoryStream())
+                // Raw uploads may carry this type too, so the bytes stay in Body as well.
+                foreach (var kv in Microsoft.AspNetCore.WebUtilities.QueryHelpers.ParseQuery(Encoding.UTF8.GetString(c.Body)))
                 {
-                    await h.Request.Body.CopyToAsync(ms);
-                    c.Body = ms.ToArray();
+                    c.Form[kv.Key] = kv.Value.ToString();
                 }
-                if (type.StartsWith("application/json") && c.Body.Length > 0)
+            }
+            else if (type.StartsWith("application/json") && c.Body.Length > 0)
+            {
+                try
                 {
-                    try
-                    {
-                        c.Json = JsonNode.Parse(c.Body) as JsonObject;
-                    }
-                    catch
-                    {
-                    }
+                    c.Json = JsonNode.Parse(c.Body) as JsonObject;
+                }
+                catch
+                {
                 }
             }
             return c;
