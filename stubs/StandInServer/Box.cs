@@ -23,6 +23,7 @@ namespace StandInServer
         public string TkUser = "standin", TkPass = "standin", Name = "StandInBox", FwVer = "0.01.0004.84";
         public string NewFw = "", Raid = "RAID1", Led = "normal", SmartAlbum = "on";
         public int AutoUpgrade = 1, UpgradePercent = -1;
+        public long TotalSize = 2000000000000;
         public string OwnerEmail = "";
         public readonly Dictionary<string, BoxUser> Users = new Dictionary<string, BoxUser>();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
@@ -39,6 +40,7 @@ namespace StandInServer
             S = s;
             Root = Path.GetFullPath(s.Options.Root);
             Store = Path.Combine(Root, ".standin");
+            NewFw = s.Options.NewFirmware ?? "";
             Directory.CreateDirectory(Store);
             RegisterDevice();
             RegisterFiles();
@@ -365,7 +367,7 @@ namespace StandInServer
                 ["video"] = video, ["photo"] = photo, ["music"] = music, ["other"] = other };
         }
 
-        long UsedSize(string user)
+        public long UsedSize(string user)
         {
             string home = Local("/home_" + user);
             return Directory.Exists(home) ? new DirectoryInfo(home).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;

@@ -139,17 +139,19 @@ namespace StandInServer
             return true;
         }
 
-        /// <summary>One device of the connection table, as the client's FCInfo.getInfoFromObject reads it.</summary>
+        /// <summary>
+        /// One device of the connection table, with the keys FCInfo.getInfoFromObject reads. The client reaches the
+        /// box at lanip (127.0.0.1) on the ports its settings name (the stand-in's box ports).
+        /// </summary>
         JsonObject Item(Mapping m)
         {
-            string pwd = Box.Users.TryGetValue(m.User, out BoxUser u) ? u.Pwd : "";
+            var u = Box.Users.TryGetValue(m.User, out BoxUser bu) ? bu : new BoxUser { Id = m.User, Pwd = "" };
             return new JsonObject
             {
-                ["euid"] = Encode(Encrypt(Box.Uid, pwd)), ["username"] = m.User, ["owner"] = Box.OwnerEmail, ["devname"] = Box.Name,
-                ["model_id"] = S.Options.ModelId, ["fwver"] = Box.FwVer, ["online"] = "online", ["mac"] = Box.Mac, ["sn"] = Box.Sn,
-                ["tkuser"] = Encode(Encrypt(Box.TkUser, pwd)), ["tkpass"] = Encode(Encrypt(Box.TkPass, pwd)),
-                ["lanip"] = "127.0.0.1", ["hostname"] = "127.0.0.1", ["zendafen_port"] = S.BoxPort, ["web_port"] = S.WebPort,
-                ["http_port"] = S.HttpPort, ["webdav_port"] = S.HttpPort, ["mirror_id"] = "", ["mirror_role"] = "Active",
+                ["euid"] = Encode(Encrypt(Box.Uid, u.Pwd)), ["owner"] = Box.OwnerEmail, ["user"] = m.User, ["user_alias"] = u.Alias,
+                ["devname"] = Box.Name, ["model_id"] = S.Options.ModelId, ["fwver"] = Box.FwVer, ["online"] = "online", ["lanip"] = "127.0.0.1",
+                ["mac"] = Box.Mac, ["sn"] = Box.Sn, ["mirror_id"] = "", ["mirror_role"] = "Active",
+                ["total_size"] = Box.TotalSize, ["used_size"] = Box.UsedSize(m.User),
             };
         }
 

@@ -15,6 +15,7 @@ namespace StandInServer
   --model <1|2>            FCInfo.modelID the box reports (default 2)
   --ezlink-key <hex>       key for invitation links (/elink/v2/USER)
   --usb <folder>           folder that stands in for the USB stick (default <root>/.standin/usb)
+  --new-firmware <ver>     offer this firmware to CHKNEW/UPGRADE (default: up to date)
   --quiet                  no request log (the mailed codes are still printed)";
 
         public static int Main(string[] args)
@@ -42,6 +43,7 @@ namespace StandInServer
                     case "--model": o.ModelId = int.Parse(v); i++; break;
                     case "--ezlink-key": o.EzlinkKeyHex = v; i++; break;
                     case "--usb": o.UsbFolder = v; i++; break;
+                    case "--new-firmware": o.NewFirmware = v; i++; break;
                     case "--quiet": quiet = true; break;
                     default:
                         Console.Error.WriteLine(Usage);

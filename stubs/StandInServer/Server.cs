@@ -35,6 +35,8 @@ namespace StandInServer
         public string EzlinkKeyHex;
         /// <summary>Folder that stands in for the USB stick (default Root/.standin/usb).</summary>
         public string UsbFolder;
+        /// <summary>When set, CHKNEW offers this firmware and UPGRADE installs it.</summary>
+        public string NewFirmware;
         public Action<string> Log = Console.WriteLine;
     }
 
