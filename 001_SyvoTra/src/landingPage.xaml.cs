@@ -128,6 +128,7 @@ namespace SyvoTra
                 ((View.mainPage2)mainPage).ResetTimer();
                 ((View.mainPage2)mainPage).UpdateServerInfo();
                 ((View.mainPage2)mainPage).reset_profileImage();
+                ((MainWindow)Application.Current.MainWindow).timerCheck();
                 this.NavigationService.Navigate(mainPage);
             }));
         }

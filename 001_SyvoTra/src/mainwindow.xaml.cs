@@ -432,6 +432,7 @@ namespace SyvoTra
                     Show();
                     Activate();
                     mainWindowHelper.instance.raiseMainWindowShow();
+                    timerCheck();
                 }
                 else if (!EZlinkUtil.parse_uri(cds.lpData))
                 {
@@ -583,7 +584,7 @@ namespace SyvoTra
         private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
             // The update timer is stopped on every close attempt, including hide-to-tray;
-            // trayicon_show_window re-arms it through timerCheck.
+            // showing the window again re-arms it through timerCheck.
             if (_updateTimer != null)
             {
                 _updateTimer.Change(-1, -1);
@@ -703,7 +704,7 @@ namespace SyvoTra
         /// </summary>
         public void updateCheck(object info)
         {
-            if (!logined)
+            if (!logined && !serverInfoManager.instance.isLogin())
             {
                 _updateTimer.Change(-1, -1);
                 return;
@@ -723,7 +724,7 @@ namespace SyvoTra
                 _updateTimer = new System.Threading.Timer(updateCheck, null, 60000, -1);
             }
 
-            if (!logined)
+            if (!logined && !serverInfoManager.instance.isLogin())
             {
                 _updateTimer.Change(-1, -1);
                 return;
@@ -731,10 +732,8 @@ namespace SyvoTra
 
             _updateTimer.Change(60000, -1);
 
-            // TimeSpan.Minutes is only the 0–59 minutes component, not the total; the result
-            // depends on that component being above 10, and when it is, App.updateTimer is reset
-            // before the request is sent.
-            if ((DateTime.Now - App.updateTimer).Minutes > 10) {
+            // At most every ten minutes; App.updateTimer is reset before the request is sent.
+            if ((DateTime.Now - App.updateTimer).TotalMinutes > 10) {
                 App.updateTimer = DateTime.Now;
 
                 if (serverInfoManager.instance.ActiveServer == null)
@@ -789,13 +788,13 @@ namespace SyvoTra
                             return;
                         }
                         FCInfo activeInfo = serverInfoManager.instance.ActiveServer.shallowCopy();
-                        if (String.Copy(activeInfo.mirrorID) == String.Empty)
+                        if (String.IsNullOrEmpty(activeInfo.mirrorID))
                         {
                             foreach (FCInfo info in serverInfoManager.instance.serverDic.Values)
                             {
                                 if (info.macAddr == activeInfo.macAddr)
                                 {
-                                    String mirrorID = String.Copy(info.mirrorID);
+                                    String mirrorID = info.mirrorID;
                                     break;
                                 }
                             }
@@ -900,10 +899,8 @@ namespace SyvoTra
                 return;
             }
 
-            // TimeSpan.Seconds is only the 0–59 seconds component, not the total elapsed time, so
-            // this test compares that component with 30 rather than the full wait since
-            // connectStartTime.
-            if ((DateTime.Now - this.connectStartTime).Seconds > 30)
+            // Gives up 30 seconds after connectStartTime.
+            if ((DateTime.Now - this.connectStartTime).TotalSeconds > 30)
             {
                 this.dialog.Msg(Properties.Resources.login_createconnection_fail, Properties.Resources.login_nonetwork + Properties.Resources.login_tryagainlater);
                 return;
@@ -1121,8 +1118,7 @@ namespace SyvoTra
         }
 
         /// <summary>
-        /// The flag allows only one mount dialog at a time. It is cleared only when the dialog
-        /// returns true, so any other result blocks the dialog from opening again.
+        /// The flag allows only one mount dialog at a time. It is cleared when the dialog closes.
         /// </summary>
         void show_mount_dialog()
         {
@@ -1141,8 +1137,8 @@ namespace SyvoTra
                 if (messagedialog.DialogResult == true)
                 {
                     messagedialog.Close();
-                    this.is_show_mount_dialog = false;
                 }
+                this.is_show_mount_dialog = false;
 
             }), null);
         }
@@ -1152,15 +1148,16 @@ namespace SyvoTra
             Show();
             Activate();
             mainWindowHelper.instance.raiseMainWindowShow();
+            timerCheck();
 
             this.trayicon.ContextMenu.IsOpen = false;
         }
 
         private void trayicon_syncCommand(object sender, RoutedEventArgs e)
         {
-            // The current state is detected by comparing the status text with the localized
-            // "paused" resource, so the two must match for the toggle to resume.
-            if (SyncAgent.instance.syncStatus == Properties.Resources.more_paused)
+            // The current state is detected by comparing the shown status text (where "Stop" reads
+            // as paused) with the localized "paused" resource.
+            if (vm.syncStatus == Properties.Resources.more_paused)
             {
                 SyncAgent.instance.sync();
             }

@@ -140,7 +140,7 @@ namespace SyvoTra.View {
             p = new SyvoTra.View.Preferences.settingsPage();
             break;
           case PAGE_TYPE.PERF_SYNC:
-            p = new SyvoTra.View.functionPage.syncFolderPage();
+            p = new SyvoTra.View.preferences.syncFolderPage();
             break;
           // PERF_TMACHINE builds its own settingsPage instance, cached under its own key, so it
           // never shares an instance with PERF_SETTINGS.

@@ -176,7 +176,7 @@ namespace SyvoTra.ViewModel
                 fcFaultInJson = true;
             }
 
-            bool bFault = jsonObj.GetValue<bool>("FC-Fault", false);
+            bool bFault = jsonObj != null && jsonObj.GetValue<bool>("FC-Fault", false);
             if (bFault == true) {
                 fcFaultInJson = true;
             }
@@ -193,6 +193,7 @@ namespace SyvoTra.ViewModel
 
                 JToken jtokenConnTable = jsonObj.GetValue("euid_list");
                 if (jtokenConnTable == null) {
+                    dialog.Msg1btn(Properties.Resources.login_signin_fail, Properties.Resources.login_nodevicefound);
                     return;
                 }
 

@@ -90,7 +90,9 @@ namespace SyvoTra.Module.EZLink
                 ref_base64 = match.Groups[1].Value;
             }
 
-            byte[] key_bytes = AESCryptHelper.StringToByteArray("YOUR_EZLINK_KEY_HEX");
+            // The key comes from the program's settings (App.config), with the placeholder as default.
+            string key_hex = System.Configuration.ConfigurationManager.AppSettings["EZLinkKey"] ?? "YOUR_EZLINK_KEY_HEX";
+            byte[] key_bytes = AESCryptHelper.StringToByteArray(key_hex);
             String sslKey = System.Text.Encoding.ASCII.GetString(key_bytes);
 
             string param_base64 = AESCryptHelper.decrypt(AESCryptHelper.zendafenDecoder(ref_base64), sslKey);
