@@ -98,7 +98,7 @@ namespace StandInServer
                     token = c.F("token");
                 }
                 tokens.TryGetValue(token, out c.User);
-                if (c.User == null && !open.Contains(key) && !open.Any(o => o.EndsWith("/") && key.StartsWith(o)))
+                if (c.User == null && !open.Contains(key))
                 {
                     return Reply.Json(new JsonObject { ["rtn"] = 1, ["status"] = "Unauthorized" }, 401);
                 }
@@ -252,6 +252,10 @@ namespace StandInServer
                     {
                         return Reply.Fail("device is already claimed");
                     }
+                    if (!S.Cloud.MayClaim(c.F("id")))
+                    {
+                        return Reply.Fail("email is not validated");
+                    }
                     Claim(c.F("id"), c.F("pwd"));
                     Raid = c.F("raid_type") == "" ? "RAID1" : c.F("raid_type");
                     S.Cloud.BoxClaimed(this, c.F("id"), c.F("pwd"));
@@ -295,7 +299,7 @@ namespace StandInServer
                 Led = c.F("led");
                 return Reply.Ok();
             });
-            On("/hw_led/v1/SYS_STATUS/GET", c => Reply.Ok(new JsonObject { ["sys_status"] = UpgradePercent >= 0 && UpgradePercent < 100 ? "FW updating" : "normal" }));
+            On("/hw_led/v1/SYS_STATUS/GET", c => Reply.Ok(new JsonObject { ["sys_status"] = OwnerEmail == "" ? "NO_CLIAMED" : UpgradePercent >= 0 && UpgradePercent < 100 ? "FW_UPGRADE" : "NORMAL" }));
             On("/fw/v1/FIRMWARE/CHKVER", c => Reply.Ok(new JsonObject { ["current_ver"] = FwVer }));
             On("/fw/v1/FIRMWARE/CHKNEW", c => Reply.Json(new JsonObject { ["rtn"] = 0,
                 ["status"] = NewFw != "" ? "new firmware available = " + NewFw : "up-to-date firmware" }));

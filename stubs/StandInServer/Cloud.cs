@@ -82,6 +82,12 @@ namespace StandInServer
             mappings.Add(new Mapping { Uid = uid, User = user, Email = email });
         }
 
+        /// <summary>A box may be claimed for an e-mail that ValidateCodeMapping bound as owner, or for an existing account.</summary>
+        public bool MayClaim(string email)
+        {
+            return pendingOwners.Contains(email) || accounts.ContainsKey(email);
+        }
+
         /// <summary>Called by the box: a claim with a validated e-mail makes the account and the owner mapping.</summary>
         public void BoxClaimed(Box box, string email, string pwd)
         {
