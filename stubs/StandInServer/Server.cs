@@ -59,7 +59,7 @@ namespace StandInServer
         {
             var s = new Server { Options = options };
             Directory.CreateDirectory(options.Root);
-            s.Certificate = string.IsNullOrEmpty(options.CertPath) ? MakeCertificate()
+            s.Certificate = string.IsNullOrEmpty(options.CertPath) ? made.Value
                 : X509CertificateLoader.LoadPkcs12FromFile(options.CertPath, options.CertPassword);
             if (!string.IsNullOrEmpty(options.CertOut))
             {
@@ -93,7 +93,10 @@ namespace StandInServer
             using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
             {
                 store.Open(OpenFlags.ReadWrite);
-                store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
+                if (store.Certificates.Find(X509FindType.FindByThumbprint, certificate.Thumbprint, false).Count == 0)
+                {
+                    store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
+                }
             }
         }
 
@@ -106,6 +109,9 @@ namespace StandInServer
             }
             apps.Clear();
         }
+
+        // One self-signed certificate per process, so a test process trusts it once for all its servers.
+        static readonly Lazy<X509Certificate2> made = new Lazy<X509Certificate2>(MakeCertificate);
 
         static X509Certificate2 MakeCertificate()
         {
