@@ -347,7 +347,9 @@ namespace StandInServer
                     return Reply.Fail("target path not found");
                 }
                 var all = Children(local).Where(p => c.F("folder_only") != "1" || Directory.Exists(p)).ToList();
-                return Reply.Ok(new JsonObject { ["path"] = Dev(local), ["total_count"] = all.Count,
+                // The folder is echoed as asked (with a team prefix, if any): the client matches it.
+                string asked = c.F("path").Length > 1 ? c.F("path").TrimEnd('/') : c.F("path");
+                return Reply.Ok(new JsonObject { ["path"] = asked, ["total_count"] = all.Count,
                     ["list"] = Arr(Page(all, c.F("from"), c.F("to")).Select(p => Entry(p, c.User))) });
             });
             On("fs/CreateFolder", c => CreateFolder(c, c.F("det")));
