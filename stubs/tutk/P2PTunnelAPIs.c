@@ -198,6 +198,8 @@ int P2PTunnelAgent_PortMapping(int nSessionID, unsigned int nLocalPort, unsigned
 void P2PTunnelAgent_StopPortMapping(unsigned int nPortMappingIdx)
 {
     struct mapping *m;
+    pthread_t thread;
+    int fd;
 
     if (nPortMappingIdx == 0 || nPortMappingIdx > MAX_MAPPINGS)
         return;
@@ -209,10 +211,12 @@ void P2PTunnelAgent_StopPortMapping(unsigned int nPortMappingIdx)
         return;
     }
     m->used = 0;
+    fd = m->listen_fd;
+    thread = m->thread;
     pthread_mutex_unlock(&lock);
-    shutdown(m->listen_fd, SHUT_RDWR);
-    pthread_join(m->thread, NULL);
-    close(m->listen_fd);
+    shutdown(fd, SHUT_RDWR);
+    pthread_join(thread, NULL);
+    close(fd);
 }
 
 int P2PTunnelAgent_Disconnect(int nSessionID)
