@@ -46,6 +46,9 @@ namespace SyvoTra.Module.DataBase
         public const string CREATE_CONNTABLE_TABLE = "CREATE TABLE conntable (Email TEXT, Idx INTEGER, Item TEXT, primary key (Email , Idx))";
         public const string CREATE_CONNENCSTR_TABLE = "CREATE TABLE connencstr (Email TEXT PRIMARY KEY, EncStr TEXT)";
 
+        // common database: WebDAV drives of the boxes
+        public const string CREATE_WEBDAV_TABLE = "CREATE TABLE webdav (Email TEXT, Uuid TEXT, Drive TEXT, Port TEXT, Mount INTEGER, primary key (Email , Uuid))";
+
         // sync agent database
         public const string CREATE_SYNCAGENT_TABLE = "CREATE TABLE syncagent (id TEXT PRIMARY KEY, Email TEXT, Uuid TEXT, Cursor TEXT)";
         public const string CREATE_SELSYNC_TABLE = "CREATE TABLE selectsync (Email TEXT, Uuid TEXT, Folder TEXT, primary key (Email , Uuid , Folder))";
@@ -58,6 +61,8 @@ namespace SyvoTra.Module.DataBase
         public const string CREATE_LISTCATEGORY_MANAGER_TABLE = "CREATE TABLE categoryManagerData_UUID (Type TEXT PRIMARY KEY, currentIndex INTEGER, updateKey INTEGER, lastCompletelyUpdateKey INTEGER, isLastIndex INTEGER)";
         public const string CREATE_DOWNLOADGUIITEM_TABLE = "CREATE TABLE DownloadGuiItem (ItemUID TEXT PRIMARY KEY, ServerUID TEXT, SourcePath TEXT, Name TEXT, DestinationFolder TEXT, IsDir INTEGER, FileSize INTEGER, DownloadedSize INTEGER, Revision TEXT, FileMtimeSt TEXT, Status INTEGER)";
         public const string CREATE_DOWNLOADTASKITEM_TABLE = "CREATE TABLE DownloadTaskItem (OwnerUID TEXT, ServerUID TEXT, SourcePath TEXT, DestinationPath TEXT, Revision TEXT, FileSize INTEGER, Progress INTEGER, Status INTEGER, FileMtimeSt TEXT, primary key (OwnerUID , SourcePath))";
+
+        public const string CREATE_MEMORY_TABLE = "CREATE TABLE memory (Uuid TEXT, Kind TEXT, Key1 TEXT, Key2 TEXT, Name TEXT, UpdateKey INTEGER, Sort REAL, Item TEXT, primary key (Uuid , Kind , Key1 , Key2))";
 
         // The inserts of the domain writes below; every name is a column of the table above.
         private const string INSERT_METADATA = "INSERT OR REPLACE INTO metadata (ServerUid,FolderPath,Name,FullPath,IsDir,FileSize,ModifiedTime,Favorite,IsShared,canWrite,OwnerStr,Revision) VALUES (@ServerUid,@FolderPath,@Name,@FullPath,@IsDir,@FileSize,@ModifiedTime,@Favorite,@IsShared,@canWrite,@OwnerStr,@Revision)";
