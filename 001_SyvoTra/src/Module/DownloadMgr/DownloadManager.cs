@@ -279,18 +279,18 @@ namespace SyvoTra.Module.DownloadMgr
                     }
                 }
 
-                lock (DownloadItemsList)
-                {
-                    // ObservableCollection is bound to WPF, so adds are marshalled to the UI
-                    // thread. BeginInvoke is asynchronous, so the lock only covers queuing the
-                    // add, and the item shows up in the list later.
-                    Application.Current.Dispatcher.BeginInvoke(
-                        new Action(() => {
+                // ObservableCollection is bound to WPF, so adds are marshalled to the UI thread.
+                // BeginInvoke is asynchronous, so the lock is taken where the add runs: the
+                // checker enumerates the list under the same lock on its timer thread.
+                Application.Current.Dispatcher.BeginInvoke(
+                    new Action(() => {
+                        lock (DownloadItemsList)
+                        {
                             if (guiIt.Status != DownloaderGUIItem.DownloadStatus.CANCEL)
                                 DownloadItemsList.Add(guiIt); //add to list,GUI will show it...
-                        })
-                    , null);
-                }
+                        }
+                    })
+                , null);
             }
         }
         /// <summary>

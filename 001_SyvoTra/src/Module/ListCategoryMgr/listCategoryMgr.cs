@@ -63,6 +63,9 @@ namespace SyvoTra.Module.ListCategoryMgr {
             if (mgrData[type].updateKey == 0) {
                 mgrData[type].updateKey = curTime;
             }
+            // A pause or stop leaves threadQuit set; a new start clears it, or the pass would end
+            // after its first page.
+            mgrData[type].threadQuit = false;
             mgrData[type].isThreadAlive = true;
 
             Thread theard = new Thread(new ThreadStart(() => {
