@@ -23,6 +23,7 @@ namespace StandInServer
         public string TkUser = "standin", TkPass = "standin", Name = "StandInBox", FwVer = "0.01.0004.84";
         public string NewFw = "", Raid = "RAID1", Led = "normal", SmartAlbum = "on";
         public int AutoUpgrade = 1, UpgradePercent = -1;
+        public long TotalSize = 2000000000000;
         public string OwnerEmail = "";
         public readonly Dictionary<string, BoxUser> Users = new Dictionary<string, BoxUser>();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
@@ -39,6 +40,7 @@ namespace StandInServer
             S = s;
             Root = Path.GetFullPath(s.Options.Root);
             Store = Path.Combine(Root, ".standin");
+            NewFw = s.Options.NewFirmware ?? "";
             Directory.CreateDirectory(Store);
             RegisterDevice();
             RegisterFiles();
@@ -96,7 +98,7 @@ namespace StandInServer
                     token = c.F("token");
                 }
                 tokens.TryGetValue(token, out c.User);
-                if (c.User == null && !open.Contains(key) && !open.Any(o => o.EndsWith("/") && key.StartsWith(o)))
+                if (c.User == null && !open.Contains(key))
                 {
                     return Reply.Json(new JsonObject { ["rtn"] = 1, ["status"] = "Unauthorized" }, 401);
                 }
@@ -250,6 +252,10 @@ namespace StandInServer
                     {
                         return Reply.Fail("device is already claimed");
                     }
+                    if (!S.Cloud.MayClaim(c.F("id")))
+                    {
+                        return Reply.Fail("email is not validated");
+                    }
                     Claim(c.F("id"), c.F("pwd"));
                     Raid = c.F("raid_type") == "" ? "RAID1" : c.F("raid_type");
                     S.Cloud.BoxClaimed(this, c.F("id"), c.F("pwd"));
@@ -293,7 +299,7 @@ namespace StandInServer
                 Led = c.F("led");
                 return Reply.Ok();
             });
-            On("/hw_led/v1/SYS_STATUS/GET", c => Reply.Ok(new JsonObject { ["sys_status"] = UpgradePercent >= 0 && UpgradePercent < 100 ? "FW updating" : "normal" }));
+            On("/hw_led/v1/SYS_STATUS/GET", c => Reply.Ok(new JsonObject { ["sys_status"] = OwnerEmail == "" ? "NO_CLIAMED" : UpgradePercent >= 0 && UpgradePercent < 100 ? "FW_UPGRADE" : "NORMAL" }));
             On("/fw/v1/FIRMWARE/CHKVER", c => Reply.Ok(new JsonObject { ["current_ver"] = FwVer }));
             On("/fw/v1/FIRMWARE/CHKNEW", c => Reply.Json(new JsonObject { ["rtn"] = 0,
                 ["status"] = NewFw != "" ? "new firmware available = " + NewFw : "up-to-date firmware" }));
@@ -365,7 +371,7 @@ namespace StandInServer
                 ["video"] = video, ["photo"] = photo, ["music"] = music, ["other"] = other };
         }
 
-        long UsedSize(string user)
+        public long UsedSize(string user)
         {
             string home = Local("/home_" + user);
             return Directory.Exists(home) ? new DirectoryInfo(home).EnumerateFiles("*", SearchOption.AllDirectories).Sum(f => f.Length) : 0;

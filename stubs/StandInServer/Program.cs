@@ -15,6 +15,7 @@ namespace StandInServer
   --model <1|2>            FCInfo.modelID the box reports (default 2)
   --ezlink-key <hex>       key for invitation links (/elink/v2/USER)
   --usb <folder>           folder that stands in for the USB stick (default <root>/.standin/usb)
+  --new-firmware <ver>     offer this firmware to CHKNEW/UPGRADE (default: up to date)
   --quiet                  no request log (the mailed codes are still printed)";
 
         public static int Main(string[] args)
@@ -42,6 +43,7 @@ namespace StandInServer
                     case "--model": o.ModelId = int.Parse(v); i++; break;
                     case "--ezlink-key": o.EzlinkKeyHex = v; i++; break;
                     case "--usb": o.UsbFolder = v; i++; break;
+                    case "--new-firmware": o.NewFirmware = v; i++; break;
                     case "--quiet": quiet = true; break;
                     default:
                         Console.Error.WriteLine(Usage);
@@ -71,9 +73,11 @@ namespace StandInServer
                 Console.WriteLine("stand-in server on 127.0.0.1: box https {0}, web https {1}, http {2}, cloud https {3}; certificate {4}",
                     server.BoxPort, server.WebPort, server.HttpPort, server.CloudPort, o.CertOut);
                 var done = new ManualResetEventSlim();
-                Console.CancelKeyPress += (s, e) => { e.Cancel = true; done.Set(); };
-                AppDomain.CurrentDomain.ProcessExit += (s, e) => done.Set();
-                done.Wait();
+                using (System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGINT, e => { e.Cancel = true; done.Set(); }))
+                using (System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, e => { e.Cancel = true; done.Set(); }))
+                {
+                    done.Wait();
+                }
             }
             return 0;
         }
