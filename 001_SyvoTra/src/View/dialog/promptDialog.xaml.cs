@@ -205,7 +205,8 @@ namespace SyvoTra.View.dialog
 
         private void ResponseTextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            // Enter counts only while OK is enabled, so empty or blank input is not accepted.
+            if (e.Key == Key.Return && okBtn.IsEnabled)
             {
                 OKButton_Click(sender, null);
             }

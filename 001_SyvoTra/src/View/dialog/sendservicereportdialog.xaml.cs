@@ -6,7 +6,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using SyvoTra.ViewModel.dialog;
 using System.Windows.Media.Animation;
-using SyvoTra.ResourceMgr.Entity;
 
 namespace SyvoTra.View.dialog
 {
@@ -101,9 +100,10 @@ namespace SyvoTra.View.dialog
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
             // Setting DialogResult requests the window close, but the method keeps running. An
-            // empty text closes as accepted without sendFeedback being called.
+            // empty text, or the placeholder put back when the box lost focus, closes as accepted
+            // without sendFeedback being called.
             DialogResult = true;
-            if (this.ResponseText == "")
+            if (this.ResponseText == "" || this.ResponseText == SyvoTra.Properties.Resources.more_sendreport_des)
             {
                 return;
             }
