@@ -51,7 +51,7 @@ namespace SyvoTra.Model
         }
 
         /// <summary>
-        /// The reply's list holds one entry per album and member: album_id, album_name, to_user,
+        /// The reply's share_list holds one entry per album and member: album_id, album_name, to_user,
         /// permission ("rw" or "ro"). Each album's permissions end with a Modify entry, as the
         /// folder permissions do. A failed reply keeps the old albums.
         /// </summary>
@@ -65,7 +65,7 @@ namespace SyvoTra.Model
             {
                 int rtn = jObj.GetValue<int>("rtn", -1);
                 string status = jObj.GetValue<string>("status", "");
-                JToken list = jObj.GetValue("list");
+                JToken list = jObj.GetValue("share_list");
                 if (rtn != 0 || "ok" != status || list == null)
                     return;
 

@@ -11,7 +11,7 @@ namespace SyvoTra.Model.baseModel
     /// <summary>
     /// A file or folder row of the files, favourites, recent, search and share lists, and of the
     /// metadata cache (the cache columns are the properties of the same name). ModifiedTime is in
-    /// milliseconds; boxes of modelID 2 send seconds, which the factories scale.
+    /// milliseconds; the box sends seconds, which the factories scale (as PhotoItem does).
     /// </summary>
     public class FileItem : INotifyPropertyChanged
     {
@@ -49,14 +49,14 @@ namespace SyvoTra.Model.baseModel
         }
 
         /// <summary>
-        /// A favourites entry: path, is_dir, size, modified (seconds from modelID 2), rev. Its
-        /// FolderPath is relative to rootPath ("/" for the root itself); FullPath stays whole.
+        /// A favourites entry (path and the fields of readEntry). Its FolderPath is relative to
+        /// rootPath ("/" for the root itself); FullPath stays whole.
         /// </summary>
         public FileItem(string rootPath, JObject item, string serverUid, int modelID) : this()
         {
             ServerUid = serverUid;
             setPath(getDisplayPath(item.GetValue<string>("path", "")));
-            readEntry(this, item, 2 == modelID);
+            readEntry(this, item);
             Favorite = true;
             if (rootPath != null && rootPath != "" && FolderPath.StartsWith(rootPath))
             {
@@ -180,8 +180,8 @@ namespace SyvoTra.Model.baseModel
 
         #region factories
         /// <summary>
-        /// A MetaData list entry: n (name), is_dir, size, modified, fv, qv, shared, owner, rev.
-        /// The folder is the one asked for.
+        /// A MetaData list entry: n (name) and the fields of readEntry. The folder is the one asked
+        /// for.
         /// </summary>
         public static FileItem FileItemByMetadataResponse(JObject item, string uuid, string folderPath, bool isGen2)
         {
@@ -190,54 +190,52 @@ namespace SyvoTra.Model.baseModel
             fi.FolderPath = getDisplayPath(folderPath);
             fi.Name = item.GetValue<string>("n", "");
             fi.FullPath = joinPath(fi.FolderPath, fi.Name);
-            readEntry(fi, item, isGen2);
+            readEntry(fi, item);
             return fi;
         }
 
         /// <summary>
-        /// A search hit: its path is whole from modelID 2 and relative to the root folder
-        /// otherwise.
+        /// A search hit: path and the fields of readEntry.
         /// </summary>
         public static FileItem FileItemBySearchResponse(JObject item, string rootFolder, string uuid, bool isGen2)
         {
             FileItem fi = new FileItem();
             fi.ServerUid = uuid;
-            string path = item.GetValue<string>("path", "");
-            fi.setPath(getDisplayPath(isGen2 ? path : rootFolder + path));
-            readEntry(fi, item, isGen2);
+            fi.setPath(getDisplayPath(item.GetValue<string>("path", "")));
+            readEntry(fi, item);
             return fi;
         }
 
         /// <summary>
-        /// A recent_items entry names a folder (path, modified in seconds); the files of the root
-        /// folder come as its file_items.
+        /// A recent_items entry names a folder (path, modified); the files of the root folder come
+        /// as its file_items.
         /// </summary>
         public static FileItem FileItemByRecentResponse(JObject item, string uuid)
         {
             FileItem fi = new FileItem();
             fi.ServerUid = uuid;
             fi.setPath(getDisplayPath(item.GetValue<string>("path", "")));
-            readEntry(fi, item, true);
+            readEntry(fi, item);
             fi.IsDir = true;
             return fi;
         }
 
         /// <summary>
-        /// A file_items entry of a recent folder: path, size, modified (seconds).
+        /// A file_items entry of a recent folder: path, size, modified.
         /// </summary>
         public static FileItem FileItemByRecentFileResponse(JObject item, string uuid)
         {
             FileItem fi = new FileItem();
             fi.ServerUid = uuid;
             fi.setPath(getDisplayPath(item.GetValue<string>("path", "")));
-            readEntry(fi, item, true);
+            readEntry(fi, item);
             fi.IsDir = false;
             return fi;
         }
 
         /// <summary>
-        /// A contents entry of a shared folder on a modelID 1 box: path, is_dir, bytes, modified
-        /// (milliseconds), rev.
+        /// A contents entry of a shared folder on a modelID 1 box, in the FileCruiser form of the
+        /// revision list: path, is_dir, bytes, modified, rev.
         /// </summary>
         public static FileItem FileItemByShareMetadataResponse(JObject item, string uuid, string owner)
         {
@@ -246,7 +244,7 @@ namespace SyvoTra.Model.baseModel
             fi.setPath(getDisplayPath(item.GetValue<string>("path", "")));
             fi.IsDir = item.GetValue<bool>("is_dir", false);
             fi.FileSize = item.GetValue<long>("bytes", 0);
-            fi.ModifiedTime = item.GetValue<long>("modified", 0);
+            fi.ModifiedTime = item.GetValue<long>("modified", 0) * 1000;
             fi.Revision = item.GetValue<string>("rev", "");
             fi.OwnerStr = owner;
             return fi;
@@ -268,13 +266,13 @@ namespace SyvoTra.Model.baseModel
         }
 
         /// <summary>
-        /// modelID 1 create_folder reply: its path is relative to the root folder.
+        /// The modelID 1 create_folder reply describes the new folder by its path.
         /// </summary>
         public static FileItem FileItemByCreateFolderResponse(JObject item, string rootPath, string uuid)
         {
             FileItem fi = new FileItem();
             fi.ServerUid = uuid;
-            fi.setPath(getDisplayPath(rootPath + item.GetValue<string>("path", "")));
+            fi.setPath(getDisplayPath(item.GetValue<string>("path", "")));
             fi.IsDir = true;
             return fi;
         }
@@ -318,17 +316,14 @@ namespace SyvoTra.Model.baseModel
         }
 
         /// <summary>
-        /// The fields every entry of the box may carry. Flags are the strings "True"/"False".
+        /// The fields every entry of the box may carry: is_dir, size, modified (seconds), fv, qv,
+        /// shared, owner, rev. Flags are the strings "True"/"False".
         /// </summary>
-        private static void readEntry(FileItem fi, JObject item, bool timeInSeconds)
+        private static void readEntry(FileItem fi, JObject item)
         {
             fi.IsDir = item.GetValue<bool>("is_dir", false);
             fi.FileSize = item.GetValue<long>("size", 0);
-            fi.ModifiedTime = item.GetValue<long>("modified", 0);
-            if (timeInSeconds)
-            {
-                fi.ModifiedTime *= 1000;
-            }
+            fi.ModifiedTime = item.GetValue<long>("modified", 0) * 1000;
             fi.Favorite = item.GetValue<string>("fv", "False") == "True";
             fi.QuickView = item.GetValue<string>("qv", "False") == "True";
             fi.IsShared = item.GetValue<string>("shared", "False") == "True";

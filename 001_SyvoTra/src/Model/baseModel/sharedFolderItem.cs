@@ -52,16 +52,17 @@ namespace SyvoTra.Model.baseModel
         }
 
         /// <summary>
-        /// A list entry of a modelID 1 box: path, share_path, owner, user, permission.write (0 or
-        /// 1).
+        /// A share_file entry of a modelID 1 box, in the form FileCruiserAPI.shareFile sends:
+        /// file_path, user (the recipient), permission.write (0 or 1), with from_user and
+        /// share_path.
         /// </summary>
         public static sharedFolderItem getSharedFolderItemFromResponse(JObject item, string uuid)
         {
             sharedFolderItem sfi = new sharedFolderItem();
             sfi.ServerUid = uuid;
-            sfi.setPath(item.GetValue<string>("path", ""));
+            sfi.setPath(item.GetValue<string>("file_path", ""));
             sfi.SharePath = item.GetValue<string>("share_path", "");
-            sfi.FromUserId = item.GetValue<string>("owner", "");
+            sfi.FromUserId = item.GetValue<string>("from_user", "");
             sfi.ToUserId = item.GetValue<string>("user", "");
             JToken permission = item.GetValue("permission");
             sfi.CanWrite = permission != null && permission.GetValue<int>("write", 0) == 1;
