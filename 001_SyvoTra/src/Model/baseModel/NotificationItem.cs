@@ -151,15 +151,14 @@ namespace SyvoTra.Model.baseModel
             }
             Int32 pid = Convert2.ToInt32(this.PatternID);
             FCInfo info = null;
-            // If the uid is unknown, info stays null. A path is still looked up, but no download
-            // starts.
+            // An unknown uid leaves no box to look the picture up on.
             if (serverInfoManager.instance.serverDic.ContainsKey(this.serverUID))
             {
                 info = serverInfoManager.instance.serverDic[this.serverUID] as FCInfo;
-                if (info == null)
-                {
-                    return defaultImage;
-                }
+            }
+            if (info == null)
+            {
+                return defaultImage;
             }
             if (pid != NotificationEvent.EVENT_DMZ_REQ 
                 && !NotificaitonMgr.instance.SYS_SHARE_EVENT.Contains(pid))
