@@ -422,7 +422,8 @@ namespace SyvoTra.View
             // Remembers the device that was active before the claim, so navMainPage can switch
             // back to it when the claimed device is not kept.
             oldUuid = serverInfoManager.instance.activeUID;
-            oldFCinfo = serverInfoManager.instance.ActiveServer.shallowCopy();
+            // No box is active yet when the claim comes from the sign-in page (loginPage3).
+            oldFCinfo = serverInfoManager.instance.ActiveServer?.shallowCopy();
 
             serverInfoManager.instance.activeUID = claim_uuid;
             serverInfoManager.instance.ActiveServer = serverInfoManager.instance.serverDic[claim_uuid];

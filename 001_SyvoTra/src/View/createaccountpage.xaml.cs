@@ -51,7 +51,7 @@ namespace SyvoTra.View {
         void navBack() {
             this.Dispatcher.BeginInvoke(new System.Action(() => {
                 if (NavigationService.CanGoBack) NavigationService.GoBack();
-                else NavigationService.Navigate(new SyvoTra.View.landingPage(false, false)); 
+                else NavigationService.Navigate(new landingPage(false, false)); 
             }));
         }
 

@@ -472,10 +472,12 @@ namespace SyvoTra.View
                     {
                         mainWindowHelper.instance.showBusyIndicator();
                         // The status prefix marks an available update; the text after it is kept
-                        // in fwVersion before the view model starts the upgrade.
+                        // in fwVersion and recorded as the known firmware, which the view model
+                        // reads as the version being installed, before it starts the upgrade.
                         if (status.StartsWith("new firmware available = "))
                         {
                             fwVersion = status.Substring("new firmware available = ".Length);
+                            Module.SettingMgr.SettingMgrUtil.newFirmwareFound(info.uuid, fwVersion);
                             System.Windows.Application.Current.Dispatcher.BeginInvoke((Action)(() =>
                             {
                                 this.vm.upgradeFwVersion();

@@ -150,6 +150,7 @@ namespace SyvoTra.View
                 {
                     vm.navBackEventHnadler += navBack;
                     vm.navForgetPwd2EventHandler += navPwd2;
+                    vm.navForgetPwd2ErrorEventHandler += navPwd2Error;
                 }
             }
             bInit = true;
@@ -182,6 +183,13 @@ namespace SyvoTra.View
             Dispatcher.BeginInvoke(new Action(() =>
             {
                 NavigationService.Navigate(new forgetPasswordPage3());
+            }));
+        }
+        private void navPwd2Error()
+        {
+            Dispatcher.BeginInvoke(new Action(() =>
+            {
+                NavigationService.Navigate(new forgetPasswordPage2Error());
             }));
         }
 
@@ -231,6 +239,8 @@ namespace SyvoTra.View
 
                 if (vm != null)
                 {
+                    // The address the code went to, as step one stored it.
+                    vm.strEmail = serverInfoManager.instance.forgetpwd_email;
                     vm.navBackEventHnadler += navBack;
                     vm.navForgetPwd2EventHandler += navPwd2;
                 }

@@ -96,9 +96,10 @@ namespace SyvoTra.View
             {
                 mainWindowHelper.instance.hideBusyIndicator();
 
+                // Sign-up starts at the agreement, as from the RAID page.
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    NavigationService.Navigate(new createAccountPage());
+                    NavigationService.Navigate(new agreementPage());
                 }));
 
                 return;

@@ -76,8 +76,8 @@ namespace SyvoTra.View
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
-            //Set Default RAID option
-            selectedRaidType = ZendafenAPI.RAID_TYPE_LEVEL_1;
+            // The choice follows the checked button, also when the page is shown again.
+            selectedRaidType = Raid0RadioBtn.IsChecked == true ? ZendafenAPI.RAID_TYPE_LEVEL_0 : ZendafenAPI.RAID_TYPE_LEVEL_1;
         }
 
         private void RaidTypeRadioBtn_CheckedChanged(object sender, EventArgs e)

@@ -77,14 +77,14 @@ namespace SyvoTra.ViewModel
         }
 
         /// <summary>
-        /// Resends to login_email, not to the reset-flow address. The busy indicator goes up before
-        /// the request.
+        /// Resends to login_email a reset code, the kind the profile page asked for and the page
+        /// checks. The busy indicator goes up before the request.
         /// </summary>
         private void SendAgain(object obj)
         {
 
             mainWindowHelper.instance.showBusyIndicator();
-            PubAPI.sendValidateEmail(serverInfoManager.instance.login_email, CBvalid);
+            PubAPI.sendResetPasswordEmail(serverInfoManager.instance.login_email, CBvalid);
 
         }
 

@@ -401,6 +401,11 @@ namespace SyvoTra.ViewModel
                     ConnMgr.instance.refresh_p2p_conn(upFWInfo.uuid, true);
                 }
 
+                // Polling goes on after a miss, so the refresh and the failure above are reached.
+                if (timeoutCount <= 20)
+                {
+                    activateFwProgressTimer();
+                }
                 return;
             }
 

@@ -314,7 +314,9 @@ namespace SyvoTra.ViewModel
             {
                 futureFwUpgradeProgress = 99;
             }
-            if (futureFwUpgradeProgress < 100)
+            // Re-armed only while the upgrade is followed; a finished or failed upgrade has
+            // stopped it.
+            if (futureFwUpgradeProgress < 100 && this.isFwProcessing)
             {
                 this.FWUpgradeProgress = futureFwUpgradeProgress.ToString();
 
@@ -340,6 +342,7 @@ namespace SyvoTra.ViewModel
                 if (this.timeoutCount > 20)
                 {
                     dialog.Msg(Properties.Resources.com_warning, Properties.Resources.more_updatefw_fail);
+                    this.isFwProcessing = false;
                     this.deactivateFwProgressTimer();
                     Thread.Sleep(3000);
                     this.FWUpgrading = "Hidden";
@@ -363,9 +366,9 @@ namespace SyvoTra.ViewModel
                 if (rtn == 0)
                 {
                     string strStatus = jObj.GetValue("status", "");
-                    // The status must look like "57%"; only the digits before '%' are kept. If
-                    // there is no '%', IndexOf gives -1 and Remove throws.
-                    var strProgress = strStatus.Remove(strStatus.IndexOf("%")); //只取%前的數字
+                    // The status must look like "57%"; only the digits before '%' are kept. A
+                    // status without '%' counts as not finished.
+                    var strProgress = strStatus.IndexOf("%") < 0 ? strStatus : strStatus.Remove(strStatus.IndexOf("%")); //只取%前的數字
                     // A report below 100 counts as a live answer, so both the finished and timeout
                     // counters restart.
                     if (strProgress != "100")
@@ -383,6 +386,7 @@ namespace SyvoTra.ViewModel
                         if ((3 <= finishedCount && info.modelID == 1) || info.modelID == 2)
                         {
                             this.FWUpgradeProgress = "100";
+                            this.isFwProcessing = false;
                             this.deactivateFwProgressTimer();
                             // Holds 100% on screen for 3 s before hiding the bar. This blocks the
                             // calling thread for that time.
@@ -406,6 +410,7 @@ namespace SyvoTra.ViewModel
                         if (this.timeoutCount > 20)
                         {
                             dialog.Msg(Properties.Resources.com_warning, Properties.Resources.more_updatefw_fail);
+                            this.isFwProcessing = false;
                             this.deactivateFwProgressTimer();
                             Thread.Sleep(3000);
                             this.FWUpgrading = "Hidden";

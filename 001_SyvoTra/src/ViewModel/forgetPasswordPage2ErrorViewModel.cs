@@ -35,7 +35,7 @@ namespace SyvoTra.ViewModel
             set
             {
                 _strEmail = value;
-                RaisePropertyChanged("Name");
+                RaisePropertyChanged("strEmail");
             }
         }
 

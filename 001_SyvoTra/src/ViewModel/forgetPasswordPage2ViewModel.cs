@@ -30,6 +30,7 @@ namespace SyvoTra.ViewModel
 
         public delegate void navForgetPwd2Handler();
         public event navForgetPwd2Handler navForgetPwd2EventHandler;
+        public event navForgetPwd2Handler navForgetPwd2ErrorEventHandler;
         public delegate void navBackHandler();
         public event navBackHandler navBackEventHnadler;
 
@@ -155,9 +156,12 @@ namespace SyvoTra.ViewModel
 
         }
 
+        /// <summary>
+        /// The error page has its own event: the success event would skip the code check.
+        /// </summary>
         private void navForgetPwd2(object obj)
         {
-            navForgetPwd2EventHandler?.Invoke();
+            navForgetPwd2ErrorEventHandler?.Invoke();
         }
 
         private void navBack(object obj)

@@ -189,7 +189,8 @@ namespace SyvoTra.ViewModel
                     (serverInfoManager.instance.claim_device_tkuser == "") ||
                     (serverInfoManager.instance.claim_device_tkpass == ""))
                 {
-                    dialog.Msg1btn(Properties.Resources.files_noitemselected, "");
+                    // No box was chosen to claim: the same message as the create-password page.
+                    dialog.Msg1btn(Properties.Resources.login_nodevicefound, Properties.Resources.login_tryagainlater);
                     return;
                 }
 

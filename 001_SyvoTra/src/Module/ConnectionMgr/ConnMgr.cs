@@ -209,7 +209,7 @@ namespace SyvoTra.Module.ConnectionMgr
         /// A box's own port, as App.config sets it (a box stand-in on this machine), else the
         /// box's default.
         /// </summary>
-        private static int directPort(string key, uint port)
+        internal static int directPort(string key, uint port)
         {
             int value;
             if (int.TryParse(System.Configuration.ConfigurationManager.AppSettings[key], out value))

@@ -38,7 +38,7 @@ namespace SyvoTra.Module.LoginDevice {
             if (SyvoTra.Module.UploadMgr.UploadManager.Instance.UploadItemsList != null)
                 Application.Current.Dispatcher.BeginInvoke((Action)(() => SyvoTra.Module.UploadMgr.UploadManager.Instance.UploadItemsList.Clear()));
             if (SyvoTra.Model.baseModel.MemoryObject.downloadlist != null)
-                Application.Current.Dispatcher.BeginInvoke((Action)(() => SyvoTra.Module.DownloadMgr.DownloadManager.Instance.DownloadItemsList.Clear()));
+                Application.Current.Dispatcher.BeginInvoke((Action)(() => SyvoTra.Model.baseModel.MemoryObject.downloadlist.Clear()));
 
 
             ((mainPage2)pageManager.Instance.getPageByType(pageManager.PAGE_TYPE.MAINPAGE)).StopTimer();

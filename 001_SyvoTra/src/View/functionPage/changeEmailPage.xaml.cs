@@ -68,8 +68,7 @@ namespace SyvoTra.View.functionPage
         {
             input1 = (sender as TextBox).Text;
 
-            // Clearing the first box changes neither its flag nor the button, so a previously
-            // accepted state stays until the second box is edited.
+            // Clearing the first box drops its flag, so Next is disabled again.
             if (input1 != "")
             {// 輸入框有值
                 if (LoginDeviceUtil.check_valid_email(input1))
@@ -92,8 +91,12 @@ namespace SyvoTra.View.functionPage
                     this.emailCheck.Text = Properties.Resources.login_invalidemail;
                     this.email1Flag = false;
                 }
-                this.checkEmail();
             }
+            else
+            {
+                this.email1Flag = false;
+            }
+            this.checkEmail();
         }
 
 

@@ -26,8 +26,8 @@ namespace SyvoTra.View.functionPage
         private string code = "";
         Dialog dialog;
         /// <summary>
-        /// Code-entry page; it only gathers the code into shared state, the next button having no
-        /// click handler.
+        /// Code-entry page: the code gathered into shared state goes with the new e-mail to the
+        /// active box, which has the cloud check it and makes the address the owner's e-mail.
         /// </summary>
         public changeEmailValidPage()
         {
@@ -93,11 +93,51 @@ namespace SyvoTra.View.functionPage
 
         private void navBack()
         {
-
+            this.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                if (this.NavigationService.CanGoBack)
+                {
+                    this.NavigationService.GoBack();
+                }
+            }));
         }
 
         private void Next(object sender, RoutedEventArgs e)
         {
+            if (serverInfoManager.instance.ActiveServer == null)
+                return;
+
+            FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
+            ZendafenAPI.changeOwnerEmail(info, serverInfoManager.instance.claim_device_email, serverInfoManager.instance.claim_validation_code, this.CBchgemail);
+            mainWindowHelper.instance.showBusyIndicator();
+        }
+
+        /// <summary>
+        /// The new address becomes the sign-in e-mail and the owner id of the boxes it owned, here
+        /// and in the stored login; then the profile page is shown again.
+        /// </summary>
+        private void CBchgemail(JObject jsonObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
+        {
+            if (jsonObj.GetValue("rtn", -1) != 0)
+            {
+                dialog.Msg1btn(Properties.Resources.login_vcode_fail, Properties.Resources.login_wrongvcode);
+                return;
+            }
+            string email = serverInfoManager.instance.claim_device_email;
+            lock (serverInfoManager.instance.serverDic)
+            {
+                foreach (FCInfo server in serverInfoManager.instance.serverDic.Values)
+                {
+                    if (server.ownerId == serverInfoManager.instance.login_email)
+                    {
+                        server.ownerId = email;
+                    }
+                }
+            }
+            serverInfoManager.instance.login_email = email;
+            Module.LoginDevice.LoginDeviceDB.set_login_email(email);
+            dialog.Msg1btn(Properties.Resources.more_complete, email);
+            this.Cancel();
         }
 
 

@@ -25,8 +25,8 @@ namespace SyvoTra.View.functionPage
         private SyvoTra.Module.Dialog.Dialog dialog;
         ViewModel.profilePageViewModel vm;
         /// <summary>
-        /// Both counts are taken once, in the constructor, from serverDic; reloadPage() does not
-        /// recount them, so the email guard uses the numbers from when the page was built.
+        /// Both counts are taken from serverDic when the page is built and again in reloadPage(),
+        /// so the email guard follows boxes added or removed since.
         /// </summary>
         private int countOwner = 0;
         private int countMirrored = 0;
@@ -54,9 +54,17 @@ namespace SyvoTra.View.functionPage
             this.dialog = new SyvoTra.Module.Dialog.Dialog() ;
             
             old_uuid = serverInfoManager.instance.activeUID;
+            countServers();
+        }
 
-            // Counts the servers this user owns and the mirrored ones. cmdChgemail refuses an
-            // email change if any server is mirrored or two or more are owned.
+        /// <summary>
+        /// Counts the servers this user owns and the mirrored ones. cmdChgemail refuses an email
+        /// change if any server is mirrored or two or more are owned.
+        /// </summary>
+        private void countServers()
+        {
+            countOwner = 0;
+            countMirrored = 0;
             foreach (FCInfo fcInfo in serverInfoManager.instance.serverDic.Values)
             {
                     if (fcInfo.isOwner())
@@ -315,9 +323,10 @@ namespace SyvoTra.View.functionPage
 
         public void reloadPage()
         {
-            // Called when the page is shown again. It refreshes the bindings and asks the view
-            // model for the USB status again; the owner and mirror counts are not recomputed.
+            // Called when the page is shown again. It refreshes the bindings, recounts the owned
+            // and mirrored servers and asks the view model for the USB status again.
             this.old_uuid = serverInfoManager.instance.activeUID;
+            countServers();
 
 
             if (this.vm != null)
