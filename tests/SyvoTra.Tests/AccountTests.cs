@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using CommonClass;
+using Newtonsoft.Json.Linq;
+using StandInServer;
+using SyvoTra.Model;
+using SyvoTra.Module.ClaimDevice;
+using SyvoTra.Module.ConnectionMgr;
+using SyvoTra.Module.httpAPI;
+using Xunit;
+
+namespace SyvoTra.Tests
+{
+    /// <summary>
+    /// The account and onboarding jobs below their WPF pages, against a stand-in box and cloud of
+    /// each test's own (started here, the settings pointed at it): claiming a new box, the signed-in
+    /// e-mail and password changes, the profile picture, the look-up of a linked box, and the
+    /// password check that sign-in rests on.
+    /// </summary>
+    public class AccountTests
+    {
+        const string Uid = "STANDINBOX0000000001";
+
+        static Server Start(params string[] accounts)
+        {
+            var options = new ServerOptions { Root = Path.Combine(Path.GetTempPath(), "syvotra-account-" + Guid.NewGuid().ToString("N")), Log = null };
+            foreach (string a in accounts)
+            {
+                options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
+            }
+            Server server = Server.Start(options);
+            Server.TrustForCurrentUser(server.Certificate);
+            // The program's settings: the cloud, and the box's own ports on its LAN address.
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            foreach (var p in new Dictionary<string, string> { { "PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort },
+                { "DirectZendafenPort", server.BoxPort.ToString() }, { "DirectFileCruiserPort", server.WebPort.ToString() }, { "DirectHttpPort", server.HttpPort.ToString() } })
+            {
+                config.AppSettings.Settings.Remove(p.Key);
+                config.AppSettings.Settings.Add(p.Key, p.Value);
+            }
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
+            return server;
+        }
+
+        static JObject Call(Action<httpBaseRequest.requestHandler> start)
+        {
+            var done = new TaskCompletionSource<JObject>();
+            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
+            return done.Task.Result;
+        }
+
+        static FCInfo SignedIn(Server server, string user, string pwd)
+        {
+            var info = new FCInfo { uuid = Uid, hostname = "127.0.0.1", zendafenPort = server.BoxPort, modelID = 2, username = user, password = pwd };
+            info.zendafenToken = Call(cb => ZendafenAPI.getAccessToken(info, "tests", "tests", cb)).GetValue("token", "");
+            return info;
+        }
+
+        static bool SignsIn(string email, string pwd)
+        {
+            JObject table = Call(cb => PubAPI.getMapConnTableFromEmail(email, cb));
+            return ClaimDeviceUtil.check_conn_passowrd(table, pwd);
+        }
+
+        [Fact]
+        public void ClaimingANewBoxMakesTheAccount()
+        {
+            using (Server server = Start())
+            {
+                string email = "new@example.com";
+                serverInfoManager m = serverInfoManager.instance;
+                m.removeAllServerInfo();
+                ConnMgr.instance.remove_all_fcinfo();
+
+                // listApolloPage: the box at the typed address answers without sign-in.
+                JObject status = Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(new FCInfo { hostname = "127.0.0.1", zendafenPort = server.BoxPort }, cb));
+                Assert.Equal("0", status.GetValue("claimed", ""));
+                m.claim_device_tkuid = status.GetValue("tkuid", "");
+                m.claim_device_tkuser = status.GetValue("sn", "");
+                m.claim_device_tkpass = "KEY1234";
+                m.claim_device_lanip = "127.0.0.1";
+                m.claim_device_modelID = status.GetValue("model_id", 1).ToString();
+
+                // manualFindPage / createPasswordPage: the box is reached as "unclaim".
+                ClaimDeviceUtil.set_unclaim_device_p2p();
+                DateTime end = DateTime.Now.AddSeconds(60);
+                while (!m.serverDic[Uid].accessible && DateTime.Now < end)
+                {
+                    Thread.Sleep(200);
+                }
+                Assert.True(m.serverDic[Uid].accessible);
+
+                // createAccountPage → codeVerifyPage → createPasswordPage: code, owner binding, claim.
+                Assert.NotEqual(0, Call(cb => PubAPI.getMapConnTableFromEmail(email, cb)).GetValue("rtn", -1));
+                Assert.Equal(0, Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
+                string code = server.LastCode(email);
+                Assert.Equal("auth ok", Call(cb => PubAPI.validatedEmail(email, code, cb)).GetValue("status", ""));
+                Assert.Equal(0, Call(cb => PubAPI.validatedCodeMapping(new FCInfo { ownerId = email, username = "owner" }, email, code, true, cb)).GetValue("rtn", -1));
+                var target = new FCInfo { hostname = m.serverDic[Uid].hostname, zendafenPort = m.serverDic[Uid].zendafenPort, username = email, password = "pw-new1" };
+                Assert.Equal(0, Call(cb => ZendafenAPI.claim(target, ZendafenAPI.RAID_TYPE_LEVEL_1, cb)).GetValue("rtn", -1));
+                ClaimDeviceUtil.wait_claim_device_is_ready(Uid);
+
+                // The account now signs in with the chosen password only.
+                Assert.True(SignsIn(email, "pw-new1"));
+                Assert.False(SignsIn(email, "pw-other"));
+                // A claimed box is no longer offered on the list page.
+                Assert.Equal("1", Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(target, cb)).GetValue("claimed", ""));
+
+                ConnMgr.instance.remove_all_fcinfo();
+                m.removeAllServerInfo();
+            }
+        }
+
+        [Fact]
+        public void ChangingTheEmailMovesTheAccountOnlyWithTheCode()
+        {
+            using (Server server = Start("old@example.com:pw-1"))
+            {
+                FCInfo info = SignedIn(server, "owner", "pw-1");
+                string email = "moved@example.com";
+                Assert.Equal(0, Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
+
+                Assert.NotEqual(0, Call(cb => ZendafenAPI.changeOwnerEmail(info, email, "000000x", cb)).GetValue("rtn", -1));
+                Assert.Equal(0, Call(cb => ZendafenAPI.changeOwnerEmail(info, email, server.LastCode(email), cb)).GetValue("rtn", -1));
+
+                Assert.True(SignsIn(email, "pw-1"));
+                Assert.NotEqual(0, Call(cb => PubAPI.getMapConnTableFromEmail("old@example.com", cb)).GetValue("rtn", -1));
+            }
+        }
+
+        [Fact]
+        public void ChangingThePasswordSignedInSetsTheBoxAndTheAccount()
+        {
+            using (Server server = Start("owner@example.com:pw-1"))
+            {
+                FCInfo info = SignedIn(server, "owner", "pw-1");
+                // profilePage → changePasswordPage: a reset code; changePasswordPage2: box, then cloud.
+                Assert.Equal(0, Call(cb => PubAPI.sendResetPasswordEmail("owner@example.com", cb)).GetValue("rtn", -1));
+                string code = server.LastCode("owner@example.com");
+                Assert.Equal("auth ok", Call(cb => PubAPI.validatedRestPasswordEmail("owner@example.com", code, cb)).GetValue("status", ""));
+                Assert.Equal(0, Call(cb => ZendafenAPI.userChangePassword(info, info.username, "pw-2", cb)).GetValue("rtn", -1));
+                Assert.Equal(0, Call(cb => PubAPI.resetNewPassword("owner@example.com", "pw-2", code, cb)).GetValue("rtn", -1));
+
+                Assert.True(SignsIn("owner@example.com", "pw-2"));
+                Assert.NotEqual("", SignedIn(server, "owner", "pw-2").zendafenToken);
+            }
+        }
+
+        [Fact]
+        public void ProfilePictureIsUploadedAndFetchedBack()
+        {
+            using (Server server = Start("owner@example.com:pw-1"))
+            {
+                FCInfo info = SignedIn(server, "owner", "pw-1");
+                string picture = Path.Combine(Path.GetTempPath(), "syvotra-picture-" + Guid.NewGuid().ToString("N") + ".jpg");
+                byte[] data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
+                File.WriteAllBytes(picture, data);
+                string back = picture + ".back";
+
+                Assert.True(ZendafenMisc.isUploadSuccess(Call(cb => ZendafenAPI.uploadProfileImage(info, picture, cb))));
+                Call(cb => ZendafenAPI.getProfileImageData(info, "owner", back, cb));
+                Assert.Equal(data, File.ReadAllBytes(back));
+                File.Delete(picture);
+                File.Delete(back);
+            }
+        }
+
+        [Fact]
+        public void ALinkedBoxIsFoundByItsUidWithTheUsersPassword()
+        {
+            using (Server server = Start("owner@example.com:pw-1"))
+            {
+                FCInfo box = ClaimDeviceUtil.get_device_info("owner@example.com", "owner", "pw-1", Uid);
+                Assert.Equal("127.0.0.1", box.lanIP);
+                Assert.Equal(2, box.modelID);
+                Assert.Null(ClaimDeviceUtil.get_device_info("owner@example.com", "owner", "pw-1", "OTHERBOX000000000001"));
+                Assert.Null(ClaimDeviceUtil.get_device_info("owner@example.com", "owner", "pw-wrong", Uid));
+            }
+        }
+
+        static string Secret(string text, string pwd)
+        {
+            return AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(text, pwd));
+        }
+
+        [Fact]
+        public void PasswordCheckUsesEncstrElseTheFirstBox()
+        {
+            var list = new JArray(new JObject { ["euid"] = "" }, new JObject { ["euid"] = Secret(Uid, "pw-1") }, new JObject { ["euid"] = Secret(Uid, "pw-2") });
+            Assert.True(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["euid_list"] = list }, "pw-1"));
+            // Only the first box with an id counts.
+            Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["euid_list"] = list }, "pw-2"));
+            // encstr, when there, decides alone.
+            Assert.True(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["encstr"] = Secret("account", "pw-2"), ["euid_list"] = list }, "pw-2"));
+            Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["encstr"] = Secret("account", "pw-2") }, "pw-1"));
+            // An unknown account, or one without boxes, never passes.
+            Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 1, ["encstr"] = Secret("account", "pw-1") }, "pw-1"));
+            Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0 }, "pw-1"));
+        }
+    }
+}
