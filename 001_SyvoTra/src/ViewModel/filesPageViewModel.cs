@@ -673,9 +673,8 @@ namespace SyvoTra.ViewModel
             // notify page to turn off stop sharing button visibility
             this.contentTypeChangedHandler?.Invoke();
 
-            // CurrentPath is set even when obj is null, but only a non-null obj browses.
-            CurrentPath = lastFolderPath;
-
+            // Only a non-null obj browses. CurrentPath is left to browsePath, which first pushes the
+            // view being left onto the back stack.
             if (obj != null)
             {
                 bool isCheck = (bool)obj;
@@ -695,7 +694,7 @@ namespace SyvoTra.ViewModel
                         ContentMode = contentMode.RECENT;
                     }
                 }
-                browsePath(CurrentPath);
+                browsePath(lastFolderPath);
             }
         }
         #endregion
@@ -1932,8 +1931,9 @@ namespace SyvoTra.ViewModel
                         if (HttpStatusCode.NoContent.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
                             // The listed item is found by folder and name, since it may be another
-                            // instance than the one passed in.
-                            var found = this.Items.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
+                            // instance than the one passed in. It is null when the list no longer
+                            // holds it, or when no files list is shown.
+                            var found = this.Items?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
                             if (found != null)
                             {
                                 // current info panel item
@@ -1964,7 +1964,7 @@ namespace SyvoTra.ViewModel
                         string code = String.Concat(headers.GetValues("X-Status-Code"));
                         if (HttpStatusCode.Created.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
-                            var found = this.Items.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
+                            var found = this.Items?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
                             if (found != null)
                             {
                                 // current info panel item
@@ -2011,7 +2011,7 @@ namespace SyvoTra.ViewModel
                         string code = String.Concat(headers.GetValues("X-Status-Code"));
                         if (HttpStatusCode.NoContent.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
-                            FileItem found = this.SharedItems.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
+                            FileItem found = this.SharedItems?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
                             if (found != null)
                             {
                                 // current info panel item
@@ -2039,7 +2039,7 @@ namespace SyvoTra.ViewModel
                         string code = String.Concat(headers.GetValues("X-Status-Code"));
                         if (HttpStatusCode.Created.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
-                            FileItem found = this.SharedItems.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
+                            FileItem found = this.SharedItems?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
                             if (found != null)
                             {
                                 // current info panel item
@@ -2147,7 +2147,9 @@ namespace SyvoTra.ViewModel
                         createdItem.ModifiedTime = TimeStamp.DateTimeToUnixTimeStamp(DateTime.Now);
                     }
 
-                    if (serverInfoManager.instance.ActiveServer == null)
+                    // No item when the model is neither 1 nor 2 or the reply gave none: nothing to
+                    // show or cache.
+                    if (serverInfoManager.instance.ActiveServer == null || createdItem == null)
                         return;
 
                     // Ignore, if selected server changed
@@ -2867,7 +2869,10 @@ namespace SyvoTra.ViewModel
             _recentItems.Clear();
 
             ContentMode = contentMode.RECENT;
+            // One view is the source at a time, so cancelling a search returns to the last one.
             IsRecentAsSource = true;
+            IsAllAsSource = false;
+            IsShareAsSource = false;
             if (serverInfoManager.instance.ActiveServer == null)
                 return;
 
@@ -2955,6 +2960,8 @@ namespace SyvoTra.ViewModel
             });
 
             IsShareAsSource = true;
+            IsAllAsSource = false;
+            IsRecentAsSource = false;
             ContentMode = contentMode.SHARE;
             if (SHARE_PATH == sharePath)
             {
@@ -3211,6 +3218,8 @@ namespace SyvoTra.ViewModel
                 }
 
                 IsAllAsSource = true;
+                IsRecentAsSource = false;
+                IsShareAsSource = false;
                 ContentMode = contentMode.FILES;
 
                 // The cached count is passed on so the live list replaces the cached one only when
@@ -3451,9 +3460,10 @@ namespace SyvoTra.ViewModel
 
                                 Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                 {
-                                    // The reply's own path, not folderPath, decides whether the
-                                    // list still belongs on screen.
-                                    String sharePath = String.Format("{0}{1}", SHARE_PATH, strResPath);
+                                    // The folder asked for decides whether the list still
+                                    // belongs on screen, as for device folders: a reply need not
+                                    // echo its path, or may give it in another form.
+                                    String sharePath = String.Format("{0}{1}", SHARE_PATH, folderPath);
                                     if (sharePath == this.CurrentPath)
                                     {
                                         SharedItems = fileList;
@@ -3568,9 +3578,10 @@ namespace SyvoTra.ViewModel
 
                                                     Application.Current.Dispatcher.BeginInvoke(new Action(() =>
                                                     {
-                                                        // As in the model-2 path, the reply's path must
-                                                        // match the open view before the list is replaced.
-                                                        String sharePath = String.Format("{0}{1}", SHARE_PATH, strResPath);
+                                                        // As in the model-2 path, the folder asked for
+                                                        // must match the open view before the list is
+                                                        // replaced.
+                                                        String sharePath = String.Format("{0}{1}", SHARE_PATH, folderPath);
                                                         if (sharePath == this.CurrentPath)
                                                         {
                                                             SharedItems = fileList;

@@ -35,6 +35,10 @@ namespace SyvoTra.ViewModel
             SHAREROOT,
             SHAREPATH,
             RECENT,
+            // The path selector dialog's first list (the places to choose from) and the folders
+            // of the box's USB drive.
+            STARTUP,
+            USB,
         }
 
         public string FolderPath
@@ -59,6 +63,23 @@ namespace SyvoTra.ViewModel
             set
             {
                 _type = value;
+            }
+        }
+
+        /// <summary>
+        /// Only folders can be opened in the path selector; entries are folders unless their
+        /// listing says otherwise.
+        /// </summary>
+        public bool IsDir
+        {
+            get
+            {
+                return _isDir;
+            }
+
+            set
+            {
+                _isDir = value;
             }
         }
 
@@ -131,6 +152,7 @@ namespace SyvoTra.ViewModel
         public string _folderPath = "";
         private PathType _type = PathType.UNKNOWN;
         private string _displayName = "";
+        private bool _isDir = true;
 
         #endregion
 
@@ -152,6 +174,27 @@ namespace SyvoTra.ViewModel
             string name = obj.GetValue<string>("n", "");
             _folderPath = queryPath + "/"+ name;
             _displayName = name;
+        }
+
+        /// <summary>
+        /// An entry of a folder listing with its folder flag "is_dir". A MetaData entry
+        /// (isContents false) names itself in "n", as above; an entry of the FileCruiser listing's
+        /// "contents" carries its whole path in "path". For example "/shared/a/b" gives "b".
+        /// </summary>
+        public pathItem(PathType t, JObject obj, string queryPath, bool isContents)
+        {
+            _type = t;
+            if (isContents)
+            {
+                _folderPath = obj.GetValue<string>("path", "");
+                _displayName = PathHelper.GetFileName(_folderPath);
+            }
+            else
+            {
+                _displayName = obj.GetValue<string>("n", "");
+                _folderPath = queryPath + "/" + _displayName;
+            }
+            _isDir = obj.GetValue<bool>("is_dir", true);
         }
         #endregion
     }

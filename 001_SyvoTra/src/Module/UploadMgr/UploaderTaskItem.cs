@@ -516,9 +516,10 @@ namespace SyvoTra.Module.UploadMgr
                         }
 
                         // The centre 320x320 square of the resized image is copied; for 426x320
-                        // the source rectangle starts at x 53, y 0.
+                        // the source rectangle starts at x 53, y 0. A quarter turn swaps width and
+                        // height, so the square is taken from the turned bitmap's own size.
                         Rectangle srcRect = new Rectangle(0, 0, 320, 320);
-                        Rectangle disRect = new Rectangle((newSize.Width - 320) / 2, (newSize.Height - 320) / 2, 320, 320);
+                        Rectangle disRect = new Rectangle((bitmap.Width - 320) / 2, (bitmap.Height - 320) / 2, 320, 320);
                         Bitmap newBitmap = new Bitmap(320, 320);
                         using (Graphics graph = Graphics.FromImage(newBitmap))
                         {

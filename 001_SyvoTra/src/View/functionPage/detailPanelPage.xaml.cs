@@ -136,9 +136,10 @@ namespace SyvoTra.View.functionPage
                 return;
             }
 
-            // The sync folder and Camera_Upload are never renamable, and both edit paths return
-            // without any message.
-            if (vm.ActiveItem.Name == Properties.Resources.files_apolloSyncFolder || vm.ActiveItem.Name == "Camera_Upload")
+            // The sync folder and the camera folder are never renamable, and both edit paths
+            // return without any message. The root listing shows the camera folder under its
+            // localized name, so that name is refused as well.
+            if (vm.ActiveItem.Name == Properties.Resources.files_apolloSyncFolder || vm.ActiveItem.Name == "Camera_Upload" || vm.ActiveItem.Name == Properties.Resources.more_camerarolls)
             {
                 return;
             }
@@ -235,7 +236,7 @@ namespace SyvoTra.View.functionPage
                 return;
             }
 
-            if (vm.ActiveItem.Name == Properties.Resources.files_apolloSyncFolder || vm.ActiveItem.Name == "Camera_Upload")
+            if (vm.ActiveItem.Name == Properties.Resources.files_apolloSyncFolder || vm.ActiveItem.Name == "Camera_Upload" || vm.ActiveItem.Name == Properties.Resources.more_camerarolls)
             {
                 return;
             }
