@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using CommonClass;
@@ -35,6 +36,17 @@ namespace SyvoTra.Tests
             }
             Server server = Server.Start(options);
             Server.TrustForCurrentUser(server.Certificate);
+            // The user's root store is read again only every few seconds: wait until the chain sees
+            // the certificate, as a store read earlier in this process may not hold it yet.
+            DateTime end = DateTime.Now.AddSeconds(15);
+            using (var chain = new X509Chain())
+            {
+                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                while (!chain.Build(server.Certificate) && DateTime.Now < end)
+                {
+                    Thread.Sleep(500);
+                }
+            }
             // The program's settings: the cloud, and the box's own ports on its LAN address.
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             foreach (var p in new Dictionary<string, string> { { "PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort },
