@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
@@ -23,30 +25,73 @@ namespace SyvoTra.Tests
     /// e-mail and password changes, the profile picture, the look-up of a linked box, and the
     /// password check that sign-in rests on.
     /// </summary>
-    public class AccountTests
+    public class AccountTests : IClassFixture<AccountTests.TrustedCertificate>
     {
         const string Uid = "STANDINBOX0000000001";
 
-        static Server Start(params string[] accounts)
+        /// <summary>
+        /// A certificate for 127.0.0.1 made for this run (its subject names the run, so no other
+        /// certificate in the user's root store is taken for its issuer), trusted while the tests
+        /// run and served by every stand-in they start.
+        /// </summary>
+        public class TrustedCertificate : IDisposable
         {
-            var options = new ServerOptions { Root = Path.Combine(Path.GetTempPath(), "syvotra-account-" + Guid.NewGuid().ToString("N")), Log = null };
+            public string Path;
+            readonly X509Certificate2 cert;
+
+            public TrustedCertificate()
+            {
+                using (var rsa = RSA.Create(2048))
+                {
+                    var req = new CertificateRequest("CN=127.0.0.1, O=SyvoTra account tests " + Guid.NewGuid().ToString("N"), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var san = new SubjectAlternativeNameBuilder();
+                    san.AddIpAddress(IPAddress.Loopback);
+                    req.CertificateExtensions.Add(san.Build());
+                    cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
+                }
+                Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-account-" + Guid.NewGuid().ToString("N") + ".pfx");
+                File.WriteAllBytes(Path, cert.Export(X509ContentType.Pfx, "tests"));
+                Server.TrustForCurrentUser(cert);
+                // The user's root store is read again only every few seconds: wait until the chain
+                // sees the certificate, as a store read earlier in this process may not hold it yet.
+                DateTime end = DateTime.Now.AddSeconds(15);
+                using (var chain = new X509Chain())
+                {
+                    chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
+                    while (!chain.Build(cert) && DateTime.Now < end)
+                    {
+                        Thread.Sleep(500);
+                    }
+                }
+            }
+
+            public void Dispose()
+            {
+                using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(cert);
+                }
+                File.Delete(Path);
+            }
+        }
+
+        readonly TrustedCertificate certificate;
+
+        public AccountTests(TrustedCertificate certificate)
+        {
+            this.certificate = certificate;
+        }
+
+        Server Start(params string[] accounts)
+        {
+            var options = new ServerOptions { Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-account-" + Guid.NewGuid().ToString("N")), Log = null,
+                CertPath = certificate.Path, CertPassword = "tests" };
             foreach (string a in accounts)
             {
                 options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
             }
             Server server = Server.Start(options);
-            Server.TrustForCurrentUser(server.Certificate);
-            // The user's root store is read again only every few seconds: wait until the chain sees
-            // the certificate, as a store read earlier in this process may not hold it yet.
-            DateTime end = DateTime.Now.AddSeconds(15);
-            using (var chain = new X509Chain())
-            {
-                chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-                while (!chain.Build(server.Certificate) && DateTime.Now < end)
-                {
-                    Thread.Sleep(500);
-                }
-            }
             // The program's settings: the cloud, and the box's own ports on its LAN address.
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             foreach (var p in new Dictionary<string, string> { { "PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort },
@@ -166,11 +211,15 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ProfilePictureIsUploadedAndFetchedBack()
+        public void ProfileAliasAndPictureAreKeptOnTheBox()
         {
             using (Server server = Start("owner@example.com:pw-1"))
             {
                 FCInfo info = SignedIn(server, "owner", "pw-1");
+                // profilePage.UserAliasName sends the alias for the signed-in user ("" as user).
+                Assert.Equal(0, Call(cb => ZendafenAPI.setUserAlias(info, "", "Amy", cb)).GetValue("rtn", -1));
+                Assert.Equal("Amy", Call(cb => ZendafenAPI.getUserAlias(info, false, cb)).GetValue("alias", ""));
+
                 string picture = Path.Combine(Path.GetTempPath(), "syvotra-picture-" + Guid.NewGuid().ToString("N") + ".jpg");
                 byte[] data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
                 File.WriteAllBytes(picture, data);
