@@ -51,11 +51,13 @@ namespace SyvoTra.View.functionPage
         }
 
         /// <summary>
-        /// Called by the sidebar: back to the root folder of the active box, with no history.
+        /// Called by the sidebar: back to the root folder of the active box, with no history. The
+        /// share and member lists are fetched again too (the shared view names owners from them).
         /// </summary>
         public void reloadPage()
         {
             vm.resetDefaultStatus();
+            vm.fetchServerData();
         }
 
         /// <summary>
