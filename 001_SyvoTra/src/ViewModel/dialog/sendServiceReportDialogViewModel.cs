@@ -12,7 +12,8 @@ namespace SyvoTra.ViewModel.dialog
 {
     /// <summary>
     /// View model for the service report dialog: OK is enabled while the text holds something
-    /// other than blanks, and the report goes to the active device, which passes it on to support.
+    /// other than blanks or the placeholder, and the report goes to the active device, which passes
+    /// it on to support.
     /// </summary>
     public class sendServiceReportDialogViewModel : INotifyPropertyChanged
     {
@@ -37,9 +38,12 @@ namespace SyvoTra.ViewModel.dialog
 
         private Dialog dialog = new Dialog();
 
+        /// <summary>
+        /// The placeholder the box shows while empty counts as no text.
+        /// </summary>
         public void checkFeedbackValidate(string text)
         {
-            enbSend = (text != null && text.Trim() != "");
+            enbSend = (text != null && text.Trim() != "" && text != Resources.more_sendreport_des);
         }
 
         /// <summary>
