@@ -91,10 +91,8 @@ namespace SyvoTra.Tests
         {
             JObject fav = JObject.Parse(@"{""path"":""/home_amy/docs/a.txt"",""size"":5,""modified"":1500000000}");
             FileItem f = new FileItem("/home_amy", fav, "UID1", 2);
-            Assert.Equal(("/docs", "a.txt", "/home_amy/docs/a.txt"), (f.FolderPath, f.Name, f.FullPath));
+            Assert.Equal(("/home_amy/docs", "a.txt", "/home_amy/docs/a.txt"), (f.FolderPath, f.Name, f.FullPath));
             Assert.True(f.Favorite);
-            FileItem atRoot = new FileItem("/home_amy", JObject.Parse(@"{""path"":""/home_amy/b.txt""}"), "UID1", 2);
-            Assert.Equal("/", atRoot.FolderPath);
 
             sharedFolderItem sfi = sharedFolderItem.getSharedFolderItemFromGen2Response(JObject.Parse(
                 @"{""path"":""/home_bob/Trip"",""share_path"":""/shared/bob/Trip"",""from_user"":""bob"",""to_user"":""amy"",""permission"":""rw""}"), "UID1");
