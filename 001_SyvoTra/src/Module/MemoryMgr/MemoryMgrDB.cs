@@ -199,6 +199,14 @@ namespace SyvoTra.Module.MemoryMgr
             store(uuid, "op", list, o => type, o => o.Path1 + "|" + o.Path2 + "|" + o.Local, o => o.Path1, o => 0, o => 0);
         }
 
+        /// <summary>
+        /// The operations of one type in the order stored (MemoryDelMgr reads "delete").
+        /// </summary>
+        public static ObservableCollection<OPItem> get_op_list(string uuid, string type)
+        {
+            return load<OPItem>(uuid, "op", " AND Key1=@type", new Dictionary<string, object> { { "@type", type } }, "rowid");
+        }
+
         public static void del_op_list(string uuid, string path1, string path2, string local, string type)
         {
             remove(uuid, "op", " AND Key1=@type AND Key2=@paths", new Dictionary<string, object> { { "@type", type }, { "@paths", path1 + "|" + path2 + "|" + local } });

@@ -31,13 +31,12 @@ namespace SyvoTra.Module.MemoryMgr
                     int rtn = jObj.GetValue("rtn", -1);
                     string status = jObj.GetValue("status", "");
                     string fpath = jObj.GetValue("path", "");
-                    // A non-zero rtn or a status other than "ok" still sets the event below, but
-                    // it leaves queryEnd false, so the loop runs again.
+                    // The request is not paged (it lists the whole folder), so one reply ends the
+                    // search, a failed one too; asking again would only repeat it.
+                    queryEnd = true;
                     if (rtn == 0 && "ok" == status)
                     {
                         var list = jObj.GetValue("list");
-                        // A response with no "list" signals the waiting thread without touching
-                        // queryEnd, so the loop issues another request.
                         if (list == null)
                         {
                             // The handle checks keep Set from being called on an event that the
@@ -48,10 +47,8 @@ namespace SyvoTra.Module.MemoryMgr
                             }
                             return;
                         }
-                        int num = 0;
                         foreach (JObject json in list)
                         {
-                            num++;
                             FileItem fileitem = FileItem.FileItemByMetadataResponse(json, info.uuid, fpath, info.modelID == 2);
 
                             // Only the first entry whose Name matches exactly is returned. When no
@@ -59,16 +56,8 @@ namespace SyvoTra.Module.MemoryMgr
                             if (fileitem != null && fileitem.Name == name)
                             {
                                 fitem = fileitem;
-                                queryEnd = true;
                                 break;
                             }
-                        }
-                        // Only a page of exactly 1000 entries keeps the loop going; a shorter
-                        // page, including an empty one, is taken as the last page and ends the
-                        // search.
-                        if (num != 1000)
-                        {
-                            queryEnd = true;
                         }
                     }
                     if (exportEvent != null && exportEvent.SafeWaitHandle.IsInvalid == false && exportEvent.SafeWaitHandle.IsClosed == false)
@@ -79,8 +68,6 @@ namespace SyvoTra.Module.MemoryMgr
                 });
                 exportEvent.WaitOne();
                 exportEvent.Dispose();
-                // offset is incremented here but is not passed to the request, which sends 0 for
-                // its numeric arguments on every pass.
                 offset++;
             }
             return fitem;
@@ -275,7 +262,7 @@ namespace SyvoTra.Module.MemoryMgr
                             // example, three items from March 2020 and one from February 2020
                             // produce the sequence heading, item, item, item, heading, item. The
                             // month name is formatted with the current culture.
-                            string currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.ExifSort.ToString(), true).ToString("MMMM yyyy");
+                            string currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.ExifSort.ToString()).ToString("MMMM yyyy");
                             if (currentDate != previousDate)
                             {
                                 PhotoItem pitem = new PhotoItem()
@@ -319,7 +306,7 @@ namespace SyvoTra.Module.MemoryMgr
                     {
                         try
                         {
-                            DateTime currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.ExifSort.ToString(), true);
+                            DateTime currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.ExifSort.ToString());
                             // The year and month are read from the last item that was kept.
                             // Because the input is sorted newest first, a change of year is
                             // detected as soon as the first item of an earlier year appears.
@@ -371,7 +358,7 @@ namespace SyvoTra.Module.MemoryMgr
                     {
                         try
                         {
-                            DateTime currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.ExifSort.ToString(), true);
+                            DateTime currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.ExifSort.ToString());
                             // The month to keep comes from MemoryObject.currentQueryMonth,
                             // matching on both year and month. Items whose date cannot be
                             // converted are dropped.
@@ -406,12 +393,12 @@ namespace SyvoTra.Module.MemoryMgr
                 {
                     // If the target timestamp cannot be converted, the outer catch returns the
                     // whole input list unfiltered.
-                    DateTime targetMonth = TimeStamp.UnixTimeStampUTC_DataTime(targetDate.ToString(), true);
+                    DateTime targetMonth = TimeStamp.UnixTimeStampUTCMS_DataTime(targetDate.ToString());
                     foreach (var f in list)
                     {
                         try
                         {
-                            DateTime currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.ExifSort.ToString(), true);
+                            DateTime currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.ExifSort.ToString());
                             if (targetMonth.Year == currentDate.Year && targetMonth.Month == currentDate.Month)
                             {
                                 tlist.Add(f);
@@ -440,14 +427,14 @@ namespace SyvoTra.Module.MemoryMgr
             {
                 try
                 {
-                    DateTime targetMonth = TimeStamp.UnixTimeStampUTC_DataTime(targetDate.ToString(), true);
+                    DateTime targetMonth = TimeStamp.UnixTimeStampUTCMS_DataTime(targetDate.ToString());
                     foreach (var f in list)
                     {
                         try
                         {
                             // Video dates are read from Exif here, whereas the photo overload
                             // reads ExifSort.
-                            DateTime currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.Exif.ToString(), true);
+                            DateTime currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.Exif.ToString());
                             if (targetMonth.Year == currentDate.Year && targetMonth.Month == currentDate.Month)
                             {
                                 tlist.Add(f);
@@ -525,7 +512,7 @@ namespace SyvoTra.Module.MemoryMgr
                             // The year and month boundaries for videos are computed from Exif.
                             // Their order therefore depends on the ExifSort ordering applied by
                             // the caller.
-                            DateTime currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.Exif.ToString(), true);
+                            DateTime currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.Exif.ToString());
                             bool isYearChanged = (previousDate.Year == currentDate.Year) ? false : true;
                             bool isMonthChanged = (previousDate.Year == currentDate.Year) && (previousDate.Month == currentDate.Month) ? false : true;
                             if (isYearChanged == true)
@@ -570,7 +557,7 @@ namespace SyvoTra.Module.MemoryMgr
                     {
                         try
                         {
-                            DateTime currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.Exif.ToString(), true);
+                            DateTime currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.Exif.ToString());
                             // This filter uses currentVideoQueryMonth, which is separate from the
                             // photo query month.
                             if (MemoryObject.currentVideoQueryMonth.Year == currentDate.Year && MemoryObject.currentVideoQueryMonth.Month == currentDate.Month)
@@ -676,7 +663,7 @@ namespace SyvoTra.Module.MemoryMgr
                         }
                         try
                         {
-                            string currentDate = TimeStamp.UnixTimeStampUTC_DataTime(f.Exif.ToString(), true).ToString("MMMM yyyy");
+                            string currentDate = TimeStamp.UnixTimeStampUTCMS_DataTime(f.Exif.ToString()).ToString("MMMM yyyy");
                             if (currentDate != previousDate)
                             {
                                 VideoItem pitem = new VideoItem()

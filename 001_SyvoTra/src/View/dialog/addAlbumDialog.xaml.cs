@@ -126,13 +126,14 @@ namespace SyvoTra.View.dialog
             set
             {
                 _albumselidx = value;
-                // Any index above 0 means an existing album, so the name box is hidden and OK is
-                // enabled. Index 0 shows the box and keeps OK off until a name is typed.
+                // Any index above 0 hides the name box; OK is enabled for an existing album (index 2
+                // on), not for the blank row 1, which names no album. Index 0 shows the box and
+                // keeps OK off until a name is typed.
                 if (_albumselidx > 0)
                 {
                     _visTextBox = Visibility.Hidden;
                     ResponseText = "";
-                    okBtn.IsEnabled = true;
+                    okBtn.IsEnabled = _albumselidx > 1;
                 }
                 else
                 {

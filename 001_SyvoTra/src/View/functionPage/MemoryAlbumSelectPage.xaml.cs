@@ -87,7 +87,7 @@ namespace SyvoTra.View.functionPage
         private FCInfo fcc = null;
         private bool page_exit = false;
 
-        memoryAlbumSelectVideoPage videoPage = null;
+        public memoryAlbumSelectVideoPage videoPage = null;
 
         public Page previousPage = null;
         public bool toPreviousPageAfterFinished = false;
@@ -502,7 +502,12 @@ namespace SyvoTra.View.functionPage
             catelist_t = new ObservableCollection<PhotoItem>();
             current_photo_idx = 0;
 
-            photo_worker = new Thread(update_ui_by_db_with_paging);
+            // The cached photos first, then the box's list (update_photolist, paged in CBcat).
+            photo_worker = new Thread(() =>
+            {
+                update_ui_by_db_with_paging();
+                update_photolist();
+            });
             photo_worker.Start();
         }
 

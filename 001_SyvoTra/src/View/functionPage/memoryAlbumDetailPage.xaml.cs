@@ -259,10 +259,12 @@ namespace SyvoTra.View.functionPage
                 // A value of "0" is used directly without parsing, and a missing key also falls
                 // back to "0".
                 item.Size = fsz == "0" ? 0 : Convert2.ToInt64(fsz);
+                // The box sends seconds; the memories items hold milliseconds (PhotoItem.getPhotoItem),
+                // as the month headers and the viewer read them.
                 string fd = memo.GetValue("file_date", "0");
-                item.Mtime = fd == "0" ? 0 : Convert2.ToDouble(fd);
+                item.Mtime = fd == "0" ? 0 : Convert2.ToDouble(fd) * 1000;
                 string fe = memo.GetValue("exif_date", "0");
-                item.Exif = fe == "0" ? 0 : Convert2.ToDouble(fe);
+                item.Exif = fe == "0" ? 0 : Convert2.ToDouble(fe) * 1000;
                 item.Fid = memo.GetValue("file_id", "");
                 // Only the literal "True" counts as true. A missing key defaults to "True", so
                 // absent flags read as set.
@@ -287,6 +289,8 @@ namespace SyvoTra.View.functionPage
                 ditem.Cache = item.Cache;
                 ditem.Exif = item.Exif;
                 ditem.Mtime = item.Mtime;
+                ditem.Favorite = item.Favorite;
+                ditem.Comment = item.Comment;
                 ditem.Thumb = item.Thumb;
                 ditem.ThumbHQ = item.ThumbHQ;
                 ditem.ThumbQV = item.ThumbQV;
@@ -748,7 +752,7 @@ namespace SyvoTra.View.functionPage
             }
 
             string title = Properties.Resources.mem_deletefromapollo;
-            string content = (total_select_dic.Count > 1) ? Properties.Resources.mem_removefromalbum_items : Properties.Resources.mem_removefromalbum_1photo;
+            string content = (total_select_dic.Count > 1) ? string.Format(Properties.Resources.mem_deletephotos, total_select_dic.Count) : Properties.Resources.mem_delete1photo;
 
             messageDialog delDialog = new messageDialog(title, content)
             { Owner = Application.Current.MainWindow, WindowStartupLocation = WindowStartupLocation.CenterOwner, };
@@ -1186,9 +1190,10 @@ namespace SyvoTra.View.functionPage
                 {
                     this.Dispatcher.BeginInvoke(new Action(() =>
                     {
-                        // On success the shown item gets the new path on the UI thread. The
-                        // database row for the old path is replaced by a copy under the new path.
-                        vm.photolist[vm.current_index].Path = vm.ActiveItem.Folder + "/" + rename_det;
+                        // On success the renamed item (the one the info panel shows) gets the new
+                        // path on the UI thread. The database row for the old path is replaced by
+                        // a copy under the new path.
+                        postObj.Path = vm.ActiveItem.Folder + "/" + rename_det;
                         vm.UpdateItem();
                     }));
                     MemoryMgrDB.del_memory_db(info.uuid, "photo", vm.ActiveItem.Folder + "/" + rename_source);
@@ -1352,6 +1357,8 @@ namespace SyvoTra.View.functionPage
                     txtboxEdit_KeyDown(sender, ee);
                 }
                 PhotoItem item = (PhotoItem)(sender as Button).Tag;
+                // A month header row is no photo and is never selected.
+                if (item.Path == "") return;
                 var isCtrlDown = (Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl));
                 var isShiftDown = (Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift));
 

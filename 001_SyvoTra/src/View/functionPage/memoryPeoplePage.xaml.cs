@@ -666,10 +666,10 @@ namespace SyvoTra.View.functionPage
         /// </summary>
         private void mouseWaitTimer_Tick(Object stateInfo)
         {
-            if (_mouseclkTimer != null)
+            if (mouseClickTimer != null)
             {
-                _mouseclkTimer.Dispose();
-                _mouseclkTimer = null;
+                mouseClickTimer.Dispose();
+                mouseClickTimer = null;
             }
             this.Dispatcher.BeginInvoke(new Action(() =>
             {

@@ -51,6 +51,7 @@ namespace SyvoTra.View.functionPage
         private System.Threading.Timer mouseClickTimer;
         private bool isThreadAlive = false;
         private bool thread_quit = false;
+        private bool reload_pending = false;
         private double vOffset = 0;
         private bool isInitScrollviewer = false;
         public bool isEnterViewer = false;
@@ -82,7 +83,8 @@ namespace SyvoTra.View.functionPage
             if (lvItem.Content != null)
             {
                 PhotoItem pi = lvItem.Content as PhotoItem;
-                if (pi == null) return;
+                // A month header row is no photo and is never selected.
+                if (pi == null || pi.Path == "") return;
                 if (!pi.isSelect) {
                     deselectAll();
                     pi.isSelect = true;
@@ -383,6 +385,11 @@ namespace SyvoTra.View.functionPage
             manualEvent.WaitOne();
             manualEvent.Dispose();
             isThreadAlive = false;
+            if (reload_pending)
+            {
+                reload_pending = false;
+                this.Dispatcher.BeginInvoke((Action)reloadPage);
+            }
         }
 
         /// <summary>
@@ -451,7 +458,9 @@ namespace SyvoTra.View.functionPage
             
             if (isThreadAlive)
             {
+                // The worker runs reloadPage again when it has quit.
                 thread_quit = true;
+                reload_pending = true;
                 return;
             }
             update_list_by_thread(true);
@@ -476,14 +485,17 @@ namespace SyvoTra.View.functionPage
 
         private void sort_ui_by_db()
         {
+            // The photos as last read (the cache and the box's pages), grouped again in the new
+            // mode.
+            ObservableCollection<PhotoItem> shown = vm._photolistsrc;
             lock (listLock)
             {
-                vm.photolist = catelist;
+                vm.photolist = shown;
             }
             
-            if (catelist != null)
+            if (shown != null)
             {
-                foreach (PhotoItem pi in catelist)
+                foreach (PhotoItem pi in shown)
                 {
                     // deselect all
                     if (pi.isSelect)
@@ -992,9 +1004,25 @@ namespace SyvoTra.View.functionPage
             }
         }
 
+        /// <summary>
+        /// Opens the permission editor for the member of the active photo's shared folder, then
+        /// reads the shares again.
+        /// </summary>
         private void editPermissionClick(object sender, RoutedEventArgs e)
         {
-            
+            Button btn = sender as Button;
+            if (btn == null || !(btn.DataContext is folderPermissionItem))
+            {
+                return;
+            }
+            folderPermissionItem item = (folderPermissionItem)btn.DataContext;
+            permissonEditorDialog inputDialog = new permissonEditorDialog();
+            inputDialog.Owner = Application.Current.MainWindow;
+            inputDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            inputDialog.PermissionItem = item;
+            inputDialog.FolderName = ZetaLongPaths.ZlpPathHelper.GetFileNameFromFilePath(item.FolderPath);
+            inputDialog.ShowDialog();
+            vm.updatePermission();
         }
 
         /// <summary>
@@ -1050,13 +1078,16 @@ namespace SyvoTra.View.functionPage
             }
             vm.isViewerChanged = false;
             // Setting IsChecked to true raises Checked, which runs Sort_Month or Sort_All. That
-            // re-applies the current mode and clears the selection every time the page loads.
-            if (MemoryObject.isShowTimeLine) {
-                this.sortAll.IsChecked = false;
-                this.sortMonth.IsChecked = true;
-            } else {
-                this.sortAll.IsChecked = true;
-                this.sortMonth.IsChecked = false;
+            // re-applies the current mode and clears the selection every time the page loads. A
+            // year view chosen in the sort popup is kept.
+            if (this.sortYear.IsChecked != true) {
+                if (MemoryObject.isShowTimeLine) {
+                    this.sortAll.IsChecked = false;
+                    this.sortMonth.IsChecked = true;
+                } else {
+                    this.sortAll.IsChecked = true;
+                    this.sortMonth.IsChecked = false;
+                }
             }
         }
 
@@ -1268,7 +1299,7 @@ namespace SyvoTra.View.functionPage
         /// <summary>
         /// Display modes are kept in MemoryObject flags. All clears them all, Month sets
         /// isShowTimeLine, and Year sets isShowTimeLine and isShowYear. Each handler then re-shows
-        /// catelist and clears the selection.
+        /// the photos read so far and clears the selection.
         /// </summary>
         private void Sort_All(object sender, RoutedEventArgs e)
         {
@@ -1377,7 +1408,7 @@ namespace SyvoTra.View.functionPage
                     // The pinned header shows DateTitle when visHeader is 0, otherwise the month
                     // and year of the photo's Exif timestamp. It is visible only in timeline
                     // modes.
-                    frozenHeader.Text = pi.visHeader == 0 ? pi.DateTitle : CommonClass.TimeStamp.UnixTimeStampUTC_DataTime(pi.Exif.ToString()).ToString("MMMM yyyy");
+                    frozenHeader.Text = pi.visHeader == 0 ? pi.DateTitle : CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(pi.Exif.ToString()).ToString("MMMM yyyy");
                     if (MemoryObject.isShowTimeLine) {
                         frozenHeader.Visibility = pi.visHeader == 0 ? Visibility.Collapsed : Visibility.Visible;
                     } else {
@@ -1529,6 +1560,8 @@ namespace SyvoTra.View.functionPage
             this.Dispatcher.BeginInvoke(new Action(() =>
             {
                 PhotoItem pi = (PhotoItem)(sender as Button).Tag;
+                // A month header row is no photo and is never selected.
+                if (pi.Path == "") return;
                 bool ctrl = Keyboard.IsKeyDown(Key.LeftCtrl) || Keyboard.IsKeyDown(Key.RightCtrl);
                 bool shift = Keyboard.IsKeyDown(Key.LeftShift) || Keyboard.IsKeyDown(Key.RightShift);
                 if (vm.photolist == null) {
@@ -1709,8 +1742,8 @@ namespace SyvoTra.View.functionPage
                             // failure returns the input list unchanged.
                             try
                             {
-                                string year = CommonClass.TimeStamp.UnixTimeStampUTC_DataTime(pi.Exif.ToString()).ToString("yyyy");
-                                string month = CommonClass.TimeStamp.UnixTimeStampUTC_DataTime(pi.Exif.ToString()).ToString("yyyyMM");
+                                string year = CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(pi.Exif.ToString()).ToString("yyyy");
+                                string month = CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(pi.Exif.ToString()).ToString("yyyyMM");
                                 if (year != datetitle)
                                 {
                                     PhotoItem ts = new PhotoItem();
@@ -1762,10 +1795,12 @@ namespace SyvoTra.View.functionPage
                 }
                 else
                 {
-                    if (fad.albumselidx > 1)
+                    // The dialog lists only writable albums; getSelectedAlbumItem maps its index back.
+                    AlbumItem al = fad.getSelectedAlbumItem();
+                    if (fad.albumselidx > 1 && al != null)
                     {
-                        MemoryObject.select_album_id = fad.catelist[fad.albumselidx - 2].Aid;
-                        MemoryObject.select_album_name = fad.catelist[fad.albumselidx - 2].Name;
+                        MemoryObject.select_album_id = al.Aid;
+                        MemoryObject.select_album_name = al.Name;
                     }
                 }
                 AddPhotoToAlbum();

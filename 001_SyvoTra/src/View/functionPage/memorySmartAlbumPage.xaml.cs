@@ -116,9 +116,9 @@ namespace SyvoTra.View.functionPage
             vm.ActiveAlbumItem = aitem;
             dialog = new Dialog();
             total_select_dic = new Dictionary<string, PhotoItem>();
-            // Due time 0 with period Infinite runs the check once right away. checkRefreshSlide
-            // re-arms the timer itself, so two checks never run at the same time.
-            smartAlbumRefreshTimer = new Timer(checkRefreshSlide, null, 0, Timeout.Infinite);
+            // Page_Loaded starts the check (due time 0, period Infinite). checkRefreshSlide re-arms
+            // the timer itself, so two checks never run at the same time.
+            smartAlbumRefreshTimer = new Timer(checkRefreshSlide, null, Timeout.Infinite, Timeout.Infinite);
             MemoryDownloadMgr.instance.action = true;
             IsFullScreen = false;
             playItem();
@@ -206,10 +206,12 @@ namespace SyvoTra.View.functionPage
                 string str_size = child.GetValue("file_size", "0");
                 nitem.Size = str_size == "0" ? 0L : Convert2.ToInt64(str_size);
 
+                // The box sends seconds; the memories items hold milliseconds, as the viewer reads
+                // them.
                 string str_mtime = child.GetValue("file_date", "0");
-                nitem.Mtime = str_mtime == "0" ? 0 : Convert2.ToInt32(str_mtime);
+                nitem.Mtime = str_mtime == "0" ? 0 : Convert2.ToInt32(str_mtime) * 1000.0;
                 string str_exif = child.GetValue("exif_date", "0");
-                nitem.Exif = str_exif == "0"? 0: Convert2.ToInt32(str_exif);
+                nitem.Exif = str_exif == "0"? 0: Convert2.ToInt32(str_exif) * 1000.0;
                 nitem.Fid = child.GetValue("file_id", "");
                 // An absent flag defaults to "True", and only the exact text "True" counts as set.
                 nitem.Favorite = (child.GetValue("fv", "True") == "True" ? 1 : 0) == 1 ? true : false;
@@ -232,6 +234,13 @@ namespace SyvoTra.View.functionPage
                 naditem.Cache = nitem.Cache;
                 naditem.Exif = nitem.Exif;
                 naditem.Mtime = nitem.Mtime;
+                naditem.Favorite = nitem.Favorite;
+                naditem.Comment = nitem.Comment;
+                naditem.Thumb = nitem.Thumb;
+                naditem.ThumbHQ = nitem.ThumbHQ;
+                naditem.ThumbQV = nitem.ThumbQV;
+                naditem.FilePermission = nitem.FilePermission;
+                naditem.AlbumPermission = nitem.AlbumPermission;
 
                 ad_arr.Add(naditem);
 
@@ -599,7 +608,7 @@ namespace SyvoTra.View.functionPage
             if (total_select_dic.Count == 0)
                 return;
             string title = Properties.Resources.mem_deletefromapollo;
-            string text = total_select_dic.Count > 1 ? Properties.Resources.mem_removefromalbum_items : Properties.Resources.mem_removefromalbum_1photo;
+            string text = total_select_dic.Count > 1 ? string.Format(Properties.Resources.mem_deletephotos, total_select_dic.Count) : Properties.Resources.mem_delete1photo;
             View.dialog.messageDialog mDialog = new View.dialog.messageDialog(title, text)
             {
                 Owner = Application.Current.MainWindow,
@@ -608,6 +617,15 @@ namespace SyvoTra.View.functionPage
             mDialog.ShowDialog();
             if (mDialog.DialogResult == true)
             {
+                // One read-only photo stops the whole delete, as on the other memories pages.
+                foreach (PhotoItem item in total_select_dic.Values.ToList())
+                {
+                    if (!item.FilePermission)
+                    {
+                        dialog.Msg(Properties.Resources.com_warning, Properties.Resources.mem_delete_fail + " (" + Properties.Resources.com_readonly + ")");
+                        return;
+                    }
+                }
                 ObservableCollection<OPItem> folderlist_t = new ObservableCollection<OPItem>();
                 foreach (string f in total_select_dic.Keys.ToList())
                 {
@@ -1070,7 +1088,11 @@ namespace SyvoTra.View.functionPage
             total_select_dic.Clear();
         }
 
-        private void OnVlcControlNeedsLibDirectory(object sender, Vlc.DotNet.Forms.VlcLibDirectoryNeededEventArgs e)
+        /// <summary>
+        /// The native VLC libraries sit beside the program (the media viewer's player uses this
+        /// too).
+        /// </summary>
+        internal static void OnVlcControlNeedsLibDirectory(object sender, Vlc.DotNet.Forms.VlcLibDirectoryNeededEventArgs e)
         {
             String libDir = new ZlpFileInfo(Assembly.GetEntryAssembly().Location).DirectoryName;
             if (libDir == null)
@@ -1156,6 +1178,8 @@ namespace SyvoTra.View.functionPage
             // Starts a fetch only if none is still running.
             if (!isThreadAlive)
                 update_list_by_thread();
+            // Page_UnLoaded stopped the slideshow check; it runs again from now on.
+            smartAlbumRefreshTimer.Change(0, Timeout.Infinite);
         }
 
         private void playerContainerLocationChanged(object sender, EventArgs e)
@@ -1375,7 +1399,7 @@ namespace SyvoTra.View.functionPage
                     //success
                     this.Dispatcher.BeginInvoke((Action)(() =>
                     {
-                        vm.photolist[vm.current_index].Path = vm.ActiveItem.Folder + "/" + rename_det;
+                        olditem.Path = vm.ActiveItem.Folder + "/" + rename_det;
                         vm.UpdateItem();
                     }));
                     MemoryMgrDB.del_memory_db(info.uuid, "photo", vm.ActiveItem.Folder + "/" + rename_source);

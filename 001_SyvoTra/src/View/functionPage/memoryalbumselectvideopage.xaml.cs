@@ -273,13 +273,13 @@ namespace SyvoTra.View.functionPage
             // end paging early. With query_size 1000, the second request asks for 1001..2000.
             if (query_size <= finish_count)
             {
-                ZendafenAPI.getCategoryMetadata(serverInfoManager.instance.ActiveServer, "videos", current_video_idx + 1, current_video_idx + query_size, CBcat);
+                ZendafenAPI.getCategoryMetadata(fcc, "videos", current_video_idx + 1, current_video_idx + query_size, CBcat);
             }
             else
             {
                 // This runs only after the last, short page, once every page of this refresh has
                 // gone through update_video_list with the same update_key.
-                MemoryMgrDB.del_video_list(serverInfoManager.instance.ActiveServer.uuid, update_key);
+                MemoryMgrDB.del_video_list(fcc.uuid, update_key);
 
                 if (bLocalData)
                     return;
@@ -371,6 +371,11 @@ namespace SyvoTra.View.functionPage
 
         private void update_list_by_thread()
         {
+            // The box's list replaces the cached one (update_photolist, paged in CBcat).
+            catelist_t = new ObservableCollection<VideoItem>();
+            current_video_idx = 0;
+            video_worker = new System.Threading.Thread(update_photolist);
+            video_worker.Start();
         }
 
         private void update_ui_by_db()
@@ -415,9 +420,11 @@ namespace SyvoTra.View.functionPage
             Dispatcher.BeginInvoke((Action)(() =>
             {
                 // An existing photo page is reused, so its selection is kept across switches.
+                // A photo page made here gets this page's return target and counts its videos.
                 if (photoPage == null)
                 {
-                    photoPage = new memoryAlbumSelectPage(false);
+                    photoPage = new memoryAlbumSelectPage(toPreviousPageAfterFinished, previousPage);
+                    photoPage.videoPage = this;
                 }
                 NavigationService.Navigated += NavServiceOnNavigated;
                 NavigationService.Navigate(photoPage);

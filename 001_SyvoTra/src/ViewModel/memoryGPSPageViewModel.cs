@@ -1,0 +1,31 @@
+using System.ComponentModel;
+
+using SyvoTra.Helpers;
+
+namespace SyvoTra.ViewModel
+{
+    /// <summary>
+    /// View model of the places page (albums on a map): the back button.
+    /// </summary>
+    public class memoryGPSPageViewModel : INotifyPropertyChanged
+    {
+        #region events
+        public event PropertyChangedEventHandler PropertyChanged;
+        public void RaisePropertyChanged(string propertyName)
+        {
+            if (this.PropertyChanged != null)
+                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
+        }
+        #endregion events
+
+        public delegate void navGoBackHandler();
+        public event navGoBackHandler navGoBackEventHandler;
+
+        public RelayCommand cmdGoBack { get; set; }
+
+        public memoryGPSPageViewModel()
+        {
+            cmdGoBack = new RelayCommand(o => { if (navGoBackEventHandler != null) navGoBackEventHandler(); });
+        }
+    }
+}
