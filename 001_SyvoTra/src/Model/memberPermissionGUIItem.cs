@@ -40,6 +40,14 @@ namespace SyvoTra.Model
         public string AlbumId { get; set; }
         public Permission permission { get; set; }
 
+        /// <summary>
+        /// The heading of the row's group in the permission editor, which groups by this.
+        /// </summary>
+        public string ItemTypeStr
+        {
+            get { return ItemType == PermissionGUIItemType.OWNER ? SyvoTra.Properties.Resources.share_folderowner : SyvoTra.Properties.Resources.com_membersharing; }
+        }
+
         public memberPermissionGUIItem()
         {
             ItemType = PermissionGUIItemType.MEMBER;

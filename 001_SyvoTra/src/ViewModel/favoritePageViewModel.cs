@@ -103,11 +103,13 @@ namespace SyvoTra.ViewModel
                 return _sortType;
             }
 
-            // Each sort item is told about the change so it can refresh its active state.
+            // Each sort item is told about the change so it can refresh its active state, and the
+            // list is ordered by the new sort type.
             set
             {
                 _sortType = value;
                 RaisePropertyChanged("SortType");
+                sortItems();
                 if (_favSortItems != null)
                 {
                     foreach (favSortItem item in _favSortItems)
@@ -459,6 +461,8 @@ namespace SyvoTra.ViewModel
                         if (actServerUid == serverInfoManager.instance.ActiveServer.uuid)
                         {
                             shareData.Instance.FavoriteItems = fileList;
+                            // A reload keeps the order chosen in the sort menu.
+                            sortItems();
                             if (shareData.Instance.FavoriteItems.Count > 0)
                             {
                                 IsNoFav = false;
@@ -497,6 +501,8 @@ namespace SyvoTra.ViewModel
             if (fi !=null )
             {
                 shareData.Instance.CurItemFav = fi;
+                // A chosen item turns the function buttons on; removing it turns them off again.
+                EnableFunBtn = true;
             }
         }
 
@@ -638,6 +644,12 @@ namespace SyvoTra.ViewModel
                             favFileList.Add(newit);
                             DBHelper.Instance.addItemsToDB(favFileList, dbName, info.uuid);
                         }
+                        // The list shows the item in the folder it was moved to.
+                        Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+                        {
+                            it.FolderPath = dlgResultPath;
+                            it.FullPath = dlgResultPath + "/" + it.Name;
+                        }));
                     }
                     else
                     {
@@ -865,7 +877,8 @@ namespace SyvoTra.ViewModel
                     string newRootFolder = fi.FolderPath == "/" ? info.getRootFolder() : fi.FolderPath;
                     // FileSize is cast to long for the download entry.
                     DownloaderGUIItem download = new DownloaderGUIItem(info.uuid, newRootFolder, fi.Name, path, fi.IsDir, (long)fi.FileSize, "", "0", "");
-                    DownloadManager.Instance.DownloadItemsList.Add(download);
+                    // Queued as every other download is, with its duplicate check and lock.
+                    DownloadManager.Instance.addDownlodGUIItem(download);
                 }
 
                 ((mainPage2)pageManager.Instance.getPageByType(pageManager.PAGE_TYPE.MAINPAGE)).showDownload(Visibility.Visible);
@@ -931,7 +944,7 @@ namespace SyvoTra.ViewModel
                                                                         // Clears the page's current item when it is the one
                                                                         // just removed, so updateGUIStatus turns the
                                                                         // function buttons off.
-                                                                        if ((shareData.Instance.CurItemFav.FolderPath == fi.FolderPath) && (shareData.Instance.CurItemFav.Name == fi.Name))
+                                                                        if (shareData.Instance.CurItemFav != null && (shareData.Instance.CurItemFav.FolderPath == fi.FolderPath) && (shareData.Instance.CurItemFav.Name == fi.Name))
                                                                         {
                                                                             shareData.Instance.CurItemFav = null;
                                                                         }
@@ -942,6 +955,9 @@ namespace SyvoTra.ViewModel
                                                                 catch 
                                                                 { }
 
+                                                                // The cached row is written with its favourite mark
+                                                                // off, as the files page does on unfavouring.
+                                                                it.Favorite = false;
                                                                 ObservableCollection<FileItem> fileItems = new ObservableCollection<FileItem>();
                                                                 fileItems.Add(it);
                                                                 DBHelper.Instance.addItemsToDB(fileItems, dbName, info.uuid);
@@ -978,6 +994,33 @@ namespace SyvoTra.ViewModel
                     }
                 }
             }
+        }
+
+        /// <summary>
+        /// Orders Items by SortType (name for any other type), with the comparers of the file
+        /// lists: folders first in every order.
+        /// </summary>
+        private void sortItems()
+        {
+            if (Items == null)
+            {
+                return;
+            }
+            List<FileItem> sorted = Items.ToList();
+            if (_sortType == SortType.ModTime)
+            {
+                sorted.Sort(new FileListItemByTimeComparer());
+            }
+            else if (_sortType == SortType.Size)
+            {
+                sorted.Sort(new FileListItemBySizeComparer());
+            }
+            else
+            {
+                sorted.Sort(new FileListItemComparer());
+            }
+            shareData.Instance.FavoriteItems = new ObservableCollection<FileItem>(sorted);
+            RaisePropertyChanged("Items");
         }
 
         private void updateGUIStatus()

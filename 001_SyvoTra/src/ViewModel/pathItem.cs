@@ -27,7 +27,8 @@ namespace SyvoTra.ViewModel
         {
             /// <summary>
             /// UNKNOWN is the default before a constructor assigns a type. ROOT is 0, and the later
-            /// members take 1 to 4 in order.
+            /// members take 1 to 6 in order. STARTUP is the folder picker's first level, USB a
+            /// folder of the box's USB drive.
             /// </summary>
             UNKNOWN = -1,
             ROOT = 0,
@@ -35,6 +36,8 @@ namespace SyvoTra.ViewModel
             SHAREROOT,
             SHAREPATH,
             RECENT,
+            STARTUP,
+            USB,
         }
 
         public string FolderPath
@@ -59,6 +62,23 @@ namespace SyvoTra.ViewModel
             set
             {
                 _type = value;
+            }
+        }
+
+        /// <summary>
+        /// Only folders can be opened in the folder picker. Items made from a type, path and name
+        /// are folders unless the caller says otherwise.
+        /// </summary>
+        public bool IsDir
+        {
+            get
+            {
+                return _isDir;
+            }
+
+            set
+            {
+                _isDir = value;
             }
         }
 
@@ -131,6 +151,7 @@ namespace SyvoTra.ViewModel
         public string _folderPath = "";
         private PathType _type = PathType.UNKNOWN;
         private string _displayName = "";
+        private bool _isDir = true;
 
         #endregion
 
@@ -152,6 +173,30 @@ namespace SyvoTra.ViewModel
             string name = obj.GetValue<string>("n", "");
             _folderPath = queryPath + "/"+ name;
             _displayName = name;
+        }
+
+        /// <summary>
+        /// A listing entry of the folder queryPath. A MetaData entry names itself by "n"; a
+        /// FileCruiser contents entry (isFileCruiser) by its whole "path", whose last part is the
+        /// name. Folder listings asked with folder_only hold folders only, so a MetaData entry
+        /// without is_dir counts as a folder.
+        /// </summary>
+        public pathItem(PathType t, JObject obj, string queryPath, bool isFileCruiser)
+        {
+            _type = t;
+            string name;
+            if (isFileCruiser)
+            {
+                string path = obj.GetValue<string>("path", "");
+                name = path.Substring(path.LastIndexOf('/') + 1);
+            }
+            else
+            {
+                name = obj.GetValue<string>("n", "");
+            }
+            _folderPath = queryPath + "/" + name;
+            _displayName = name;
+            _isDir = obj.GetValue<bool>("is_dir", !isFileCruiser);
         }
         #endregion
     }

@@ -49,8 +49,9 @@ namespace SyvoTra.Model.baseModel
         }
 
         /// <summary>
-        /// A favourites entry (path and the fields of readEntry). Its FolderPath is relative to
-        /// rootPath ("/" for the root itself); FullPath stays whole.
+        /// A favourites entry (path and the fields of readEntry). FolderPath stays whole, as in
+        /// the other lists, since the favourites page sends FolderPath + "/" + Name to the box for
+        /// each operation; rootPath is not needed for it.
         /// </summary>
         public FileItem(string rootPath, JObject item, string serverUid, int modelID) : this()
         {
@@ -58,14 +59,6 @@ namespace SyvoTra.Model.baseModel
             setPath(getDisplayPath(item.GetValue<string>("path", "")));
             readEntry(this, item);
             Favorite = true;
-            if (rootPath != null && rootPath != "" && FolderPath.StartsWith(rootPath))
-            {
-                FolderPath = FolderPath.Substring(rootPath.Length);
-                if (FolderPath == "")
-                {
-                    FolderPath = "/";
-                }
-            }
         }
 
         public String ServerUid { get; set; }

@@ -11,6 +11,18 @@ namespace SyvoTra.Model.baseModel
         public long DeletedTime { get; set; }
         public long FileBytes { get; set; }
 
+        /// <summary>
+        /// The texts of the trash list's columns, which trashItemComparer names as its sort keys.
+        /// </summary>
+        public string DeletedTimeStr
+        {
+            get { return CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(DeletedTime.ToString()).ToString("yyyy/MM/dd, HH:mm:ss"); }
+        }
+        public string FileSizeStr
+        {
+            get { return SyvoTra.Helpers.Utilities.convertByteUnit(FileBytes); }
+        }
+
         public trashFileItem()
         {
             ID = "";

@@ -194,6 +194,12 @@ namespace SyvoTra.Module.FileOpMgr
         /// </summary>
         private void onTaskDone(FileOpFileItem item, string source)
         {
+            // A trash task tells the trash page that queued it.
+            if (item.vm is trashPageViewModel)
+            {
+                ((trashPageViewModel)item.vm).trashTaskDone(item, true);
+                return;
+            }
             filesPageViewModel vm = item.vm as filesPageViewModel;
             if (vm == null)
                 return;
@@ -206,6 +212,10 @@ namespace SyvoTra.Module.FileOpMgr
 
         private void onTaskFailed(FileOpFileItem item)
         {
+            if (item.vm is trashPageViewModel)
+            {
+                ((trashPageViewModel)item.vm).trashTaskDone(item, false);
+            }
             string name = item.fi != null ? item.fi.Name : (item.tfi != null ? item.tfi.Name : item.key);
             string msg = "";
             switch (item.type)

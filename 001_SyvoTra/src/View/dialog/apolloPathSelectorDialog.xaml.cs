@@ -81,8 +81,8 @@ namespace SyvoTra.View.dialog
             if (exceptList != null)
             {
                 // One item shows its file name. Any other count, including 0, shows the count. In
-                // the multi-item case every title except "Copy" gets the move wording, and
-                // "Download" is handled only for a single item.
+                // the multi-item case "Download" keeps the USB wording and every other title
+                // except "Copy" gets the move wording.
                 if (exceptList.Count == 1)
                 {
                     if (title == "Copy")
@@ -114,6 +114,11 @@ namespace SyvoTra.View.dialog
                     {
                         txtTitle1.Text = string.Format(Properties.Resources.files_copyitems, exceptList.Count);
                         okBtn.Content = Properties.Resources.files_copyhere;
+                    }
+                    else if (title == "Download")
+                    {
+                        txtTitle1.Text = Properties.Resources.files_downloadtousb;
+                        okBtn.Content = Properties.Resources.files_downloadtousb;
                     }
                     else
                     {

@@ -93,8 +93,15 @@ namespace SyvoTra.View.dialog
             }
         }
 
+        /// <summary>
+        /// OK sends the permissions that were changed; Cancel sends nothing.
+        /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
+            if (this.DataContext != null)
+            {
+                ((permissionEditorDialogViewModel)this.DataContext).applyPermission();
+            }
             this.DialogResult = true;
         }
 

@@ -55,8 +55,15 @@ namespace SyvoTra.View.dialog
         public String StartRevision { get; set; }
         public String Revision { get; set; }
 
+        /// <summary>
+        /// A revision chosen in the list becomes the file's current one.
+        /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
+            if (!String.IsNullOrEmpty(this.Revision) && this.DataContext != null)
+            {
+                ((revisionEditorDialogViewModel)this.DataContext).restoreRevision(this.Revision);
+            }
             base.DialogResult = true;
         }
 

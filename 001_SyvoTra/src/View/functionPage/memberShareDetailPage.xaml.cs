@@ -1,3 +1,5 @@
+using SyvoTra.Model;
+using SyvoTra.View.dialog;
 using SyvoTra.ViewModel.functionPage;
 using System;
 using System.Windows;
@@ -138,6 +140,82 @@ namespace SyvoTra.View.functionPage
         }
 
         /// <summary>
+        /// Opens the revisions of the item shown (files only have them).
+        /// </summary>
+        private void revision_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = (memberShareDetailPageViewModel)DataContext;
+            if (vm.ActiveItem == null)
+                return;
+            var dlg = new revisionEditorDialog();
+            dlg.Owner = Application.Current.MainWindow;
+            dlg.ActiveItem = vm.ActiveItem;
+            dlg.ShowDialog();
+        }
+
+        private void favoriteBtn_Click(object sender, RoutedEventArgs e)
+        {
+            ((memberShareDetailPageViewModel)DataContext).toggleFavorite();
+        }
+
+        /// <summary>
+        /// Opens the public link settings of the item shown; the dialog makes the link and
+        /// reloads the link list.
+        /// </summary>
+        private void linkSharingBtn_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = (memberShareDetailPageViewModel)DataContext;
+            if (vm.ActiveItem == null)
+                return;
+            var dlg = new publicShareSettingDialog();
+            dlg.Owner = Application.Current.MainWindow;
+            dlg.serverUid = vm.ActiveItem.ServerUid;
+            dlg.type = publicShareSettingDialog.ItemType.Folder;
+            dlg.objectPath = vm.ActiveItem.FullPath;
+            dlg.isDir = vm.ActiveItem.IsDir;
+            dlg.FolderName = vm.ActiveItem.Name;
+            // Assigned after type: the maximum follows the number of unlimited links of that kind.
+            dlg.ShareDaysMaximum = 0;
+            dlg.ShowDialog();
+            linkSharingBtn.IsChecked = vm.HasPublicLink;
+        }
+
+        private void advanceSettingBtn_Click(object sender, RoutedEventArgs e)
+        {
+            var vm = (memberShareDetailPageViewModel)DataContext;
+            if (vm.ActiveItem == null)
+                return;
+            editPermission(folderPermissionItem.getModifyItem(vm.ActiveItem.ServerUid, vm.ActiveItem.FullPath));
+        }
+
+        /// <summary>
+        /// The edit button at the end of the member list.
+        /// </summary>
+        private void editPermissionClick(object sender, RoutedEventArgs e)
+        {
+            Button btn = sender as Button;
+            if (btn == null || !(btn.DataContext is folderPermissionItem))
+                return;
+            editPermission((folderPermissionItem)btn.DataContext);
+        }
+
+        /// <summary>
+        /// The permission editor applies the changes when it closes with OK; the shares are
+        /// loaded again either way.
+        /// </summary>
+        private void editPermission(folderPermissionItem item)
+        {
+            new permissonEditorDialog()
+            {
+                Owner = Application.Current.MainWindow,
+                WindowStartupLocation = WindowStartupLocation.CenterOwner,
+                PermissionItem = item,
+                FolderName = ((memberShareDetailPageViewModel)DataContext).ActiveItem.Name
+            }.ShowDialog();
+            ((memberShareDetailPageViewModel)DataContext).updatePermission();
+        }
+
+        /// <summary>
         /// Same check as for typed input: true when no invalid file name character occurs.
         /// </summary>
         private bool IsValidFilename(string testName)
@@ -176,8 +254,10 @@ namespace SyvoTra.View.functionPage
                 nameTxt.Text = nameTxt.Text + ExtName;
                 ExtName = "";
 
-                // Only a changed name is sent to the view model.
-                if (nameTxt.Text != _oriName && this.DataContext != null)
+                // Only a changed name is sent to the view model. _oriName lacks the extension, so
+                // an unchanged file name is also checked against the whole name.
+                if (nameTxt.Text != _oriName && this.DataContext != null && ((memberShareDetailPageViewModel)DataContext).ActiveItem != null
+                    && nameTxt.Text != ((memberShareDetailPageViewModel)DataContext).ActiveItem.Name)
                     ((memberShareDetailPageViewModel)DataContext).changeItemName(nameTxt.Text);
             }
         }

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Navigation;
 using System.ComponentModel;
 using SyvoTra.ViewModel.functionPage;
+using SyvoTra.Helpers.customControl.ListViewComparer;
 
 namespace SyvoTra.View.functionPage
 {
@@ -30,6 +31,9 @@ namespace SyvoTra.View.functionPage
             if (this.DataContext!=null&&this.DataContext is mySharePageViewModel)
             {
                 ((mySharePageViewModel)this.DataContext).publicItemsActivedHandler += publicItemsActivedHandler;
+                // The detail panel is a page of its own with its own view model; the chosen
+                // member share reaches it through this one.
+                ((mySharePageViewModel)this.DataContext).DetailViewModel = (memberShareDetailPageViewModel)memberShareDetail.DataContext;
             }
         }
 
@@ -107,6 +111,19 @@ namespace SyvoTra.View.functionPage
                 viewModel.activePublicShareItemChanged(view.SelectedItem);
                 viewModel.publicLinkSelectCount = view.SelectedItems.Count;
             }
+        }
+
+        /// <summary>
+        /// A click on a column header sorts that list by the column.
+        /// </summary>
+        private void memberShareListView_HeaderClick(object sender, RoutedEventArgs e)
+        {
+            ListViewSorter.sortItems(memberShareListView, "memberShareListView", e.OriginalSource as GridViewColumnHeader, new memberShareGUIItemComparer());
+        }
+
+        private void publicShareListView_HeaderClick(object sender, RoutedEventArgs e)
+        {
+            ListViewSorter.sortItems(publicShareListView, "publicShareListView", e.OriginalSource as GridViewColumnHeader, new publicShareGUIItemComparer());
         }
 
         private void contentContainer_sizeChanged(object sender, SizeChangedEventArgs e)

@@ -198,6 +198,14 @@ namespace SyvoTra.View.functionPage
             vm.selectCount = trashItemList.SelectedItems.Count;
         }
 
+        /// <summary>
+        /// A click on a column header sorts the list by that column.
+        /// </summary>
+        private void trashItemList_HeaderClick(object sender, RoutedEventArgs e)
+        {
+            ListViewSorter.sortItems(trashItemList, "trashItemList", e.OriginalSource as GridViewColumnHeader, new trashItemComparer());
+        }
+
         private void prevBtn_Click(object sender, RoutedEventArgs e)
         {
             if (NavigationService == null) return;

@@ -59,6 +59,10 @@ namespace SyvoTra.ViewModel.dialog
 
 		public RelayCommand cmdItemTriggerd { get; set; }
 
+		public RelayCommand cmdPrevPath { get; set; }
+
+		public RelayCommand cmdNextPath { get; set; }
+
 		private ObservableCollection<pathItem> _items;
 
 		public ObservableCollection<pathItem> Items
@@ -134,6 +138,8 @@ namespace SyvoTra.ViewModel.dialog
 		{
 			cmdItemTriggerd = new RelayCommand(itemTriggerdImpl);
 			cmdPathItemTriggerd = new RelayCommand(pathItemTriggerdImpl);
+			cmdPrevPath = new RelayCommand(prevPathImpl);
+			cmdNextPath = new RelayCommand(nextPathImpl);
 			folderlist = new ObservableCollection<vfolderItem>();
 			_pathList = new ObservableCollection<pathItem>();
 			memberSharedDataManager.Instance.DataUpdatedEventHandler += sharedFolderUpdatedHandler;
@@ -326,6 +332,11 @@ namespace SyvoTra.ViewModel.dialog
 			}
 			if (serverInfoManager.instance.ActiveServer == null)
 			{
+				// Busy is cleared here too, or the overlay would stay for good.
+				if (this.busyChangeEventHandler != null)
+				{
+					this.busyChangeEventHandler(false);
+				}
 				return;
 			}
 			FCInfo fcinfo = serverInfoManager.instance.ActiveServer.shallowCopy();
@@ -562,6 +573,17 @@ namespace SyvoTra.ViewModel.dialog
 						}
 					}));
 				}
+				else
+				{
+					// Any other reply leaves the folder shown as it was and ends the busy state.
+					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
+					{
+						if (this.busyChangeEventHandler != null)
+						{
+							this.busyChangeEventHandler(false);
+						}
+					}));
+				}
 			});
 		}
 
@@ -573,6 +595,10 @@ namespace SyvoTra.ViewModel.dialog
 			}
 			if (serverInfoManager.instance.ActiveServer == null)
 			{
+				if (this.busyChangeEventHandler != null)
+				{
+					this.busyChangeEventHandler(false);
+				}
 				return;
 			}
 			FCInfo fcinfo = serverInfoManager.instance.ActiveServer.shallowCopy();
@@ -616,6 +642,16 @@ namespace SyvoTra.ViewModel.dialog
 						if (this.pathChangedEventHandler != null)
 						{
 							this.pathChangedEventHandler(pi.FolderPath);
+						}
+					}));
+				}
+				else
+				{
+					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
+					{
+						if (this.busyChangeEventHandler != null)
+						{
+							this.busyChangeEventHandler(false);
 						}
 					}));
 				}
@@ -688,11 +724,9 @@ namespace SyvoTra.ViewModel.dialog
 			// The team home prefix is rewritten before item paths are built, e.g.
 			// "/team/zendafen_team/home/docs" becomes "/home/docs".
 			string path = jObj.GetValue("path", "").Replace("/team/zendafen_team/home", "/home");
-			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list");
-			if (jToken == null)
-			{
-				return;
-			}
+			// A reply without a list shows the folder as empty, since the caller makes it the
+			// current one.
+			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list") ?? new Newtonsoft.Json.Linq.JArray();
 			foreach (Newtonsoft.Json.Linq.JObject item2 in jToken)
 			{
 				pathItem item = new pathItem(pathItem.PathType.PATH, item2, path, false);
@@ -738,11 +772,7 @@ namespace SyvoTra.ViewModel.dialog
 		{
 			ObservableCollection<pathItem> pathList = new ObservableCollection<pathItem>();
 			string path = jObj.GetValue("path", "");
-			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("contents");
-			if (jToken == null)
-			{
-				return;
-			}
+			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("contents") ?? new Newtonsoft.Json.Linq.JArray();
 			foreach (Newtonsoft.Json.Linq.JObject jp in jToken)
 			{
 				pathItem pi = new pathItem(pathItem.PathType.SHAREPATH, jp, path, true);
@@ -781,11 +811,7 @@ namespace SyvoTra.ViewModel.dialog
 		private void parseUSBMetadata(Newtonsoft.Json.Linq.JObject jObj)
 		{
 			ObservableCollection<pathItem> pathList = new ObservableCollection<pathItem>();
-			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list");
-			if (jToken == null)
-			{
-				return;
-			}
+			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list") ?? new Newtonsoft.Json.Linq.JArray();
 			foreach (Newtonsoft.Json.Linq.JObject item in jToken)
 			{
 				string name = item.GetValue("name", "");

@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.Threading;
 using System.Windows;
 using System.ComponentModel;
 
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
 using SyvoTra.Helpers;
+using SyvoTra.Module.httpAPI;
 
 namespace SyvoTra.ViewModel.dialog
 {
@@ -18,6 +21,10 @@ namespace SyvoTra.ViewModel.dialog
         private folderPermissionItem _pItem;
         private albumPermissionItem _apItem;
         private ObservableCollection<memberPermissionGUIItem> _memberList;
+        /// <summary>
+        /// The permission each member row started with, so only changed rows are sent.
+        /// </summary>
+        private Dictionary<memberPermissionGUIItem, Permission> _initPermission = new Dictionary<memberPermissionGUIItem, Permission>();
 
         public event PropertyChangedEventHandler PropertyChanged;
 
@@ -91,8 +98,9 @@ namespace SyvoTra.ViewModel.dialog
 
             foreach (memberItem item in memberInfoManager.Instance.Members)
             {
-                    // Members of type main are skipped; only the other members get a row.
-                    if (item.Type != memberItem.UserType.main)
+                    // The account itself (the main user) has the owner row; only the other
+                    // members get a row.
+                    if (item.MemberID != svrInfo.username)
                     {
                         memberPermissionGUIItem gItem = memberPermissionGUIItem.createFromMemberItem(item, _pItem.FolderPath);
                         // init permission
@@ -107,6 +115,7 @@ namespace SyvoTra.ViewModel.dialog
                             }
                         }
 
+                        _initPermission[gItem] = gItem.permission;
                         MemberList.Add(gItem);
                     }
             }
@@ -134,7 +143,7 @@ namespace SyvoTra.ViewModel.dialog
 
             foreach (memberItem item in memberInfoManager.Instance.Members)
             {
-                    if (item.Type != memberItem.UserType.main)
+                    if (item.MemberID != svrInfo.username)
                     {
                         memberPermissionGUIItem gItem = memberPermissionGUIItem.createFromMemberItemAndAlbumId(item, _apItem.AlbumId);
 
@@ -150,8 +159,71 @@ namespace SyvoTra.ViewModel.dialog
                             }
                         }
 
+                        _initPermission[gItem] = gItem.permission;
                         MemberList.Add(gItem);
                     }
+            }
+        }
+
+        /// <summary>
+        /// Sends each member row whose permission was changed: None ends the member's share,
+        /// View or View&amp;Edit shares with that permission. Once every reply is in, the shares
+        /// of the box are loaded again.
+        /// </summary>
+        public void applyPermission()
+        {
+            List<memberPermissionGUIItem> changed = new List<memberPermissionGUIItem>();
+            foreach (memberPermissionGUIItem item in MemberList)
+            {
+                if (_initPermission.ContainsKey(item) && _initPermission[item] != item.permission)
+                {
+                    changed.Add(item);
+                }
+            }
+            if (changed.Count == 0)
+            {
+                return;
+            }
+            String serverUid = changed[0].ServerUid;
+            if (false == serverInfoManager.instance.serverDic.ContainsKey(serverUid))
+            {
+                return;
+            }
+            CommonClass.FCInfo info = serverInfoManager.instance.serverDic[serverUid].shallowCopy();
+
+            int left = changed.Count;
+            httpBaseRequest.requestHandler callback = delegate (Newtonsoft.Json.Linq.JObject jObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
+            {
+                if (Interlocked.Decrement(ref left) > 0)
+                {
+                    return;
+                }
+                if (_apItem != null)
+                {
+                    sharedAlbumManager.Instance.updateData();
+                }
+                else
+                {
+                    memberSharedDataManager.Instance.updateData(serverUid);
+                }
+            };
+            foreach (memberPermissionGUIItem item in changed)
+            {
+                bool canWrite = item.permission == Permission.ReadWrite;
+                if (item.SourceItem == memberPermissionGUIItem.SourceItemType.ALBUM)
+                {
+                    if (item.permission == Permission.None)
+                        ZendafenAPI.removeSharedAlbum(info, item.AlbumId, item.MemberId, callback);
+                    else
+                        ZendafenAPI.ShareAlbum(info, item.AlbumId, item.MemberId, canWrite, callback);
+                }
+                else
+                {
+                    if (item.permission == Permission.None)
+                        ZendafenAPI.shareBreak(item.FolderPath, item.MemberId, canWrite, info, callback);
+                    else
+                        ZendafenAPI.shareFile(item.FolderPath, item.MemberId, canWrite, info, callback);
+                }
             }
         }
     }

@@ -98,9 +98,9 @@ namespace SyvoTra.ViewModel.dialog
             }
             ret.size = Helpers.Utilities.Convert2.ToInt64(size);
 
+            // The revision is the time in Unix seconds, the unit modTimeString reads, as the
+            // first format's "modified" is.
             ret.modTime = Helpers.Utilities.Convert2.ToInt64(ret.rev);
-            // For example, revision "1500000000" gives a modTime of 1500000000000.
-            ret.modTime = ret.modTime * 1000;  // rev time is unixtime
 
             ret.isCurrentRev = obj.GetValue<bool>("is_current", false);
             return ret;
@@ -277,6 +277,8 @@ namespace SyvoTra.ViewModel.dialog
                             }
                             Application.Current.Dispatcher.BeginInvoke((Action)delegate()
                             {
+                                // As in format 1, a repeated load replaces the rows.
+                                _revisionList.Clear();
                                 foreach (revisionItem item in sortList)
                                 {
                                     _revisionList.Add(item);
@@ -286,6 +288,30 @@ namespace SyvoTra.ViewModel.dialog
                      }
 
                 });
+        }
+
+        /// <summary>
+        /// Makes the chosen revision the file's current one; the current revision is left alone.
+        /// </summary>
+        public void restoreRevision(string rev)
+        {
+            if (null == _activeItem || !serverInfoManager.instance.serverDic.ContainsKey(_activeItem.ServerUid))
+            {
+                return;
+            }
+            if (_revisionList.Any(r => r.rev == rev && r.isCurrentRev))
+            {
+                return;
+            }
+            CommonClass.FCInfo info = serverInfoManager.instance.serverDic[_activeItem.ServerUid].shallowCopy();
+            string path = String.Format("{0}/{1}", _activeItem.FolderPath, _activeItem.Name);
+            FileCruiserAPI.setRevision(info, path, rev, delegate (JObject jObj, HttpResponseHeaders fcheaders, WebHeaderCollection wcHeaders)
+            {
+                if (jObj == null || "True" == jObj.GetValue<String>("FC-Fault", "") || jObj.GetValue<int>("rtn", 0) != 0)
+                {
+                    Console.WriteLine("[ERROR] setRevision {0} {1} failed", path, rev);
+                }
+            });
         }
 
         /// <summary>
