@@ -36,6 +36,8 @@ namespace SyvoTra.ViewModel
             SHAREROOT,
             SHAREPATH,
             RECENT,
+            // The path selector dialog's first list (the places to choose from) and the folders
+            // of the box's USB drive.
             STARTUP,
             USB,
         }
@@ -66,8 +68,8 @@ namespace SyvoTra.ViewModel
         }
 
         /// <summary>
-        /// Only folders can be opened in the folder picker. Items made from a type, path and name
-        /// are folders unless the caller says otherwise.
+        /// Only folders can be opened in the path selector; entries are folders unless their
+        /// listing says otherwise.
         /// </summary>
         public bool IsDir
         {
@@ -176,27 +178,24 @@ namespace SyvoTra.ViewModel
         }
 
         /// <summary>
-        /// A listing entry of the folder queryPath. A MetaData entry names itself by "n"; a
-        /// FileCruiser contents entry (isFileCruiser) by its whole "path", whose last part is the
-        /// name. Folder listings asked with folder_only hold folders only, so a MetaData entry
-        /// without is_dir counts as a folder.
+        /// An entry of a folder listing with its folder flag "is_dir". A MetaData entry
+        /// (isContents false) names itself in "n", as above; an entry of the FileCruiser listing's
+        /// "contents" carries its whole path in "path". For example "/shared/a/b" gives "b".
         /// </summary>
-        public pathItem(PathType t, JObject obj, string queryPath, bool isFileCruiser)
+        public pathItem(PathType t, JObject obj, string queryPath, bool isContents)
         {
             _type = t;
-            string name;
-            if (isFileCruiser)
+            if (isContents)
             {
-                string path = obj.GetValue<string>("path", "");
-                name = path.Substring(path.LastIndexOf('/') + 1);
+                _folderPath = obj.GetValue<string>("path", "");
+                _displayName = PathHelper.GetFileName(_folderPath);
             }
             else
             {
-                name = obj.GetValue<string>("n", "");
+                _displayName = obj.GetValue<string>("n", "");
+                _folderPath = queryPath + "/" + _displayName;
             }
-            _folderPath = queryPath + "/" + name;
-            _displayName = name;
-            _isDir = obj.GetValue<bool>("is_dir", !isFileCruiser);
+            _isDir = obj.GetValue<bool>("is_dir", true);
         }
         #endregion
     }
