@@ -14,8 +14,30 @@ namespace CefSharp
     {
     }
 
+    public interface IWebBrowser
+    {
+    }
+
+    public interface IBrowser
+    {
+    }
+
+    public interface IFrame
+    {
+    }
+
+    public interface IRequest
+    {
+        string Url { get; }
+    }
+
+    /// <summary>
+    /// SyvoTra's sign-in page implements OnBeforeBrowse to catch the sign-in's redirect; the
+    /// browser asks it before each navigation (true cancels it).
+    /// </summary>
     public interface IRequestHandler
     {
+        bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect);
     }
 
     public interface IDeleteCookiesCallback

@@ -144,6 +144,8 @@ namespace StandInServer
             string[] parts = (usbPath ?? "").Split('/', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Any(p => p == ".." || p == ".")) throw new ArgumentException("bad path");
             if (parts.Length > 0 && parts[0] == "USB") parts = parts.Skip(1).ToArray();
+            // The client's folder picker lists the drive from its mount point (FCInfo.USBROOT).
+            else if (parts.Length > 1 && parts[0] == "mnt" && parts[1] == "extUSB") parts = parts.Skip(2).ToArray();
             return Path.Combine(new[] { Usb }.Concat(parts).ToArray());
         }
 

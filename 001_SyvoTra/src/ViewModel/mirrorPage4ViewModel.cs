@@ -248,7 +248,7 @@ namespace SyvoTra.ViewModel
 				}
 				else if (status == "Syncing")
 				{
-					detail_status = jObj.GetValue<string>("detail_statu","");
+					detail_status = jObj.GetValue<string>("detail_status","");
 					navMirrorPageSyncingEventHandler?.Invoke();
 					mainWindowHelper.instance.hideBusyIndicator();
 				}

@@ -171,16 +171,16 @@ namespace SyvoTra.ViewModel
                 TxtMirStatus = Properties.Resources.more_syncing;
                 TxtSyncDetail = Properties.Resources.more_itemstobesynced + " : " + mirrorDetailState;
 
-                // Navigation happens only for status "ok" while breakingMirror is false.
+                // Navigation happens only for status "ok" while breakingMirror is false; polling
+                // then ends, so page 5 is not opened again by a later reply.
                 if (status == "ok" && !breakingMirror)
                 {
                     Application.Current.Dispatcher.BeginInvoke(new Action(() => {
                         mainWindowHelper.instance.hideBusyIndicator();
                         this.navMirrorPage5EventHandler?.Invoke(); }));
+                    return;
                 }
 
-                // Re-armed even after navigating to page 5, so polling continues until
-                // deactivateProgressTimer is called.
                 activateProgressTimer();
             });
         }

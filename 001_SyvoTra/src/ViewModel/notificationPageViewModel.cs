@@ -298,10 +298,16 @@ namespace SyvoTra.ViewModel
                     if (PatternNum == 49)
                     {
                         RightBtnAvailable = "Visible";
-                        // Pattern 49 needs at least two parameters: index 0 is the cloud type and
-                        // index 1 the account, and both are kept for the reauthorization action.
-                        cloudType = AddInfoAry[0];
-                        cloudAccount = AddInfoAry[1];
+                        // Index 0 is the cloud type and index 1 the account, and both are kept for
+                        // the reauthorization action. Without both, the account page of Google
+                        // Drive opens.
+                        cloudType = "";
+                        cloudAccount = "";
+                        if (AddInfoAry != null && AddInfoAry.Length >= 2)
+                        {
+                            cloudType = AddInfoAry[0];
+                            cloudAccount = AddInfoAry[1];
+                        }
                     }
                     DeleteBtnAvailable = "Visible";
                 }
@@ -530,21 +536,21 @@ namespace SyvoTra.ViewModel
                         break;
                     case 47:
                         arg = "";
-                        if (extraPara != null)
+                        if (extraPara != null && extraPara.Length >= 2)
                         {
                             arg = string.Format(Resources.notify_publiccloud_error, extraPara[0], extraPara[1]);
                         }
                         break;
                     case 48:
                         arg = "";
-                        if (extraPara != null)
+                        if (extraPara != null && extraPara.Length >= 2)
                         {
                             arg = string.Format(Resources.notify_publiccloud_overquota, extraPara[0], extraPara[1]);
                         }
                         break;
                     case 49:
                         arg = "";
-                        if (extraPara != null)
+                        if (extraPara != null && extraPara.Length >= 2)
                         {
                             arg = string.Format(Resources.notify_publiccloud_reauth, extraPara[0], extraPara[1]);
                         }
@@ -1138,6 +1144,7 @@ namespace SyvoTra.ViewModel
                                 oparating = false;
                             }
                         }
+                        deleteNextItem(eItem);
                     });
                     return;
                 }
@@ -1173,7 +1180,26 @@ namespace SyvoTra.ViewModel
                             oparating = false;
                         }
                     }
+                    deleteNextItem(eItem);
                 });
+            }
+        }
+
+        /// <summary>
+        /// deletedMsg sends the first selected item only; once the device has answered for an
+        /// item, it leaves handlingList and the next one is sent, so every selected item is
+        /// deleted and a later selection can hold the same ids again.
+        /// </summary>
+        private void deleteNextItem(EventItem done)
+        {
+            lock (handlingList)
+            {
+                handlingList.Remove(done.MsgNum);
+            }
+            EventItem next = getTakingItem();
+            if (next != null)
+            {
+                deleteEvent(next);
             }
         }
 

@@ -688,8 +688,6 @@ namespace SyvoTra.ViewModel
 
                             if (rtn == 0 && "ok" == status)
                             {
-                                // Progress polling uses this snapshot, taken when the upgrade was
-                                // accepted, rather than the current active server.
                                 this.upFWInfo = _info;
 
                                 this.RaisePropertyChanged("FWAvailable");
@@ -923,7 +921,7 @@ namespace SyvoTra.ViewModel
             if (serverInfoManager.instance.ActiveServer == null) return;
 
             FCInfo _info = serverInfoManager.instance.ActiveServer.shallowCopy();
-            if (_info.authToken == null || "" == _info.zendafenToken)
+            if (_info.zendafenToken == null || "" == _info.zendafenToken)
             {
                 // added for time out
                 timeoutCount++;
@@ -950,18 +948,21 @@ namespace SyvoTra.ViewModel
                 return;
             }
 
+            // Polled with the fresh copy, so a token renewed by refresh_p2p_conn is used.
             ZendafenAPI.fwProgress(
-                upFWInfo,
+                _info,
                 delegate (JObject jObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
                 {
                     int rtn = jObj.GetValue<int>("rtn", -1);
                     if (rtn == 0)
                     {
                         string status = jObj.GetValue<string>("status", "");
-                        // Keeps the text before the first '%', so "45%" becomes "45". This local
-                        // shadows the property and is only compared with "100". The bar itself is
-                        // driven by the simulation in cbRefreshFWUpgradingProgress.
-                        string FWUpgradeProgress = status.Remove(status.IndexOf("%"));
+                        // Keeps the text before the first '%', so "45%" becomes "45"; a status
+                        // without '%' is kept whole. This local shadows the property and is only
+                        // compared with "100". The bar itself is driven by the simulation in
+                        // cbRefreshFWUpgradingProgress.
+                        int percentIndex = status.IndexOf("%");
+                        string FWUpgradeProgress = percentIndex >= 0 ? status.Remove(percentIndex) : status;
                         if (FWUpgradeProgress != "100")
                         {
                             this.finishedCount = 0;

@@ -131,6 +131,7 @@ namespace SyvoTra.ViewModel
         /// </summary>
         public void refreshSyncData()
         {
+            if (serverInfoManager.instance.ActiveServer == null) return;
             _selectedFoldersInDB = SyncAgentDB.get_multi_select_sync(serverInfoManager.instance.login_email, serverInfoManager.instance.ActiveServer.uuid);
             if (serverInfoManager.instance.ActiveServer != null)
                 memberSharedDataManager.Instance.updateData(serverInfoManager.instance.ActiveServer.uuid);
@@ -327,7 +328,8 @@ namespace SyvoTra.ViewModel
                 SHARE_NODE_PATH,
                 null, false,
                 null);
-            _shareNode.Email = serverInfoManager.instance.login_email;
+            // Lowercased, as the selectsync readers look rows up by the lowercased e-mail.
+            _shareNode.Email = serverInfoManager.instance.login_email.ToLower();
             // Keeps the first 8 characters of the device uuid; a shorter uuid is kept whole.
             _shareNode.Uuid = (uuid.Length > 8) ? uuid.Substring(0, 8) : uuid;
             _shareNode.parentVM = this;
@@ -344,7 +346,7 @@ namespace SyvoTra.ViewModel
                     strFolder,
                     null, IsProtected,
                     _shareNode);
-                node.Email = serverInfoManager.instance.login_email;
+                node.Email = serverInfoManager.instance.login_email.ToLower();
                 node.Uuid = (uuid.Length > 8) ? uuid.Substring(0, 8) : uuid;
                 checkIsSelectedInDB(node);
                 node.parentVM = this;

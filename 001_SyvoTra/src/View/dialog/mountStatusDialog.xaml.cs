@@ -52,15 +52,15 @@ namespace SyvoTra.View.dialog
 
         private void btnMount_Click(object sender, RoutedEventArgs e)
         {
-            // The button's Tag carries the drive letter to mount or unmount.
-            string letter = (string)(sender as Button).Tag;
-            vm.mountIt(letter);
+            // The button's Tag carries the uuid of the box whose drive is mounted or unmounted.
+            string uuid = (string)(sender as Button).Tag;
+            vm.mountIt(uuid);
         }
 
         private void btnDisMount_Click(object sender, RoutedEventArgs e)
         {
-            string letter = (string)(sender as Button).Tag;
-            vm.unmountIt(letter);
+            string uuid = (string)(sender as Button).Tag;
+            vm.unmountIt(uuid);
         }
 
         private void windowRoot_Loaded(object sender, RoutedEventArgs e)

@@ -22,7 +22,7 @@ namespace SyvoTra.View.dialog
             Title = dialogTitle.Text;
 
             AccountItem ai = PublicCloudMgr.Instance.getCurrentAccount();
-            if (ai.cloudType == CloudType.GoggleDrive)
+            if (ai.cloudType == CloudType.GoogleDrive)
             {
                 cloudTitle.Text = SyvoTra.Properties.Resources.more_googledrive;
             }

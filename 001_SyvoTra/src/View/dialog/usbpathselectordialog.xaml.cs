@@ -10,7 +10,6 @@ using System.ComponentModel;
 using System.Windows.Forms;
 using SyvoTra.ViewModel.dialog;
 using System.Windows.Media.Animation;
-using SyvoTra.ResourceMgr.Entity;
 
 namespace SyvoTra.View.dialog
 {

@@ -162,7 +162,7 @@ namespace SyvoTra.View.functionPage
                                 string strMsg = SyvoTra.Properties.Resources.com_warning;
                                 string strOwner = string.Format(SyvoTra.Properties.Resources.more_usbjobinprocess, actingTask, SyvoTra.Properties.Resources.more_usbtransfer);
 
-                                messageDialog dialog = new messageDialog(strMsg, strOwner, isCancelBtnVisible: false)
+                                messageDialog dialog = new messageDialog(strMsg, strOwner, showCancel: false)
                                 {
                                     Owner = Application.Current.MainWindow,
                                     WindowStartupLocation = WindowStartupLocation.CenterOwner

@@ -110,6 +110,19 @@ namespace SyvoTra.View.functionPage {
             vm.eventItemTriggered(((System.Windows.FrameworkElement)e.OriginalSource).DataContext);
         }
         // ------------------------------------------------------------------
+        /// <summary>
+        /// The rows picked in the list are the ones the delete command removes.
+        /// </summary>
+        private void itemList_SelectionChanged(object sender, SelectionChangedEventArgs e) {
+            vm.resetSelectedList();
+            foreach (object item in listEvents.SelectedItems) {
+                var ev = item as notificationPageViewModel.EventItem;
+                if (ev != null && !vm.isDupSelectedItem(ev)) {
+                    vm.insertSelectedItem(ev);
+                }
+            }
+        }
+        // ------------------------------------------------------------------
         private void btnLeft_Click(object sender, RoutedEventArgs e) {
             var dlg = new messageDialog("Software update to ", "The SW update process will take a few minutes during which this Apollo will not be accessible by you and any members. Are you sure you want to proceed?");
             dlg.Owner = Application.Current.MainWindow;
@@ -119,7 +132,9 @@ namespace SyvoTra.View.functionPage {
                 return;
             }
 
-            var viewModel = (settingsPageViewModel)this.DataContext;
+            // The software upgrade is the settings page's, so its view model runs it.
+            Page settingPage = View.pageManager.Instance.getPageByType(View.pageManager.PAGE_TYPE.PERF_SETTINGS);
+            var viewModel = (settingsPageViewModel)settingPage.DataContext;
             viewModel.upgradeSwVersion();
         }
 

@@ -152,7 +152,7 @@ namespace SyvoTra.ViewModel.Preferences
         {
             get
             {
-                return string.Format(Resources.more_totalitems + ": {0}", Account.SyncedItems);
+                return string.Format(Resources.more_totalitems + ": {0}", Account.TotalItems);
             }
         }
 
