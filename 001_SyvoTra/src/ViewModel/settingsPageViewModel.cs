@@ -1,5 +1,6 @@
 using SyvoTra.Helpers;
 using SyvoTra.Model;
+using baseModel = SyvoTra.Model.baseModel;
 using SyvoTra.Module.ConnectionMgr;
 using SyvoTra.Module.DataBase;
 using SyvoTra.Module.Dialog;
