@@ -589,9 +589,14 @@ namespace StandInServer
                     ["LinkID"] = (string)g.First()["LinkID"], ["FPS"] = 15 })) }));
             On("/cam/regularrecords", c => Cam(c) == null ? Reply.Fail("camera not found") : Reply.Ok(new JsonObject { ["list"] = Arr(Recordings(c.F("UID"))
                 .Select(f => Record(c.F("UID"), f)).Where(r => c.F("DateTime") == "" || (string)r["Date"] == c.F("DateTime") || (string)r["STime"] == c.F("DateTime"))) }));
+            // Day briefs: one a day, its first recording standing in for the brief's clip; with QVIndex,
+            // that brief's mapping: each recording of the day, one second (15 frames) of the brief each.
             On("/cam/quickviewrecords", c => Cam(c) == null ? Reply.Fail("camera not found") : Reply.Ok(new JsonObject { ["list"] = Arr(Recordings(c.F("UID"))
-                .Select((f, i) => new JsonObject { ["QVIndex"] = i.ToString(), ["LinkItemId"] = (string)Record(c.F("UID"), f)["LinkID"],
-                    ["StartTime"] = (string)Record(c.F("UID"), f)["STime"], ["frameSum"] = 900, ["FPS"] = 15 }).Where(q => c.F("QVIndex") == "" || (string)q["QVIndex"] == c.F("QVIndex"))) }));
+                .Select(f => Record(c.F("UID"), f)).GroupBy(r => (string)r["Date"]).Select((g, i) => c.F("QVIndex") == ""
+                    ? new[] { new JsonObject { ["QVIndex"] = i.ToString(), ["LinkID"] = (string)g.First()["LinkID"], ["StartTime"] = (string)g.First()["STime"],
+                        ["EndTime"] = (string)g.Last()["Etime"], ["FPS"] = 15 } }
+                    : c.F("QVIndex") != i.ToString() ? new JsonObject[0] : g.Select((r, k) => new JsonObject { ["LinkItemId"] = (string)r["LinkID"],
+                        ["StartTime"] = (string)r["STime"], ["frameSum"] = 15 * k }).ToArray()).SelectMany(q => q)) }));
             On("/cam/saveto", c =>
             {
                 if (Cam(c) == null) return Reply.Fail("camera not found");

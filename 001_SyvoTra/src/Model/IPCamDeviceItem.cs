@@ -23,6 +23,11 @@ namespace SyvoTra.Model
         public String Name { get; set; }
         public String IP { get; set; }
         public String Status { get; set; }
+        /// <summary>
+        /// Where the box reaches the camera (ONVIF service address), from discovery; sent back when
+        /// the camera is added.
+        /// </summary>
+        public String XAddr { get; set; }
         public Double BitRate { get; set; }
         public Int32 Width { get; set; }
         public Int32 Height { get; set; }
@@ -58,6 +63,7 @@ namespace SyvoTra.Model
             Name = "";
             IP = "";
             Status = "";
+            XAddr = "";
         }
 
         /// <summary>
@@ -81,7 +87,7 @@ namespace SyvoTra.Model
         }
 
         /// <summary>
-        /// A Devices entry of the discovery list: UID, Name, IP. An entry without a UID gives null.
+        /// A Devices entry of the discovery list: UID, Name, IP, XAddr. An entry without a UID gives null.
         /// </summary>
         public static IPCamDeviceItem factoryByDiscover(JObject item, string serverUid)
         {
@@ -93,7 +99,8 @@ namespace SyvoTra.Model
                 ServerUid = serverUid,
                 UID = uid,
                 Name = item.GetValue<string>("Name", ""),
-                IP = item.GetValue<string>("IP", "")
+                IP = item.GetValue<string>("IP", ""),
+                XAddr = item.GetValue<string>("XAddr", "")
             };
         }
     }

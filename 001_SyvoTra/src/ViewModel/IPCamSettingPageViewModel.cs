@@ -109,13 +109,17 @@ namespace SyvoTra.ViewModel
 
 		public string IPCAMStatus
 		{
-			// Any raw value other than "backup" or "unauthorized" shows as offline, including the
-			// initial loading text.
+			// Any raw value other than "backup" or "unauthorized" shows as offline; the initial
+			// loading text shows as it is.
 			get
             {
 				string statusStr = SyvoTra.Properties.Resources.com_offline;
 
-				if (_IPCAMStatus == "backup")
+				if (_IPCAMStatus == SyvoTra.Properties.Resources.com_loading)
+                {
+					statusStr = _IPCAMStatus;
+				}
+				else if (_IPCAMStatus == "backup")
                 {
 					statusStr = SyvoTra.Properties.Resources.more_recording;
 				}
@@ -321,7 +325,7 @@ namespace SyvoTra.ViewModel
 
 		public void refreshSettingsInfo()
 		{
-			if (IPCamManager.Instance.activeCam == null)
+			if (IPCamManager.Instance.activeCam == null || serverInfoManager.instance.ActiveServer == null)
 			{
 				return;
 			}
@@ -333,13 +337,15 @@ namespace SyvoTra.ViewModel
 
 			RaisePropertyChanged("IPCAMResolution");
 
-			_currentBitRate = IPCamManager.Instance.activeCam == null ? 0 : IPCamManager.Instance.activeCam.BitRate;
+			currentBitRate = IPCamManager.Instance.activeCam == null ? 0 : IPCamManager.Instance.activeCam.BitRate;
+			RaisePropertyChanged("visFreeSpace");
 
 			// get info for capacity availability status
 			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer;
 			// Space already used by this camera counts as available. UsedCapacaity is in MB, so
 			// 500 becomes 524,288,000 bytes.
 			availableSpace = info.totalSize - info.useSize + IPCamManager.Instance.activeCam.UsedCapacaity * 1024 * 1024; // convert to Byte
+			IPCAMAvail = availableSpaceStr;
 
 			// bitRate (Kbits/s) * duration (s) * day
 			double byteRate = currentBitRate * 1000 / 8 * 86400;
@@ -355,12 +361,14 @@ namespace SyvoTra.ViewModel
 
 			// calculate Estimate Size
 			estimateSpace = currentBitRate * 1000/8 * 86400 * currentDays;
+			IPCAMEstimate = estimateSpaceStr;
 		}
 
 		private void calculateEstimateSize()
         {
 			double byteRate = currentBitRate * 1000 / 8 * 86400;
 			estimateSpace = byteRate * currentDays;
+			IPCAMEstimate = estimateSpaceStr;
 			RaisePropertyChanged("UsedPercent");
 			RaisePropertyChanged("estimateEp");
 		}
@@ -392,6 +400,11 @@ namespace SyvoTra.ViewModel
 				return;
 			}
 
+			if (IPCamManager.Instance.activeCam == null)
+			{
+				return;
+			}
+
 			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 			IPCamDeviceItem camInfo = IPCamManager.Instance.activeCam;
 
@@ -414,7 +427,47 @@ namespace SyvoTra.ViewModel
 					return;
 				}
 
+				// The camera's item (and with it the side bar, once the list is read again) takes
+				// the new name.
 				IPCamName = newName;
+				camInfo.Name = newName;
+				IPCamManager.Instance.refreshAddedCamList();
+			});
+		}
+
+		/// <summary>
+		/// Records the camera in HD (2) or LD (1). On success the camera's item takes the quality.
+		/// </summary>
+		public void setQuality(int quality)
+		{
+			if (serverInfoManager.instance.ActiveServer == null)
+			{
+				return;
+			}
+			if (IPCamManager.Instance.activeCam == null)
+			{
+				return;
+			}
+
+			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
+			IPCamDeviceItem camInfo = IPCamManager.Instance.activeCam;
+
+			// loading
+			mainWindowHelper.instance.showBusyIndicator();
+
+			ZendafenAPI.setQuality(info, camInfo.UID, quality, (JObject jObj, HttpResponseHeaders fcheaders, WebHeaderCollection wcHeaders) => {
+				// hide loader
+				mainWindowHelper.instance.hideBusyIndicator();
+
+				int iRet = jObj.GetValue<int>("rtn", -1);
+				if (iRet != 0)
+				{
+					dialog.Msg(Resources.com_warning, Resources.com_error, false);
+					return;
+				}
+
+				camInfo.recordQuality = quality;
+				RaisePropertyChanged("IPCAMResolution");
 			});
 		}
 
@@ -526,20 +579,25 @@ namespace SyvoTra.ViewModel
 			{
 				return;
 			}
-			camId = IPCamManager.Instance.activeCam.UID;
+			IPCamDeviceItem camItem = IPCamManager.Instance.activeCam;
+			camId = camItem.UID;
+			int days = Utilities.Convert2.ToInt32(currentDays);
 
 			// loading
 			mainWindowHelper.instance.showBusyIndicator();
 
 			// Days are sent as an integer. Backup starts only after setDays returns rtn 0, and the
 			// loader stays up until startbackup answers.
-			ZendafenAPI.setDays(info, camId, Utilities.Convert2.ToInt32(currentDays), (JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders) => {
+			ZendafenAPI.setDays(info, camId, days, (JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders) => {
 				if (jObj != null)
 				{
 					string status = jObj.GetValue<string>("status", "");
 					int ret = jObj.GetValue<int>("rtn", -1);
 					if (ret == 0)
 					{
+						// The camera's item keeps the days now set, as the box does.
+						camItem.recordDays = days;
+						durationDays = days;
 						Application.Current.Dispatcher.BeginInvoke((Action)(() =>
 						{
 							ZendafenAPI.startbackup(info, camId, delegate (JObject jObj2, HttpResponseHeaders headers2, WebHeaderCollection wcHeaders2)

@@ -47,6 +47,14 @@ namespace SyvoTra.ViewModel
         public delegate void invokeFullScreen(bool full);
         public event invokeFullScreen fullScreenHandler;
 
+        /// <summary>
+        /// A page playing video in full screen has the side bar hidden (and shown again).
+        /// </summary>
+        public void fullScreen(bool full)
+        {
+            fullScreenHandler?.Invoke(full);
+        }
+
         public delegate void reloadFrame(bool isNavCam);
         public event reloadFrame reloadFrameHandler;
 

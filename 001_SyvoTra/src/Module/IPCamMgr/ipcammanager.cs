@@ -69,7 +69,7 @@ namespace SyvoTra.Module.IPCamMgr {
         }
 
         public void setActiveCamDevice(int index) {
-            if (IPCamList == null || index + 1 > IPCamList.Count) {
+            if (IPCamList == null || index < 0 || index + 1 > IPCamList.Count) {
                 activeCam = null;
             }
             else {
@@ -135,7 +135,7 @@ namespace SyvoTra.Module.IPCamMgr {
                         // The whole collection is swapped on the UI thread rather than merged, so
                         // bindings held on the old collection see no change until the main page is
                         // told to refresh.
-                        App.Current.Dispatcher.BeginInvoke((Action) delegate {
+                        System.Windows.Application.Current.Dispatcher.BeginInvoke((Action) delegate {
                             lock (Instance) {
                                 if (IPCamDic == null)
                                     IPCamDic = new Dictionary<string, ObservableCollection<IPCamDeviceItem>>();
@@ -144,6 +144,11 @@ namespace SyvoTra.Module.IPCamMgr {
                                 IPCamDic.Remove(info.uuid);
                                 IPCamDic.Add(info.uuid, devices);
                             }
+
+                            // The active camera is pointed at its new item, so its pages read the
+                            // fresh state (a re-sign-in's status, for one).
+                            if (activeCam != null && activeCam.ServerUid == info.uuid)
+                                setActiveCamDevice(activeCam.UID);
 
                             updateMainPageEventHandler?.Invoke();
                         });

@@ -444,8 +444,8 @@ namespace SyvoTra.View.IPCamPage
 
         private void MediaPlayer_LengthChanged(object sender, VlcMediaPlayerLengthChangedEventArgs e)
         {
-            // totalLength is NewLength divided by 10000; for example, 600000 becomes 60.
-            totalLength = e.NewLength / 10000d;
+            // totalLength is in ms, as Position (the player's time) is, so the slider spans the clip.
+            totalLength = e.NewLength;
         }
         #endregion
 
@@ -464,10 +464,12 @@ namespace SyvoTra.View.IPCamPage
                     return;
 
                 string uri = ZendafenAPI.getURLOfRegularLinkID(vm.CurrentDayItem.Linkid);
-                // An empty URL starts nothing, yet IsPlaying is still set to true below.
+                // An empty URL starts nothing.
                 if (uri != "")
+                {
                     vlcPlayer.MediaPlayer.Play(new Uri(uri));
-                this.IsPlaying = true;
+                    this.IsPlaying = true;
+                }
             })
             );
 
@@ -639,7 +641,14 @@ namespace SyvoTra.View.IPCamPage
 
         private void comboCam_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            
+            // Another camera chosen here becomes the active one, and its days are shown.
+            IPCamDeviceItem cam = this.comboCam.SelectedItem as IPCamDeviceItem;
+            if (cam == null || cam == IPCamManager.Instance.activeCam)
+                return;
+
+            IPCamManager.Instance.setActiveCamDevice(cam.UID);
+            this.vm.CurrentIPCamDevice = cam;
+            vm.getDayList(true);
         }
 
         private void lvDay_ScrollChanged(object sender, RoutedEventArgs e)
@@ -663,6 +672,7 @@ namespace SyvoTra.View.IPCamPage
 
                 if (vm.LeftMonth != currentCamDayItem.YearMonth)
                     vm.LeftMonth = currentCamDayItem.YearMonth;
+                textLeftMonth.Visibility = Visibility.Visible;
             }
             else textLeftMonth.Visibility = Visibility.Hidden;
 
@@ -672,7 +682,7 @@ namespace SyvoTra.View.IPCamPage
             if (nextNewItem != null)
             {
                 IPCamDayItem nextNewCamDayItem = (IPCamDayItem)nextNewItem.Content;
-                if (nextNewCamDayItem.YearMonth == currentCamDayItem.YearMonth)
+                if (currentCamDayItem != null && nextNewCamDayItem.YearMonth == currentCamDayItem.YearMonth)
                 {
                     textRightMonth.Visibility = Visibility.Hidden;
                 }
@@ -964,7 +974,8 @@ namespace SyvoTra.View.IPCamPage
                 {
                     System.Windows.Controls.ListViewItem newItem = lvDay.ItemContainerGenerator.ContainerFromItem(itemNext) as System.Windows.Controls.ListViewItem;
 
-                    if (newItem.IsUserVisible(lvDay) == false)
+                    // The panel virtualizes, so a day scrolled out of view has no container.
+                    if (newItem == null || newItem.IsUserVisible(lvDay) == false)
                         return null;
 
                     return newItem;

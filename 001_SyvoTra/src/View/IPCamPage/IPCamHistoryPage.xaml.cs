@@ -487,8 +487,8 @@ namespace SyvoTra.View.IPCamPage
 				if (strTargetURL != "")
 				{
 					vlcPlayer.MediaPlayer.Play(new Uri(strTargetURL));
+					IsPlaying = true;
 				}
-				IsPlaying = true;
 			}));
 		}
 
@@ -561,6 +561,15 @@ namespace SyvoTra.View.IPCamPage
 
 		private void comboCam_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
+			// Another camera chosen here becomes the active one, and its days are shown.
+			IPCamDeviceItem cam = comboCam.SelectedItem as IPCamDeviceItem;
+			if (cam == null || cam == IPCamManager.Instance.activeCam)
+			{
+				return;
+			}
+			IPCamManager.Instance.setActiveCamDevice(cam.UID);
+			vm.CurrentIPCamDevice = cam;
+			vm.getDayList(true);
 		}
 
 		#endregion
@@ -591,6 +600,7 @@ namespace SyvoTra.View.IPCamPage
 				{
 					vm.LeftMonth = topItem.YearMonth;
 				}
+				textLeftMonth.Visibility = Visibility.Visible;
 			}
 			else
 			{
@@ -601,7 +611,7 @@ namespace SyvoTra.View.IPCamPage
 			if (newMonthDayItem != null)
 			{
 				IPCamDayItem item = (IPCamDayItem)newMonthDayItem.Content;
-				if (item.YearMonth == topItem.YearMonth)
+				if (topItem != null && item.YearMonth == topItem.YearMonth)
 				{
 					textRightMonth.Visibility = Visibility.Collapsed;
 				}
@@ -875,11 +885,11 @@ namespace SyvoTra.View.IPCamPage
 		/// Builds offsetList as the running start of each item in seconds, with one more entry than
 		/// there are items; the final entry is the total. Example: items of 60 s and 45 s give [0,
 		/// 60, 105] and a totalLength of 105. The list always keeps at least [0], even when there
-		/// are no items, so getOffsetValue can fall back to Count - 1.
+		/// are no items, so getOffsetValue can fall back to Count - 1; totalLength is then 0.
 		/// </summary>
 		private void calculateTotalDurationOfPlayItems()
 		{
-			_totalLength = 0;
+			totalLength = 0;
 			if (offsetList == null)
 			{
 				offsetList = new List<double>();
@@ -934,6 +944,12 @@ namespace SyvoTra.View.IPCamPage
 			}
 			int small = 0;
 			int big = offsetList.Count - 1;
+			// Items longer than 60 s on average put the guess past the list: it starts at the last
+			// item.
+			if (seekIdx > big - 1)
+			{
+				seekIdx = big - 1;
+			}
 			while (true)
 			{
 				if (small == seekIdx)
@@ -1001,7 +1017,7 @@ namespace SyvoTra.View.IPCamPage
 		{
 			int targetItemIdx = getIndexOfPlayItemByLength(targetPos);
 			double seekPos = targetPos - getOffsetValue(targetItemIdx);
-			string offsetStr = string.Format("start-time={0}", seekPos);
+			string offsetStr = string.Format(System.Globalization.CultureInfo.InvariantCulture, "start-time={0}", seekPos);
 			Application.Current.Dispatcher.BeginInvoke(new Action(() =>
 			{
 				if (null == vm || null == vm.CurrentPlayLinkItemList || targetItemIdx >= vm.CurrentPlayLinkItemList.Count)

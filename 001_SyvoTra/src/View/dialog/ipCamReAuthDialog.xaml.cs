@@ -83,10 +83,10 @@ namespace SyvoTra.View.dialog
 
         private void ResponseTextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && okBtn.IsEnabled)
             {
-                // Enter accepts the same way OK does. Null args are fine because the handler reads
-                // neither.
+                // Enter accepts the same way OK does, while OK is enabled. Null args are fine
+                // because the handler reads neither.
                 OKButton_Click(sender, null);
             }
         }

@@ -109,14 +109,17 @@ namespace SyvoTra.ViewModel.IPCamPage
             // The list is emptied before the request, so a null or failed reply leaves it empty.
             Devices.Clear();
             RaisePropertyChanged("Devices");
+            RaisePropertyChanged("nextBtnEnable");
 
             mainWindowHelper.instance.showBusyIndicator();
             ZendafenAPI.getCamList(info, (JObject jObj, HttpResponseHeaders fcheaders, WebHeaderCollection wcHeaders) =>
             {
                 mainWindowHelper.instance.hideBusyIndicator();
 
-                if(jObj == null)
+                // A request that did not reach the box says so, rather than "no camera found".
+                if(jObj == null || jObj.GetValue<bool>("FC-Fault", false))
                 {
+                    dialog.jsonNull();
                     return;
                 }
                  
@@ -169,6 +172,7 @@ namespace SyvoTra.ViewModel.IPCamPage
                             }
 
                             RaisePropertyChanged("Devices");
+                            RaisePropertyChanged("nextBtnEnable");
                         }));
                         return;
                     }

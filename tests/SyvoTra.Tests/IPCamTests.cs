@@ -1,0 +1,231 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using CommonClass;
+using Newtonsoft.Json.Linq;
+using SyvoTra.Model;
+using SyvoTra.Module.httpAPI;
+using SyvoTra.Module.IPCamMgr;
+using Xunit;
+
+namespace SyvoTra.Tests
+{
+    /// <summary>
+    /// The IP camera jobs below their WPF pages, against the stand-in box: the calls the camera
+    /// list, the add steps, the day brief, the history, the settings and the live tab make, the
+    /// items the pages read from the replies, the active camera and its playback links.
+    /// </summary>
+    public class IPCamTests : IClassFixture<HttpApiTests.StandIn>, IDisposable
+    {
+        readonly HttpApiTests.StandIn s;
+        readonly FCInfo box;
+
+        public IPCamTests(HttpApiTests.StandIn standIn)
+        {
+            s = standIn;
+            box = s.Info.shallowCopy();
+            box.uuid = "ipcam-tests-box";
+            box.httpPort = s.Server.HttpPort;
+        }
+
+        public void Dispose()
+        {
+            IPCamManager.Instance.clearActiveCamDevice();
+            serverInfoManager.instance.ActiveServer = null;
+            serverInfoManager.instance.serverDic.Remove(box.uuid);
+        }
+
+        static JObject Call(Action<httpBaseRequest.requestHandler> start)
+        {
+            var done = new System.Threading.Tasks.TaskCompletionSource<JObject>();
+            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
+            return done.Task.Result;
+        }
+
+        /// <summary>
+        /// A camera added by address (IPCamManualAddCameraPage), with the box's recording of it and
+        /// the made ones given as yyyyMMddHHmmss (UTC).
+        /// </summary>
+        string AddCamera(string ip, params string[] recordings)
+        {
+            JObject added = Call(cb => ZendafenAPI.manualAddIPCam(s.Info, "StandIn", "IPC-1", ip, "80", "admin", "pw", cb));
+            Assert.Equal(0, added.GetValue("rtn", -1));
+            string uid = added.GetValue("UID", "");
+            foreach (string r in recordings)
+            {
+                File.WriteAllBytes(Path.Combine(s.Root, ".standin", "ipcam", uid, r + ".mp4"), new byte[] { 1, 2, 3 });
+            }
+            return uid;
+        }
+
+        IPCamDeviceItem Listed(string uid)
+        {
+            JObject list = Call(cb => ZendafenAPI.getAddedCamList(s.Info, cb));
+            return list["cam_list"].Select(c => IPCamDeviceItem.factory((JObject)c, box.uuid, 0, list.GetValue<int>("time_offset", 0))).SingleOrDefault(c => c.UID == uid);
+        }
+
+        [Fact]
+        public void AddsAFoundCameraWithItsAccount()
+        {
+            // IPCamAddCameraPageViewModel.getUnbindedDevices, then IPCamAuthPageViewModel.addCamera.
+            JObject found = Call(cb => ZendafenAPI.getCamList(s.Info, cb));
+            IPCamDeviceItem cam = IPCamDeviceItem.factoryByDiscover((JObject)found["Devices"].First(), box.uuid);
+            Assert.NotEqual("", cam.XAddr);
+            Assert.Equal(0, Call(cb => ZendafenAPI.addCam(s.Info, cam.UID, "admin", "pw", cam.XAddr, cb)).GetValue("rtn", -1));
+
+            Assert.Equal("backup", Listed(cam.UID).Status);
+            Assert.DoesNotContain(Call(cb => ZendafenAPI.getCamList(s.Info, cb))["Devices"], d => d.GetValue("UID", "") == cam.UID);
+            Assert.NotEqual(0, Call(cb => ZendafenAPI.addCam(s.Info, cam.UID, "admin", "pw", cam.XAddr, cb)).GetValue("rtn", -1));
+
+            // Only the owner's login asks for the list (others get no request and no reply).
+            FCInfo member = s.Info.shallowCopy();
+            member.username = "member";
+            Assert.Null(ZendafenAPI.getAddedCamList(member, (j, h, w) => { }));
+        }
+
+        [Fact]
+        public void ActiveCameraIsChosenByPlaceOrUidAndLeadsItsPlaybackLinks()
+        {
+            serverInfoManager.instance.ActiveServer = box;
+            var a = new IPCamDeviceItem { UID = "cam-a", ServerUid = box.uuid };
+            var b = new IPCamDeviceItem { UID = "cam-b", ServerUid = box.uuid };
+            IPCamManager.Instance.updateCamList(new ObservableCollection<IPCamDeviceItem> { a, b }, box.uuid);
+
+            Assert.Equal("", ZendafenAPI.getURLOfRegularLinkID("cam-a/x.mp4"));
+            IPCamManager.Instance.setActiveCamDevice(1);
+            Assert.Same(b, IPCamManager.Instance.activeCam);
+            Assert.Equal("http://127.0.0.1:" + s.Server.HttpPort + "/ipcam99/cam-b/x.mp4", ZendafenAPI.getURLOfRegularLinkID("cam-b/x.mp4"));
+            Assert.Equal("", ZendafenAPI.getURLOfRegularLinkID(""));
+
+            IPCamManager.Instance.setActiveCamDevice("cam-a");
+            Assert.Same(a, IPCamManager.Instance.activeCam);
+            IPCamManager.Instance.setActiveCamDevice("no-such-cam");
+            Assert.Same(a, IPCamManager.Instance.activeCam);
+            IPCamManager.Instance.setActiveCamDevice(-1);
+            Assert.Null(IPCamManager.Instance.activeCam);
+            IPCamManager.Instance.setActiveCamDevice(2);
+            Assert.Null(IPCamManager.Instance.activeCam);
+
+            serverInfoManager.instance.ActiveServer = null;
+            Assert.Null(IPCamManager.Instance.IPCamList);
+            Assert.Equal(2, IPCamManager.Instance.getIPCamList(box.uuid).Count);
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task DayBriefPlaysADaysClipAndMapsItsFramesToRecordings()
+        {
+            string uid = AddCamera("10.0.0.31", "20240301080000", "20240302090000", "20240302091000");
+
+            // IPCamDayBriefPageViewModel.getDayList, then UpdateCamDayBrief for the last day.
+            JObject briefs = Call(cb => ZendafenAPI.getQuickViewList(uid, s.Info, cb));
+            List<IPCamDayItem> days = briefs["list"].Select(d => IPCamDayItem.factoryByQuickView(d, 0)).ToList();
+            // One brief a day (the box's own recording of today comes last), each at its first recording.
+            Assert.Equal(3, days.Count);
+            Assert.Equal(new[] { Unix(2024, 3, 1, 8, 0), Unix(2024, 3, 2, 9, 0) }, days.Take(2).Select(d => long.Parse(d.Timesstamps)));
+            Assert.All(days, d => Assert.True(d.isEnable));
+            Assert.Equal(days[0].YearMonth, days[1].YearMonth);
+            IPCamDayItem day = days[1];
+
+            JObject detail = Call(cb => ZendafenAPI.getQuickViewDetailList(s.Info, uid, day.QVIndex, cb));
+            List<QuickViewMappingItem> mapping = detail["list"].Select(QuickViewMappingItem.factory).ToList();
+            Assert.Equal(new[] { uid + "/20240302090000.mp4", uid + "/20240302091000.mp4" }, mapping.Select(m => m.LinkItemId));
+            Assert.True(mapping[1].frameSum > mapping[0].frameSum);
+            Assert.Equal(Unix(2024, 3, 2, 9, 10), mapping[1].StartTime);
+
+            // The page plays the clip from the box's plain HTTP port.
+            serverInfoManager.instance.ActiveServer = box;
+            IPCamManager.Instance.updateCamList(new ObservableCollection<IPCamDeviceItem> { Listed(uid) }, box.uuid);
+            IPCamManager.Instance.setActiveCamDevice(uid);
+            using (var http = new HttpClient())
+            {
+                Assert.Equal(new byte[] { 1, 2, 3 }, await http.GetByteArrayAsync(ZendafenAPI.getURLOfRegularLinkID(day.Linkid)));
+            }
+        }
+
+        [Fact]
+        public void HistoryListsTheRecordedDaysAndADaysRecordings()
+        {
+            string uid = AddCamera("10.0.0.32", "20240301080000", "20240302090000", "20240302091000");
+
+            // IPCamHistoryPageViewModel.getDayList, then UpdateCamHistory for the chosen day.
+            List<IPCamDayItem> days = Call(cb => ZendafenAPI.getRegularDayList(uid, s.Info, cb))["list"].Select(d => IPCamDayItem.factoryByRegularDate(d, 0)).ToList();
+            IPCamDayItem day = days.Single(d => d.RegularDate == "20240302");
+            List<RegularLinkItem> links = Call(cb => ZendafenAPI.getRegularViewList(uid, day.RegularDate, s.Info, cb))["list"].Select(RegularLinkItem.factory).ToList();
+            Assert.Equal(new[] { uid + "/20240302090000.mp4", uid + "/20240302091000.mp4" }, links.Select(l => l.LinkID));
+            Assert.True(long.Parse(links[0].Etime) > long.Parse(links[0].STime));
+
+            Assert.NotEqual(0, Call(cb => ZendafenAPI.getRegularDayList("no-such-cam", s.Info, cb)).GetValue("rtn", -1));
+        }
+
+        static long Unix(int year, int month, int day, int hour, int minute)
+        {
+            return new DateTimeOffset(year, month, day, hour, minute, 0, TimeSpan.Zero).ToUnixTimeSeconds();
+        }
+
+        static IPCamDayItem Day(long timestamp, int timeOffset)
+        {
+            return IPCamDayItem.factoryByRegularDate(JObject.Parse("{\"Timestamp\":\"" + timestamp + "\"}"), timeOffset);
+        }
+
+        [Fact]
+        public void DayOfARecordingIsTheBoxsDay()
+        {
+            // 2024-03-31 23:30 UTC is in April on a box an hour ahead (the month labels of the strip).
+            Assert.Equal(Day(Unix(2024, 4, 1, 12, 0), 0).YearMonth, Day(Unix(2024, 3, 31, 23, 30), 3600).YearMonth);
+            Assert.NotEqual(Day(Unix(2024, 4, 1, 12, 0), 0).YearMonth, Day(Unix(2024, 3, 31, 23, 30), 0).YearMonth);
+            Assert.Equal(Day(Unix(2024, 4, 1, 0, 0), 0).DayStr, Day(Unix(2024, 3, 31, 23, 30), 3600).DayStr);
+            // A day without a clip cannot be chosen; an entry without a time is no day.
+            Assert.False(Day(Unix(2024, 4, 1, 12, 0), 0).isEnable);
+            Assert.Null(IPCamDayItem.factoryByQuickView(JObject.Parse("{\"LinkID\":\"x\"}"), 0));
+        }
+
+        [Fact]
+        public void SettingsRenameSetQualityAndDurationSignInAgainAndRemove()
+        {
+            string uid = AddCamera("10.0.0.33");
+
+            // IPCamSettingPageViewModel: setCamName, setQuality, setDuration (then startbackup), ReAuth, removeCam.
+            Assert.Equal(0, Call(cb => ZendafenAPI.setCamName(s.Info, uid, "Porch", cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.setQuality(s.Info, uid, 1, cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.setDays(s.Info, uid, 3, cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.startbackup(s.Info, uid, cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.changeIPCamAuth(s.Info, uid, "admin2", "pw2", cb)).GetValue("rtn", -1));
+            IPCamDeviceItem cam = Listed(uid);
+            Assert.Equal("Porch", cam.Name);
+            Assert.Equal(1, cam.recordQuality);
+            Assert.Equal(3, cam.recordDays);
+
+            Assert.Equal(0, Call(cb => ZendafenAPI.removeCam(s.Info, uid, cb)).GetValue("rtn", -1));
+            Assert.Null(Listed(uid));
+            Assert.NotEqual(0, Call(cb => ZendafenAPI.removeCam(s.Info, uid, cb)).GetValue("rtn", -1));
+            Assert.NotEqual(0, Call(cb => ZendafenAPI.setCamName(s.Info, uid, "Gone", cb)).GetValue("rtn", -1));
+        }
+
+        [Fact]
+        public void SavesAndSharesRecordingsOnTheBox()
+        {
+            string uid = AddCamera("10.0.0.34", "20240305070000");
+            string link = uid + "/20240305070000.mp4";
+            Directory.CreateDirectory(Path.Combine(s.Root, "home_owner", "clips"));
+
+            // IPCamClipHelper.saveItems / shareItems with the day brief's clip.
+            Assert.Equal(0, Call(cb => ZendafenAPI.saveCamItems(s.Info, uid, "/home_owner/clips", new List<string> { link }, cb)).GetValue("rtn", -1));
+            Assert.True(File.Exists(Path.Combine(s.Root, "home_owner", "clips", "20240305070000.mp4")));
+            Assert.NotEqual("", Call(cb => ZendafenAPI.shareCamItems(s.Info, uid, "owner", "", "", new List<string> { link }, cb)).GetValue("share_link", ""));
+        }
+
+        [Fact]
+        public void PtzMovesAnAddedCameraOnly()
+        {
+            string uid = AddCamera("10.0.0.35");
+
+            // IPCamLivePage: each button sends one axis.
+            Assert.Equal(0, Call(cb => ZendafenAPI.setPTZ(PTZ.ZoonOut, uid, s.Info, cb)).GetValue("rtn", -1));
+            Assert.NotEqual(0, Call(cb => ZendafenAPI.setPTZ(PTZ.Left, "no-such-cam", s.Info, cb)).GetValue("rtn", -1));
+        }
+    }
+}
