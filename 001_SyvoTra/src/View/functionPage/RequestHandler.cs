@@ -8,5 +8,9 @@ namespace SyvoTra.View.functionPage
     /// </summary>
     public class RequestHandler : IRequestHandler
     {
+        public bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect)
+        {
+            return false;
+        }
     }
 }

@@ -123,6 +123,11 @@ namespace SyvoTra.View.functionPage
             }
         }
 
+        public bool isVideo()
+        {
+            return mediaItemManager.Instance.activeItem != null && mediaItemManager.Instance.activeItem.IsVideo;
+        }
+
         /// <summary>
         /// Steps through mediaList: -1 the previous item, 1 the next.
         /// </summary>
