@@ -117,7 +117,9 @@ namespace StandInServer
         {
             using (var rsa = RSA.Create(2048))
             {
-                var req = new CertificateRequest("CN=127.0.0.1", rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                // The subject names this process's certificate alone: a chain is built by the issuer's
+                // name, so one left trusted by an earlier run must not stand in for it.
+                var req = new CertificateRequest("CN=127.0.0.1, O=StandIn " + Guid.NewGuid().ToString("N"), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                 var san = new SubjectAlternativeNameBuilder();
                 san.AddIpAddress(IPAddress.Loopback);
                 san.AddDnsName("localhost");

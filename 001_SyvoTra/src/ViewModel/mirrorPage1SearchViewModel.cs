@@ -17,7 +17,7 @@ namespace SyvoTra.ViewModel
 	/// not claimed yet; the one the user picks becomes the device to claim, with the serial number,
 	/// encoded serial number and key the search reported for it.
 	/// </summary>
-	class mirrorPage1SearchViewModel : INotifyPropertyChanged
+	public class mirrorPage1SearchViewModel : INotifyPropertyChanged
 	{
 		//=========Event=========
 		public event PropertyChangedEventHandler PropertyChanged;

@@ -10,7 +10,7 @@ namespace SyvoTra.ViewModel
 	/// the device to claim (the owner of the active server, the typed serial number) and the
 	/// encoded serial number and key that the claim sends.
 	/// </summary>
-	class mirrorPage1ViewModel : INotifyPropertyChanged
+	public class mirrorPage1ViewModel : INotifyPropertyChanged
 	{
 		//=========Event=========
 		public event PropertyChangedEventHandler PropertyChanged;

@@ -13,7 +13,7 @@ namespace SyvoTra.ViewModel
 	/// Second page of the mirror flow: the user confirms the device to claim; going on sends the
 	/// owner the code that page 3 asks for.
 	/// </summary>
-	class mirrorPage2ViewModel : INotifyPropertyChanged
+	public class mirrorPage2ViewModel : INotifyPropertyChanged
 	{
 		//=========Event=========
 		public event PropertyChangedEventHandler PropertyChanged;
