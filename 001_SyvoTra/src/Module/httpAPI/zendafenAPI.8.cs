@@ -31,7 +31,7 @@ namespace SyvoTra.Module.httpAPI
             // EndTime is one day (86400 seconds) past the current Unix time, and StartTime "1"
             // reaches back to the epoch, so the server gets every quick-view record up to this
             // time tomorrow.
-            postBody.EndTime = (TimeStamp.DateTime_UnixTimeStampUTC(DateTime.Now) + 86400);
+            postBody.EndTime = (long.Parse(TimeStamp.DateTime_UnixTimeStampUTC(DateTime.Now)) + 86400).ToString();
 
             request.accessUrl = accessUrl;
             request.post(postBody);
