@@ -32,12 +32,11 @@ namespace CefSharp
     }
 
     /// <summary>
-    /// SyvoTra's sign-in page implements OnBeforeBrowse to catch the sign-in's redirect; the
-    /// browser asks it before each navigation (true cancels it).
+    /// The browser's callbacks (SyvoTra's public cloud sign-in handles OnBeforeBrowse, with the
+    /// types above); this browser shows no page, so it calls none of them.
     /// </summary>
     public interface IRequestHandler
     {
-        bool OnBeforeBrowse(IWebBrowser chromiumWebBrowser, IBrowser browser, IFrame frame, IRequest request, bool userGesture, bool isRedirect);
     }
 
     public interface IDeleteCookiesCallback

@@ -318,6 +318,20 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
+        public void SyncAgentListsAChosenFolderAndDropsOneGoneFromTheBox()
+        {
+            Directory.CreateDirectory(Path.Combine(b.Root, "home_owner", "pics"));
+            File.WriteAllText(Path.Combine(b.Root, "home_owner", "pics", "a.jpg"), "a");
+            serverInfoManager.instance.login_password = "pw-1";
+            SyncAgent.instance.remove_select_folder_list.Clear();
+
+            List<JObject> pages = SyncAgent.instance.SyncUtilComm.zendafenLoadMetadata("\\pics", b.Info);
+            Assert.Equal("a.jpg", pages.Single()["list"].Single().GetValue("n", ""));
+            Assert.Empty(SyncAgent.instance.SyncUtilComm.zendafenLoadMetadata("\\gone", b.Info));
+            Assert.Equal(new[] { "\\gone" }, SyncAgent.instance.remove_select_folder_list);
+        }
+
+        [Fact]
         public void MountDialogListsTheModel2BoxesAndKeepsTheMountChoice()
         {
             var gen1 = new FCInfo { uuid = "PREFSGEN1BOX0001", modelID = 1 };
