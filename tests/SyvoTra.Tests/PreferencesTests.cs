@@ -291,7 +291,10 @@ namespace SyvoTra.Tests
             JToken events = Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"];
             Assert.True(events.Count() >= 2);
 
-            string first = events.First().GetValue("msg_id", "");
+            // The page's rows, as showNotification makes them; a row is deleted by its number.
+            var rows = events.Select(e => new notificationPageViewModel.EventItem((JObject)e, 2, b.Info.uuid)).ToList();
+            Assert.All(rows, r => Assert.NotEqual("", r.LogMsg));
+            string first = rows[0].MsgNum.ToString();
             Assert.Equal(0, Call(cb => ZendafenAPI.delEventMsgByID(b.Info, "msg_id", first, cb)).GetValue("rtn", -1));
             JToken left = Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"];
             Assert.DoesNotContain(left, e => e.GetValue("msg_id", "") == first);
@@ -300,6 +303,21 @@ namespace SyvoTra.Tests
 
             Assert.Equal(0, Call(cb => ZendafenAPI.delAllEventMsg(b.Info, cb)).GetValue("rtn", -1));
             Assert.Empty(Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"]);
+        }
+
+        [Fact]
+        public void ReauthorisationNoticeWithoutItsAccountStillMakesARow()
+        {
+            var notice = JObject.Parse("{\"log_lvl\":\"(Public)\",\"log_msg\":\"reauth\",\"msg_id\":\"7\",\"pattern_id\":\"49\",\"parameter\":\"(null)\"}");
+            var row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
+            Assert.Equal("", row.cloudAccount);
+            Assert.Equal("Visible", row.RightBtnAvailable);
+
+            notice["parameter"] = "Dropbox\u0004|\u0004ann@example.com";
+            row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
+            Assert.Equal("Dropbox", row.cloudType);
+            Assert.Equal("ann@example.com", row.cloudAccount);
+            Assert.Contains("ann@example.com", row.LogMsg);
         }
 
         [Fact]
