@@ -242,6 +242,21 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
+        public void MembersPageSetsAQuotaAndDeletesAMember()
+        {
+            Assert.Equal(0, Call(cb => ZendafenAPI.userAddWithAlias(info, "temp", "pw-t", "Temp", cb)).GetValue("rtn", -1));
+            // membersPage.changeCapacity_Click: the capacity dialog's quota in bytes.
+            Assert.Equal(0, Call(cb => ZendafenAPI.setUserQuqta(info, "temp", 5000000, cb)).GetValue("rtn", -1));
+            memberInfoManager.Instance.updateData();
+            WaitFor(() => memberInfoManager.Instance.MembersDic.ContainsKey("temp") && memberInfoManager.Instance.MembersDic["temp"].UserQuota == 5000000);
+
+            // membersPage.deleteMember_Click, once CONFIRM is typed.
+            Assert.Equal(0, Call(cb => ZendafenAPI.userDelete(info, "temp", cb)).GetValue("rtn", -1));
+            memberInfoManager.Instance.updateData();
+            WaitFor(() => !memberInfoManager.Instance.MembersDic.ContainsKey("temp"));
+        }
+
+        [Fact]
         public void RevisionTimesAreReadInSeconds()
         {
             Folder("rev");

@@ -44,9 +44,8 @@ namespace SyvoTra.View.dialog
 
         private void ResponseTextBox_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
-            // This check does not trim, so " confirm " leaves the button disabled even though
-            // Enter accepts it.
-            if(ResponseTextBox.Text.ToUpper().Equals("CONFIRM"))
+            // Trimmed as OK and Enter trim it, so " confirm " enables the button too.
+            if(ResponseTextBox.Text.Trim().ToUpper().Equals("CONFIRM"))
             {
                 btnOK.IsEnabled = true;
             }
