@@ -4,45 +4,40 @@ using Newtonsoft.Json.Linq;
 namespace SyvoTra.ViewModel.dialog
 {
     /// <summary>
-    /// A folder or file of the USB drive, or the drive's root, as the USB folder picker lists it.
+    /// One folder or file of the box's USB drive in the USB path selector.
     /// </summary>
     public class usbPathItem
     {
         public enum PathType
         {
-            ROOT,
-            PATH
+            ROOT = 0,
+            PATH,
         }
 
         public PathType Type { get; set; }
-
+        /// <summary>
+        /// The whole path on the USB drive, as the box names it (for example "/USB/photos/a.jpg").
+        /// </summary>
         public string FolderPath { get; set; }
-
         public string DisplayName { get; set; }
-
         public bool isDir { get; set; }
 
-        /// <summary>
-        /// The root entry: always a folder.
-        /// </summary>
-        public usbPathItem(PathType t, string fp, string n)
+        public usbPathItem(PathType t, string folderPath, string displayName)
         {
             Type = t;
-            FolderPath = fp;
-            DisplayName = n;
+            FolderPath = folderPath;
+            DisplayName = displayName;
             isDir = true;
         }
 
         /// <summary>
-        /// An entry of a GetUSBList reply: "name" is the entry's full path on the drive, and only
-        /// "is_folder" "true" marks a folder. A name without a leading "/" is taken as relative to
-        /// the listed folder, e.g. "/USB" and "a" give "/USB/a".
+        /// An entry of the box's USB listing: "name" (the whole path) and "is_folder" ("true" for
+        /// a folder).
         /// </summary>
         public usbPathItem(PathType t, JObject obj, string queryPath)
         {
             Type = t;
-            string name = obj.GetValue<string>("name", "");
-            FolderPath = name.StartsWith("/") ? name : queryPath + "/" + name;
+            FolderPath = obj.GetValue<string>("name", "");
             DisplayName = PathHelper.GetFileName(FolderPath);
             isDir = obj.GetValue<string>("is_folder", "") == "true";
         }
