@@ -27,7 +27,8 @@ namespace SyvoTra.ViewModel
         {
             /// <summary>
             /// UNKNOWN is the default before a constructor assigns a type. ROOT is 0, and the later
-            /// members take 1 to 4 in order.
+            /// members take 1 to 6 in order. STARTUP is the folder picker's first level, USB a
+            /// folder of the box's USB drive.
             /// </summary>
             UNKNOWN = -1,
             ROOT = 0,
