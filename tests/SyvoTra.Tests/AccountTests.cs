@@ -14,6 +14,7 @@ using StandInServer;
 using SyvoTra.Model;
 using SyvoTra.Module.ClaimDevice;
 using SyvoTra.Module.ConnectionMgr;
+using SyvoTra.Module.LoginDevice;
 using SyvoTra.Module.httpAPI;
 using Xunit;
 
@@ -23,7 +24,7 @@ namespace SyvoTra.Tests
     /// The account and onboarding jobs below their WPF pages, against a stand-in box and cloud of
     /// each test's own (started here, the settings pointed at it): claiming a new box, the signed-in
     /// e-mail and password changes, the profile picture, the look-up of a linked box, and the
-    /// password check that sign-in rests on.
+    /// password check that sign-in rests on, and the input rules of LoginDeviceUtil.
     /// </summary>
     public class AccountTests : IClassFixture<AccountTests.TrustedCertificate>
     {
@@ -264,6 +265,29 @@ namespace SyvoTra.Tests
             // An unknown account, or one without boxes, never passes.
             Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 1, ["encstr"] = Secret("account", "pw-1") }, "pw-1"));
             Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0 }, "pw-1"));
+        }
+
+        [Fact]
+        public void NewPasswordsTakeSymbolsOnlyWhenNoSignedInBoxRunsOldFirmware()
+        {
+            // The e-mail check gates sign-in and sign-up; changePasswordPage2 checks the new password.
+            Assert.True(LoginDeviceUtil.check_valid_email("amy@example.com"));
+            Assert.False(LoginDeviceUtil.check_valid_email("amy@b@example.com"));
+            var m = serverInfoManager.instance;
+            try
+            {
+                m.removeAllServerInfo();
+                m.updateServerInfo(new KeyValuePair<string, FCInfo>(Uid, new FCInfo { uuid = Uid, modelID = 2, deviceVer = "0.02.0001.11" }));
+                Assert.True(LoginDeviceUtil.check_valid_password("pass-12"));
+                Assert.False(LoginDeviceUtil.check_valid_password("password"));
+                m.updateServerInfo(new KeyValuePair<string, FCInfo>(Uid, new FCInfo { uuid = Uid, modelID = 2, deviceVer = "0.02.0001.10" }));
+                Assert.False(LoginDeviceUtil.check_valid_password("pass-12"));
+                Assert.True(LoginDeviceUtil.check_valid_password("pass12"));
+            }
+            finally
+            {
+                m.removeAllServerInfo();
+            }
         }
     }
 }
