@@ -23,7 +23,9 @@ namespace SyvoTra.Tests
     /// </summary>
     public class SharingTests : IClassFixture<HttpApiTests.StandIn>
     {
-        const string Uid = "STANDINBOX0000000001";
+        // The box's entry is kept under a uid of these tests' own: the connection manager of other
+        // test classes may still refresh the stand-ins' common uid in the background.
+        const string Uid = "SHARINGTESTS00000001";
         readonly HttpApiTests.StandIn s;
         readonly FCInfo info;
 

@@ -15,6 +15,10 @@ using SyvoTra.Module.LoginDevice;
 using SyvoTra.Module.httpAPI;
 using Xunit;
 
+// The tests share the program's singletons (serverInfoManager, ConnMgr) and its settings file,
+// which the stand-in fixtures point at their own ports: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace SyvoTra.Tests
 {
     /// <summary>
