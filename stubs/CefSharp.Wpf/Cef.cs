@@ -14,6 +14,27 @@ namespace CefSharp
     {
     }
 
+    public interface IWebBrowser
+    {
+    }
+
+    public interface IBrowser
+    {
+    }
+
+    public interface IFrame
+    {
+    }
+
+    public interface IRequest
+    {
+        string Url { get; }
+    }
+
+    /// <summary>
+    /// The browser's callbacks (SyvoTra's public cloud sign-in handles OnBeforeBrowse, with the
+    /// types above); this browser shows no page, so it calls none of them.
+    /// </summary>
     public interface IRequestHandler
     {
     }
