@@ -1,17 +1,28 @@
 using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using CommonClass;
+using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
+using SyvoTra.Model.baseModel;
 using SyvoTra.Module.DataBase;
 using SyvoTra.Module.DownloadMgr;
+using SyvoTra.Module.FileOpMgr;
+using SyvoTra.Module.NotificationMgr;
+using SyvoTra.Module.UploadMgr;
+using SyvoTra.Module.httpAPI;
+using SyvoTra.ViewModel;
 using Xunit;
 
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// The files page's transfers below its WPF view model: the download queue (DownloaderGUIItem,
-    /// DownloadManager), against the stand-in box of HttpApiTests.
+    /// The files page's transfers and file operations below its WPF view model: the download queue
+    /// (DownloaderGUIItem, DownloadManager), the upload runner (UploaderGUIItem, UploadManager) and
+    /// the file-operation queue (FileOpMgr), against the stand-in box of HttpApiTests.
     /// </summary>
     public class FilesTests : IClassFixture<HttpApiTests.StandIn>, IDisposable
     {
@@ -54,6 +65,14 @@ namespace SyvoTra.Tests
         string Usb
         {
             get { return Path.Combine(s.Root, ".standin", "usb"); }
+        }
+
+        static JObject Call(Action<httpBaseRequest.requestHandler> start)
+        {
+            var done = new System.Threading.Tasks.TaskCompletionSource<JObject>();
+            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
+            return done.Task.Result;
         }
 
         static void WaitFor(Func<bool> done)
@@ -112,6 +131,104 @@ namespace SyvoTra.Tests
 
             Assert.Equal(DownloaderGUIItem.DownloadStatus.FINISHED, item.Status);
             Assert.Equal("usb", File.ReadAllText(Path.Combine(Usb, "tousb.txt")));
+        }
+
+        [Fact]
+        public void UploadsAFolderMakingItsFoldersOnTheBox()
+        {
+            string src = Path.Combine(local, "up");
+            Directory.CreateDirectory(Path.Combine(src, "inner"));
+            File.WriteAllText(Path.Combine(src, "a.txt"), "a");
+            File.WriteAllText(Path.Combine(src, "inner", "b.txt"), "bb");
+            var made = new List<string>();
+            UploadManager.folderCreateEvent onFolder = path => { lock (made) made.Add(path); };
+            UploadManager.Instance.folderCreateEventHandler += onFolder;
+            try
+            {
+                // filesPageViewModel.onDropItems: a dropped folder is one row, size 0.
+                var item = new UploaderGUIItem(box.uuid, src, "up", "/home_owner", true, 0);
+                UploadManager.Instance.addUplodGUIItem(item, true);
+                WaitFor(() => item.Status == UploaderGUIItem.UploadStatus.FINISHED || item.Status == UploaderGUIItem.UploadStatus.FAILED);
+
+                // The folders are made on the box first, and the files page hears of each.
+                Assert.Equal(new[] { "/home_owner/up", "/home_owner/up/inner" }, made);
+                Assert.True(Directory.Exists(Box("/home_owner/up/inner")));
+                Assert.Equal(new[] { "/home_owner/up/a.txt", "/home_owner/up/inner/b.txt" },
+                    item.UploadTaskList.Select(t => t.DestinationPath + "/" + t.FileName).OrderBy(p => p));
+                Assert.Equal(3, item.FileSize);
+                if (OperatingSystem.IsWindows())
+                {
+                    // The upload reads its files with AlphaFS, which calls Windows itself.
+                    Assert.Equal(UploaderGUIItem.UploadStatus.FINISHED, item.Status);
+                    Assert.Equal("a", File.ReadAllText(Box("/home_owner/up/a.txt")));
+                    Assert.Equal("bb", File.ReadAllText(Box("/home_owner/up/inner/b.txt")));
+                    Assert.Equal(3, item.UploadedSize);
+                }
+            }
+            finally
+            {
+                UploadManager.Instance.folderCreateEventHandler -= onFolder;
+            }
+        }
+
+        [Fact]
+        public void FileOperationsRunInTurnAndReportFailures()
+        {
+            Directory.CreateDirectory(Box("/home_owner/ops/to"));
+            File.WriteAllText(Box("/home_owner/ops/m.txt"), "m");
+            File.WriteAllText(Box("/home_owner/ops/c.txt"), "c");
+            File.WriteAllText(Box("/home_owner/ops/d.txt"), "d");
+            var tray = new List<string>();
+            NotificaitonMgr.trayMessageEvent onTray = msg => { lock (tray) tray.Add(msg); };
+            NotificaitonMgr.instance.trayMessageEventHandler += onTray;
+            try
+            {
+                // moveCmdImpl, copyCmdImpl, deleteCmdImpl: "source->target" keys, queued one by one.
+                FileOpMgr.instance.add_move_task("/home_owner/ops/m.txt->/home_owner/ops/to/m.txt", "movefile", "/home_owner/ops/to", new FileItem { Name = "m.txt" }, null);
+                FileOpMgr.instance.add_copy_task("/home_owner/ops/c.txt->/home_owner/ops/to/c.txt", "copyfile", "/home_owner/ops/to", new FileItem { Name = "c.txt" }, null);
+                FileOpMgr.instance.add_move_task("/home_owner/ops/gone.txt->/home_owner/ops/to/gone.txt", "movefile", "/home_owner/ops/to", new FileItem { Name = "gone.txt" }, null);
+                FileOpMgr.instance.add_delete_task("/home_owner/ops/d.txt", "delfile", new FileItem { Name = "d.txt" }, null);
+                WaitFor(() => !File.Exists(Box("/home_owner/ops/d.txt")));
+
+                Assert.True(File.Exists(Box("/home_owner/ops/to/m.txt")));
+                Assert.False(File.Exists(Box("/home_owner/ops/m.txt")));
+                Assert.Equal("c", File.ReadAllText(Box("/home_owner/ops/to/c.txt")));
+                Assert.True(File.Exists(Box("/home_owner/ops/c.txt")));
+                // Only the move of a missing file failed, and the tray says so.
+                Assert.Equal(new[] { "gone.txt " + SyvoTra.Properties.Resources.files_movefail }, tray);
+            }
+            finally
+            {
+                NotificaitonMgr.instance.trayMessageEventHandler -= onTray;
+            }
+        }
+
+        [Fact]
+        public void TrashTasksStayListedUntilTheyEnd()
+        {
+            File.WriteAllText(Box("/home_owner/t.txt"), "t");
+            Assert.False(Call(cb => FileCruiserAPI.deletePath("/home_owner/t.txt", box, cb)).ContainsKey("FC-Fault"));
+            JObject trash = Call(cb => ZendafenAPI.getTrashCanList2(box, cb));
+            string id = trash.GetValue("list").First(t => t.GetValue("path", "") == "/home_owner/t.txt").GetValue("id", "");
+
+            // trashPage.restoreTrashCan: the page stays busy while its server has tasks listed.
+            FileOpMgr.instance.add_trash_task(id, "restore", new trashFileItem { ID = id, Name = "t.txt" }, null);
+            Assert.Single(FileOpMgr.instance.trash_server_list_dic[box.uuid]);
+            WaitFor(() => FileOpMgr.instance.trash_server_list_dic[box.uuid].Count == 0);
+            Assert.Equal("t", File.ReadAllText(Box("/home_owner/t.txt")));
+        }
+
+        [Fact]
+        public void ANewListingSelectsTheSameItemAgain()
+        {
+            // syncGetMetaData replaces the files list and then asks shareData to reselect.
+            var old = new FileItem { FolderPath = "/home_owner", Name = "x.txt" };
+            shareData.Instance.CurFileItems = new ObservableCollection<FileItem> { old };
+            shareData.Instance.CurItem = old;
+            var again = new FileItem { FolderPath = "/home_owner", Name = "x.txt" };
+            shareData.Instance.CurFileItems = new ObservableCollection<FileItem> { new FileItem { FolderPath = "/home_owner", Name = "y.txt" }, again };
+            shareData.Instance.updateLastSelectItem();
+            Assert.Same(again, shareData.Instance.CurItem);
         }
     }
 }
