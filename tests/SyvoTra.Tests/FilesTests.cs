@@ -230,5 +230,61 @@ namespace SyvoTra.Tests
             shareData.Instance.updateLastSelectItem();
             Assert.Same(again, shareData.Instance.CurItem);
         }
+
+        // The jobs below run in the files view model (WPF) or in a task whose method reaches WPF
+        // (the USB upload refreshes the page through the dispatcher): they are followed to the
+        // calls and row factories the view model makes.
+
+        [Fact]
+        public void RecentAndSearchFindTheFilesThePageLists()
+        {
+            Directory.CreateDirectory(Box("/home_owner/rec"));
+            File.WriteAllText(Box("/home_owner/rec/needle-new.txt"), "n");
+
+            // browseRecent: folders of recent files, each with its files.
+            JObject recent = Call(cb => ZendafenAPI.zendafenRecentFiles(box, 0, 0, cb));
+            Assert.Equal("ok", recent.GetValue("status", ""));
+            JObject folder = recent.GetValue("recent_items").Cast<JObject>().Single(j => FileItem.FileItemByRecentResponse(j, box.uuid).FullPath == "/home_owner/rec");
+            Assert.Contains(folder.GetValue("file_items"), j => FileItem.FileItemByRecentFileResponse((JObject)j, box.uuid).Name == "needle-new.txt");
+
+            // searchCmdImpl: hits below the shown folder.
+            JObject found = Call(cb => ZendafenAPI.listSearchResult(box, "all", "needle", "/home_owner", cb));
+            FileItem hit = FileItem.FileItemBySearchResponse((JObject)found.GetValue("list").Single(), box.rootFolder, box.uuid, true);
+            Assert.Equal("/home_owner/rec", hit.FolderPath);
+            Assert.Equal("needle-new.txt", hit.Name);
+        }
+
+        [Fact]
+        public void AFolderIsCountedAndMadeAnAlbum()
+        {
+            Directory.CreateDirectory(Box("/home_owner/cnt/sub"));
+            File.WriteAllText(Box("/home_owner/cnt/a.jpg"), "abc");
+            File.WriteAllText(Box("/home_owner/cnt/sub/b.txt"), "defg");
+
+            // listFileCount reads these as text.
+            JObject count = Call(cb => ZendafenAPI.listTotalFileCount(box, "/home_owner/cnt", cb));
+            Assert.Equal("0", count.GetValue<string>("rtn", "1"));
+            Assert.Equal("2", count.GetValue<string>("file_count", "0"));
+            Assert.Equal("7", count.GetValue<string>("file_size", "0"));
+
+            // addFolderAlbum: done when rtn is "0"; a folder the box does not have is refused.
+            Assert.Equal("0", Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/cnt", cb)).GetValue<string>("rtn", "1"));
+            Assert.NotEqual("0", Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/no-such", cb)).GetValue<string>("rtn", "1"));
+        }
+
+        [Fact]
+        public void UploadFromTheUsbDriveCopiesOnTheBox()
+        {
+            Directory.CreateDirectory(Usb);
+            File.WriteAllText(Path.Combine(Usb, "fromusb.txt"), "u");
+            Directory.CreateDirectory(Box("/home_owner/in"));
+
+            // UploaderTaskItem.syncUSBUploadItem: the job starts, then its progress is polled.
+            JObject run = Call(cb => ZendafenAPI.runUSBUpload(box, "/USB/fromusb.txt", "/home_owner/in", cb));
+            Assert.Equal("0", run.GetValue<string>("rtn", "-1"));
+            Assert.Contains("job start after", run.GetValue<string>("status", ""));
+            WaitFor(() => Call(cb => ZendafenAPI.getUSBProgress(box, cb)).GetValue<string>("result", "").StartsWith("finish, ok"));
+            Assert.Equal("u", File.ReadAllText(Box("/home_owner/in/fromusb.txt")));
+        }
     }
 }
