@@ -20,9 +20,10 @@ using Xunit;
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// The files page's transfers and file operations below its WPF view model: the download queue
-    /// (DownloaderGUIItem, DownloadManager), the upload runner (UploaderGUIItem, UploadManager) and
-    /// the file-operation queue (FileOpMgr), against the stand-in box of HttpApiTests.
+    /// The files page's jobs below its WPF view model, against the stand-in box of HttpApiTests: the
+    /// download queue (DownloaderGUIItem, DownloadManager), the upload runner (UploaderGUIItem,
+    /// UploadManager), the file-operation queue (FileOpMgr), shareData, and the calls the view
+    /// model makes for recent, search, folder count, folder album and the USB upload.
     /// </summary>
     public class FilesTests : IClassFixture<HttpApiTests.StandIn>, IDisposable
     {
