@@ -191,6 +191,27 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
+        public void TrashIsListedRestoredAndEmptied()
+        {
+            string dev = Folder("bin");
+            File.WriteAllText(Path.Combine(s.Root, "home_owner/bin/b.txt"), "b");
+            Assert.False(Call(cb => FileCruiserAPI.deletePath(dev + "/a.txt", info, cb)).ContainsKey("FC-Fault"));
+            Assert.False(Call(cb => FileCruiserAPI.deletePath(dev + "/b.txt", info, cb)).ContainsKey("FC-Fault"));
+
+            // trashPageViewModel.getTrashCanItems reads id, n, is_dir, size and delete_time.
+            Func<string, string> idOf = name => Call(cb => ZendafenAPI.getTrashCanList(info, cb))["list"].Single(j => j.GetValue("n", "") == name && j.GetValue("path", "").StartsWith(dev)).GetValue("id", "");
+            string a = idOf("a.txt"), b = idOf("b.txt");
+
+            // FileOpMgr runs the page's "restore" and "del" tasks with these calls.
+            Assert.False(Call(cb => FileCruiserAPI.trashRestore(info, a, "", cb)).ContainsKey("FC-Fault"));
+            Assert.True(File.Exists(Path.Combine(s.Root, "home_owner/bin/a.txt")));
+            Assert.False(Call(cb => FileCruiserAPI.trashDelete(info, b, "", cb)).ContainsKey("FC-Fault"));
+            Assert.DoesNotContain(Call(cb => ZendafenAPI.getTrashCanList(info, cb))["list"], j => j.GetValue("id", "") == a || j.GetValue("id", "") == b);
+            // A task on an id already gone fails, as the page's failure message expects.
+            Assert.Equal(1, Call(cb => FileCruiserAPI.trashDelete(info, b, "", cb)).GetValue("rtn", 0));
+        }
+
+        [Fact]
         public void PermissionEditorSendsTheChangedMembersOnly()
         {
             string dev = Folder("perm");

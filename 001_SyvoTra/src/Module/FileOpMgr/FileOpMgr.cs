@@ -146,7 +146,8 @@ namespace SyvoTra.Module.FileOpMgr
             ManualResetEvent manualEvent = new ManualResetEvent(false);
             httpBaseRequest.requestHandler callback = delegate (JObject jObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
             {
-                isOK = jObj != null && "True" != jObj.GetValue<string>("FC-Fault", "");
+                // The file-based trash calls answer a failure with rtn 1 and no fault mark.
+                isOK = jObj != null && "True" != jObj.GetValue<string>("FC-Fault", "") && jObj.GetValue<int>("rtn", 0) == 0;
                 Helpers.Utilities.safeSetManualEvent(ref manualEvent);
             };
 
