@@ -224,6 +224,42 @@ namespace SyvoTra.View.functionPage
 
         
 
+        /// <summary>
+        /// Opens the revisions of the file shown; OK makes a chosen one current.
+        /// </summary>
+        private void revision_Click(object sender, RoutedEventArgs e)
+        {
+            detailPanelPageViewModel vm = (detailPanelPageViewModel)this.DataContext;
+            if (vm == null || vm.ActiveItem == null || vm.ActiveItem.IsDir)
+                return;
+            revisionEditorDialog dlg = new revisionEditorDialog();
+            dlg.Owner = App.Current.MainWindow;
+            dlg.ActiveItem = vm.ActiveItem;
+            dlg.ShowDialog();
+        }
+
+        /// <summary>
+        /// Opens the public link settings of the item shown, which make the link, copy it and
+        /// reload the link list.
+        /// </summary>
+        private void linkSharingBtn_Click(object sender, RoutedEventArgs e)
+        {
+            detailPanelPageViewModel vm = (detailPanelPageViewModel)this.DataContext;
+            linkSharingBtn.IsChecked = false;
+            if (vm == null || vm.ActiveItem == null)
+                return;
+            publicShareSettingDialog dlg = new publicShareSettingDialog();
+            dlg.Owner = App.Current.MainWindow;
+            dlg.serverUid = vm.ActiveItem.ServerUid;
+            dlg.type = publicShareSettingDialog.ItemType.Folder;
+            dlg.objectPath = vm.ActiveItem.FullPath;
+            dlg.isDir = vm.ActiveItem.IsDir;
+            dlg.FolderName = vm.ActiveItem.Name;
+            // Assigned after type: the maximum follows the number of unlimited links of that kind.
+            dlg.ShareDaysMaximum = 0;
+            dlg.ShowDialog();
+        }
+
         private void Vm_activateNameEditEventHandler()
         {
             detailPanelPageViewModel vm = (detailPanelPageViewModel)this.DataContext;
