@@ -182,6 +182,9 @@ namespace SyvoTra.Tests
             var tray = new List<string>();
             NotificaitonMgr.trayMessageEvent onTray = msg => { lock (tray) tray.Add(msg); };
             NotificaitonMgr.instance.trayMessageEventHandler += onTray;
+            // Tray messages show only while the popup setting is on.
+            bool popup = NotificaitonMgr.instance.isEnablePopupMsg;
+            NotificaitonMgr.instance.isEnablePopupMsg = true;
             try
             {
                 // moveCmdImpl, copyCmdImpl, deleteCmdImpl: "source->target" keys, queued one by one.
@@ -200,6 +203,7 @@ namespace SyvoTra.Tests
             }
             finally
             {
+                NotificaitonMgr.instance.isEnablePopupMsg = popup;
                 NotificaitonMgr.instance.trayMessageEventHandler -= onTray;
             }
         }
