@@ -68,14 +68,6 @@ namespace SyvoTra.Tests
             get { return Path.Combine(s.Root, ".standin", "usb"); }
         }
 
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
-        {
-            var done = new System.Threading.Tasks.TaskCompletionSource<JObject>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
-        }
-
         static void WaitFor(Func<bool> done)
         {
             DateTime end = DateTime.Now.AddSeconds(60);
@@ -212,8 +204,8 @@ namespace SyvoTra.Tests
         public void TrashTasksStayListedUntilTheyEnd()
         {
             File.WriteAllText(Box("/home_owner/t.txt"), "t");
-            Assert.False(Call(cb => FileCruiserAPI.deletePath("/home_owner/t.txt", box, cb)).ContainsKey("FC-Fault"));
-            JObject trash = Call(cb => ZendafenAPI.getTrashCanList2(box, cb));
+            Assert.False(HttpApiTests.Call(cb => FileCruiserAPI.deletePath("/home_owner/t.txt", box, cb)).ContainsKey("FC-Fault"));
+            JObject trash = HttpApiTests.Call(cb => ZendafenAPI.getTrashCanList2(box, cb));
             string id = trash.GetValue("list").First(t => t.GetValue("path", "") == "/home_owner/t.txt").GetValue("id", "");
 
             // trashPage.restoreTrashCan: the page stays busy while its server has tasks listed.
@@ -247,13 +239,13 @@ namespace SyvoTra.Tests
             File.WriteAllText(Box("/home_owner/rec/needle-new.txt"), "n");
 
             // browseRecent: folders of recent files, each with its files.
-            JObject recent = Call(cb => ZendafenAPI.zendafenRecentFiles(box, 0, 0, cb));
+            JObject recent = HttpApiTests.Call(cb => ZendafenAPI.zendafenRecentFiles(box, 0, 0, cb));
             Assert.Equal("ok", recent.GetValue("status", ""));
             JObject folder = recent.GetValue("recent_items").Cast<JObject>().Single(j => FileItem.FileItemByRecentResponse(j, box.uuid).FullPath == "/home_owner/rec");
             Assert.Contains(folder.GetValue("file_items"), j => FileItem.FileItemByRecentFileResponse((JObject)j, box.uuid).Name == "needle-new.txt");
 
             // searchCmdImpl: hits below the shown folder.
-            JObject found = Call(cb => ZendafenAPI.listSearchResult(box, "all", "needle", "/home_owner", cb));
+            JObject found = HttpApiTests.Call(cb => ZendafenAPI.listSearchResult(box, "all", "needle", "/home_owner", cb));
             FileItem hit = FileItem.FileItemBySearchResponse((JObject)found.GetValue("list").Single(), box.rootFolder, box.uuid, true);
             Assert.Equal("/home_owner/rec", hit.FolderPath);
             Assert.Equal("needle-new.txt", hit.Name);
@@ -267,14 +259,14 @@ namespace SyvoTra.Tests
             File.WriteAllText(Box("/home_owner/cnt/sub/b.txt"), "defg");
 
             // listFileCount reads these as text.
-            JObject count = Call(cb => ZendafenAPI.listTotalFileCount(box, "/home_owner/cnt", cb));
+            JObject count = HttpApiTests.Call(cb => ZendafenAPI.listTotalFileCount(box, "/home_owner/cnt", cb));
             Assert.Equal("0", count.GetValue<string>("rtn", "1"));
             Assert.Equal("2", count.GetValue<string>("file_count", "0"));
             Assert.Equal("7", count.GetValue<string>("file_size", "0"));
 
             // addFolderAlbum: done when rtn is "0"; a folder the box does not have is refused.
-            Assert.Equal("0", Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/cnt", cb)).GetValue<string>("rtn", "1"));
-            Assert.NotEqual("0", Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/no-such", cb)).GetValue<string>("rtn", "1"));
+            Assert.Equal("0", HttpApiTests.Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/cnt", cb)).GetValue<string>("rtn", "1"));
+            Assert.NotEqual("0", HttpApiTests.Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/no-such", cb)).GetValue<string>("rtn", "1"));
         }
 
         [Fact]
@@ -285,10 +277,10 @@ namespace SyvoTra.Tests
             Directory.CreateDirectory(Box("/home_owner/in"));
 
             // UploaderTaskItem.syncUSBUploadItem: the job starts, then its progress is polled.
-            JObject run = Call(cb => ZendafenAPI.runUSBUpload(box, "/USB/fromusb.txt", "/home_owner/in", cb));
+            JObject run = HttpApiTests.Call(cb => ZendafenAPI.runUSBUpload(box, "/USB/fromusb.txt", "/home_owner/in", cb));
             Assert.Equal("0", run.GetValue<string>("rtn", "-1"));
             Assert.Contains("job start after", run.GetValue<string>("status", ""));
-            WaitFor(() => Call(cb => ZendafenAPI.getUSBProgress(box, cb)).GetValue<string>("result", "").StartsWith("finish, ok"));
+            WaitFor(() => HttpApiTests.Call(cb => ZendafenAPI.getUSBProgress(box, cb)).GetValue<string>("result", "").StartsWith("finish, ok"));
             Assert.Equal("u", File.ReadAllText(Box("/home_owner/in/fromusb.txt")));
         }
     }

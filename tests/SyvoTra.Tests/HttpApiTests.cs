@@ -94,7 +94,7 @@ namespace SyvoTra.Tests
             s = standIn;
         }
 
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
+        internal static JObject Call(Action<httpBaseRequest.requestHandler> start)
         {
             return CallFull(start).Item1;
         }
