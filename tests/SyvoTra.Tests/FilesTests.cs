@@ -190,8 +190,10 @@ namespace SyvoTra.Tests
                 Assert.False(File.Exists(Box("/home_owner/ops/m.txt")));
                 Assert.Equal("c", File.ReadAllText(Box("/home_owner/ops/to/c.txt")));
                 Assert.True(File.Exists(Box("/home_owner/ops/c.txt")));
-                // Only the move of a missing file failed, and the tray says so.
-                Assert.Equal(new[] { "gone.txt " + SyvoTra.Properties.Resources.files_movefail }, tray);
+                // Only the move of a missing file failed, and the tray says so (other parts of the
+                // program may put their own messages there meanwhile).
+                string[] names = { "m.txt", "c.txt", "gone.txt", "d.txt" };
+                Assert.Equal(new[] { "gone.txt " + SyvoTra.Properties.Resources.files_movefail }, tray.Where(m => names.Any(n => m.StartsWith(n + " "))));
             }
             finally
             {
