@@ -96,10 +96,13 @@ namespace SyvoTra.Tests
             Assert.Equal(5, item.DownloadedSize);
 
             // The queue keeps its rows in the account's download table, finished ones with status 5.
-            DownloadManager.flushItemsToDB(null);
             string db = DBHelper.Instance.getDownloadDBPath(SyvoTra.Helpers.Utilities.getMd5tring(HttpApiTests.OwnerEmail));
-            var rows = DBHelper.Instance.GetDataTable(db, "SELECT Status FROM DownloadGuiItem WHERE ItemUID='" + item.ItemUID + "'");
-            Assert.Equal(5L, Convert.ToInt64(rows.Rows[0]["Status"]));
+            WaitFor(() =>
+            {
+                DownloadManager.flushItemsToDB(null);
+                var rows = DBHelper.Instance.GetDataTable(db, "SELECT Status FROM DownloadGuiItem WHERE ItemUID='" + item.ItemUID + "'");
+                return rows != null && rows.Rows.Count == 1 && Convert.ToInt64(rows.Rows[0]["Status"]) == 5;
+            });
         }
 
         [Fact]
