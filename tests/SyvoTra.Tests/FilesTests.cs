@@ -213,7 +213,11 @@ namespace SyvoTra.Tests
             JObject trash = HttpApiTests.Call(cb => ZendafenAPI.getTrashCanList2(box, cb));
             string id = trash.GetValue("list").First(t => t.GetValue("path", "") == "/home_owner/t.txt").GetValue("id", "");
 
-            // trashPage.restoreTrashCan: the page stays busy while its server has tasks listed.
+            // trashPage.restoreTrashCan: the page stays busy while its server has tasks listed. A
+            // move queued first keeps the restore waiting (the move's result is polled after 0.8 s).
+            Directory.CreateDirectory(Box("/home_owner/t2"));
+            File.WriteAllText(Box("/home_owner/x.txt"), "x");
+            FileOpMgr.instance.add_move_task("/home_owner/x.txt->/home_owner/t2/x.txt", "movefile", "/home_owner/t2", new FileItem { Name = "x.txt" }, null);
             FileOpMgr.instance.add_trash_task(id, "restore", new trashFileItem { ID = id, Name = "t.txt" }, null);
             Assert.Single(FileOpMgr.instance.trash_server_list_dic[box.uuid]);
             WaitFor(() => FileOpMgr.instance.trash_server_list_dic[box.uuid].Count == 0);
