@@ -13,7 +13,7 @@ namespace SyvoTra.Tests
         public void ConnectionTableEntryGivesTheDeviceOnlyWithTheAccountPassword()
         {
             JObject item = JObject.Parse(@"{""owner"":""amy@example.com"",""user"":""owner"",""devname"":""Den"",
-                ""fwver"":""0.02.0001.11"",""online"":""online"",""lanip"":""192.0.2.7"",""mirror_id"":""m1"",""total_size"":1000}");
+                ""fwver"":""0.02.0001.11"",""online"":""online"",""lanip"":""127.0.0.7"",""mirror_id"":""m1"",""total_size"":1000}");
             item["euid"] = AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt("UID0001", "pw"));
 
             FCInfo info = FCInfo.getInfoFromObject(item, "pw");
@@ -26,7 +26,7 @@ namespace SyvoTra.Tests
             Assert.True(info.tutk.ipcamRemotePort.Count >= 2);
 
             FCInfo copy = info.shallowCopy();
-            copy.hostname = "192.0.2.7";
+            copy.hostname = "127.0.0.7";
             Assert.True(copy.isLanMode() && !info.isLanMode());
 
             FCInfo wrong = FCInfo.getInfoFromObject(item, "other");

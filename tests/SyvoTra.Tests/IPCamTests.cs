@@ -118,7 +118,7 @@ namespace SyvoTra.Tests
         [Fact]
         public async System.Threading.Tasks.Task DayBriefPlaysADaysClipAndMapsItsFramesToRecordings()
         {
-            string uid = AddCamera("10.0.0.31", "20240301080000", "20240302090000", "20240302091000");
+            string uid = AddCamera("127.0.0.31", "20240301080000", "20240302090000", "20240302091000");
 
             // IPCamDayBriefPageViewModel.getDayList, then UpdateCamDayBrief for the last day.
             JObject briefs = Call(cb => ZendafenAPI.getQuickViewList(uid, s.Info, cb));
@@ -149,7 +149,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void HistoryListsTheRecordedDaysAndADaysRecordings()
         {
-            string uid = AddCamera("10.0.0.32", "20240301080000", "20240302090000", "20240302091000");
+            string uid = AddCamera("127.0.0.32", "20240301080000", "20240302090000", "20240302091000");
 
             // IPCamHistoryPageViewModel.getDayList, then UpdateCamHistory for the chosen day.
             List<IPCamDayItem> days = Call(cb => ZendafenAPI.getRegularDayList(uid, s.Info, cb))["list"].Select(d => IPCamDayItem.factoryByRegularDate(d, 0)).ToList();
@@ -186,7 +186,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void SettingsRenameSetQualityAndDurationSignInAgainAndRemove()
         {
-            string uid = AddCamera("10.0.0.33");
+            string uid = AddCamera("127.0.0.33");
 
             // IPCamSettingPageViewModel: setCamName, setQuality, setDuration (then startbackup), ReAuth, removeCam.
             Assert.Equal(0, Call(cb => ZendafenAPI.setCamName(s.Info, uid, "Porch", cb)).GetValue("rtn", -1));
@@ -208,7 +208,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void SavesAndSharesRecordingsOnTheBox()
         {
-            string uid = AddCamera("10.0.0.34", "20240305070000");
+            string uid = AddCamera("127.0.0.34", "20240305070000");
             string link = uid + "/20240305070000.mp4";
             Directory.CreateDirectory(Path.Combine(s.Root, "home_owner", "clips"));
 
@@ -221,7 +221,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void PtzMovesAnAddedCameraOnly()
         {
-            string uid = AddCamera("10.0.0.35");
+            string uid = AddCamera("127.0.0.35");
 
             // IPCamLivePage: each button sends one axis.
             Assert.Equal(0, Call(cb => ZendafenAPI.setPTZ(PTZ.ZoonOut, uid, s.Info, cb)).GetValue("rtn", -1));
