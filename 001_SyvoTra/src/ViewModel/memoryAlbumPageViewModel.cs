@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 using System.Windows;
 
 using SyvoTra.Helpers;
@@ -15,46 +14,23 @@ namespace SyvoTra.ViewModel
     /// which raise the nav* events the page handles; the page fills albumlist and the selection
     /// state.
     /// </summary>
-    public class memoryAlbumPageViewModel : INotifyPropertyChanged
+    public class memoryAlbumPageViewModel : memoryToolbarPageViewModelBase
     {
-        #region events
-        public event PropertyChangedEventHandler PropertyChanged;
-        public void RaisePropertyChanged(string propertyName)
-        {
-            if (this.PropertyChanged != null)
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
-        #endregion events
-
         #region delegate
-        public delegate void navVideoHandler();
         public event navVideoHandler navVideosEventHandler;
         public delegate void navPhotosHandler();
         public event navPhotosHandler navPhotosEventHandler;
-        public delegate void navAddHandler();
-        public event navAddHandler navAddEventHandler;
-        public delegate void navDelHandler();
-        public event navDelHandler navDelEventHandler;
-        public delegate void navGoBackHandler();
-        public event navGoBackHandler navGoBackEventHandler;
         public delegate void navPeopleHandler();
         public event navPeopleHandler navPeopleEventHandler;
         public delegate void navFavoriteHandler();
         public event navFavoriteHandler navFavoriteEventHandler;
         public delegate void navPlaceHandler();
         public event navPlaceHandler navPlaceEventHandler;
-        public delegate void navDLHandler();
-        public event navDLHandler navDLEventHandler;
         public delegate void navDownloadToUSBHandler();
         public event navDownloadToUSBHandler navDownloadToUSBEventHandler;
         #endregion
 
         #region commands
-        public RelayCommand cmdDel { get; set; }
-        public RelayCommand cmdDL { get; set; }
-        public RelayCommand cmdDownloadUSBOp { get; set; }
-        public RelayCommand cmdAdd { get; set; }
-        public RelayCommand cmdGoBack { get; set; }
         public RelayCommand cmdPhoto { get; set; }
         public RelayCommand cmdVideo { get; set; }
         public RelayCommand cmdPeople { get; set; }
@@ -190,11 +166,6 @@ namespace SyvoTra.ViewModel
             }
         }
 
-        public ObservableCollection<OPItem> downloadlist
-        {
-            get { return MemoryObject.downloadlist; }
-        }
-
         private double _zoom = 50;
         public double zoom
         {
@@ -209,11 +180,7 @@ namespace SyvoTra.ViewModel
 
         public memoryAlbumPageViewModel()
         {
-            cmdDel = new RelayCommand(o => { if (navDelEventHandler != null) navDelEventHandler(); });
-            cmdDL = new RelayCommand(o => { if (navDLEventHandler != null) navDLEventHandler(); });
             cmdDownloadUSBOp = new RelayCommand(o => { if (navDownloadToUSBEventHandler != null) navDownloadToUSBEventHandler(); });
-            cmdAdd = new RelayCommand(o => { if (navAddEventHandler != null) navAddEventHandler(); });
-            cmdGoBack = new RelayCommand(o => { if (navGoBackEventHandler != null) navGoBackEventHandler(); });
             cmdPhoto = new RelayCommand(o => { if (navPhotosEventHandler != null) navPhotosEventHandler(); });
             cmdVideo = new RelayCommand(o => { if (navVideosEventHandler != null) navVideosEventHandler(); });
             cmdPeople = new RelayCommand(o => { if (navPeopleEventHandler != null) navPeopleEventHandler(); });

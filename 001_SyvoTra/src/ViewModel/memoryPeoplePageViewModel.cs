@@ -1,5 +1,4 @@
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 
 using SyvoTra.Helpers;
 using SyvoTra.Model.baseModel;
@@ -10,17 +9,8 @@ namespace SyvoTra.ViewModel
     /// View model of the people page (face albums). The buttons run its commands, which raise the
     /// nav* events the page handles; the page fills albumlist.
     /// </summary>
-    public class memoryPeoplePageViewModel : INotifyPropertyChanged
+    public class memoryPeoplePageViewModel : memoryPageViewModelBase
     {
-        #region events
-        public event PropertyChangedEventHandler PropertyChanged;
-        public void RaisePropertyChanged(string propertyName)
-        {
-            if (this.PropertyChanged != null)
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
-        #endregion events
-
         #region delegate
         public delegate void navVideoHandler();
         public event navVideoHandler navVideosEventHandler;
@@ -34,8 +24,6 @@ namespace SyvoTra.ViewModel
         public event navHideHandler navHideEventHandler;
         public delegate void navCancelHandler();
         public event navCancelHandler navCancelEventHandler;
-        public delegate void navAddHandler();
-        public event navAddHandler navAddEventHandler;
         #endregion
 
         #region commands
@@ -43,7 +31,6 @@ namespace SyvoTra.ViewModel
         public RelayCommand cmdMerge { get; set; }
         public RelayCommand cmdHide { get; set; }
         public RelayCommand cmdCancel { get; set; }
-        public RelayCommand cmdAdd { get; set; }
         #endregion
 
         private ObservableCollection<AlbumItem> _albumlist;
@@ -63,7 +50,6 @@ namespace SyvoTra.ViewModel
             cmdMerge = new RelayCommand(o => { if (navMergeEventHandler != null) navMergeEventHandler(); });
             cmdHide = new RelayCommand(o => { if (navHideEventHandler != null) navHideEventHandler(); });
             cmdCancel = new RelayCommand(o => { if (navCancelEventHandler != null) navCancelEventHandler(); });
-            cmdAdd = new RelayCommand(o => { if (navAddEventHandler != null) navAddEventHandler(); });
         }
     }
 }

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
-using System.ComponentModel;
 
 using SyvoTra.Helpers;
 using SyvoTra.Model;
@@ -15,42 +14,18 @@ namespace SyvoTra.ViewModel
     /// (photolist set); the grid gets them in the sort mode of the MemoryObject flags (photolist
     /// get). The toolbar runs its commands, which raise the nav* events the page handles.
     /// </summary>
-    public class memoryPhotoPageViewModel : INotifyPropertyChanged
+    public class memoryPhotoPageViewModel : memoryPhotoListPageViewModelBase
     {
-        #region events
-        public event PropertyChangedEventHandler PropertyChanged;
-        public void RaisePropertyChanged(string propertyName)
-        {
-            if (this.PropertyChanged != null)
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
-        #endregion events
-
         #region delegate
-        public delegate void navAlbumHandler();
         public event navAlbumHandler navAlbumEventHandler;
-        public delegate void navVideoHandler();
         public event navVideoHandler navVideoEventHandler;
-        public delegate void navGoBackHandler();
-        public event navGoBackHandler navGoBackEventHandler;
-        public delegate void navDelHandler();
-        public event navDelHandler navDelEventHandler;
-        public delegate void navDLHandler();
-        public event navDLHandler navDLEventHandler;
         public delegate void navDLUSBHandler();
         public event navDLUSBHandler navDLUSBEventHandler;
-        public delegate void navAddHandler();
-        public event navAddHandler navAddEventHandler;
         #endregion
 
         #region commands
-        public RelayCommand cmdDel { get; set; }
-        public RelayCommand cmdDL { get; set; }
-        public RelayCommand cmdDownloadUSBOp { get; set; }
-        public RelayCommand cmdAdd { get; set; }
         public RelayCommand cmdAlbum { get; set; }
         public RelayCommand cmdVideo { get; set; }
-        public RelayCommand cmdGoBack { get; set; }
         #endregion
 
         #region properties
@@ -93,28 +68,6 @@ namespace SyvoTra.ViewModel
                 if (_activeItem == null || !memberSharedDataManager.Instance.pathToPermissionList.ContainsKey(_activeItem.Folder))
                     return null;
                 return memberSharedDataManager.Instance.pathToPermissionList[_activeItem.Folder];
-            }
-        }
-
-        private bool _isShowInfo = false;
-        public bool isShowInfo
-        {
-            get { return _isShowInfo; }
-            set
-            {
-                _isShowInfo = value;
-                RaisePropertyChanged("isShowInfo");
-            }
-        }
-
-        private int _selectCount = 0;
-        public int selectCount
-        {
-            get { return _selectCount; }
-            set
-            {
-                _selectCount = value;
-                RaisePropertyChanged("selectCount");
             }
         }
 
@@ -202,22 +155,13 @@ namespace SyvoTra.ViewModel
         /// The media viewer changed a photo: the page reads the list again when it comes back.
         /// </summary>
         public bool isViewerChanged { get; set; }
-
-        public ObservableCollection<OPItem> downloadlist
-        {
-            get { return MemoryObject.downloadlist; }
-        }
         #endregion
 
         public memoryPhotoPageViewModel()
         {
-            cmdDel = new RelayCommand(o => { if (navDelEventHandler != null) navDelEventHandler(); });
-            cmdDL = new RelayCommand(o => { if (navDLEventHandler != null) navDLEventHandler(); });
             cmdDownloadUSBOp = new RelayCommand(o => { if (navDLUSBEventHandler != null) navDLUSBEventHandler(); });
-            cmdAdd = new RelayCommand(o => { if (navAddEventHandler != null) navAddEventHandler(); });
             cmdAlbum = new RelayCommand(o => { if (navAlbumEventHandler != null) navAlbumEventHandler(); });
             cmdVideo = new RelayCommand(o => { if (navVideoEventHandler != null) navVideoEventHandler(); });
-            cmdGoBack = new RelayCommand(o => { if (navGoBackEventHandler != null) navGoBackEventHandler(); });
         }
 
         /// <summary>
