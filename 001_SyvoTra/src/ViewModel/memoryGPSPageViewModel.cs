@@ -1,5 +1,3 @@
-using System.ComponentModel;
-
 using SyvoTra.Helpers;
 
 namespace SyvoTra.ViewModel
@@ -7,17 +5,8 @@ namespace SyvoTra.ViewModel
     /// <summary>
     /// View model of the places page (albums on a map): the back button.
     /// </summary>
-    public class memoryGPSPageViewModel : INotifyPropertyChanged
+    public class memoryGPSPageViewModel : memoryPageViewModelBase
     {
-        #region events
-        public event PropertyChangedEventHandler PropertyChanged;
-        public void RaisePropertyChanged(string propertyName)
-        {
-            if (this.PropertyChanged != null)
-                this.PropertyChanged(this, new PropertyChangedEventArgs(propertyName));
-        }
-        #endregion events
-
         public delegate void navGoBackHandler();
         public event navGoBackHandler navGoBackEventHandler;
 

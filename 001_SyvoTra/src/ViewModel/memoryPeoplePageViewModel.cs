@@ -24,6 +24,8 @@ namespace SyvoTra.ViewModel
         public event navHideHandler navHideEventHandler;
         public delegate void navCancelHandler();
         public event navCancelHandler navCancelEventHandler;
+        public delegate void navAddHandler();
+        public event navAddHandler navAddEventHandler;
         #endregion
 
         #region commands
@@ -31,6 +33,7 @@ namespace SyvoTra.ViewModel
         public RelayCommand cmdMerge { get; set; }
         public RelayCommand cmdHide { get; set; }
         public RelayCommand cmdCancel { get; set; }
+        public RelayCommand cmdAdd { get; set; }
         #endregion
 
         private ObservableCollection<AlbumItem> _albumlist;
@@ -50,6 +53,7 @@ namespace SyvoTra.ViewModel
             cmdMerge = new RelayCommand(o => { if (navMergeEventHandler != null) navMergeEventHandler(); });
             cmdHide = new RelayCommand(o => { if (navHideEventHandler != null) navHideEventHandler(); });
             cmdCancel = new RelayCommand(o => { if (navCancelEventHandler != null) navCancelEventHandler(); });
+            cmdAdd = new RelayCommand(o => { if (navAddEventHandler != null) navAddEventHandler(); });
         }
     }
 }

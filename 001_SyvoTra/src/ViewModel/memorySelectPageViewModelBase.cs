@@ -3,17 +3,19 @@ using SyvoTra.Helpers;
 namespace SyvoTra.ViewModel
 {
     /// <summary>
-    /// What the photo and video pickers of an album share: the Cancel button and the count of
-    /// items picked.
+    /// What the photo and video pickers of an album share: the Add and Cancel buttons, whose
+    /// commands raise the nav* events the page handles, and the count of items picked.
     /// </summary>
     public abstract class memorySelectPageViewModelBase : memoryPageViewModelBase
     {
         #region delegate
         public delegate void navHandler();
+        public event navHandler navAddEventHandler;
         public event navHandler navCancelEventHandler;
         #endregion
 
         #region commands
+        public RelayCommand cmdAdd { get; set; }
         public RelayCommand cmdCancel { get; set; }
         #endregion
 
@@ -28,6 +30,7 @@ namespace SyvoTra.ViewModel
 
         protected memorySelectPageViewModelBase()
         {
+            cmdAdd = new RelayCommand(o => { if (navAddEventHandler != null) navAddEventHandler(); });
             cmdCancel = new RelayCommand(o => { if (navCancelEventHandler != null) navCancelEventHandler(); });
         }
     }

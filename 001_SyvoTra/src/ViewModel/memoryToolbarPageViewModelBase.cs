@@ -6,7 +6,7 @@ using SyvoTra.Model.baseModel;
 namespace SyvoTra.ViewModel
 {
     /// <summary>
-    /// What the album list, photo timeline and album content pages share: the back, delete and
+    /// What the album list, photo timeline and album content pages share: the back, add, delete and
     /// download buttons, whose commands raise the nav* events the page handles, and the download
     /// list. Each page wires cmdDownloadUSBOp to its own event.
     /// </summary>
@@ -16,6 +16,8 @@ namespace SyvoTra.ViewModel
         public delegate void navVideoHandler();
         public delegate void navGoBackHandler();
         public event navGoBackHandler navGoBackEventHandler;
+        public delegate void navAddHandler();
+        public event navAddHandler navAddEventHandler;
         public delegate void navDelHandler();
         public event navDelHandler navDelEventHandler;
         public delegate void navDLHandler();
@@ -24,6 +26,7 @@ namespace SyvoTra.ViewModel
 
         #region commands
         public RelayCommand cmdGoBack { get; set; }
+        public RelayCommand cmdAdd { get; set; }
         public RelayCommand cmdDel { get; set; }
         public RelayCommand cmdDL { get; set; }
         public RelayCommand cmdDownloadUSBOp { get; set; }
@@ -39,6 +42,7 @@ namespace SyvoTra.ViewModel
         protected memoryToolbarPageViewModelBase()
         {
             cmdGoBack = new RelayCommand(o => { if (navGoBackEventHandler != null) navGoBackEventHandler(); });
+            cmdAdd = new RelayCommand(o => { if (navAddEventHandler != null) navAddEventHandler(); });
             cmdDel = new RelayCommand(o => { if (navDelEventHandler != null) navDelEventHandler(); });
             cmdDL = new RelayCommand(o => { if (navDLEventHandler != null) navDLEventHandler(); });
         }
