@@ -378,7 +378,10 @@ namespace SyvoTra.Module.DataBase
             writeItems(getDownloadDBPath(md5), "DownloadTaskItem", CREATE_DOWNLOADTASKITEM_TABLE, INSERT_DOWNLOADTASKITEM, items);
         }
 
-        private void writeItems<T>(string db, string table, string createSql, string sql, IEnumerable<T> items)
+        /// <summary>
+        /// Stores items in a table of a database, making the file and the table on first use.
+        /// </summary>
+        public void writeItems<T>(string db, string table, string createSql, string sql, IEnumerable<T> items)
         {
             if (!File.Exists(db))
             {

@@ -224,17 +224,15 @@ namespace SyvoTra.Module.UploadMgr
 
                     String md5 = Utilities.getMd5tring(serverInfoManager.instance.login_email);
                     String path = DBHelper.Instance.getDownloadDBPath(md5);
-                    if (!System.IO.File.Exists(path))
-                        DBHelper.Instance.createSqliteDB(path);
 
                     if (hsGUIItems.Count > 0)
                     {
-                        writeItems(path, "UploadGuiItem", CREATE_UPLOADGUIITEM_TABLE, INSERT_UPLOADGUIITEM, hsGUIItems.ToList());
+                        DBHelper.Instance.writeItems(path, "UploadGuiItem", CREATE_UPLOADGUIITEM_TABLE, INSERT_UPLOADGUIITEM, hsGUIItems.ToList());
                         hsGUIItems.Clear();
                     }
                     if (hsTaskItems.Count > 0)
                     {
-                        writeItems(path, "UploadTaskItem", CREATE_UPLOADTASKITEM_TABLE, INSERT_UPLOADTASKITEM, hsTaskItems.ToList());
+                        DBHelper.Instance.writeItems(path, "UploadTaskItem", CREATE_UPLOADTASKITEM_TABLE, INSERT_UPLOADTASKITEM, hsTaskItems.ToList());
                         hsTaskItems.Clear();
                     }
                 }
@@ -244,16 +242,6 @@ namespace SyvoTra.Module.UploadMgr
             {
                 dbTimer.Change(5000, 5000);
                 Console.WriteLine("UploadManager flushItemsToDB exception : {0}", ex.Message);
-            }
-        }
-
-        private static void writeItems<T>(string path, string table, string createSql, string insertSql, List<T> items)
-        {
-            if (!DBHelper.Instance.isTableExists(path, table))
-                DBHelper.Instance.createSqliteTable(path, createSql);
-            using (System.Data.SQLite.SQLiteConnection conn = DBHelper.Instance.openSqliteDB(path))
-            {
-                DBHelper.Instance.addItems<T>(conn, insertSql, items);
             }
         }
 
