@@ -165,7 +165,8 @@ namespace SyvoTra
 
             WebdavMgr.instance.init();
 
-            NotificaitonMgr.instance.trayMessageEventHandler += new NotificaitonMgr.trayMessageEvent(display_trayicon_message);
+            // Tray messages come from any thread; the balloon is shown on the window's thread.
+            NotificaitonMgr.instance.trayMessageEventHandler += new NotificaitonMgr.trayMessageEvent(msg => Application.Current.Dispatcher.BeginInvoke(new Action(() => display_trayicon_message(msg))));
 
             // The window handle exists only after the window has loaded, so the WndProc hook is
             // added here and not in the constructor.
@@ -188,13 +189,8 @@ namespace SyvoTra
                         return;
                     }
 
-                    PubAPI.getMappingInfo(
-                        new FCInfo
-                        {
-                            ownerId = serverInfoManager.instance.ezlink_owner,
-                            username = serverInfoManager.instance.ezlink_user
-                        }
-                    , CBmap);
+                    // As a link handed on later: CBezlink gets the device's information, then the mapping.
+                    _ezlinkTimer = new System.Threading.Timer(CBezlink, null, 1000, -1);
                     return;
                 }
             }
@@ -561,6 +557,8 @@ namespace SyvoTra
                     this.dialog.Msg(Properties.Resources.com_warning, Properties.Resources.login_alreadysignin);
                     return;
                 }
+                serverInfoManager.instance.login_email = currEmail;
+                serverInfoManager.instance.login_password = currPassword;
                 mainWindowHelper.instance.showBusyIndicator();
                 PubAPI.sendValidateEmail(currEmail, CBvalid);
                 return;
