@@ -15,9 +15,10 @@ using SyvoTra.Properties;
 namespace SyvoTra.Module.SyncAgent
 {
     /// <summary>
-    /// Brings the folders chosen on each box (SyncAgentDB selections) into the local sync folder,
-    /// under one folder per box named after it: new and changed files are downloaded, every 5
-    /// minutes while signed in and not paused. The tray hears of each change of state.
+    /// Keeps the folders chosen on each box (SyncAgentDB selections) and the local sync folder
+    /// alike, under one folder per box named after it: new and changed files go either way and a
+    /// deletion on one side is carried to the other, every 5 minutes while signed in and not
+    /// paused. The tray hears of each change of state.
     /// </summary>
     public class SyncAgent
     {
@@ -72,6 +73,7 @@ namespace SyvoTra.Module.SyncAgent
         public string syncStatus { get; set; }
 
         private const int SYNC_PERIOD = 300000;
+        private static readonly string[] QUEUES = { "delr", "dell", "up", "down" };
         private Timer syncTimer;
         private object dblock = new object();
         private int running = 0;
@@ -190,6 +192,7 @@ namespace SyvoTra.Module.SyncAgent
                 {
                     servers = serverInfoManager.instance.serverDic.Values.Where(f => f.accessible && f.mirrorRole != "Standby").Select(f => f.shallowCopy()).ToList();
                 }
+                SyncUtilComm.checkContentDBVersion(ref dblock, servers);
                 foreach (FCInfo fc in servers)
                 {
                     List<string> folders = SyncAgentDB.get_select_sync(email, fc.uuid);
@@ -197,16 +200,33 @@ namespace SyvoTra.Module.SyncAgent
                         continue;
                     string devname = SyncUtilComm.getDeviceAliasWindowsName(fc);
                     SyncAgentDB.set_devname(email, fc.uuid, devname);
+                    List<string> save = SyncUtilComm.read_db_content(ref dblock, "save", fc);
                     List<string> saved = new List<string>();
+                    Dictionary<string, List<string>> todo = QUEUES.ToDictionary(t => t, t => new List<string>());
                     remove_select_folder_list.Clear();
                     foreach (string folder in folders)
                     {
-                        syncFolder(fc, Path.Combine(root, devname), folder, saved);
+                        syncFolder(fc, Path.Combine(root, devname), folder, save, saved, todo);
                     }
                     foreach (string folder in remove_select_folder_list)
                     {
                         SyncAgentDB.delete_select_sync_folder(email, fc.uuid, folder);
                     }
+                    List<string> failed = new List<string>();
+                    foreach (string type in QUEUES)
+                    {
+                        SyncUtilComm.write_db_content(ref dblock, type, todo[type], fc, false);
+                        foreach (string line in todo[type].ToList())
+                        {
+                            string name = "", mtime = "", size = "";
+                            if (SyncUtilComm.parse_syncdb(line, ref name, ref mtime, ref size) && apply(fc, Path.Combine(root, devname), type, name, mtime, size, save, saved))
+                                SyncUtilComm.remove_list_byname(todo[type], name);
+                            else
+                                failed.Add(type + "|" + line);
+                        }
+                        SyncUtilComm.write_db_content(ref dblock, type, todo[type], fc, false);
+                    }
+                    SyncUtilComm.write_db_content(ref dblock, "failed", failed, fc, false);
                     SyncUtilComm.write_db_content(ref dblock, "save", saved, fc, false);
                 }
                 if (!force_quit && CommonDBHelper.get_value("syncpause") != "1")
@@ -223,10 +243,13 @@ namespace SyvoTra.Module.SyncAgent
         }
 
         /// <summary>
-        /// Downloads the files of one box folder ("\docs\a") that are missing locally or differ
-        /// in size or time, and goes into its sub-folders.
+        /// Compares one box folder ("\docs\a"), its local copy and the last pass's "save" list
+        /// (name|mtime|size), goes into its sub-folders and queues each difference: a file deleted
+        /// on one side since the last pass is deleted on the other ("delr" on the box, "dell" to
+        /// the Recycle Bin), a new or changed local file goes up, and a new or changed box file, or
+        /// one changed on both sides, comes down.
         /// </summary>
-        private void syncFolder(FCInfo fc, string localRoot, string folder, List<string> saved)
+        private void syncFolder(FCInfo fc, string localRoot, string folder, List<string> save, List<string> saved, Dictionary<string, List<string>> todo)
         {
             if (force_quit || CommonDBHelper.get_value("syncpause") == "1")
                 return;
@@ -234,11 +257,13 @@ namespace SyvoTra.Module.SyncAgent
             if (!SyncUtilComm.mkdir(localFolder))
                 return;
             List<JObject> pages = fc.modelID == 2 ? SyncUtilComm.zendafenLoadMetadata(folder, fc) : SyncUtilComm.zendafenGen1LoadMetadata(folder, fc);
-            if (pages == null)
+            if (pages == null || remove_select_folder_list.Contains(folder))
+            {
+                saved.AddRange(save.Where(l => l.StartsWith(folder.TrimEnd('\\') + "\\")));
                 return;
-            string remoteFolder = folder.Replace("\\", "/");
-            if (!remoteFolder.StartsWith("/shared/"))
-                remoteFolder = fc.rootFolder + remoteFolder;
+            }
+            string remoteFolder = remotePath(fc, folder);
+            List<string> seen = new List<string>();
             foreach (JObject page in pages)
             {
                 JToken list = page.GetValue("list");
@@ -248,42 +273,111 @@ namespace SyvoTra.Module.SyncAgent
                 {
                     FileItem fi = FileItem.FileItemByMetadataResponse(jItem, fc.uuid, remoteFolder, fc.modelID == 2);
                     string sub = folder.TrimEnd('\\') + "\\" + fi.Name;
+                    string localPath = Path.Combine(localFolder, fi.Name);
+                    seen.Add(fi.Name);
                     if (fi.IsDir)
                     {
-                        syncFolder(fc, localRoot, sub, saved);
+                        if (!Directory.Exists(localPath) && save.Any(l => l.StartsWith(sub + "\\")))
+                        {
+                            saved.AddRange(save.Where(l => l.StartsWith(sub + "\\")));
+                            todo["delr"].Add(sub + "|0|0");
+                        }
+                        else
+                            syncFolder(fc, localRoot, sub, save, saved, todo);
                         continue;
                     }
-                    string localPath = Path.Combine(localFolder, fi.Name);
-                    long size = (long)fi.FileSize;
-                    long mtime = (long)fi.ModifiedTime;
-                    saved.Add(sub + "|" + mtime + "|" + size);
-                    FileInfo local = new FileInfo(localPath);
-                    if (local.Exists && local.Length == size && CommonClass.TimeStamp.DateTime_UnixTimeStampUTCMS(local.LastWriteTime) == mtime.ToString())
-                        continue;
-                    download(fc, remoteFolder + "/" + fi.Name, localPath, size, mtime);
+                    string entry = sub + "|" + (long)fi.ModifiedTime + "|" + (long)fi.FileSize;
+                    saved.Add(entry);
+                    if (!File.Exists(localPath))
+                        todo[save.Contains(entry) ? "delr" : "down"].Add(entry);
+                    else if (localEntry(sub, localPath) != entry)
+                        todo[save.Contains(entry) ? "up" : "down"].Add(save.Contains(entry) ? localEntry(sub, localPath) : entry);
                 }
+            }
+            foreach (string path in Directory.GetFileSystemEntries(localFolder).Where(p => !seen.Contains(Path.GetFileName(p))))
+            {
+                string sub = folder.TrimEnd('\\') + "\\" + Path.GetFileName(path);
+                if (save.Any(l => l.StartsWith(sub + "|") || l.StartsWith(sub + "\\")))
+                    todo["dell"].Add(sub + "|0|0");
+                else
+                    todo["up"].AddRange(new[] { path }.Concat(Directory.Exists(path) ? Directory.GetFileSystemEntries(path, "*", SearchOption.AllDirectories) : new string[0])
+                        .Select(p => localEntry(sub + p.Substring(path.Length).Replace(Path.DirectorySeparatorChar, '\\'), p)));
             }
         }
 
-        private void download(FCInfo fc, string remotePath, string localPath, long size, long mtime)
+        /// <summary>
+        /// Carries out one queued entry; a failure leaves "saved" so that the next pass tries again.
+        /// </summary>
+        private bool apply(FCInfo fc, string localRoot, string type, string name, string mtime, string size, List<string> save, List<string> saved)
+        {
+            string localPath = localRoot + name.Replace('\\', Path.DirectorySeparatorChar);
+            string remote = remotePath(fc, name);
+            bool ok = false;
+            if (type == "down")
+            {
+                ok = call(cb => FileCruiserAPI.loadFile(remote, "", localPath, long.Parse(size), fc, null, cb), (jObj, wcHeaders) => ZendafenMisc.isDownloadSuccess(wcHeaders));
+                if (ok)
+                    File.SetLastWriteTime(localPath, CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(mtime));
+                else
+                    SyncUtilComm.remove_list_byname(saved, name);
+            }
+            else if (type == "up" && Directory.Exists(localPath))
+            {
+                ok = SyncUtilComm.createFolder(remote, fc);
+            }
+            else if (type == "up" && !SyncUtilComm.is_file_locked(localPath))
+            {
+                ok = call(cb => FileCruiserAPI.uploadFile(Path.GetFileName(localPath), remote.Substring(0, remote.LastIndexOf('/')), null, localPath, fc, null, cb), (jObj, wcHeaders) => ZendafenMisc.isUploadSuccess(jObj));
+                if (ok)
+                    SyncUtilComm.remove_list_byname(saved, name).Add(name + "|" + mtime + "|" + size);
+            }
+            else if (type == "delr")
+            {
+                ok = call(cb => FileCruiserAPI.deletePath(remote, fc, cb), (jObj, wcHeaders) => jObj != null && !jObj.ContainsKey("FC-Fault"));
+                if (ok)
+                    SyncUtilComm.remove_folderlist_byname(saved, name);
+            }
+            else if (type == "dell")
+            {
+                try
+                {
+                    SyncAgentUtil.DeleteFileToRecycleBin(localPath);
+                    ok = true;
+                }
+                catch
+                {
+                    saved.AddRange(save.Where(l => l.StartsWith(name + "|") || l.StartsWith(name + "\\")));
+                }
+            }
+            sync_log(type + (ok ? " done " : " failed ") + remote);
+            return ok;
+        }
+
+        private string localEntry(string sub, string localPath)
+        {
+            bool isDir = false;
+            string mtime = "0", size = "0";
+            SyncUtilComm.get_file_info(localPath, ref isDir, ref mtime, ref size);
+            return sub + "|" + mtime + "|" + size;
+        }
+
+        private static string remotePath(FCInfo fc, string sub)
+        {
+            string path = sub.Replace("\\", "/");
+            return path.StartsWith("/shared/") ? path : fc.rootFolder + path;
+        }
+
+        private static bool call(Func<httpBaseRequest.requestHandler, httpBaseRequest> start, Func<JObject, System.Net.WebHeaderCollection, bool> success)
         {
             ManualResetEvent done = new ManualResetEvent(false);
             bool ok = false;
-            FileCruiserAPI.loadFile(remotePath, "", localPath, size, fc, null, delegate (JObject jObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
+            if (start(delegate (JObject jObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
             {
-                ok = ZendafenMisc.isDownloadSuccess(wcHeaders);
+                ok = success(jObj, wcHeaders);
                 done.Set();
-            });
-            done.WaitOne();
-            if (ok)
-            {
-                File.SetLastWriteTime(localPath, CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(mtime.ToString()));
-                sync_log("downloaded " + remotePath);
-            }
-            else
-            {
-                sync_log("download failed " + remotePath);
-            }
+            }) != null)
+                done.WaitOne();
+            return ok;
         }
     }
 }
