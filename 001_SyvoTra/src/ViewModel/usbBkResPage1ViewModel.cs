@@ -217,6 +217,7 @@ namespace SyvoTra.ViewModel
                 }
                 RestoreList = folders;
                 SelectedRestoreIndex = folders.Count > 0 ? 0 : -1;
+                setStartEnable(folders.Count > 0);
             });
         }
 
