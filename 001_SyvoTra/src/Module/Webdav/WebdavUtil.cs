@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Text.RegularExpressions;
 using System.Threading;
 using CommonClass;
 using Microsoft.Win32;
@@ -16,30 +17,15 @@ namespace SyvoTra.Module.Webdav
         private const string WEBCLIENT_KEY = @"SYSTEM\CurrentControlSet\Services\WebClient\Parameters";
 
         /// <summary>
-        /// Mapped drives whose remote path is a WebDAV root: drive ("Z:") to remote path.
+        /// Mapped drives, persistent or not, whose remote path is a WebDAV root, as "net use" lists
+        /// them: drive ("Z:") to remote path.
         /// </summary>
         public static Dictionary<string, string> get_webdav_drive()
         {
             Dictionary<string, string> list = new Dictionary<string, string>();
-            try
+            foreach (Match m in Regex.Matches(run("net", "use") ?? "", @"\b([A-Za-z]:)\s+(\\\\\S*DavWWWRoot)", RegexOptions.IgnoreCase))
             {
-                using (RegistryKey network = Registry.CurrentUser.OpenSubKey("Network", false))
-                {
-                    if (network == null)
-                        return list;
-                    foreach (string letter in network.GetSubKeyNames())
-                    {
-                        using (RegistryKey key = network.OpenSubKey(letter, false))
-                        {
-                            string remote = key == null ? null : key.GetValue("RemotePath") as string;
-                            if (remote != null && remote.IndexOf("DavWWWRoot", StringComparison.OrdinalIgnoreCase) >= 0)
-                                list[letter.ToUpper() + ":"] = remote;
-                        }
-                    }
-                }
-            }
-            catch
-            {
+                list[m.Groups[1].Value.ToUpper()] = m.Groups[2].Value;
             }
             return list;
         }
@@ -66,7 +52,7 @@ namespace SyvoTra.Module.Webdav
 
         public static bool is_webclient_running()
         {
-            return run("sc", "query WebClient").IndexOf("RUNNING", StringComparison.OrdinalIgnoreCase) >= 0;
+            return (run("sc", "query WebClient") ?? "").IndexOf("RUNNING", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         /// <summary>
@@ -101,12 +87,13 @@ namespace SyvoTra.Module.Webdav
         }
 
         /// <summary>
-        /// Maps drive ("Z:") to the box's WebDAV root; false when "net use" fails.
+        /// Maps drive ("Z:") to the box's WebDAV root; false when "net use" fails and the drive is
+        /// not mapped.
         /// </summary>
         public static bool mount(string drive, string host, int port, string user, string password)
         {
             string unc = string.Format(@"\\{0}@SSL@{1}\DavWWWRoot", host, port);
-            return run("net", string.Format("use {0} \"{1}\" /user:\"{2}\" \"{3}\" /persistent:no", drive, unc, user, password)).IndexOf("successfully", StringComparison.OrdinalIgnoreCase) >= 0
+            return run("net", string.Format("use {0} \"{1}\" /user:\"{2}\" \"{3}\" /persistent:no", drive, unc, user, password)) != null
                 || get_webdav_drive().ContainsKey(drive.ToUpper());
         }
 
@@ -127,12 +114,12 @@ namespace SyvoTra.Module.Webdav
                 {
                     string output = ps.StandardOutput.ReadToEnd();
                     ps.WaitForExit();
-                    return output;
+                    return ps.ExitCode == 0 ? output : null;
                 }
             }
             catch
             {
-                return "";
+                return null;
             }
         }
     }

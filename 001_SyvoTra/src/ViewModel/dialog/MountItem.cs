@@ -64,10 +64,10 @@ namespace SyvoTra.ViewModel.dialog
 
         /// <summary>
         /// The stored row of the box for the signed-in account; a box without one gets the port it
-        /// is reached at and the last drive letter ("Z:" downwards) that no drive and no other box
-        /// uses, and is not mounted.
+        /// is reached at and the last drive letter ("Z:" downwards) that no drive, no other box and
+        /// no item already given in the same list uses, and is not mounted.
         /// </summary>
-        public static MountItem getMountItem(FCInfo fc)
+        public static MountItem getMountItem(FCInfo fc, IEnumerable<MountItem> given)
         {
             MountItem item = new MountItem();
             item.uuid = fc.uuid;
@@ -91,6 +91,10 @@ namespace SyvoTra.ViewModel.dialog
                     item.Mount = Convert.ToInt32(row["Mount"]) == 1;
                 }
                 used.Add(row["Drive"].ToString().ToUpper());
+            }
+            foreach (MountItem other in given)
+            {
+                used.Add(other.drive.ToUpper());
             }
             for (char letter = 'Z'; item.drive == "" && letter >= 'D'; letter--)
             {

@@ -73,7 +73,7 @@ namespace SyvoTra.ViewModel.dialog
                         {
                             continue;
                         }
-                        MountItem item = MountItem.getMountItem(o);
+                        MountItem item = MountItem.getMountItem(o, mountlist);
                         mountlist.Add(item);
                     }
                 }
