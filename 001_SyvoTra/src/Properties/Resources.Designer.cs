@@ -313,6 +313,15 @@ namespace SyvoTra.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Next
+        /// </summary>
+        public static string com_next {
+            get {
+                return ResourceManager.GetString("com_next", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to None
         /// </summary>
         public static string com_none {
@@ -2199,6 +2208,15 @@ namespace SyvoTra.Properties {
         public static string more_legal {
             get {
                 return ResourceManager.GetString("more_legal", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to Enter the serial number and key
+        /// </summary>
+        public static string more_mirror_findmanually {
+            get {
+                return ResourceManager.GetString("more_mirror_findmanually", resourceCulture);
             }
         }
         
