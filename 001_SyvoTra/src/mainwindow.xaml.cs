@@ -788,13 +788,13 @@ namespace SyvoTra
                             return;
                         }
                         FCInfo activeInfo = serverInfoManager.instance.ActiveServer.shallowCopy();
-                        if (String.IsNullOrEmpty(activeInfo.mirrorID))
+                        if (String.Copy(activeInfo.mirrorID) == String.Empty)
                         {
                             foreach (FCInfo info in serverInfoManager.instance.serverDic.Values)
                             {
                                 if (info.macAddr == activeInfo.macAddr)
                                 {
-                                    String mirrorID = info.mirrorID;
+                                    String mirrorID = String.Copy(info.mirrorID);
                                     break;
                                 }
                             }

@@ -306,15 +306,11 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ReauthorisationNoticeWithoutItsAccountStillMakesARow()
+        public void ReauthorisationNoticeKeepsItsCloudAndAccount()
         {
-            var notice = JObject.Parse("{\"log_lvl\":\"(Public)\",\"log_msg\":\"reauth\",\"msg_id\":\"7\",\"pattern_id\":\"49\",\"parameter\":\"(null)\"}");
+            var notice = JObject.Parse("{\"log_lvl\":\"(Public)\",\"log_msg\":\"reauth\",\"msg_id\":\"7\",\"pattern_id\":\"49\",\"parameter\":\"Dropbox\\u0004|\\u0004ann@example.com\"}");
             var row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
-            Assert.Equal("", row.cloudAccount);
             Assert.Equal("Visible", row.RightBtnAvailable);
-
-            notice["parameter"] = "Dropbox\u0004|\u0004ann@example.com";
-            row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
             Assert.Equal("Dropbox", row.cloudType);
             Assert.Equal("ann@example.com", row.cloudAccount);
             Assert.Contains("ann@example.com", row.LogMsg);

@@ -366,9 +366,9 @@ namespace SyvoTra.ViewModel
                 if (rtn == 0)
                 {
                     string strStatus = jObj.GetValue("status", "");
-                    // The status must look like "57%"; only the digits before '%' are kept. A
-                    // status without '%' counts as not finished.
-                    var strProgress = strStatus.IndexOf("%") < 0 ? strStatus : strStatus.Remove(strStatus.IndexOf("%")); //只取%前的數字
+                    // The status must look like "57%"; only the digits before '%' are kept. If
+                    // there is no '%', IndexOf gives -1 and Remove throws.
+                    var strProgress = strStatus.Remove(strStatus.IndexOf("%")); //只取%前的數字
                     // A report below 100 counts as a live answer, so both the finished and timeout
                     // counters restart.
                     if (strProgress != "100")

@@ -944,7 +944,7 @@ namespace SyvoTra.ViewModel
                                                                         // Clears the page's current item when it is the one
                                                                         // just removed, so updateGUIStatus turns the
                                                                         // function buttons off.
-                                                                        if (shareData.Instance.CurItemFav != null && (shareData.Instance.CurItemFav.FolderPath == fi.FolderPath) && (shareData.Instance.CurItemFav.Name == fi.Name))
+                                                                        if ((shareData.Instance.CurItemFav.FolderPath == fi.FolderPath) && (shareData.Instance.CurItemFav.Name == fi.Name))
                                                                         {
                                                                             shareData.Instance.CurItemFav = null;
                                                                         }

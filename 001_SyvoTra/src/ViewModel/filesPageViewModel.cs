@@ -2011,7 +2011,7 @@ namespace SyvoTra.ViewModel
                         string code = String.Concat(headers.GetValues("X-Status-Code"));
                         if (HttpStatusCode.NoContent.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
-                            FileItem found = this.SharedItems?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
+                            FileItem found = this.SharedItems.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
                             if (found != null)
                             {
                                 // current info panel item
@@ -2039,7 +2039,7 @@ namespace SyvoTra.ViewModel
                         string code = String.Concat(headers.GetValues("X-Status-Code"));
                         if (HttpStatusCode.Created.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
-                            FileItem found = this.SharedItems?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
+                            FileItem found = this.SharedItems.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
                             if (found != null)
                             {
                                 // current info panel item
@@ -2147,9 +2147,7 @@ namespace SyvoTra.ViewModel
                         createdItem.ModifiedTime = TimeStamp.DateTimeToUnixTimeStamp(DateTime.Now);
                     }
 
-                    // No item when the model is neither 1 nor 2 or the reply gave none: nothing to
-                    // show or cache.
-                    if (serverInfoManager.instance.ActiveServer == null || createdItem == null)
+                    if (serverInfoManager.instance.ActiveServer == null)
                         return;
 
                     // Ignore, if selected server changed

@@ -176,7 +176,7 @@ namespace SyvoTra.ViewModel
                 fcFaultInJson = true;
             }
 
-            bool bFault = jsonObj != null && jsonObj.GetValue<bool>("FC-Fault", false);
+            bool bFault = jsonObj.GetValue<bool>("FC-Fault", false);
             if (bFault == true) {
                 fcFaultInJson = true;
             }

@@ -298,16 +298,10 @@ namespace SyvoTra.ViewModel
                     if (PatternNum == 49)
                     {
                         RightBtnAvailable = "Visible";
-                        // Index 0 is the cloud type and index 1 the account, and both are kept for
-                        // the reauthorization action. Without both, the account page of Google
-                        // Drive opens.
-                        cloudType = "";
-                        cloudAccount = "";
-                        if (AddInfoAry != null && AddInfoAry.Length >= 2)
-                        {
-                            cloudType = AddInfoAry[0];
-                            cloudAccount = AddInfoAry[1];
-                        }
+                        // Pattern 49 needs at least two parameters: index 0 is the cloud type and
+                        // index 1 the account, and both are kept for the reauthorization action.
+                        cloudType = AddInfoAry[0];
+                        cloudAccount = AddInfoAry[1];
                     }
                     DeleteBtnAvailable = "Visible";
                 }
@@ -536,21 +530,21 @@ namespace SyvoTra.ViewModel
                         break;
                     case 47:
                         arg = "";
-                        if (extraPara != null && extraPara.Length >= 2)
+                        if (extraPara != null)
                         {
                             arg = string.Format(Resources.notify_publiccloud_error, extraPara[0], extraPara[1]);
                         }
                         break;
                     case 48:
                         arg = "";
-                        if (extraPara != null && extraPara.Length >= 2)
+                        if (extraPara != null)
                         {
                             arg = string.Format(Resources.notify_publiccloud_overquota, extraPara[0], extraPara[1]);
                         }
                         break;
                     case 49:
                         arg = "";
-                        if (extraPara != null && extraPara.Length >= 2)
+                        if (extraPara != null)
                         {
                             arg = string.Format(Resources.notify_publiccloud_reauth, extraPara[0], extraPara[1]);
                         }

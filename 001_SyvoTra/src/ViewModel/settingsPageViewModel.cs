@@ -958,12 +958,10 @@ namespace SyvoTra.ViewModel
                     if (rtn == 0)
                     {
                         string status = jObj.GetValue<string>("status", "");
-                        // Keeps the text before the first '%', so "45%" becomes "45"; a status
-                        // without '%' is kept whole. This local shadows the property and is only
-                        // compared with "100". The bar itself is driven by the simulation in
-                        // cbRefreshFWUpgradingProgress.
-                        int percentIndex = status.IndexOf("%");
-                        string FWUpgradeProgress = percentIndex >= 0 ? status.Remove(percentIndex) : status;
+                        // Keeps the text before the first '%', so "45%" becomes "45". This local
+                        // shadows the property and is only compared with "100". The bar itself is
+                        // driven by the simulation in cbRefreshFWUpgradingProgress.
+                        string FWUpgradeProgress = status.Remove(status.IndexOf("%"));
                         if (FWUpgradeProgress != "100")
                         {
                             this.finishedCount = 0;

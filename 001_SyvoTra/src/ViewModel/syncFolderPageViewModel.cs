@@ -131,7 +131,6 @@ namespace SyvoTra.ViewModel
         /// </summary>
         public void refreshSyncData()
         {
-            if (serverInfoManager.instance.ActiveServer == null) return;
             _selectedFoldersInDB = SyncAgentDB.get_multi_select_sync(serverInfoManager.instance.login_email, serverInfoManager.instance.ActiveServer.uuid);
             if (serverInfoManager.instance.ActiveServer != null)
                 memberSharedDataManager.Instance.updateData(serverInfoManager.instance.ActiveServer.uuid);

@@ -102,13 +102,12 @@ namespace SyvoTra.Model.baseModel
             }
             // For share events the message starts with the member id in parentheses. For example,
             // "(abc)shared" becomes "abc)shared" after Substring(1), then "abc" after cutting from
-            // the first ")". A message without ")" names no member.
+            // the first ")".
             if (item.PatternID != "" && NotificaitonMgr.instance.SYS_SHARE_EVENT.Contains(Convert2.ToInt32(item.PatternID)))
             {
                 item.evntSubjMbrId = string.Copy(item.Name);
                 item.evntSubjMbrId = item.evntSubjMbrId.Substring(1);
-                int end = item.evntSubjMbrId.IndexOf(")");
-                item.evntSubjMbrId = end >= 0 ? item.evntSubjMbrId.Remove(end) : "";
+                item.evntSubjMbrId = item.evntSubjMbrId.Remove(item.evntSubjMbrId.IndexOf(")"));
             }
             item.serverUID = uid;
             return item;
@@ -151,14 +150,15 @@ namespace SyvoTra.Model.baseModel
             }
             Int32 pid = Convert2.ToInt32(this.PatternID);
             FCInfo info = null;
-            // An unknown uid leaves no box to look the picture up on.
+            // If the uid is unknown, info stays null. A path is still looked up, but no download
+            // starts.
             if (serverInfoManager.instance.serverDic.ContainsKey(this.serverUID))
             {
                 info = serverInfoManager.instance.serverDic[this.serverUID] as FCInfo;
-            }
-            if (info == null)
-            {
-                return defaultImage;
+                if (info == null)
+                {
+                    return defaultImage;
+                }
             }
             if (pid != NotificationEvent.EVENT_DMZ_REQ 
                 && !NotificaitonMgr.instance.SYS_SHARE_EVENT.Contains(pid))
@@ -178,8 +178,6 @@ namespace SyvoTra.Model.baseModel
             if (pid == NotificationEvent.EVENT_DMZ_REQ)
             {
                 // For DMZ requests the member id is the second parameter field.
-                if (this.ParameterEvent.Length < 2)
-                    return defaultImage;
                 target = this.ParameterEvent[1];
             }
             else

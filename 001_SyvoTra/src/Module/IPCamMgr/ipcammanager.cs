@@ -69,7 +69,7 @@ namespace SyvoTra.Module.IPCamMgr {
         }
 
         public void setActiveCamDevice(int index) {
-            if (IPCamList == null || index < 0 || index + 1 > IPCamList.Count) {
+            if (IPCamList == null || index + 1 > IPCamList.Count) {
                 activeCam = null;
             }
             else {

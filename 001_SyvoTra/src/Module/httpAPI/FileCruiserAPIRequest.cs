@@ -563,17 +563,7 @@ namespace SyvoTra.Module.httpAPI
                     // The response is decoded as UTF-8 and must be a JSON object.
                     string responseStr = System.Text.Encoding.UTF8.GetString(aa);
 
-                    // A reply that is not a JSON object ends the chain as Fault.
-                    try
-                    {
-                        json = JObject.Parse(responseStr);
-                    }
-                    catch
-                    {
-                        json.Add("X-FC-Upload", "Fault");
-                        OnRequestCallback(json, null, null);
-                        return;
-                    }
+                    json = JObject.Parse(responseStr);
 
                     // A non-empty upload_id means the server expects more chunks, so the next
                     // chunk (chunkIdx + 1) is sent on this same request object along with the
@@ -859,16 +849,6 @@ namespace SyvoTra.Module.httpAPI
                                         FileCruiserAPI.downloadChunkFileWithSameRequest(this, chunkId, path, rev, destPath, fileSize, info, progressCallback, callback);
                                     }
                                 }
-                                else
-                                {
-                                    headerCollection.Add("X-FC-Download", "Fault");
-                                    OnRequestCallback(null, null, headerCollection);
-                                }
-                            }
-                            else
-                            {
-                                headerCollection.Add("X-FC-Download", "Fault");
-                                OnRequestCallback(null, null, headerCollection);
                             }
                         }
                     });
@@ -984,7 +964,8 @@ namespace SyvoTra.Module.httpAPI
                                 else
                                 {
                                     // A missing response object, or a missing reflected field, is
-                                    // reported as Fault, as in getForChunkDownload.
+                                    // reported as Fault, unlike the same case in
+                                    // getForChunkDownload.
                                     headerCollection.Add("X-FC-Download", "Fault");
                                     OnRequestCallback(null, null, headerCollection);
                                 }

@@ -330,11 +330,6 @@ namespace SyvoTra.ViewModel.dialog
                 return;
             }
             revisionItem item = (revisionItem)obj;
-            // As in getRevisionList: a box no longer known queues nothing.
-            if (false == serverInfoManager.instance.serverDic.ContainsKey(_activeItem.ServerUid))
-            {
-                return;
-            }
             CommonClass.FCInfo info = serverInfoManager.instance.serverDic[_activeItem.ServerUid].shallowCopy();
             CommonOpenFileDialog folderDialog = new CommonOpenFileDialog();
             folderDialog.IsFolderPicker = true;
