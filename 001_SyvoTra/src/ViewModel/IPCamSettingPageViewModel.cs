@@ -325,7 +325,7 @@ namespace SyvoTra.ViewModel
 
 		public void refreshSettingsInfo()
 		{
-			if (IPCamManager.Instance.activeCam == null || serverInfoManager.instance.ActiveServer == null)
+			if (IPCamManager.Instance.activeCam == null)
 			{
 				return;
 			}
@@ -400,11 +400,6 @@ namespace SyvoTra.ViewModel
 				return;
 			}
 
-			if (IPCamManager.Instance.activeCam == null)
-			{
-				return;
-			}
-
 			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 			IPCamDeviceItem camInfo = IPCamManager.Instance.activeCam;
 
@@ -440,15 +435,6 @@ namespace SyvoTra.ViewModel
 		/// </summary>
 		public void setQuality(int quality)
 		{
-			if (serverInfoManager.instance.ActiveServer == null)
-			{
-				return;
-			}
-			if (IPCamManager.Instance.activeCam == null)
-			{
-				return;
-			}
-
 			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 			IPCamDeviceItem camInfo = IPCamManager.Instance.activeCam;
 

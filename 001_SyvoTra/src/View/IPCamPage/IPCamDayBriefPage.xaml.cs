@@ -682,7 +682,7 @@ namespace SyvoTra.View.IPCamPage
             if (nextNewItem != null)
             {
                 IPCamDayItem nextNewCamDayItem = (IPCamDayItem)nextNewItem.Content;
-                if (currentCamDayItem != null && nextNewCamDayItem.YearMonth == currentCamDayItem.YearMonth)
+                if (nextNewCamDayItem.YearMonth == currentCamDayItem.YearMonth)
                 {
                     textRightMonth.Visibility = Visibility.Hidden;
                 }

@@ -611,7 +611,7 @@ namespace SyvoTra.View.IPCamPage
 			if (newMonthDayItem != null)
 			{
 				IPCamDayItem item = (IPCamDayItem)newMonthDayItem.Content;
-				if (topItem != null && item.YearMonth == topItem.YearMonth)
+				if (item.YearMonth == topItem.YearMonth)
 				{
 					textRightMonth.Visibility = Visibility.Collapsed;
 				}
@@ -944,12 +944,6 @@ namespace SyvoTra.View.IPCamPage
 			}
 			int small = 0;
 			int big = offsetList.Count - 1;
-			// Items longer than 60 s on average put the guess past the list: it starts at the last
-			// item.
-			if (seekIdx > big - 1)
-			{
-				seekIdx = big - 1;
-			}
 			while (true)
 			{
 				if (small == seekIdx)

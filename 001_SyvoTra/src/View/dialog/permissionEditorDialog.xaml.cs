@@ -98,10 +98,7 @@ namespace SyvoTra.View.dialog
         /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            if (this.DataContext != null)
-            {
-                ((permissionEditorDialogViewModel)this.DataContext).applyPermission();
-            }
+            ((permissionEditorDialogViewModel)this.DataContext).applyPermission();
             this.DialogResult = true;
         }
 

@@ -60,7 +60,7 @@ namespace SyvoTra.View.dialog
         /// </summary>
         private void OKButton_Click(object sender, RoutedEventArgs e)
         {
-            if (!String.IsNullOrEmpty(this.Revision) && this.DataContext != null)
+            if (!String.IsNullOrEmpty(this.Revision))
             {
                 ((revisionEditorDialogViewModel)this.DataContext).restoreRevision(this.Revision);
             }

@@ -104,9 +104,6 @@ namespace SyvoTra.View.functionPage
 
         private void Next(object sender, RoutedEventArgs e)
         {
-            if (serverInfoManager.instance.ActiveServer == null)
-                return;
-
             FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
             ZendafenAPI.changeOwnerEmail(info, serverInfoManager.instance.claim_device_email, serverInfoManager.instance.claim_validation_code, this.CBchgemail);
             mainWindowHelper.instance.showBusyIndicator();

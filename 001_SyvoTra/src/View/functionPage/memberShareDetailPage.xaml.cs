@@ -256,7 +256,7 @@ namespace SyvoTra.View.functionPage
 
                 // Only a changed name is sent to the view model. _oriName lacks the extension, so
                 // an unchanged file name is also checked against the whole name.
-                if (nameTxt.Text != _oriName && this.DataContext != null && ((memberShareDetailPageViewModel)DataContext).ActiveItem != null
+                if (nameTxt.Text != _oriName && this.DataContext != null
                     && nameTxt.Text != ((memberShareDetailPageViewModel)DataContext).ActiveItem.Name)
                     ((memberShareDetailPageViewModel)DataContext).changeItemName(nameTxt.Text);
             }

@@ -1010,12 +1010,7 @@ namespace SyvoTra.View.functionPage
         /// </summary>
         private void editPermissionClick(object sender, RoutedEventArgs e)
         {
-            Button btn = sender as Button;
-            if (btn == null || !(btn.DataContext is folderPermissionItem))
-            {
-                return;
-            }
-            folderPermissionItem item = (folderPermissionItem)btn.DataContext;
+            folderPermissionItem item = (folderPermissionItem)((Button)sender).DataContext;
             permissonEditorDialog inputDialog = new permissonEditorDialog();
             inputDialog.Owner = Application.Current.MainWindow;
             inputDialog.WindowStartupLocation = WindowStartupLocation.CenterOwner;
@@ -1797,7 +1792,7 @@ namespace SyvoTra.View.functionPage
                 {
                     // The dialog lists only writable albums; getSelectedAlbumItem maps its index back.
                     AlbumItem al = fad.getSelectedAlbumItem();
-                    if (fad.albumselidx > 1 && al != null)
+                    if (fad.albumselidx > 1)
                     {
                         MemoryObject.select_album_id = al.Aid;
                         MemoryObject.select_album_name = al.Name;

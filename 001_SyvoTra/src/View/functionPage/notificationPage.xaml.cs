@@ -116,8 +116,8 @@ namespace SyvoTra.View.functionPage {
         private void itemList_SelectionChanged(object sender, SelectionChangedEventArgs e) {
             vm.resetSelectedList();
             foreach (object item in listEvents.SelectedItems) {
-                var ev = item as notificationPageViewModel.EventItem;
-                if (ev != null && !vm.isDupSelectedItem(ev)) {
+                var ev = (notificationPageViewModel.EventItem)item;
+                if (!vm.isDupSelectedItem(ev)) {
                     vm.insertSelectedItem(ev);
                 }
             }

@@ -72,17 +72,7 @@ namespace SyvoTra.ViewModel.IPCamPage
         /// </summary>
         public void addCamera()
         {
-            if (serverInfoManager.instance.ActiveServer == null)
-            {
-                return;
-            }
-
             IPCamDeviceItem cam = IPCamManager.Instance.activeUnbindedCam;
-            if (cam == null)
-            {
-                return;
-            }
-
             FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 
             mainWindowHelper.instance.showBusyIndicator();

@@ -332,11 +332,6 @@ namespace SyvoTra.ViewModel.dialog
 			}
 			if (serverInfoManager.instance.ActiveServer == null)
 			{
-				// Busy is cleared here too, or the overlay would stay for good.
-				if (this.busyChangeEventHandler != null)
-				{
-					this.busyChangeEventHandler(false);
-				}
 				return;
 			}
 			FCInfo fcinfo = serverInfoManager.instance.ActiveServer.shallowCopy();
@@ -573,17 +568,6 @@ namespace SyvoTra.ViewModel.dialog
 						}
 					}));
 				}
-				else
-				{
-					// Any other reply leaves the folder shown as it was and ends the busy state.
-					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
-					{
-						if (this.busyChangeEventHandler != null)
-						{
-							this.busyChangeEventHandler(false);
-						}
-					}));
-				}
 			});
 		}
 
@@ -595,10 +579,6 @@ namespace SyvoTra.ViewModel.dialog
 			}
 			if (serverInfoManager.instance.ActiveServer == null)
 			{
-				if (this.busyChangeEventHandler != null)
-				{
-					this.busyChangeEventHandler(false);
-				}
 				return;
 			}
 			FCInfo fcinfo = serverInfoManager.instance.ActiveServer.shallowCopy();
@@ -642,16 +622,6 @@ namespace SyvoTra.ViewModel.dialog
 						if (this.pathChangedEventHandler != null)
 						{
 							this.pathChangedEventHandler(pi.FolderPath);
-						}
-					}));
-				}
-				else
-				{
-					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
-					{
-						if (this.busyChangeEventHandler != null)
-						{
-							this.busyChangeEventHandler(false);
 						}
 					}));
 				}
@@ -724,9 +694,11 @@ namespace SyvoTra.ViewModel.dialog
 			// The team home prefix is rewritten before item paths are built, e.g.
 			// "/team/zendafen_team/home/docs" becomes "/home/docs".
 			string path = jObj.GetValue("path", "").Replace("/team/zendafen_team/home", "/home");
-			// A reply without a list shows the folder as empty, since the caller makes it the
-			// current one.
-			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list") ?? new Newtonsoft.Json.Linq.JArray();
+			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list");
+			if (jToken == null)
+			{
+				return;
+			}
 			foreach (Newtonsoft.Json.Linq.JObject item2 in jToken)
 			{
 				pathItem item = new pathItem(pathItem.PathType.PATH, item2, path, false);
@@ -772,7 +744,11 @@ namespace SyvoTra.ViewModel.dialog
 		{
 			ObservableCollection<pathItem> pathList = new ObservableCollection<pathItem>();
 			string path = jObj.GetValue("path", "");
-			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("contents") ?? new Newtonsoft.Json.Linq.JArray();
+			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("contents");
+			if (jToken == null)
+			{
+				return;
+			}
 			foreach (Newtonsoft.Json.Linq.JObject jp in jToken)
 			{
 				pathItem pi = new pathItem(pathItem.PathType.SHAREPATH, jp, path, true);
@@ -811,7 +787,11 @@ namespace SyvoTra.ViewModel.dialog
 		private void parseUSBMetadata(Newtonsoft.Json.Linq.JObject jObj)
 		{
 			ObservableCollection<pathItem> pathList = new ObservableCollection<pathItem>();
-			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list") ?? new Newtonsoft.Json.Linq.JArray();
+			Newtonsoft.Json.Linq.JToken jToken = jObj.GetValue("list");
+			if (jToken == null)
+			{
+				return;
+			}
 			foreach (Newtonsoft.Json.Linq.JObject item in jToken)
 			{
 				string name = item.GetValue("name", "");

@@ -185,10 +185,6 @@ namespace SyvoTra.ViewModel.dialog
                 return;
             }
             String serverUid = changed[0].ServerUid;
-            if (false == serverInfoManager.instance.serverDic.ContainsKey(serverUid))
-            {
-                return;
-            }
             CommonClass.FCInfo info = serverInfoManager.instance.serverDic[serverUid].shallowCopy();
 
             int left = changed.Count;

@@ -295,10 +295,6 @@ namespace SyvoTra.ViewModel.dialog
         /// </summary>
         public void restoreRevision(string rev)
         {
-            if (null == _activeItem || !serverInfoManager.instance.serverDic.ContainsKey(_activeItem.ServerUid))
-            {
-                return;
-            }
             if (_revisionList.Any(r => r.rev == rev && r.isCurrentRev))
             {
                 return;
