@@ -233,7 +233,7 @@ namespace SyvoTra.Model
                 return;
 
             SQLiteCommand command = new SQLiteCommand("DELETE FROM publicShare WHERE serverUid=@uuid");
-            command.Parameters.AddWithValue("@uuid", serverId ?? "");
+            command.Parameters.AddWithValue("@uuid", serverId);
             DBHelper.Instance.OperationDB(dbPath, command);
         }
 

@@ -303,7 +303,7 @@ namespace SyvoTra.ViewModel.dialog
             string path = String.Format("{0}/{1}", _activeItem.FolderPath, _activeItem.Name);
             FileCruiserAPI.setRevision(info, path, rev, delegate (JObject jObj, HttpResponseHeaders fcheaders, WebHeaderCollection wcHeaders)
             {
-                if (jObj == null || "True" == jObj.GetValue<String>("FC-Fault", "") || jObj.GetValue<int>("rtn", 0) != 0)
+                if ("True" == jObj.GetValue<String>("FC-Fault", "") || jObj.GetValue<int>("rtn", 0) != 0)
                 {
                     Console.WriteLine("[ERROR] setRevision {0} {1} failed", path, rev);
                 }
