@@ -295,10 +295,6 @@ namespace SyvoTra.ViewModel.dialog
         /// </summary>
         public void restoreRevision(string rev)
         {
-            if (null == _activeItem || !serverInfoManager.instance.serverDic.ContainsKey(_activeItem.ServerUid))
-            {
-                return;
-            }
             if (_revisionList.Any(r => r.rev == rev && r.isCurrentRev))
             {
                 return;
@@ -307,7 +303,7 @@ namespace SyvoTra.ViewModel.dialog
             string path = String.Format("{0}/{1}", _activeItem.FolderPath, _activeItem.Name);
             FileCruiserAPI.setRevision(info, path, rev, delegate (JObject jObj, HttpResponseHeaders fcheaders, WebHeaderCollection wcHeaders)
             {
-                if (jObj == null || "True" == jObj.GetValue<String>("FC-Fault", "") || jObj.GetValue<int>("rtn", 0) != 0)
+                if ("True" == jObj.GetValue<String>("FC-Fault", "") || jObj.GetValue<int>("rtn", 0) != 0)
                 {
                     Console.WriteLine("[ERROR] setRevision {0} {1} failed", path, rev);
                 }
@@ -330,11 +326,6 @@ namespace SyvoTra.ViewModel.dialog
                 return;
             }
             revisionItem item = (revisionItem)obj;
-            // As in getRevisionList: a box no longer known queues nothing.
-            if (false == serverInfoManager.instance.serverDic.ContainsKey(_activeItem.ServerUid))
-            {
-                return;
-            }
             CommonClass.FCInfo info = serverInfoManager.instance.serverDic[_activeItem.ServerUid].shallowCopy();
             CommonOpenFileDialog folderDialog = new CommonOpenFileDialog();
             folderDialog.IsFolderPicker = true;
