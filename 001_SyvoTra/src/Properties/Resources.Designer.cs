@@ -70,6 +70,15 @@ namespace SyvoTra.Properties {
         }
         
         /// <summary>
+        ///   Looks up a localized string similar to Favorites
+        /// </summary>
+        public static string album_favorite {
+            get {
+                return ResourceManager.GetString("album_favorite", resourceCulture);
+            }
+        }
+        
+        /// <summary>
         ///   Looks up a localized string similar to Places
         /// </summary>
         public static string album_location {
@@ -1722,6 +1731,24 @@ namespace SyvoTra.Properties {
         public static string mem_newalbum_quit {
             get {
                 return ResourceManager.GetString("mem_newalbum_quit", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No favorites
+        /// </summary>
+        public static string mem_nofavorite {
+            get {
+                return ResourceManager.GetString("mem_nofavorite", resourceCulture);
+            }
+        }
+        
+        /// <summary>
+        ///   Looks up a localized string similar to No videos
+        /// </summary>
+        public static string mem_novideo {
+            get {
+                return ResourceManager.GetString("mem_novideo", resourceCulture);
             }
         }
         

@@ -226,6 +226,7 @@ namespace SyvoTra.ViewModel
                     foreach (folderPermissionItem p in list)
                         _permissionList.Add(p);
                 }
+                _permissionList.Add(folderPermissionItem.getModifyItem(_activeItem.ServerUid, _activeItem.FullPath));
             }
             RaisePropertyChanged("visPermission");
         }

@@ -65,6 +65,13 @@ namespace SyvoTra.ViewModel
         {
             instance = this;
             dialog = new Dialog();
+            // A photo or video opened in the files or favourites list opens the media viewer.
+            vmMediator.Instance.messageEventHandler += (msgType, data, sender) =>
+            {
+                if (msgType == vmMediatorConstant.MSG_TYPE.INVOKE_MEDIA_VIEWER && invokeMediaViewerHnadler != null)
+                    invokeMediaViewerHnadler();
+            };
+            MusicMgr.instance.trackOpenedHandler += musicTrackOpened;
         }
 
         private ObservableCollection<DeviceItem> _device_cam_list = new ObservableCollection<DeviceItem>();
@@ -155,15 +162,43 @@ namespace SyvoTra.ViewModel
             }
         }
 
+        /// <summary>
+        /// While music plays, the big player shows in a window of at least this height and the
+        /// small one below it.
+        /// </summary>
+        private const double MUSIC_BIG_PLAYER_MIN_HEIGHT = 720;
+
         private bool _musicPanelOpen = false;
         public Visibility visMusicBigGD
         {
-            get { return _musicPanelOpen ? Visibility.Visible : Visibility.Collapsed; }
+            get { return _musicPanelOpen && !isSmallWindow() ? Visibility.Visible : Visibility.Collapsed; }
         }
 
         public Visibility visMusicSmallGD
         {
-            get { return Visibility.Collapsed; }
+            get { return _musicPanelOpen && isSmallWindow() ? Visibility.Visible : Visibility.Collapsed; }
+        }
+
+        private bool isSmallWindow()
+        {
+            return Application.Current.MainWindow != null && Application.Current.MainWindow.ActualHeight < MUSIC_BIG_PLAYER_MIN_HEIGHT;
+        }
+
+        /// <summary>
+        /// The length of the track playing, in seconds: the range of the seek sliders.
+        /// </summary>
+        public double MusicLength { get; private set; }
+
+        /// <summary>
+        /// A track that starts playing opens the music panel.
+        /// </summary>
+        private void musicTrackOpened(double seconds)
+        {
+            _musicPanelOpen = true;
+            MusicLength = seconds;
+            RaisePropertyChanged("MusicLength");
+            RaisePropertyChanged("visMusicBigGD");
+            RaisePropertyChanged("visMusicSmallGD");
         }
 
         public void MusicClosePannel(object obj)

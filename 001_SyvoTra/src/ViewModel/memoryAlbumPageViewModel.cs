@@ -154,15 +154,18 @@ namespace SyvoTra.ViewModel
         }
 
         /// <summary>
-        /// The members the active album is shared to, as sharedAlbumManager last read them.
+        /// The members the active album is shared to, as sharedAlbumManager last read them, ending
+        /// with the Modify entry of the edit button; an album nobody shares yet has that entry only.
         /// </summary>
         public List<albumPermissionItem> PermissionList
         {
             get
             {
-                if (_activeAlbumItem == null || !sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(_activeAlbumItem.Aid))
+                if (_activeAlbumItem == null)
                     return null;
-                return sharedAlbumManager.Instance.albumIdToSharedAlbumDic[_activeAlbumItem.Aid].PermissionList.FindAll(p => p.Type == albumPermissionItem.ItemType.Normal);
+                if (!sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(_activeAlbumItem.Aid))
+                    return new List<albumPermissionItem>() { new albumPermissionItem() { Type = albumPermissionItem.ItemType.Modify, ServerUid = serverInfoManager.instance.activeUID, AlbumId = _activeAlbumItem.Aid, AlbumName = _activeAlbumItem.Name } };
+                return sharedAlbumManager.Instance.albumIdToSharedAlbumDic[_activeAlbumItem.Aid].PermissionList;
             }
         }
 

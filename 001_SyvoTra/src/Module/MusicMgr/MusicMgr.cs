@@ -42,6 +42,11 @@ namespace SyvoTra.Module.MusicMgr
         }
 
         /// <summary>
+        /// Raised on the UI thread when a track has opened and plays, with its length in seconds.
+        /// </summary>
+        public event Action<double> trackOpenedHandler;
+
+        /// <summary>
         /// Plays path, then the other music files of items that follow it.
         /// </summary>
         public void play(string path, IEnumerable<FileItem> items)
@@ -107,6 +112,11 @@ namespace SyvoTra.Module.MusicMgr
                         {
                             playIndex++;
                             playCurrent();
+                        };
+                        player.MediaOpened += (s, e) =>
+                        {
+                            if (trackOpenedHandler != null)
+                                trackOpenedHandler(player.NaturalDuration.HasTimeSpan ? player.NaturalDuration.TimeSpan.TotalSeconds : 0);
                         };
                     }
                     player.Open(url);

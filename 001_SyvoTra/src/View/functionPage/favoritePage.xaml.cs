@@ -19,6 +19,8 @@ namespace SyvoTra.View.functionPage
             // The XAML sets DataContext, so it holds the view model once InitializeComponent
             // returns.
             vm = (favoritePageViewModel)this.DataContext;
+            // The details panel beside the list shows the chosen item and edits its name.
+            detailFrame.Navigate(pageManager.Instance.getPageByType(pageManager.PAGE_TYPE.FAVDETAIL));
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)

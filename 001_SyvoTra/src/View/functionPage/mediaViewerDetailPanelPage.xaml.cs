@@ -242,6 +242,11 @@ namespace SyvoTra.View.functionPage
                         nameTxt.Text = _oriName;
                         ExtName = "";
                     }
+                    else
+                    {
+                        // The photo timeline reads its list again when the viewer goes back to it.
+                        ((SyvoTra.ViewModel.memoryPhotoPageViewModel)pageManager.Instance.getPageByType(pageManager.PAGE_TYPE.MEMORIESPHOTO).DataContext).isViewerChanged = true;
+                    }
                     
             }
             

@@ -159,14 +159,19 @@ namespace SyvoTra.View.functionPage
         }
 
         /// <summary>
-        /// Opens the public link settings of the item shown; the dialog makes the link and
-        /// reloads the link list.
+        /// Unticked, ends the public link of the item shown; ticked, opens the public link
+        /// settings, where the dialog makes the link and reloads the link list.
         /// </summary>
         private void linkSharingBtn_Click(object sender, RoutedEventArgs e)
         {
             var vm = (memberShareDetailPageViewModel)DataContext;
             if (vm.ActiveItem == null)
                 return;
+            if (vm.HasPublicLink)
+            {
+                vm.stopPublicSharing();
+                return;
+            }
             var dlg = new publicShareSettingDialog();
             dlg.Owner = Application.Current.MainWindow;
             dlg.serverUid = vm.ActiveItem.ServerUid;
@@ -177,7 +182,8 @@ namespace SyvoTra.View.functionPage
             // Assigned after type: the maximum follows the number of unlimited links of that kind.
             dlg.ShareDaysMaximum = 0;
             dlg.ShowDialog();
-            linkSharingBtn.IsChecked = vm.HasPublicLink;
+            // SetCurrentValue keeps the box bound to HasPublicLink.
+            linkSharingBtn.SetCurrentValue(CheckBox.IsCheckedProperty, vm.HasPublicLink);
         }
 
         private void advanceSettingBtn_Click(object sender, RoutedEventArgs e)

@@ -57,7 +57,6 @@ namespace SyvoTra.View.functionPage
 
         private bool isThreadAlive = false;
         private bool thread_quit = false;
-        private bool reload_pending = false;
 
         string old_uuid = "";
         private double vOffset = 0.0;
@@ -219,9 +218,8 @@ namespace SyvoTra.View.functionPage
 
                     allist.Add(mItem);
                     // All album types go to the DB, but only types 3 and 9 are added to the list
-                    // this page shows; type 3 only while the "smartalbum" setting shows smart
-                    // albums, as update_ui_by_db does.
-                    if ((isSmartAlbum && mItem.Type == "3") || mItem.Type == "9")
+                    // this page shows.
+                    if (mItem.Type == "3" || mItem.Type == "9")
                     {
                         lock (catelist_t)
                         {
@@ -311,11 +309,6 @@ namespace SyvoTra.View.functionPage
             manualEvent.WaitOne();
             manualEvent.Dispose();
             isThreadAlive = false;
-            if (reload_pending)
-            {
-                reload_pending = false;
-                this.Dispatcher.BeginInvoke((Action)reloadPage);
-            }
         }
 
         void update_isselect(ObservableCollection<AlbumItem> itemlist)
@@ -373,12 +366,11 @@ namespace SyvoTra.View.functionPage
             update_ui_by_db();
             old_uuid = serverInfoManager.instance.activeUID;
             // While a worker is still running, this only asks it to quit and returns. The people
-            // images and the new worker for this reload are skipped; the worker runs reloadPage
-            // again when it has quit.
+            // images and the new worker for this reload are skipped, so the next reloadPage call
+            // starts the refresh.
             if (isThreadAlive)
             {
                 thread_quit = true;
-                reload_pending = true;
                 return;
             }
 

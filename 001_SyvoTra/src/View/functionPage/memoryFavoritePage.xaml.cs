@@ -1,7 +1,11 @@
+using CommonClass;
+using Newtonsoft.Json.Linq;
 using SyvoTra.Helpers;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
-using SyvoTra.Module.MemoryMgr;
+using SyvoTra.Module.httpAPI;
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Windows;
@@ -11,8 +15,7 @@ using System.Windows.Input;
 namespace SyvoTra.View.functionPage
 {
     /// <summary>
-    /// The favourite photos and videos of Memories, newest first, from the lists the photo and
-    /// video tabs keep in the local cache.
+    /// The favourite photos and videos of Memories, newest first, as the box lists them.
     /// </summary>
     public partial class memoryFavoritePage : Page
     {
@@ -26,17 +29,39 @@ namespace SyvoTra.View.functionPage
             {
                 return;
             }
-            string uuid = serverInfoManager.instance.ActiveServer.uuid;
-            var photos = MemoryMgrDB.get_photo_list_with_index(uuid, false, -1, 0).Where(p => p.Favorite).Cast<CategoryItem>();
-            var videos = MemoryMgrDB.get_video_list(uuid).Where(v => v.Favorite).Cast<CategoryItem>();
-            catelist = new ObservableCollection<CategoryItem>(photos.Concat(videos).OrderByDescending(f => f.Exif));
-            lv_photo.ItemsSource = catelist;
+            FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
+            ZendafenAPI.listfavoriteSMBFiles(info, true, (jObj, headers, wcHeaders) =>
+            {
+                JToken favorites = jObj.GetValue("list");
+                if (favorites == null)
+                    return;
+                List<CategoryItem> list = new List<CategoryItem>();
+                foreach (JToken item in favorites)
+                {
+                    string path = item.GetValue<string>("path", "");
+                    if (Utilities.isImage(path))
+                        list.Add(PhotoItem.getPhotoItem(item, 0, info.uuid, info.modelID == 2));
+                    else if (Utilities.isVideo(path))
+                        list.Add(VideoItem.getVideoItem(item, 0, info.uuid, info.modelID == 2));
+                }
+                Dispatcher.BeginInvoke((Action)(() =>
+                {
+                    catelist = new ObservableCollection<CategoryItem>(list.OrderByDescending(f => f.Exif));
+                    lv_photo.ItemsSource = catelist;
+                    showList();
+                }));
+            });
         }
 
         private void Page_Loaded(object sender, RoutedEventArgs e)
         {
             // The album page showed the busy indicator before coming here.
             mainWindowHelper.instance.hideBusyIndicator();
+            showList();
+        }
+
+        private void showList()
+        {
             bool empty = catelist == null || catelist.Count == 0;
             lv_photo.Visibility = empty ? Visibility.Collapsed : Visibility.Visible;
             stp_no_photo.Visibility = empty ? Visibility.Visible : Visibility.Collapsed;

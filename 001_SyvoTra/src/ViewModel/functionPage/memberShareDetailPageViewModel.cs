@@ -260,6 +260,23 @@ namespace SyvoTra.ViewModel.functionPage
         }
 
         /// <summary>
+        /// Ends the public link of the folder shown, then reloads the links; HasPublicLink follows.
+        /// </summary>
+        public void stopPublicSharing()
+        {
+            FCInfo info = serverOf(_activeItem);
+            if (info == null)
+                return;
+            publicSharedDataManager mgr = publicSharedDataManager.Instance;
+            publicSharedData link;
+            lock (mgr.pathToObjDic)
+            {
+                link = mgr.pathToObjDic[_activeItem.FullPath];
+            }
+            ZendafenAPI.deleteAnonymousSharedLink(info, link.token, (jObj, headers, wcHeaders) => mgr.updateList(info.uuid));
+        }
+
+        /// <summary>
         /// Reloads the shares after the permissions were edited.
         /// </summary>
         public void updatePermission()
