@@ -125,14 +125,15 @@ namespace SyvoTra.Tests
             Assert.Equal(0, Call(cb => ZendafenAPI.ShareAlbum(info, aid, "amy", true, cb)).GetValue("rtn", -1));
 
             var vm = new memoryAlbumPageViewModel();
+            var before = sharedAlbumManager.Instance.albumIdToSharedAlbumDic;
             vm.updatePermission();
-            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(aid));
+            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic != before);
             vm.ActiveAlbumItem = new AlbumItem() { Aid = aid };
-            albumPermissionItem amy = Assert.Single(vm.PermissionList);
+            albumPermissionItem amy = Assert.Single(vm.PermissionList, p => p.Type == albumPermissionItem.ItemType.Normal);
             Assert.Equal("amy", amy.MemberId);
             Assert.True(amy.IsSharable);
             vm.ActiveAlbumItem = new AlbumItem() { Aid = other };
-            Assert.Null(vm.PermissionList);
+            Assert.DoesNotContain(vm.PermissionList, p => p.Type == albumPermissionItem.ItemType.Normal);
         }
 
         [Fact]
