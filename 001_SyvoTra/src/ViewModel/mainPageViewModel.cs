@@ -181,7 +181,7 @@ namespace SyvoTra.ViewModel
 
         private bool isSmallWindow()
         {
-            return Application.Current.MainWindow != null && Application.Current.MainWindow.ActualHeight < MUSIC_BIG_PLAYER_MIN_HEIGHT;
+            return Application.Current.MainWindow.ActualHeight < MUSIC_BIG_PLAYER_MIN_HEIGHT;
         }
 
         /// <summary>
