@@ -20,13 +20,15 @@ namespace StandInServer
         readonly Server S;
         public readonly string Root, Store;
         public string Uid = "STANDINBOX0000000001", Sn = "SN-STANDIN-0001", Mac = "02:00:00:00:00:01";
-        public string TkUser = "standin", TkPass = "standin", Name = "StandInBox", FwVer = "0.01.0004.84";
+        public string TkUser = "standin", TkPass = "standin", Name = "StandInBox", FwVer = "0.02.0001.33";
         public string NewFw = "", Raid = "RAID1", Led = "normal", SmartAlbum = "on";
         public int AutoUpgrade = 1, UpgradePercent = -1;
         public long TotalSize = 2000000000000;
         public string OwnerEmail = "";
         public readonly Dictionary<string, BoxUser> Users = new Dictionary<string, BoxUser>();
         readonly Dictionary<string, string> tokens = new Dictionary<string, string>();
+        // The signed-in user of the call being answered (Local reads the shares made to it).
+        string caller;
         readonly Dictionary<string, Func<Ctx, Reply>> exact = new Dictionary<string, Func<Ctx, Reply>>();
         readonly List<KeyValuePair<string, Func<Ctx, Reply>>> prefixes = new List<KeyValuePair<string, Func<Ctx, Reply>>>();
         // Calls the client sends without a token (or before it has one).
@@ -98,6 +100,7 @@ namespace StandInServer
                     token = c.F("token");
                 }
                 tokens.TryGetValue(token, out c.User);
+                caller = c.User;
                 if (c.User == null && !open.Contains(key))
                 {
                     return Reply.Json(new JsonObject { ["rtn"] = 1, ["status"] = "Unauthorized" }, 401);
@@ -128,20 +131,25 @@ namespace StandInServer
             AddUser("owner", pwd, email, email);
         }
 
+        /// <summary>A user's password, or while the box is unclaimed its "unclaim" login.</summary>
+        bool SignsIn(string id, string pwd)
+        {
+            return Users.TryGetValue(id, out BoxUser u) ? u.Pwd == pwd : (OwnerEmail == "" && id == "unclaim" && pwd == "unclaim");
+        }
+
         void RegisterDevice()
         {
             On("/user/v1/AUTHORIZE", c =>
             {
                 string id = c.F("id"), pwd = c.F("pwd");
-                bool ok = Users.TryGetValue(id, out BoxUser u) ? u.Pwd == pwd : (OwnerEmail == "" && id == "unclaim" && pwd == "unclaim");
-                return ok ? Reply.Ok(new JsonObject { ["token"] = NewToken(id), ["id"] = id })
+                return SignsIn(id, pwd) ? Reply.Ok(new JsonObject { ["token"] = NewToken(id), ["id"] = id })
                     : Reply.Json(new JsonObject { ["rtn"] = 1, ["status"] = "Unauthorized" }, 401);
             });
             On("/keystone/v3/auth/tokens", c =>
             {
                 var user = c.Json?["auth"]?["identity"]?["password"]?["user"];
                 string id = (string)user?["name"] ?? "", pwd = (string)user?["password"] ?? "";
-                if (!Users.TryGetValue(id, out BoxUser u) || u.Pwd != pwd)
+                if (!SignsIn(id, pwd))
                 {
                     return Reply.Json(new JsonObject { ["error"] = new JsonObject { ["code"] = 401, ["title"] = "Unauthorized" } }, 401);
                 }
@@ -204,6 +212,10 @@ namespace StandInServer
             On("/user/v1/LISTUSER3", list);
             On("/user/v1/CHGOWNEREMAIL3", c =>
             {
+                if (c.User != "owner")
+                {
+                    return Reply.Fail("only the owner can change the e-mail");
+                }
                 string email = c.F("email"), code = c.F("code");
                 if (email == "" || !S.Cloud.CheckCode(email, code))
                 {

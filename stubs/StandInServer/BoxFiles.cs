@@ -1,8 +1,9 @@
 // Stand-in for the box's file calls, kept in a real folder (ServerOptions.Root): listing (MetaData, FileCruiser
 // metadata), folders, rename/move/copy/delete with the task polling the client does (GetFileOpRes), trash,
 // uploads (whole, chunked with x-chunk-key/x-offset, FileCruiser files_put/chunked_upload/commit), downloads
-// (whole, Range, FileCruiser X-Chunk-Download/Chunkid), revisions, favourites, comments, thumbnails, streaming
-// links, recent files, search, counts, photo/video categories and the change cursor (Delta).
+// (whole, Range, FileCruiser X-Chunk-Download/Chunkid, a stored revision by rev), revisions, favourites, comments,
+// thumbnails, streaming links, recent files, search, counts, photo/video categories and the change cursor (Delta).
+// A folder shared to the caller is reached under its share path (/shared/<name>...).
 using System.Text;
 using System.Text.Json.Nodes;
 
@@ -32,10 +33,18 @@ namespace StandInServer
 
         // ---- paths and entries ----
 
-        /// <summary>Device path to local path; the FileCruiser team prefix is dropped, ".." refused.</summary>
+        /// <summary>
+        /// Device path to local path; the FileCruiser team prefix is dropped, ".." refused, and a
+        /// caller's share path leads into the owner's folder.
+        /// </summary>
         public string Local(string dev)
         {
             dev = (dev ?? "").Replace("/team/zendafen_team", "");
+            var share = dev.StartsWith("/shared/") ? shares.FirstOrDefault(x => x.To == caller && (dev + "/").StartsWith(x.SharePath + "/")) : null;
+            if (share != null)
+            {
+                dev = share.Dev + dev.Substring(share.SharePath.Length);
+            }
             string[] parts = dev.Split('/', StringSplitOptions.RemoveEmptyEntries);
             if (parts.Any(p => p == ".." || p == "." || p.Contains('\\')) || (parts.Length > 0 && parts[0] == ".standin"))
             {
@@ -99,6 +108,16 @@ namespace StandInServer
                 ["cm"] = Tf(comments.Any(x => (string)x["owner_path"] == dev)), ["shared"] = Tf(shares.Any(x => x.Dev == dev)),
                 ["tb"] = Tf(media), ["hi"] = Tf(media), ["qv"] = Tf(media), ["permission"] = "rw",
             };
+        }
+
+        /// <summary>An entry listed under a share path keeps that path.</summary>
+        static JsonObject Under(JsonObject e, string folder)
+        {
+            if (folder.StartsWith("/shared/"))
+            {
+                e["path"] = folder.TrimEnd('/') + "/" + (string)e["n"];
+            }
+            return e;
         }
 
         IEnumerable<string> Children(string local)
@@ -310,6 +329,18 @@ namespace StandInServer
             return new JsonObject { ["revision_list"] = Arr(list) };
         }
 
+        /// <summary>The file a download names: the current one, or the stored revision rev names (null for none).</summary>
+        string Served(string dev, string rev)
+        {
+            string local = Local(dev);
+            if (rev == "" || !File.Exists(local) || rev == Unix(File.GetLastWriteTimeUtc(local)).ToString())
+            {
+                return local;
+            }
+            Revisions(dev, out List<string> stored);
+            return stored.LastOrDefault(s => Path.GetFileName(s).Split('_')[0] == rev);
+        }
+
         string SetRevision(string user, string dev, string rev)
         {
             Revisions(dev, out List<string> stored);
@@ -328,7 +359,7 @@ namespace StandInServer
             var o = new JsonObject { ["uid"] = comments.Count + 1, ["owner_path"] = dev, ["is_dir"] = Directory.Exists(Local(dev)),
                 ["mesg"] = mesg, ["time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["user"] = user };
             comments.Add(o);
-            Event("(Comment)", "(" + user + ") " + mesg, 1, new JsonObject { ["comment_uid"] = o["uid"].GetValue<int>().ToString() });
+            Event("(Comment)", "(" + user + ") " + mesg, 0, new JsonObject { ["comment_uid"] = o["uid"].GetValue<int>().ToString(), ["parameter"] = dev + Sep + user });
             return o;
         }
 
@@ -350,7 +381,7 @@ namespace StandInServer
                 // The folder is echoed as asked (with a team prefix, if any): the client matches it.
                 string asked = c.F("path").Length > 1 ? c.F("path").TrimEnd('/') : c.F("path");
                 return Reply.Ok(new JsonObject { ["path"] = asked, ["total_count"] = all.Count,
-                    ["list"] = Arr(Page(all, c.F("from"), c.F("to")).Select(p => Entry(p, c.User))) });
+                    ["list"] = Arr(Page(all, c.F("from"), c.F("to")).Select(p => Under(Entry(p, c.User), asked))) });
             });
             On("fs/CreateFolder", c => CreateFolder(c, c.F("det")));
             OnPrefix("/fileop/v1/fileops/create_folder", c => CreateFolder(c, c.F("path")));
@@ -479,11 +510,11 @@ namespace StandInServer
             });
 
             // Downloads.
-            On("fs/ChunkDownload", c => FileReply(c, Local(c.F("src"))));
-            On("fs/Download", c => FileReply(c, Local(c.F("src"))));
+            On("fs/ChunkDownload", c => FileReply(c, Served(c.F("src"), c.F("rev"))));
+            On("fs/Download", c => FileReply(c, Served(c.F("src"), c.F("rev"))));
             OnPrefix("/fileop/v1/files", c =>
             {
-                string local = Local(c.Rest), chunk = c.Header("X-Chunk-Download");
+                string local = Served(c.Rest, c.F("rev")), chunk = c.Header("X-Chunk-Download");
                 if (chunk == "" || !File.Exists(local))
                 {
                     return FileReply(c, local);
@@ -531,7 +562,7 @@ namespace StandInServer
                 var all = Children(local).ToList();
                 int page = int.TryParse(c.F("page"), out int p) ? p : -1;
                 var items = page < 1 ? all : all.Skip((page - 1) * 100).Take(100).ToList();
-                return Reply.Json(new JsonObject { ["path"] = c.Rest, ["is_dir"] = true, ["contents"] = Arr(items.Select(x => Entry(x, c.User))) });
+                return Reply.Json(new JsonObject { ["path"] = c.Rest, ["is_dir"] = true, ["contents"] = Arr(items.Select(x => Under(Entry(x, c.User), c.Rest))) });
             });
             On("fs/Recent", c =>
             {
@@ -604,7 +635,11 @@ namespace StandInServer
                 {
                     return Reply.Ok(new JsonObject { ["list"] = Arr(Favourites(c.User)) });
                 }
-                return Done(Favourite(c.User, c.F("path"), action == "add"));
+                // The pages judge the call by its X-Status-Code header (the client adds its own value too).
+                string err = Favourite(c.User, c.F("path"), action == "add");
+                var r = Done(err);
+                if (err != null) r.Headers["X-Status-Code"] = "NotFound";
+                return r;
             });
             OnPrefix("/fileop/v1/favorite", c =>
             {
@@ -698,6 +733,24 @@ namespace StandInServer
             return null;
         }
 
+        /// <summary>Where a photo was taken, from its EXIF GPS tags; null when it has none.</summary>
+        static MetadataExtractor.GeoLocation Position(string local)
+        {
+            try
+            {
+                return MetadataExtractor.ImageMetadataReader.ReadMetadata(local).OfType<MetadataExtractor.Formats.Exif.GpsDirectory>().FirstOrDefault()?.GetGeoLocation();
+            }
+            catch (Exception)
+            {
+                return null;
+            }
+        }
+
+        static string Coordinate(double? degrees)
+        {
+            return (degrees ?? 0).ToString(System.Globalization.CultureInfo.InvariantCulture);
+        }
+
         /// <summary>A photo or video in the category and album lists (extra keys the media readers take).</summary>
         JsonObject Media(string local, string user)
         {
@@ -706,8 +759,9 @@ namespace StandInServer
             e["exif_date"] = e["modified"].GetValue<long>();
             e["album_id"] = "";
             e["binary_uuid"] = e["file_id"].GetValue<string>();
-            e["latitude"] = "0";
-            e["longitude"] = "0";
+            var at = Kind(local) == "photo" ? Position(local) : null;
+            e["latitude"] = Coordinate(at?.Latitude);
+            e["longitude"] = Coordinate(at?.Longitude);
             e["duration"] = "0";
             e["file_path"] = e["path"].GetValue<string>();
             e["file_size"] = e["size"].GetValue<long>();

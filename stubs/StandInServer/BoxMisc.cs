@@ -1,8 +1,8 @@
 // Stand-in for the box's other services, kept in memory: member shares (ShareOp, FileCruiser share_file), public
 // share links (file_sharing), albums and their comments and shares (/album/v1), notifications (/event/v1), USB
 // transfer and backup against a folder that stands in for the stick, mirror pairing, public cloud sync accounts
-// (gdrivesync, dropbox_api, backup/FC_Zendafen), the service report, and IP cameras (/cam/*, recordings over
-// plain HTTP at /ipcam99/<LinkID>).
+// (gdrivesync, dropbox_api), the service report, and IP cameras (/cam/*, recordings over plain HTTP at
+// /ipcam99/<LinkID>).
 using System.Text.Json.Nodes;
 
 namespace StandInServer
@@ -10,7 +10,7 @@ namespace StandInServer
     internal sealed class ShareRec
     {
         public int Id;
-        public string Dev, From, To, Perm, Desc = "";
+        public string Dev, From, To, Perm, Desc = "", SharePath;
     }
 
     internal sealed class Album
@@ -29,6 +29,7 @@ namespace StandInServer
         readonly Dictionary<int, Album> albums = new Dictionary<int, Album>();
         readonly List<JsonObject> albumComments = new List<JsonObject>();
         readonly List<JsonObject> events = new List<JsonObject>();
+        int eventSeq;
         readonly List<JsonObject> cloudAccounts = new List<JsonObject>();
         readonly Dictionary<string, JsonObject> schedules = new Dictionary<string, JsonObject>();
         readonly Dictionary<string, JsonObject> cams = new Dictionary<string, JsonObject>();
@@ -41,15 +42,22 @@ namespace StandInServer
             get { return string.IsNullOrEmpty(S.Options.UsbFolder) ? Path.Combine(Store, "usb") : S.Options.UsbFolder; }
         }
 
-        /// <summary>Adds a notification as LISTNOTIFY lists it.</summary>
+        /// <summary>
+        /// Adds a notification as LISTNOTIFY lists it. Comments carry no msg_id: the client then keys
+        /// them by comment_uid (and album_id), as it deletes them.
+        /// </summary>
         void Event(string level, string msg, int pattern, JsonObject extra = null)
         {
-            var e = new JsonObject { ["msg_id"] = (events.Count + 1).ToString(), ["log_date"] = DateTime.UtcNow.ToString("yyyy-M-d H:m:s"),
+            var e = new JsonObject { ["msg_id"] = (++eventSeq).ToString(), ["log_date"] = DateTime.UtcNow.ToString("yyyy-M-d H:m:s"),
                 ["log_lvl"] = level, ["log_msg"] = msg, ["read"] = "0", ["comment_uid"] = "", ["album_id"] = "", ["device_id"] = Uid,
                 ["pattern_id"] = pattern.ToString(), ["parameter"] = "(null)" };
             foreach (var kv in extra?.ToList() ?? new List<KeyValuePair<string, JsonNode>>())
             {
                 e[kv.Key] = kv.Value?.DeepClone();
+            }
+            if (level.Contains("Comment"))
+            {
+                e.Remove("msg_id");
             }
             events.Add(e);
         }
@@ -62,13 +70,14 @@ namespace StandInServer
             e["from_user"] = s.From;
             e["to_user"] = s.To;
             e["permission"] = s.Perm;
+            e["share_path"] = s.SharePath;
             return e;
         }
 
         JsonObject FcShare(ShareRec s)
         {
             return new JsonObject { ["id"] = s.Id.ToString(), ["file_path"] = s.Dev, ["name"] = Path.GetFileName(s.Dev), ["from_user"] = s.From, ["user"] = s.To,
-                ["is_dir"] = Directory.Exists(Local(s.Dev)), ["permission"] = new JsonObject { ["write"] = s.Perm == "rw" ? 1 : 0 }, ["description"] = s.Desc };
+                ["is_dir"] = Directory.Exists(Local(s.Dev)), ["permission"] = new JsonObject { ["write"] = s.Perm == "rw" ? 1 : 0 }, ["description"] = s.Desc, ["share_path"] = s.SharePath };
         }
 
         string Share(string from, string dev, string to, string perm, string desc)
@@ -78,8 +87,15 @@ namespace StandInServer
             var s = shares.FirstOrDefault(x => x.Dev == dev && x.To == to);
             if (s == null)
             {
-                shares.Add(s = new ShareRec { Id = shares.Count == 0 ? 1 : shares.Max(x => x.Id) + 1, Dev = dev, From = from, To = to });
-                Event("(Share) ", "(" + from + ") " + Path.GetFileName(dev), 3, new JsonObject { ["parameter"] = from + Sep + dev });
+                // The recipient finds the folder as /shared/<name>, numbered when it has one of that name.
+                string sp = "/shared/" + Path.GetFileName(dev);
+                for (int n = 2; shares.Any(x => x.To == to && x.SharePath == sp); n++)
+                {
+                    sp = "/shared/" + Path.GetFileName(dev) + " (" + n + ")";
+                }
+                shares.Add(s = new ShareRec { Id = shares.Count == 0 ? 1 : shares.Max(x => x.Id) + 1, Dev = dev, From = from, To = to, SharePath = sp });
+                // A folder's path ends in "/": the notification's Open button goes to its parent.
+                Event("(Share) ", "(" + from + ") " + Path.GetFileName(dev), 200, new JsonObject { ["parameter"] = from + Sep + sp + "/" });
             }
             s.Perm = perm;
             s.Desc = desc ?? s.Desc;
@@ -101,11 +117,13 @@ namespace StandInServer
         JsonObject AlbumEntry(Album a)
         {
             string cover = byId.TryGetValue(a.Cover != 0 ? a.Cover : a.Files.FirstOrDefault(), out string dev) ? dev : "";
+            // A place album (type 1) lies where its photos were taken, on average.
+            var at = a.Type == "1" ? a.Files.Where(byId.ContainsKey).Select(f => Position(Local(byId[f]))).Where(g => g != null).ToList() : new List<MetadataExtractor.GeoLocation>();
             return new JsonObject { ["album_id"] = a.Id.ToString(), ["album_type"] = a.Type, ["album_owner"] = a.Owner, ["album_name"] = a.Name,
                 ["shared"] = Tf(a.Shares.Count > 0), ["album_count"] = a.Files.Count.ToString(), ["album_union"] = a.Union, ["album_hide"] = a.Hide,
                 ["file_path"] = cover, ["permission"] = "rw", ["file_date"] = a.Update.ToString(), ["album_update"] = a.Update.ToString(),
                 ["comment"] = Tf(albumComments.Any(x => (int)x["album_id"] == a.Id)), ["country"] = "", ["city"] = "", ["district"] = "",
-                ["latitude"] = "0", ["longitude"] = "0" };
+                ["latitude"] = Coordinate(at.Count > 0 ? at.Average(g => g.Latitude) : null), ["longitude"] = Coordinate(at.Count > 0 ? at.Average(g => g.Longitude) : null) };
         }
 
         IEnumerable<int> FileIds(string list)
@@ -230,7 +248,7 @@ namespace StandInServer
 
         JsonObject AddCam(string uid, string name, string ip, string account, string pwd, string xaddr)
         {
-            var cam = new JsonObject { ["UID"] = uid, ["Name"] = name, ["IP"] = ip, ["XAddr"] = xaddr, ["Account"] = account, ["Status"] = "backup",
+            var cam = new JsonObject { ["UID"] = uid, ["Name"] = name, ["IP"] = ip, ["XAddr"] = xaddr, ["Account"] = account, ["Status"] = CamStatus(account, pwd),
                 ["BitRate"] = 1024, ["Quality"] = 2, ["Width"] = 1920, ["Height"] = 1080, ["Days"] = 7, ["UsedCapacity"] = 1, ["FPS"] = 15 };
             cams[uid] = cam;
             cam["_pwd"] = pwd;
@@ -238,6 +256,12 @@ namespace StandInServer
             Directory.CreateDirectory(dir);
             File.WriteAllBytes(Path.Combine(dir, DateTime.UtcNow.ToString("yyyyMMddHHmmss") + ".mp4"), new byte[] { 0, 0, 0, 24, 102, 116, 121, 112, 109, 112, 52, 50, 0, 0, 0, 0, 109, 112, 52, 50, 105, 115, 111, 109 });
             return cam;
+        }
+
+        /// <summary>The made cameras let in account "admin" with password "pw"; with another they report "unauthorized".</summary>
+        static string CamStatus(string account, string pwd)
+        {
+            return account == "admin" && pwd == "pw" ? "backup" : "unauthorized";
         }
 
         static JsonObject Public(JsonObject cam)
@@ -397,7 +421,7 @@ namespace StandInServer
                 if (a == null || !Users.ContainsKey(to)) return Reply.Fail("album or user not found");
                 if (c.F("action") == "del") return Done(a.Shares.Remove(to) ? null : "share not found");
                 a.Shares[to] = c.F("permission") == "rw" ? "rw" : "ro";
-                Event("(Share) ", "(" + c.User + ") " + a.Name, 4, new JsonObject { ["album_id"] = a.Id.ToString() });
+                Event("(Share) ", "(" + c.User + ") " + a.Name, 203, new JsonObject { ["album_id"] = a.Id.ToString(), ["parameter"] = c.User + Sep + a.Name + Sep + a.Id });
                 return Reply.Ok();
             });
             On("/album/v1/CommentOp", c =>
@@ -409,7 +433,8 @@ namespace StandInServer
                     var o = new JsonObject { ["album_id"] = a.Id, ["album_name"] = a.Name, ["uid"] = (albumComments.Count + 1).ToString(), ["mesg"] = c.F("mesg"),
                         ["time"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(), ["user"] = c.User, ["file_path"] = AlbumEntry(a)["file_path"].GetValue<string>() };
                     albumComments.Add(o);
-                    Event("(ALBUM_Comment)", "(" + c.User + ") " + c.F("mesg"), 5, new JsonObject { ["album_id"] = a.Id.ToString(), ["comment_uid"] = (string)o["uid"] });
+                    Event("(ALBUM_Comment)", "(" + c.User + ") " + c.F("mesg"), 0, new JsonObject { ["album_id"] = a.Id.ToString(), ["comment_uid"] = (string)o["uid"],
+                        ["parameter"] = a.Name + Sep + c.User });
                     return Reply.Ok(new JsonObject { ["uid"] = (string)o["uid"] });
                 }
                 return Reply.Ok(new JsonObject { ["comments"] = Arr(albumComments.Where(x => a == null || (int)x["album_id"] == a.Id).Select(x => (JsonObject)x.DeepClone())) });
@@ -437,7 +462,10 @@ namespace StandInServer
                     events.Clear();
                     return Reply.Ok();
                 }
-                int n = events.RemoveAll(e => c.Form.All(kv => (string)e[kv.Key] == kv.Value));
+                // A comment_uid without an album_id names a file's comment, not an album's.
+                var want = new Dictionary<string, string>(c.Form);
+                if (want.ContainsKey("comment_uid")) want.TryAdd("album_id", "");
+                int n = events.RemoveAll(e => want.All(kv => (string)e[kv.Key] == kv.Value));
                 return Done(n > 0 ? null : "message not found");
             });
 
@@ -526,17 +554,6 @@ namespace StandInServer
             Func<Ctx, Reply> unbind = c => Done(cloudAccounts.RemoveAll(a => (string)a["email"] == c.F("email")) > 0 ? null : "This email has no sync info");
             On("/gdrivesync/v1/StopConnect", unbind);
             On("/dropbox_api/v1/UNBIND_ACCOUNT", unbind);
-            OnPrefix("/backup/FC_Zendafen/", c =>
-            {
-                string[] seg = c.Rest.Split('/');
-                if (seg[0] == "listbindinglist") return CloudList(seg.Length > 1 ? seg[1] : null);
-                if (seg[0] == "authorize" && seg.Length > 1)
-                {
-                    return c.F("authorization_code") != "" ? Reply.Ok(new JsonObject { ["email"] = (string)CloudAccount(seg[1], c.F("authorization_code"))["email"] })
-                        : Reply.Ok(new JsonObject { ["auth_url"] = string.Format("https://127.0.0.1:{0}/oauth/{1}", S.WebPort, seg[1]) });
-                }
-                return seg.Length > 1 && seg[1] == "start_auto_sync" ? CloudSync(seg[0], "finish") : Reply.Fail("unknown call");
-            });
             On("/factory/v1/SendServiceReport", c =>
             {
                 reports.Add(c.F("comment"));
@@ -578,6 +595,7 @@ namespace StandInServer
             {
                 var cam = Cam(c);
                 if (cam == null) return Reply.Fail("camera not found");
+                if (CamStatus(c.F("Account"), c.F("password")) != "backup") return Reply.Fail("the camera refused the account");
                 cam["Account"] = c.F("Account");
                 cam["_pwd"] = c.F("password");
                 cam["Status"] = "backup";
