@@ -193,7 +193,7 @@ namespace SyvoTra.Tests
             Assert.Equal(0, Call(cb => ZendafenAPI.setQuality(s.Info, uid, 1, cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.setDays(s.Info, uid, 3, cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.startbackup(s.Info, uid, cb)).GetValue("rtn", -1));
-            Assert.Equal(0, Call(cb => ZendafenAPI.changeIPCamAuth(s.Info, uid, "admin2", "pw2", cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.changeIPCamAuth(s.Info, uid, "admin", "pw", cb)).GetValue("rtn", -1));
             IPCamDeviceItem cam = Listed(uid);
             Assert.Equal("Porch", cam.Name);
             Assert.Equal(1, cam.recordQuality);
