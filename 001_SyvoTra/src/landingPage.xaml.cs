@@ -128,7 +128,6 @@ namespace SyvoTra
                 ((View.mainPage2)mainPage).ResetTimer();
                 ((View.mainPage2)mainPage).UpdateServerInfo();
                 ((View.mainPage2)mainPage).reset_profileImage();
-                ((MainWindow)Application.Current.MainWindow).timerCheck();
                 this.NavigationService.Navigate(mainPage);
             }));
         }

@@ -140,6 +140,7 @@ namespace TutkBridge
         /// <summary>
         /// byebye is set first so the status side treats the tunnel as ended. Mapping indices of 0
         /// and a sid of 0 or less are skipped, because those values mean nothing was opened.
+        /// Stopped indices are set to 0, so each tells whether the next start mapped its port.
         /// </summary>
         public static void stopP2P()
         {
@@ -149,6 +150,7 @@ namespace TutkBridge
             if (file_cruiser_portmap > 0) P2PTunnelAgent_StopPortMapping(file_cruiser_portmap);
             if (http_portmap > 0) P2PTunnelAgent_StopPortMapping(http_portmap);
             if (webdav_portmap > 0) P2PTunnelAgent_StopPortMapping(webdav_portmap);
+            zendafen_portmap = file_cruiser_portmap = http_portmap = webdav_portmap = 0;
 
             if (sid > 0) P2PTunnelAgent_Disconnect(sid);
         }

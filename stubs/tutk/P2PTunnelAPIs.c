@@ -4,7 +4,8 @@
  * 001_SyvoTra/src/TutkModule make, and takes the device to be this machine: a port mapping
  * listens on 127.0.0.1:<local port> and forwards each TCP connection to 127.0.0.1:<remote port>,
  * or to the port named by the environment variable TUTK_STANDIN_PORT_<remote port> where it is
- * set (so a stand-in box that cannot bind 889 or 443 can be reached).
+ * set (so a stand-in box that cannot bind 889 or 443 can be reached); set to 0, it stands for a
+ * box whose port is down, and the mapping fails.
  * Built on Linux by stubs/tutk/build.sh; the program on Windows uses the real library.
  */
 #include <arpa/inet.h>
@@ -162,6 +163,8 @@ int P2PTunnelAgent_PortMapping(int nSessionID, unsigned int nLocalPort, unsigned
 
     snprintf(name, sizeof name, "TUTK_STANDIN_PORT_%u", nRemotePort);
     target = getenv(name);
+    if (target != NULL && atoi(target) <= 0)
+        return -1;
 
     fd = socket(AF_INET, SOCK_STREAM, 0);
     if (fd < 0)

@@ -125,12 +125,24 @@ namespace SyvoTra.Model
         }
 
         /// <summary>
-        /// Adds the box, or replaces the entry of the same uuid.
+        /// Adds the box, or replaces the entry of the same uuid. A new entry for a connected box
+        /// keeps its host, ports and tokens until ConnMgr has connected the new one.
         /// </summary>
         public void updateServerInfo(KeyValuePair<string, FCInfo> info)
         {
             lock (serverDic)
             {
+                FCInfo old;
+                if (serverDic.TryGetValue(info.Key, out old) && old.accessible && info.Value != null)
+                {
+                    info.Value.hostname = old.hostname;
+                    info.Value.zendafenPort = old.zendafenPort;
+                    info.Value.webport = old.webport;
+                    info.Value.httpPort = old.httpPort;
+                    info.Value.webdavPort = old.webdavPort;
+                    info.Value.zendafenToken = old.zendafenToken;
+                    info.Value.authToken = old.authToken;
+                }
                 serverDic[info.Key] = info.Value;
             }
         }

@@ -76,20 +76,29 @@ namespace SyvoTra.Module.ConnectionMgr
         }
 
         /// <summary>
-        /// Connects the box again; with force also when it is reachable now.
+        /// Connects the box again; with force also when it is reachable now. A new entry that
+        /// serverInfoManager holds for the box (a claim puts one) is taken up and connected.
         /// </summary>
         public void refresh_p2p_conn(string uuid, bool force)
         {
             ConnTbl tbl = getTbl(uuid);
             if (tbl == null)
                 return;
-            if (!force && tbl.fc.accessible)
+            FCInfo info;
+            lock (serverInfoManager.instance.serverDic)
+            {
+                serverInfoManager.instance.serverDic.TryGetValue(uuid, out info);
+            }
+            if (info != null && info != tbl.fc)
+                tbl.fc = info;
+            else if (!force && tbl.fc.accessible)
                 return;
             ThreadPool.QueueUserWorkItem(o => connect(tbl));
         }
 
         /// <summary>
-        /// Signs in to the box again for new tokens (a request was refused as Unauthorized).
+        /// Signs in to the box again for new tokens (a request was refused as Unauthorized, or
+        /// the box's credentials changed, as by a claim).
         /// </summary>
         public void refresh_all_token(string uuid)
         {
@@ -182,12 +191,15 @@ namespace SyvoTra.Module.ConnectionMgr
                         return;
                 }
 
-                // P2P tunnel: local ports mapped to the box's
+                // P2P tunnel: local ports mapped to the box's; one tunnel at a time, so the
+                // previous one is stopped first
+                stopP2P();
                 tbl.p2p_checked_time = DateTime.Now;
                 try
                 {
                     tutkBridge.startP2P(fc);
-                    tbl.is_p2p_ok = fc.hostname == "127.0.0.1";
+                    // up when the port that sign-in goes to is mapped
+                    tbl.is_p2p_ok = (fc.modelID == 1 ? tutkBridge.file_cruiser_portmap : tutkBridge.zendafen_portmap) > 0;
                 }
                 catch (Exception e)
                 {
@@ -206,8 +218,8 @@ namespace SyvoTra.Module.ConnectionMgr
         }
 
         /// <summary>
-        /// A box's own port, as App.config sets it (a box stand-in on this machine), else the
-        /// box's default.
+        /// The port of a box's service on its LAN address: the one App.config sets under key,
+        /// else the box's default.
         /// </summary>
         internal static int directPort(string key, uint port)
         {
@@ -281,7 +293,6 @@ namespace SyvoTra.Module.ConnectionMgr
                     ok = false;
                 }
             }
-            tbl.token_time = DateTime.Now;
             fc.accessible = ok;
             publish(fc);
             return ok;

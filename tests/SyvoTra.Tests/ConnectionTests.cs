@@ -1,0 +1,190 @@
+using System;
+using System.Collections.Generic;
+using System.Configuration;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Runtime.InteropServices;
+using System.Threading;
+using CommonClass;
+using Newtonsoft.Json.Linq;
+using StandInServer;
+using SyvoTra.Model;
+using SyvoTra.Module.ClaimDevice;
+using SyvoTra.Module.ConnectionMgr;
+using SyvoTra.Module.httpAPI;
+using Xunit;
+
+namespace SyvoTra.Tests
+{
+    /// <summary>
+    /// ConnMgr as the pages use it, against a stand-in box and cloud of each test's own: the claim
+    /// of a new box (registered twice as "unclaim", claimed, then signed in again as its owner), and
+    /// the P2P tunnel when the box's LAN address does not answer, through a failed and a restored
+    /// box end.
+    /// </summary>
+    public class ConnectionTests : IClassFixture<AccountTests.TrustedCertificate>
+    {
+        const string Uid = "STANDINBOX0000000001";
+
+        // The native TUTK stand-in reads TUTK_STANDIN_PORT_<remote port> from the process's own
+        // environment, which Environment.SetEnvironmentVariable does not change on Linux.
+        [DllImport("libc")]
+        static extern int setenv(string name, string value, int overwrite);
+        [DllImport("libc")]
+        static extern int unsetenv(string name);
+
+        readonly AccountTests.TrustedCertificate certificate;
+
+        public ConnectionTests(AccountTests.TrustedCertificate certificate)
+        {
+            this.certificate = certificate;
+        }
+
+        /// <summary>
+        /// A stand-in with the given accounts; the settings point at its cloud and give the box's
+        /// ports on its LAN address (lanPort for its API and file ports where given).
+        /// </summary>
+        Server Start(int lanPort, params string[] accounts)
+        {
+            var options = new ServerOptions { Root = Path.Combine(Path.GetTempPath(), "syvotra-conn-" + Guid.NewGuid().ToString("N")), Log = null,
+                CertPath = certificate.Path, CertPassword = "tests" };
+            foreach (string a in accounts)
+            {
+                options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
+            }
+            Server server = Server.Start(options);
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            foreach (var p in new Dictionary<string, int> { { "PubAPIBaseUrl", server.CloudPort }, { "DirectZendafenPort", lanPort > 0 ? lanPort : server.BoxPort },
+                { "DirectFileCruiserPort", lanPort > 0 ? lanPort : server.WebPort }, { "DirectHttpPort", server.HttpPort } })
+            {
+                config.AppSettings.Settings.Remove(p.Key);
+                config.AppSettings.Settings.Add(p.Key, p.Key == "PubAPIBaseUrl" ? "https://127.0.0.1:" + p.Value : p.Value.ToString());
+            }
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
+            serverInfoManager.instance.removeAllServerInfo();
+            ConnMgr.instance.remove_all_fcinfo();
+            return server;
+        }
+
+        static bool Until(Func<bool> done, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Thread.Sleep(100);
+            }
+            return done();
+        }
+
+        [Fact]
+        public void AClaimAsThePagesMakeItEndsSignedInAsTheNewOwner()
+        {
+            serverInfoManager m = serverInfoManager.instance;
+            using (Server server = Start(0))
+            {
+                try
+                {
+                    string email = "new@example.com", pwd = "pw-new1";
+                    // listApolloPage: the box at the typed address.
+                    JObject status = HttpApiTests.Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(new FCInfo { hostname = "127.0.0.1", zendafenPort = server.BoxPort }, cb));
+                    m.claim_device_tkuid = status.GetValue("tkuid", "");
+                    m.claim_device_tkuser = status.GetValue("sn", "");
+                    m.claim_device_tkpass = "KEY1234";
+                    m.claim_device_lanip = "127.0.0.1";
+                    m.claim_device_modelID = status.GetValue("model_id", 1).ToString();
+
+                    // raidTypeSelectionPage, then createPasswordPage.navNext: the box as "unclaim", twice;
+                    // connectionChecker waits 30 s for the entry serverDic holds.
+                    ClaimDeviceUtil.set_unclaim_device_p2p();
+                    ClaimDeviceUtil.set_unclaim_device_p2p();
+                    Assert.True(Until(() => m.serverDic[Uid].accessible, 30));
+
+                    // set_email_binding, then claim_device at the entry's host and port.
+                    Assert.Equal(0, HttpApiTests.Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
+                    string code = server.LastCode(email);
+                    Assert.Equal("auth ok", HttpApiTests.Call(cb => PubAPI.validatedEmail(email, code, cb)).GetValue("status", ""));
+                    Assert.Equal(0, HttpApiTests.Call(cb => PubAPI.validatedCodeMapping(new FCInfo { ownerId = email, username = "owner" }, email, code, true, cb)).GetValue("rtn", -1));
+                    var target = new FCInfo { hostname = m.serverDic[Uid].hostname, zendafenPort = m.serverDic[Uid].zendafenPort, username = email, password = pwd };
+                    Assert.Equal(0, HttpApiTests.Call(cb => ZendafenAPI.claim(target, ZendafenAPI.RAID_TYPE_LEVEL_1, cb)).GetValue("rtn", -1));
+
+                    // CBclaim: the owner's credentials into the entry, new tokens, 2 s, the active box.
+                    lock (m.serverDic)
+                    {
+                        m.serverDic[Uid].username = "owner";
+                        m.serverDic[Uid].ownerId = email;
+                        m.serverDic[Uid].password = pwd;
+                    }
+                    ClaimDeviceUtil.wait_claim_device_is_ready(Uid);
+                    ConnMgr.instance.refresh_all_token(Uid);
+                    Thread.Sleep(2000);
+                    m.ActiveServer = m.serverDic[Uid];
+
+                    // profilepage: the signed-in user's alias, a user the box has only once claimed.
+                    Assert.Equal(0, HttpApiTests.Call(cb => ZendafenAPI.setUserAlias(m.ActiveServer.shallowCopy(), "", "Amy", cb)).GetValue("rtn", -1));
+                }
+                finally
+                {
+                    ConnMgr.instance.remove_all_fcinfo();
+                    m.removeAllServerInfo();
+                }
+            }
+        }
+
+        [Fact]
+        public void TheTunnelTakesOverFromASilentLanAddressAndFollowsTheBoxEnd()
+        {
+            var closed = new TcpListener(IPAddress.Loopback, 0);
+            closed.Start();
+            int lanPort = ((IPEndPoint)closed.LocalEndpoint).Port;
+            closed.Stop();
+            serverInfoManager m = serverInfoManager.instance;
+            using (Server server = Start(lanPort, "owner@example.com:pw-1"))
+            {
+                try
+                {
+                    setenv("TUTK_STANDIN_PORT_889", server.BoxPort.ToString(), 1);
+                    setenv("TUTK_STANDIN_PORT_443", server.WebPort.ToString(), 1);
+                    setenv("TUTK_STANDIN_PORT_80", server.HttpPort.ToString(), 1);
+                    // landingPageViewModel.CBconntable: the box of the table, registered and connected.
+                    JObject table = HttpApiTests.Call(cb => PubAPI.getMapConnTableFromEmail("owner@example.com", cb));
+                    FCInfo fc = FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), "pw-1");
+                    m.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
+                    ConnMgr.instance.add_fcinfo(fc, false);
+                    ConnTbl tbl = ConnMgr.instance.conn_dic[fc.uuid];
+                    Assert.True(Until(() => m.serverDic[fc.uuid].accessible, 60));
+                    Assert.False(tbl.is_lan_mode);
+                    int tunnelPort = m.serverDic[fc.uuid].zendafenPort;
+                    Assert.InRange(tunnelPort, 50000, 59980);
+
+                    // The box's end of its API port is down: a new tunnel is tried in place of the
+                    // old, and without the box port mapped it is not up.
+                    setenv("TUTK_STANDIN_PORT_889", "0", 1);
+                    int errors = tbl.error_cnt;
+                    ConnMgr.instance.refresh_p2p_conn(fc.uuid, true);
+                    Assert.True(Until(() => tbl.error_cnt > errors, 60));
+                    Assert.False(tbl.is_p2p_ok);
+                    Assert.False(m.serverDic[fc.uuid].accessible);
+                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", tunnelPort).Dispose());
+
+                    // Back again: the next try reaches the box.
+                    setenv("TUTK_STANDIN_PORT_889", server.BoxPort.ToString(), 1);
+                    ConnMgr.instance.refresh_p2p_conn(fc.uuid, false);
+                    Assert.True(Until(() => m.serverDic[fc.uuid].accessible, 60));
+                    Assert.True(tbl.is_p2p_ok);
+                }
+                finally
+                {
+                    ConnMgr.instance.remove_all_fcinfo();
+                    m.removeAllServerInfo();
+                    foreach (string port in new[] { "889", "443", "80" })
+                    {
+                        unsetenv("TUTK_STANDIN_PORT_" + port);
+                    }
+                }
+            }
+        }
+    }
+}
