@@ -20,9 +20,9 @@ namespace SyvoTra.Tests
 {
     /// <summary>
     /// ConnMgr as the pages use it, against a stand-in box and cloud of each test's own: the claim
-    /// of a new box (registered twice as "unclaim", claimed, then signed in again as its owner), and
-    /// the P2P tunnel when the box's LAN address does not answer, through a failed and a restored
-    /// box end.
+    /// of a new box (registered twice as "unclaim", claimed, then signed in again as its owner), the
+    /// connection-table refresh of the active box, and the P2P tunnel when the box's LAN address
+    /// does not answer, through a failed and a restored box end.
     /// </summary>
     public class ConnectionTests : IClassFixture<AccountTests.TrustedCertificate>
     {
@@ -96,9 +96,10 @@ namespace SyvoTra.Tests
                     m.claim_device_lanip = "127.0.0.1";
                     m.claim_device_modelID = status.GetValue("model_id", 1).ToString();
 
-                    // raidTypeSelectionPage, then createPasswordPage.navNext: the box as "unclaim", twice;
-                    // connectionChecker waits 30 s for the entry serverDic holds.
+                    // raidTypeSelectionPage, then createPasswordPage.navNext: the box as "unclaim", each
+                    // time until connectionChecker (30 s) sees the entry serverDic holds accessible.
                     ClaimDeviceUtil.set_unclaim_device_p2p();
+                    Assert.True(Until(() => m.serverDic[Uid].accessible, 30));
                     ClaimDeviceUtil.set_unclaim_device_p2p();
                     Assert.True(Until(() => m.serverDic[Uid].accessible, 30));
 
@@ -133,6 +134,45 @@ namespace SyvoTra.Tests
             }
         }
 
+        static FCInfo TableEntry(string email, string pwd)
+        {
+            JObject table = HttpApiTests.Call(cb => PubAPI.getMapConnTableFromEmail(email, cb));
+            return FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), pwd);
+        }
+
+        [Fact]
+        public void ATableRefreshKeepsTheActiveBoxsConnectionUntilItIsConnectedAgain()
+        {
+            serverInfoManager m = serverInfoManager.instance;
+            using (Server server = Start(0, "owner@example.com:pw-1"))
+            {
+                try
+                {
+                    // landingPageViewModel.CBconntable: the box registered, connected and active.
+                    FCInfo fc = TableEntry("owner@example.com", "pw-1");
+                    m.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
+                    ConnMgr.instance.add_fcinfo(fc, false);
+                    Assert.True(Until(() => m.serverDic[fc.uuid].accessible, 60));
+                    m.ActiveServer = m.serverDic[fc.uuid];
+                    FCInfo connected = m.ActiveServer.shallowCopy();
+
+                    // mainwindow.CBConnTable: a bare entry from the table takes the box's place.
+                    FCInfo again = TableEntry("owner@example.com", "pw-1");
+                    m.updateServerInfo(new KeyValuePair<string, FCInfo>(again.uuid, again));
+                    Assert.Equal((connected.hostname, connected.zendafenPort, connected.webport, connected.zendafenToken, connected.authToken),
+                        (m.ActiveServer.hostname, m.ActiveServer.zendafenPort, m.ActiveServer.webport, m.ActiveServer.zendafenToken, m.ActiveServer.authToken));
+                    ConnMgr.instance.add_fcinfo(again, false);
+                    Assert.True(Until(() => m.ActiveServer.accessible, 60));
+                }
+                finally
+                {
+                    ConnMgr.instance.remove_all_fcinfo();
+                    m.removeAllServerInfo();
+                    m.ActiveServer = null;
+                }
+            }
+        }
+
         [Fact]
         public void TheTunnelTakesOverFromASilentLanAddressAndFollowsTheBoxEnd()
         {
@@ -149,8 +189,7 @@ namespace SyvoTra.Tests
                     setenv("TUTK_STANDIN_PORT_443", server.WebPort.ToString(), 1);
                     setenv("TUTK_STANDIN_PORT_80", server.HttpPort.ToString(), 1);
                     // landingPageViewModel.CBconntable: the box of the table, registered and connected.
-                    JObject table = HttpApiTests.Call(cb => PubAPI.getMapConnTableFromEmail("owner@example.com", cb));
-                    FCInfo fc = FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), "pw-1");
+                    FCInfo fc = TableEntry("owner@example.com", "pw-1");
                     m.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
                     ConnMgr.instance.add_fcinfo(fc, false);
                     ConnTbl tbl = ConnMgr.instance.conn_dic[fc.uuid];
