@@ -257,7 +257,8 @@ namespace SyvoTra
             // after init, so status changes raised during init are not shown.
             this.change_trayicon(SyncAgent.SyncStatus.syncpause);
             SyncAgent.instance.init();
-            SyncAgent.instance.trayIconEventHanlder += new SyncAgent.trayIconEvent(change_trayicon);
+            // The agent reports from its own thread; the tray icon changes on the window's thread.
+            SyncAgent.instance.trayIconEventHanlder += new SyncAgent.trayIconEvent(status => Application.Current.Dispatcher.BeginInvoke(new Action(() => change_trayicon(status))));
 
             // With no sync folder, any saved email and password are cleared both in the store and
             // in serverInfoManager, so the user has to sign in again after choosing a folder.
