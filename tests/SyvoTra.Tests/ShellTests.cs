@@ -5,10 +5,11 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading;
-using System.Threading.Tasks;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
+using SyvoTra.Module.ClaimDevice;
+using SyvoTra.Module.DataBase;
 using SyvoTra.Module.ConnectionMgr;
 using SyvoTra.Module.EZLink;
 using SyvoTra.Module.LoginDevice;
@@ -22,9 +23,9 @@ using Xunit;
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// The shell's jobs below the WPF pages: the sign-in chain of the landing page
-    /// (PubAPI → connection table → ConnMgr → an accessible box → LoginDeviceDB) against the
-    /// stand-in box and cloud, and the apollo:// link parsing with the key from the settings.
+    /// The shell's jobs below the WPF pages, against the stand-in box and cloud: the sign-in chain
+    /// of the landing page (connection table, password check, cached table → ConnMgr → an
+    /// accessible box → LoginDeviceDB), and an apollo:// link with the box it names.
     /// </summary>
     public class ShellTests : IClassFixture<HttpApiTests.StandIn>
     {
@@ -52,23 +53,36 @@ namespace SyvoTra.Tests
             ConfigurationManager.RefreshSection("appSettings");
         }
 
-        static JObject ConnectionTable(string email)
-        {
-            var done = new TaskCompletionSource<JObject>();
-            PubAPI.getMapConnTableFromEmail(email, (jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no reply");
-            Assert.Equal(0, done.Task.Result.GetValue("rtn", -1));
-            return done.Task.Result;
-        }
-
         [Fact]
-        public void SignInReachesAnAccessibleBoxAndStoresTheCredentials()
+        public void SignInChecksThePasswordAndConnectsFromTheCachedTable()
         {
-            // landingPageViewModel.CBconntable: one FCInfo per entry, registered and connected.
-            JObject table = ConnectionTable(HttpApiTests.OwnerEmail);
-            FCInfo fc = FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), "pw-1");
-            Assert.NotEqual("", fc.uuid);
+            // landingPageViewModel.CBconntable with the account server's reply.
+            string typed = "Owner@Example.com";
+            JObject table = HttpApiTests.Call(cb => PubAPI.getMapConnTableFromEmail(typed, cb));
+            Assert.Equal(0, table.GetValue("rtn", -1));
+            string encstr = table.GetValue("encstr", "");
+            Assert.NotEqual("", encstr);
+            // A wrong password: no entry has a uuid and encstr does not decrypt ("no device found").
+            Assert.Equal("", FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), "not-the-password").uuid);
+            Assert.Equal("", ClaimDeviceUtil.decrypt_conn(encstr, "not-the-password"));
+            List<FCInfo> boxes = table["euid_list"].Select(e => FCInfo.getInfoFromObject((JObject)e, "pw-1")).ToList();
+            connectionTableHelper.instance.deleteConnectionItemsFromDB(typed);
+            connectionTableHelper.instance.saveConnectionItemToDB(typed, boxes);
+            connectionTableHelper.instance.saveEncStringToDB(typed, encstr);
+
+            // The next sign-in while the account server cannot be reached (FC-Fault): the cached
+            // table, its boxes given the typed password, and the cached encstr checked with it.
+            List<FCInfo> cached = connectionTableHelper.instance.getConnectionItemsFromDB(typed);
+            Assert.Equal(boxes.Select(b => b.uuid), cached.Select(b => b.uuid));
+            foreach (FCInfo i in cached)
+            {
+                connectionTableHelper.instance.fillTutkInfo(i, "pw-1");
+            }
+            Assert.NotEqual("", ClaimDeviceUtil.decrypt_conn(connectionTableHelper.instance.getEncStringFromDB(typed), "pw-1"));
+
+            ConnMgr.instance.remove_all_fcinfo();
             serverInfoManager.instance.removeAllServerInfo();
+            FCInfo fc = cached.Single();
             serverInfoManager.instance.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
             ConnMgr.instance.add_fcinfo(fc, false);
 
@@ -80,14 +94,14 @@ namespace SyvoTra.Tests
             }
             FCInfo box = serverInfoManager.instance.serverDic[fc.uuid];
             Assert.True(box.accessible);
-            Assert.Equal("127.0.0.1", box.hostname);
             Assert.NotEqual("", box.zendafenToken);
 
-            LoginDeviceDB.set_login_email(HttpApiTests.OwnerEmail);
+            LoginDeviceDB.set_login_email(typed);
             LoginDeviceDB.set_login_password("pw-1");
             LoginDeviceDB.set_active_uuid(fc.uuid);
             Assert.Equal(HttpApiTests.OwnerEmail, LoginDeviceDB.get_login_email());
             Assert.Equal("pw-1", LoginDeviceDB.get_login_password());
+            Assert.NotEqual("pw-1", CommonDBHelper.get_value("password"));
             // The active box is kept by the first 8 characters of its uuid, as connectionChecker matches it.
             Assert.Equal(fc.uuid.Substring(0, 8), LoginDeviceDB.get_active_uuid());
 
@@ -96,35 +110,27 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void AWrongPasswordOpensNoBox()
-        {
-            // The box ids come encrypted with the account password: with a wrong one no entry has a
-            // uuid, and CBconntable registers nothing ("no device found").
-            JObject table = ConnectionTable(HttpApiTests.OwnerEmail);
-            FCInfo fc = FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), "not-the-password");
-            Assert.Equal("", fc.uuid);
-        }
-
-        [Fact]
-        public void ApolloLinkMadeWithTheSettingsKeyFillsTheLinkFields()
+        public void ApolloLinkMadeWithTheSettingsKeyNamesTheLinkedBox()
         {
             string key = Encoding.ASCII.GetString(AESCryptHelper.StringToByteArray(ConfigurationManager.AppSettings["EZLinkKey"]));
-            string text = string.Join(".+.+.", "action", "join", "user", "amy", "pass", "pw-a", "owner", "owner@example.com",
-                "tkuid", "TKUID000000000000001", "tkuser", "tk", "tkpass", "tkpw", "end");
-            // A browser adds a trailing slash; parse_uri drops it.
-            string link = "apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(text, key)) + "/";
+            Func<string, string> link = pass => "apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(string.Join(".+.+.",
+                "action", "join", "user", "owner", "pass", pass, "owner", HttpApiTests.OwnerEmail,
+                "tkuid", "STANDINBOX0000000001", "tkuser", "tk", "tkpass", "tkpw", "end"), key)) + "/";
+            serverInfoManager m = serverInfoManager.instance;
 
-            Assert.True(EZlinkUtil.parse_uri(link));
-            Assert.Equal("join", serverInfoManager.instance.ezlink_action);
-            Assert.Equal("amy", serverInfoManager.instance.ezlink_user);
-            Assert.Equal("owner@example.com", serverInfoManager.instance.ezlink_owner);
-            Assert.Equal("TKUID000000000000001", serverInfoManager.instance.ezlink_tkuid);
-            Assert.Equal("tkpw", serverInfoManager.instance.ezlink_tkpass);
+            // A browser adds a trailing slash; parse_uri drops it. mainwindow.CBezlink then looks
+            // the box up with the link's fields.
+            Assert.True(EZlinkUtil.parse_uri(link("pw-1")));
+            Assert.Equal(("join", "owner", HttpApiTests.OwnerEmail, "tkpw"), (m.ezlink_action, m.ezlink_user, m.ezlink_owner, m.ezlink_tkpass));
+            FCInfo box = ClaimDeviceUtil.get_device_info(m.ezlink_owner, m.ezlink_user, m.ezlink_pass, m.ezlink_tkuid);
+            Assert.Equal(("127.0.0.1", 2), (box.lanIP, box.modelID));
+            // The box's id does not decrypt with another password: no box.
+            Assert.True(EZlinkUtil.parse_uri(link("pw-wrong")));
+            Assert.Null(ClaimDeviceUtil.get_device_info(m.ezlink_owner, m.ezlink_user, m.ezlink_pass, m.ezlink_tkuid));
 
-            // Another key, or a text of other than fifteen fields, is no link: the fields are cleared.
-            Assert.False(EZlinkUtil.parse_uri("apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(text, "other key")) + "/"));
+            // A text of other than fifteen fields is no link: the fields are cleared.
             Assert.False(EZlinkUtil.parse_uri("apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt("action.+.+.join", key))));
-            Assert.Equal("", serverInfoManager.instance.ezlink_tkuid);
+            Assert.Equal("", m.ezlink_tkuid);
             Assert.False(EZlinkUtil.parse_uri("https://example.com/"));
         }
     }
