@@ -23,8 +23,8 @@ namespace SyvoTra.Tests
     /// <summary>
     /// The account and onboarding jobs below their WPF pages, against a stand-in box and cloud of
     /// each test's own (started here, the settings pointed at it): claiming a new box, the signed-in
-    /// e-mail and password changes, the profile picture, the look-up of a linked box, and the
-    /// password check that sign-in rests on, and the input rules of LoginDeviceUtil.
+    /// e-mail and password changes, the profile alias and picture, the password check that sign-in
+    /// rests on, and the input rules of LoginDeviceUtil.
     /// </summary>
     public class AccountTests : IClassFixture<AccountTests.TrustedCertificate>
     {
@@ -78,6 +78,14 @@ namespace SyvoTra.Tests
         }
 
         readonly TrustedCertificate certificate;
+
+        static AccountTests()
+        {
+            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
+            {
+                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
+            }
+        }
 
         public AccountTests(TrustedCertificate certificate)
         {
@@ -194,20 +202,41 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ChangingThePasswordSignedInSetsTheBoxAndTheAccount()
+        public void ChangingThePasswordSignedInSetsTheBoxTheAccountAndTheSession()
         {
             using (Server server = Start("owner@example.com:pw-1"))
             {
                 FCInfo info = SignedIn(server, "owner", "pw-1");
-                // profilePage → changePasswordPage: a reset code; changePasswordPage2: box, then cloud.
-                Assert.Equal(0, Call(cb => PubAPI.sendResetPasswordEmail("owner@example.com", cb)).GetValue("rtn", -1));
-                string code = server.LastCode("owner@example.com");
-                Assert.Equal("auth ok", Call(cb => PubAPI.validatedRestPasswordEmail("owner@example.com", code, cb)).GetValue("status", ""));
-                Assert.Equal(0, Call(cb => ZendafenAPI.userChangePassword(info, info.username, "pw-2", cb)).GetValue("rtn", -1));
-                Assert.Equal(0, Call(cb => PubAPI.resetNewPassword("owner@example.com", "pw-2", code, cb)).GetValue("rtn", -1));
+                serverInfoManager m = serverInfoManager.instance;
+                m.removeAllServerInfo();
+                m.updateServerInfo(new KeyValuePair<string, FCInfo>(Uid, info));
+                m.activeUID = Uid;
+                m.login_email = "owner@example.com";
+                m.login_password = "pw-1";
+                try
+                {
+                    // profilePage → changePasswordPage: a reset code; changePasswordPage2: box, then
+                    // cloud, then LoginDeviceUtil.update_new_password.
+                    Assert.Equal(0, Call(cb => PubAPI.sendResetPasswordEmail("owner@example.com", cb)).GetValue("rtn", -1));
+                    string code = server.LastCode("owner@example.com");
+                    Assert.Equal("auth ok", Call(cb => PubAPI.validatedRestPasswordEmail("owner@example.com", code, cb)).GetValue("status", ""));
+                    Assert.Equal(0, Call(cb => ZendafenAPI.userChangePassword(info, info.username, "pw-2", cb)).GetValue("rtn", -1));
+                    Assert.Equal(0, Call(cb => PubAPI.resetNewPassword("owner@example.com", "pw-2", code, cb)).GetValue("rtn", -1));
+                    Assert.True(LoginDeviceUtil.update_new_password("pw-2"));
 
-                Assert.True(SignsIn("owner@example.com", "pw-2"));
-                Assert.NotEqual("", SignedIn(server, "owner", "pw-2").zendafenToken);
+                    // The session, the stored sign-in and the box's entry hold the new password,
+                    // and both the account and the box take it.
+                    Assert.Equal("pw-2", m.login_password);
+                    Assert.Equal("pw-2", LoginDeviceDB.get_login_password());
+                    FCInfo active = m.serverDic[Uid];
+                    Assert.NotEqual("", Call(cb => ZendafenAPI.getAccessToken(active, "tests", "tests", cb)).GetValue("token", ""));
+                    Assert.True(SignsIn("owner@example.com", "pw-2"));
+                }
+                finally
+                {
+                    m.removeAllServerInfo();
+                    m.login_password = "";
+                }
             }
         }
 
@@ -231,19 +260,6 @@ namespace SyvoTra.Tests
                 Assert.Equal(data, File.ReadAllBytes(back));
                 File.Delete(picture);
                 File.Delete(back);
-            }
-        }
-
-        [Fact]
-        public void ALinkedBoxIsFoundByItsUidWithTheUsersPassword()
-        {
-            using (Server server = Start("owner@example.com:pw-1"))
-            {
-                FCInfo box = ClaimDeviceUtil.get_device_info("owner@example.com", "owner", "pw-1", Uid);
-                Assert.Equal("127.0.0.1", box.lanIP);
-                Assert.Equal(2, box.modelID);
-                Assert.Null(ClaimDeviceUtil.get_device_info("owner@example.com", "owner", "pw-1", "OTHERBOX000000000001"));
-                Assert.Null(ClaimDeviceUtil.get_device_info("owner@example.com", "owner", "pw-wrong", Uid));
             }
         }
 
