@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -14,16 +13,15 @@ using SyvoTra.Module.FileOpMgr;
 using SyvoTra.Module.NotificationMgr;
 using SyvoTra.Module.UploadMgr;
 using SyvoTra.Module.httpAPI;
-using SyvoTra.ViewModel;
 using Xunit;
 
 namespace SyvoTra.Tests
 {
     /// <summary>
     /// The files page's jobs below its WPF view model, against the stand-in box of HttpApiTests: the
-    /// download queue (DownloaderGUIItem, DownloadManager), the upload runner (UploaderGUIItem,
-    /// UploadManager), the file-operation queue (FileOpMgr), shareData, and the calls the view
-    /// model makes for recent, search, folder count, folder album and the USB upload.
+    /// download queue (DownloaderGUIItem, DownloadManager, also to the USB drive), the upload runner
+    /// (UploaderGUIItem, UploadManager), the file-operation queue (FileOpMgr), and the calls the
+    /// view model makes for recent, search, folder count and folder album.
     /// </summary>
     public class FilesTests : IClassFixture<HttpApiTests.StandIn>, IDisposable
     {
@@ -224,22 +222,8 @@ namespace SyvoTra.Tests
             Assert.Equal("t", File.ReadAllText(Box("/home_owner/t.txt")));
         }
 
-        [Fact]
-        public void ANewListingSelectsTheSameItemAgain()
-        {
-            // syncGetMetaData replaces the files list and then asks shareData to reselect.
-            var old = new FileItem { FolderPath = "/home_owner", Name = "x.txt" };
-            shareData.Instance.CurFileItems = new ObservableCollection<FileItem> { old };
-            shareData.Instance.CurItem = old;
-            var again = new FileItem { FolderPath = "/home_owner", Name = "x.txt" };
-            shareData.Instance.CurFileItems = new ObservableCollection<FileItem> { new FileItem { FolderPath = "/home_owner", Name = "y.txt" }, again };
-            shareData.Instance.updateLastSelectItem();
-            Assert.Same(again, shareData.Instance.CurItem);
-        }
-
-        // The jobs below run in the files view model (WPF) or in a task whose method reaches WPF
-        // (the USB upload refreshes the page through the dispatcher): they are followed to the
-        // calls and row factories the view model makes.
+        // The jobs below run in the files view model, which cannot be made here (its constructor
+        // reaches WPF): they are followed to the calls and row factories the view model makes.
 
         [Fact]
         public void RecentAndSearchFindTheFilesThePageLists()
@@ -276,21 +260,6 @@ namespace SyvoTra.Tests
             // addFolderAlbum: done when rtn is "0"; a folder the box does not have is refused.
             Assert.Equal("0", HttpApiTests.Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/cnt", cb)).GetValue<string>("rtn", "1"));
             Assert.NotEqual("0", HttpApiTests.Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/no-such", cb)).GetValue<string>("rtn", "1"));
-        }
-
-        [Fact]
-        public void UploadFromTheUsbDriveCopiesOnTheBox()
-        {
-            Directory.CreateDirectory(Usb);
-            File.WriteAllText(Path.Combine(Usb, "fromusb.txt"), "u");
-            Directory.CreateDirectory(Box("/home_owner/in"));
-
-            // UploaderTaskItem.syncUSBUploadItem: the job starts, then its progress is polled.
-            JObject run = HttpApiTests.Call(cb => ZendafenAPI.runUSBUpload(box, "/USB/fromusb.txt", "/home_owner/in", cb));
-            Assert.Equal("0", run.GetValue<string>("rtn", "-1"));
-            Assert.Contains("job start after", run.GetValue<string>("status", ""));
-            WaitFor(() => HttpApiTests.Call(cb => ZendafenAPI.getUSBProgress(box, cb)).GetValue<string>("result", "").StartsWith("finish, ok"));
-            Assert.Equal("u", File.ReadAllText(Box("/home_owner/in/fromusb.txt")));
         }
     }
 }

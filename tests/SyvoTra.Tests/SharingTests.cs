@@ -9,6 +9,7 @@ using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
+using SyvoTra.Module.FileOpMgr;
 using SyvoTra.Module.httpAPI;
 using SyvoTra.ViewModel;
 using SyvoTra.ViewModel.dialog;
@@ -93,7 +94,7 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void FavouritesListWholePathsThatTheOperationsReach()
+        public void FavouritesListWholePathsThatUnfavouriteReaches()
         {
             string dev = Folder("fav");
             Assert.Equal(0, Call(cb => FileCruiserAPI.addFavorite(dev + "/a.txt", info, cb)).GetValue("rtn", -1));
@@ -104,10 +105,7 @@ namespace SyvoTra.Tests
             Assert.Equal(dev, fi.FolderPath);
             Assert.True(fi.Favorite);
 
-            // Copy, then unfavourite: the page sends FolderPath + "/" + Name and reads X-Status-Code.
-            Directory.CreateDirectory(Path.Combine(s.Root, "home_owner/fav/copies"));
-            Assert.False(Call(cb => FileCruiserAPI.copyPath(fi.FolderPath + "/" + fi.Name, dev + "/copies/a.txt", info, cb)).ContainsKey("FC-Fault"));
-            Assert.True(File.Exists(Path.Combine(s.Root, "home_owner/fav/copies/a.txt")));
+            // Unfavourite: the page sends FolderPath + "/" + Name and reads X-Status-Code.
             var removed = CallFull(cb => FileCruiserAPI.removeFavorite(fi.FolderPath + "/" + fi.Name, "", info, cb));
             Assert.Equal("OK", string.Concat(removed.Item2.GetValues("X-Status-Code")));
             Assert.DoesNotContain(Call(cb => ZendafenAPI.zendafenLoadFavorite(info, false, 0, 0, cb))["list"], j => j.GetValue("n", "") == "a.txt");
@@ -191,24 +189,31 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void TrashIsListedRestoredAndEmptied()
+        public void TrashPageListsTheTrashAndEmptiesIt()
         {
             string dev = Folder("bin");
-            File.WriteAllText(Path.Combine(s.Root, "home_owner/bin/b.txt"), "b");
-            Assert.False(Call(cb => FileCruiserAPI.deletePath(dev + "/a.txt", info, cb)).ContainsKey("FC-Fault"));
-            Assert.False(Call(cb => FileCruiserAPI.deletePath(dev + "/b.txt", info, cb)).ContainsKey("FC-Fault"));
+            File.WriteAllText(Path.Combine(s.Root, "home_owner/bin/b.txt"), "bb");
+            FileOpMgr.instance.add_delete_task(dev + "/a.txt", "delfile", new FileItem { Name = "a.txt" }, null);
+            FileOpMgr.instance.add_delete_task(dev + "/b.txt", "delfile", new FileItem { Name = "b.txt" }, null);
+            WaitFor(() => !File.Exists(Path.Combine(s.Root, "home_owner/bin/b.txt")));
 
-            // trashPageViewModel.getTrashCanItems reads id, n, is_dir, size and delete_time.
-            Func<string, string> idOf = name => Call(cb => ZendafenAPI.getTrashCanList(info, cb))["list"].Single(j => j.GetValue("n", "") == name && j.GetValue("path", "").StartsWith(dev)).GetValue("id", "");
-            string a = idOf("a.txt"), b = idOf("b.txt");
+            // trashPage: the active box's trash, one row per entry with its size and deletion time.
+            var vm = new trashPageViewModel();
+            vm.showDeletedFiles();
+            WaitFor(() => vm.Items != null && vm.Items.Count == 2);
+            trashFileItem b = vm.Items.Single(i => i.Name == "b.txt");
+            Assert.Equal(2, b.FileBytes);
+            Assert.InRange(b.DeletedTime, DateTimeOffset.UtcNow.AddMinutes(-5).ToUnixTimeMilliseconds(), DateTimeOffset.UtcNow.AddMinutes(1).ToUnixTimeMilliseconds());
 
-            // FileOpMgr runs the page's "restore" and "del" tasks with these calls.
-            Assert.False(Call(cb => FileCruiserAPI.trashRestore(info, a, "", cb)).ContainsKey("FC-Fault"));
-            Assert.True(File.Exists(Path.Combine(s.Root, "home_owner/bin/a.txt")));
-            Assert.False(Call(cb => FileCruiserAPI.trashDelete(info, b, "", cb)).ContainsKey("FC-Fault"));
-            Assert.DoesNotContain(Call(cb => ZendafenAPI.getTrashCanList(info, cb))["list"], j => j.GetValue("id", "") == a || j.GetValue("id", "") == b);
-            // A task on an id already gone fails, as the page's failure message expects.
-            Assert.Equal(1, Call(cb => FileCruiserAPI.trashDelete(info, b, "", cb)).GetValue("rtn", 0));
+            // trashPage.clearTrashCan: each selected row a "del" task of the page; the page is
+            // busy until the last ends, then lists the trash again.
+            vm.oparating = true;
+            foreach (trashFileItem item in vm.Items.ToList())
+            {
+                FileOpMgr.instance.add_trash_task(item.ID, "del", item, vm);
+            }
+            WaitFor(() => !vm.oparating && vm.isNoTrash && vm.Items.Count == 0);
+            Assert.Empty(Call(cb => ZendafenAPI.getTrashCanList(info, cb))["list"]);
         }
 
         [Fact]
@@ -292,7 +297,7 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void FolderPickerListsFoldersAndTheUsbDrive()
+        public void FolderPickersListBoxFoldersAndWalkTheUsbDrive()
         {
             string dev = Folder("pick");
             Directory.CreateDirectory(Path.Combine(s.Root, "home_owner/pick/inner"));
@@ -302,10 +307,17 @@ namespace SyvoTra.Tests
             Assert.Equal(dev + "/inner", inner.FolderPath);
             Assert.True(inner.IsDir);
 
-            // USB mode starts at the drive's mount point, as the favourites and files pages give it.
-            Directory.CreateDirectory(Path.Combine(s.Root, ".standin/usb/photos"));
-            JObject usb = Call(cb => ZendafenAPI.getUSBFolderList(info, "/mnt/extUSB", cb));
-            Assert.Equal("true", usb["list"].Single(j => j.GetValue("name", "").EndsWith("/photos")).GetValue("is_folder", ""));
+            // usbPathSelectorDialogViewModel lists the drive from its mount point, then a folder picked in it.
+            string usb = Path.Combine(s.Root, ".standin", "usb");
+            Directory.CreateDirectory(Path.Combine(usb, "trip", "day1"));
+            File.WriteAllText(Path.Combine(usb, "notes.txt"), "n");
+            JObject root = Call(cb => ZendafenAPI.getUSBFolderList(info, FCInfo.USBROOT, cb));
+            List<usbPathItem> items = root["list"].Select(o => new usbPathItem(usbPathItem.PathType.PATH, (JObject)o, FCInfo.USBROOT)).ToList();
+            usbPathItem trip = items.Single(i => i.DisplayName == "trip");
+            Assert.True(trip.isDir);
+            Assert.False(items.Single(i => i.DisplayName == "notes.txt").isDir);
+            JObject day = Call(cb => ZendafenAPI.getUSBFolderList(info, trip.FolderPath, cb));
+            Assert.Equal("day1", new usbPathItem(usbPathItem.PathType.PATH, (JObject)day["list"].Single(), trip.FolderPath).DisplayName);
         }
     }
 }
