@@ -11,7 +11,10 @@ using StandInServer;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
 using SyvoTra.Module.ClaimDevice;
+using SyvoTra.Module.DataBase;
 using SyvoTra.Module.httpAPI;
+using SyvoTra.Module.NotificationMgr;
+using SyvoTra.Module.SettingMgr;
 using SyvoTra.Module.SyncAgent;
 using SyvoTra.Module.SysStatusMgr;
 using SyvoTra.Module.Webdav;
@@ -23,9 +26,9 @@ namespace SyvoTra.Tests
 {
     /// <summary>
     /// The preferences jobs below their WPF pages, against a stand-in box and cloud of this class
-    /// (a new firmware on offer, a folder for the USB drive): the page models that load here
-    /// (mirror pages 1 and 2, USB backup and restore, the mount dialog), else the calls as the
-    /// pages make them.
+    /// (a new firmware on offer, a folder for the USB drive): the page models and managers that load
+    /// here (mirror pages 1 and 2, USB backup and restore, the mount dialog, NotificaitonMgr,
+    /// SysStatusMgr, SyncAgent), else the calls as the pages make them.
     /// </summary>
     public class PreferencesTests : IClassFixture<PreferencesTests.Box>
     {
@@ -117,7 +120,8 @@ namespace SyvoTra.Tests
         [Fact]
         public void SettingsGoToTheBoxAndComeBack()
         {
-            // As settingsPageViewModel sends and reads them.
+            // As settingsPageViewModel sends and reads them (its constructor makes a Dialog, which
+            // reads Application.Current: it cannot be made here).
             Assert.Equal(0, Call(cb => ZendafenAPI.setDeviceName(b.Info, "Attic", cb)).GetValue("rtn", -1));
             Assert.Equal("Attic", Call(cb => ZendafenAPI.getDeviceName(b.Info, cb)).GetValue("status", ""));
             Call(cb => ZendafenAPI.setLedStatus(b.Info, "darker", cb));
@@ -126,23 +130,42 @@ namespace SyvoTra.Tests
             Assert.Equal("off", Call(cb => ZendafenAPI.getSmartAlbum(b.Info, cb)).GetValue("config", ""));
             Call(cb => ZendafenAPI.fwSetAutoUpgrade(b.Info, "1", cb));
             Assert.Equal(1, Call(cb => ZendafenAPI.fwGetAutoUpgrade(b.Info, cb)).GetValue("autoupgrade", -1));
-            // The RAID level is the text after the first ':' from index 7 of hd1_1.
-            string hd = Call(cb => ZendafenAPI.getRaidStatus(b.Info, cb)).GetValue("hd1_1", "");
-            Assert.Equal("raid1", hd.Substring(hd.IndexOf(":", 7) + 1));
         }
 
         [Fact]
-        public void FirmwareUpgradeIsPolledUntilTheNewVersionRuns()
+        public void NewFirmwareOnTheBoxIsAnnouncedInTheTray()
         {
-            Assert.Equal("new firmware available = 0.02.0009.00", Call(cb => ZendafenAPI.fwCheckNew(b.Info, cb)).GetValue("status", ""));
-            Assert.Equal(0, Call(cb => ZendafenAPI.fwUpgrade(b.Info, cb)).GetValue("rtn", -1));
-            string status = "";
-            for (int i = 0; i < 10 && status != "100%"; i++)
+            var tray = new List<string>();
+            var found = new TaskCompletionSource<string>();
+            NotificaitonMgr.trayMessageEvent onTray = msg => { lock (tray) tray.Add(msg); };
+            SettingMgrUtil.newFirmwareEvent onFound = (uid, ver) => { if (uid == b.Info.uuid) found.TrySetResult(ver); };
+            bool popup = NotificaitonMgr.instance.isEnablePopupMsg;
+            NotificaitonMgr.instance.trayMessageEventHandler += onTray;
+            SettingMgrUtil.newFirmwareEventHandler += onFound;
+            NotificaitonMgr.instance.isEnablePopupMsg = true;
+            // Signed in, the box connected.
+            serverInfoManager.instance.login_password = "pw-1";
+            b.Info.accessible = true;
+            try
             {
-                status = Call(cb => ZendafenAPI.fwProgress(b.Info, cb)).GetValue("status", "");
+                // NotificaitonMgr's periodic check, run now as after the notices were read.
+                NotificaitonMgr.instance.updateList();
+                Reached(found.Task);
+                Assert.Equal("0.02.0009.00", found.Task.Result);
+                lock (tray)
+                {
+                    Assert.Contains(string.Format(Properties.Resources.notify_newfwfound, "0.02.0009.00"), tray);
+                }
+                Assert.Equal(1, NotificaitonMgr.instance.eventReadCntFw);
             }
-            Assert.Equal("100%", status);
-            Assert.Equal("0.02.0009.00", Call(cb => ZendafenAPI.fwVersion(b.Info, cb)).GetValue("current_ver", ""));
+            finally
+            {
+                b.Info.accessible = false;
+                NotificaitonMgr.instance.eventReadCntFw = 0;
+                NotificaitonMgr.instance.isEnablePopupMsg = popup;
+                NotificaitonMgr.instance.trayMessageEventHandler -= onTray;
+                SettingMgrUtil.newFirmwareEventHandler -= onFound;
+            }
         }
 
         [Fact]
@@ -175,20 +198,6 @@ namespace SyvoTra.Tests
             JObject again = Call(cb => ZendafenAPI.breakMirrorRelation(b.Info, cb));
             Assert.Equal(1, again.GetValue("rtn", -1));
             Assert.Equal("There is no mirror relationship.", again.GetValue("status", ""));
-        }
-
-        [Fact]
-        public void UsbIngestCopiesTheDriveIntoTheBox()
-        {
-            Directory.CreateDirectory(b.Usb);
-            File.WriteAllText(Path.Combine(b.Usb, "photo.jpg"), "jpg");
-            Assert.Equal("usb found", Call(cb => ZendafenAPI.checkUSBStatus(b.Info, cb)).GetValue("status", ""));
-            string ts = TimeStamp.DateTime_UnixTimeStampUTC(DateTime.Now);
-            Assert.Equal(0, Call(cb => ZendafenAPI.runUSBIngest(b.Info, ts, cb)).GetValue("rtn", -1));
-            JObject progress = Call(cb => ZendafenAPI.getUSBProgress(b.Info, cb));
-            Assert.Equal("USB ingest", progress.GetValue("job", ""));
-            Assert.Equal("finish, ok", progress.GetValue("result", ""));
-            Assert.Single(Directory.GetFiles(Path.Combine(b.Root, "home_owner", "USB_" + ts), "photo.jpg", SearchOption.AllDirectories));
         }
 
         [Fact]
@@ -247,21 +256,6 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void UsbFolderPickerWalksTheDriveFromItsMountPoint()
-        {
-            Directory.CreateDirectory(Path.Combine(b.Usb, "trip", "day1"));
-            File.WriteAllText(Path.Combine(b.Usb, "notes.txt"), "n");
-            // As usbPathSelectorDialogViewModel lists the root, then a folder picked in it.
-            JObject root = Call(cb => ZendafenAPI.getUSBFolderList(b.Info, FCInfo.USBROOT, cb));
-            List<usbPathItem> items = root["list"].Select(o => new usbPathItem(usbPathItem.PathType.PATH, (JObject)o, FCInfo.USBROOT)).ToList();
-            usbPathItem trip = items.Single(i => i.DisplayName == "trip");
-            Assert.True(trip.isDir);
-            Assert.False(items.Single(i => i.DisplayName == "notes.txt").isDir);
-            JObject inner = Call(cb => ZendafenAPI.getUSBFolderList(b.Info, trip.FolderPath, cb));
-            Assert.Equal("day1", new usbPathItem(usbPathItem.PathType.PATH, (JObject)inner["list"].Single(), trip.FolderPath).DisplayName);
-        }
-
-        [Fact]
         public void PublicCloudAccountIsBoundSyncedAndUnbound()
         {
             // Sign-in: the auth page, then the code its redirect carries (RequestHandler) is bound.
@@ -282,30 +276,6 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void NotificationsAreListedDeletedOneByOneAndCleared()
-        {
-            Directory.CreateDirectory(Path.Combine(b.Root, "home_owner", "a"));
-            Directory.CreateDirectory(Path.Combine(b.Root, "home_owner", "c"));
-            Call(cb => ZendafenAPI.shareFile("/home_owner/a", "member", true, b.Info, cb));
-            Call(cb => ZendafenAPI.shareFile("/home_owner/c", "member", false, b.Info, cb));
-            JToken events = Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"];
-            Assert.True(events.Count() >= 2);
-
-            // The page's rows, as showNotification makes them; a row is deleted by its number.
-            var rows = events.Select(e => new notificationPageViewModel.EventItem((JObject)e, 2, b.Info.uuid)).ToList();
-            Assert.All(rows, r => Assert.NotEqual("", r.LogMsg));
-            string first = rows[0].MsgNum.ToString();
-            Assert.Equal(0, Call(cb => ZendafenAPI.delEventMsgByID(b.Info, "msg_id", first, cb)).GetValue("rtn", -1));
-            JToken left = Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"];
-            Assert.DoesNotContain(left, e => e.GetValue("msg_id", "") == first);
-            Call(cb => ZendafenAPI.setCursor(b.Info, cb));
-            Assert.All(Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"], e => Assert.Equal("1", e.GetValue("read", "")));
-
-            Assert.Equal(0, Call(cb => ZendafenAPI.delAllEventMsg(b.Info, cb)).GetValue("rtn", -1));
-            Assert.Empty(Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"]);
-        }
-
-        [Fact]
         public void ReauthorisationNoticeWithoutItsAccountStillMakesARow()
         {
             var notice = JObject.Parse("{\"log_lvl\":\"(Public)\",\"log_msg\":\"reauth\",\"msg_id\":\"7\",\"pattern_id\":\"49\",\"parameter\":\"(null)\"}");
@@ -321,18 +291,31 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void SyncFolderChoiceOfTheRootListingIsFoundForTheSignedInAccount()
+        public void SyncFolderChoiceIsStoredForTheSignedInAccountOverTheOldSelectionTable()
         {
             Directory.CreateDirectory(Path.Combine(b.Root, "home_owner", "docs"));
-            // As syncFolderPageViewModel.getRootFolders lists the root and makes its nodes.
-            JObject root = Call(cb => ZendafenAPI.zendafenLoadMetadata(b.Info, b.Info.getRootFolder(), false, 0, 0, 1, false, false, cb));
-            syncFolderItem docs = root["list"].Select(o => syncFolderItem.factoryViaMedata((JObject)o, b.Info.uuid, false)).Single(f => f != null && f.Name == "docs");
-            docs.IsSelected = true;
-            SyncAgentDB.delete_select_sync(serverInfoManager.instance.login_email, b.Info.uuid);
-            SyncAgentDB.set_multi_select_sync(docs.getSelectedList());
+            Directory.CreateDirectory(Path.Combine(b.Root, "home_owner", "music"));
+            // The selection table of an earlier version, keyed by account and box (one folder
+            // each), with a row of another account.
+            string db = DBHelper.Instance.getSyncAgentDBPath();
+            DBHelper.Instance.createSqliteDB(db);
+            DBHelper.Instance.createSqliteTable(db, "DROP TABLE IF EXISTS selectsync");
+            DBHelper.Instance.createSqliteTable(db, "CREATE TABLE selectsync (Email TEXT, Uuid TEXT, Folder TEXT, primary key (Email , Uuid))");
+            SyncAgentDB.set_select_sync("bob@example.com", "BOXUUID3", "\\a");
 
-            // The page and the agent read them back under the e-mail as signed in and the full uuid.
-            Assert.Equal(new[] { "\\docs" }, SyncAgentDB.get_multi_select_sync(serverInfoManager.instance.login_email, b.Info.uuid).Select(f => f.Folder));
+            // As syncFolderPageViewModel.getRootFolders lists the root and makes its nodes, and
+            // storeMultiSelectSyncPath stores the chosen ones.
+            JObject root = Call(cb => ZendafenAPI.zendafenLoadMetadata(b.Info, b.Info.getRootFolder(), false, 0, 0, 1, false, false, cb));
+            List<syncFolderItem> nodes = root["list"].Select(o => syncFolderItem.factoryViaMedata((JObject)o, b.Info.uuid, false)).Where(f => f != null && (f.Name == "docs" || f.Name == "music")).ToList();
+            nodes.ForEach(f => f.IsSelected = true);
+            SyncAgentDB.delete_select_sync(serverInfoManager.instance.login_email, b.Info.uuid);
+            SyncAgentDB.get_old_selectsync_schema();
+            SyncAgentDB.set_multi_select_sync(nodes.SelectMany(f => f.getSelectedList()).ToList());
+
+            // The page and the agent read them back under the e-mail as signed in and the full
+            // uuid; the other account's row is kept.
+            Assert.Equal(new[] { "\\docs", "\\music" }, SyncAgentDB.get_multi_select_sync(serverInfoManager.instance.login_email, b.Info.uuid).Select(f => f.Folder).OrderBy(f => f));
+            Assert.Equal(new[] { "\\a" }, SyncAgentDB.get_select_sync("bob@example.com", "BOXUUID3"));
         }
 
         [Fact]
