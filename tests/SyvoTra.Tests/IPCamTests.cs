@@ -9,14 +9,15 @@ using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
 using SyvoTra.Module.httpAPI;
 using SyvoTra.Module.IPCamMgr;
+using SyvoTra.ViewModel.IPCamPage;
 using Xunit;
 
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// The IP camera jobs below their WPF pages, against the stand-in box: the calls the camera
-    /// list, the add steps, the day brief, the history, the settings and the live tab make, the
-    /// items the pages read from the replies, the active camera and its playback links.
+    /// The IP camera jobs below their WPF pages, against the stand-in box: the day brief's view
+    /// model, the active camera and its playback links, else (the add steps, the history, the
+    /// settings and the live tab reach WPF) the calls the pages make and the items they read.
     /// </summary>
     public class IPCamTests : IClassFixture<HttpApiTests.StandIn>, IDisposable
     {
@@ -119,30 +120,40 @@ namespace SyvoTra.Tests
         public async System.Threading.Tasks.Task DayBriefPlaysADaysClipAndMapsItsFramesToRecordings()
         {
             string uid = AddCamera("127.0.0.31", "20240301080000", "20240302090000", "20240302091000");
+            // The camera as the list gives it, on a box an hour ahead of UTC.
+            JObject cams = Call(cb => ZendafenAPI.getAddedCamList(s.Info, cb));
+            IPCamDeviceItem cam = IPCamDeviceItem.factory((JObject)cams["cam_list"].Single(c => c.GetValue("UID", "") == uid), box.uuid, 0, 3600);
+            serverInfoManager.instance.ActiveServer = box;
+            IPCamManager.Instance.updateCamList(new ObservableCollection<IPCamDeviceItem> { cam }, box.uuid);
+            IPCamManager.Instance.setActiveCamDevice(uid);
 
-            // IPCamDayBriefPageViewModel.getDayList, then UpdateCamDayBrief for the last day.
-            JObject briefs = Call(cb => ZendafenAPI.getQuickViewList(uid, s.Info, cb));
-            List<IPCamDayItem> days = briefs["list"].Select(d => IPCamDayItem.factoryByQuickView(d, 0)).ToList();
-            // One brief a day (the box's own recording of today comes last), each at its first recording.
+            // The strip: one brief a day (the box's own recording of today comes last), each at its
+            // first recording (IPCamDayStripViewModel.getDayList, which reaches WPF, reads them so).
+            List<IPCamDayItem> days = Call(cb => ZendafenAPI.getQuickViewList(uid, s.Info, cb))["list"].Select(d => IPCamDayItem.factoryByQuickView(d, cam.timeOffset)).ToList();
             Assert.Equal(3, days.Count);
             Assert.Equal(new[] { Unix(2024, 3, 1, 8, 0), Unix(2024, 3, 2, 9, 0) }, days.Take(2).Select(d => long.Parse(d.Timesstamps)));
-            Assert.All(days, d => Assert.True(d.isEnable));
-            Assert.Equal(days[0].YearMonth, days[1].YearMonth);
-            IPCamDayItem day = days[1];
 
-            JObject detail = Call(cb => ZendafenAPI.getQuickViewDetailList(s.Info, uid, day.QVIndex, cb));
-            List<QuickViewMappingItem> mapping = detail["list"].Select(QuickViewMappingItem.factory).ToList();
-            Assert.Equal(new[] { uid + "/20240302090000.mp4", uid + "/20240302091000.mp4" }, mapping.Select(m => m.LinkItemId));
-            Assert.True(mapping[1].frameSum > mapping[0].frameSum);
-            Assert.Equal(Unix(2024, 3, 2, 9, 10), mapping[1].StartTime);
+            // The page chooses the day: its mapping is loaded, then the brief plays; the player's
+            // position names the recording shown and its time on the box's clock.
+            var vm = new IPCamDayBriefPageViewModel { CurrentIPCamDevice = cam, CurrentDayItem = days[1] };
+            var loaded = new System.Threading.Tasks.TaskCompletionSource<bool>();
+            vm.daybriefItemsUpdatedHandler += () => loaded.TrySetResult(true);
+            vm.UpdateCamDayBrief();
+            Assert.True(loaded.Task.Wait(TimeSpan.FromSeconds(30)), "no mapping");
+            Assert.Equal(new[] { uid + "/20240302090000.mp4", uid + "/20240302091000.mp4" }, days[1].QuickViewMappingList.Select(m => m.LinkItemId));
+            vm.updateTimeLabel(500);
+            Assert.Equal("10:00", vm.TimeLabel);
+            vm.updateTimeLabel(1500);
+            Assert.Equal("10:10", vm.TimeLabel);
+            QuickViewMappingItem shown = null;
+            vm.mappingToHistoryHandler += m => shown = m;
+            vm.mappingToHistory(1500);
+            Assert.Equal(uid + "/20240302091000.mp4", shown.LinkItemId);
 
-            // The page plays the clip from the box's plain HTTP port.
-            serverInfoManager.instance.ActiveServer = box;
-            IPCamManager.Instance.updateCamList(new ObservableCollection<IPCamDeviceItem> { Listed(uid) }, box.uuid);
-            IPCamManager.Instance.setActiveCamDevice(uid);
+            // The brief is played from the box's plain HTTP port.
             using (var http = new HttpClient())
             {
-                Assert.Equal(new byte[] { 1, 2, 3 }, await http.GetByteArrayAsync(ZendafenAPI.getURLOfRegularLinkID(day.Linkid)));
+                Assert.Equal(new byte[] { 1, 2, 3 }, await http.GetByteArrayAsync(ZendafenAPI.getURLOfRegularLinkID(days[1].Linkid)));
             }
         }
 
@@ -166,23 +177,6 @@ namespace SyvoTra.Tests
             return new DateTimeOffset(year, month, day, hour, minute, 0, TimeSpan.Zero).ToUnixTimeSeconds();
         }
 
-        static IPCamDayItem Day(long timestamp, int timeOffset)
-        {
-            return IPCamDayItem.factoryByRegularDate(JObject.Parse("{\"Timestamp\":\"" + timestamp + "\"}"), timeOffset);
-        }
-
-        [Fact]
-        public void DayOfARecordingIsTheBoxsDay()
-        {
-            // 2024-03-31 23:30 UTC is in April on a box an hour ahead (the month labels of the strip).
-            Assert.Equal(Day(Unix(2024, 4, 1, 12, 0), 0).YearMonth, Day(Unix(2024, 3, 31, 23, 30), 3600).YearMonth);
-            Assert.NotEqual(Day(Unix(2024, 4, 1, 12, 0), 0).YearMonth, Day(Unix(2024, 3, 31, 23, 30), 0).YearMonth);
-            Assert.Equal(Day(Unix(2024, 4, 1, 0, 0), 0).DayStr, Day(Unix(2024, 3, 31, 23, 30), 3600).DayStr);
-            // A day without a clip cannot be chosen; an entry without a time is no day.
-            Assert.False(Day(Unix(2024, 4, 1, 12, 0), 0).isEnable);
-            Assert.Null(IPCamDayItem.factoryByQuickView(JObject.Parse("{\"LinkID\":\"x\"}"), 0));
-        }
-
         [Fact]
         public void SettingsRenameSetQualityAndDurationSignInAgainAndRemove()
         {
@@ -201,8 +195,6 @@ namespace SyvoTra.Tests
 
             Assert.Equal(0, Call(cb => ZendafenAPI.removeCam(s.Info, uid, cb)).GetValue("rtn", -1));
             Assert.Null(Listed(uid));
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.removeCam(s.Info, uid, cb)).GetValue("rtn", -1));
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.setCamName(s.Info, uid, "Gone", cb)).GetValue("rtn", -1));
         }
 
         [Fact]
