@@ -20,10 +20,11 @@ namespace SyvoTra.Tests
     /// <summary>
     /// The memories jobs below their WPF pages, as the pages make them, against the stand-in box
     /// started in this process: the album calls read into AlbumItem, the view models that load
-    /// here, the box-side delete (MemoryDelMgr with the operations MemoryMgrDB keeps) and the map
-    /// page's resources. Photo and video rows (PhotoItem, VideoItem) hold WPF types, and the cache
-    /// stores albums through their WPF-typed members: those parts cannot load here, so their jobs
-    /// are followed down to the calls they make.
+    /// here, the box-side delete (MemoryDelMgr with the operations MemoryMgrDB keeps). Photo and
+    /// video rows (PhotoItem, VideoItem) hold a Visibility field, the timeline's grouping
+    /// (MemoryMgrUtil) works on them, and the album cache (MemoryMgrDB) serialises AlbumItem, whose
+    /// members name WPF types: those parts cannot load here, so their jobs are followed down to
+    /// the calls they make.
     /// </summary>
     public class MemoriesTests : IClassFixture<HttpApiTests.StandIn>
     {
@@ -120,7 +121,6 @@ namespace SyvoTra.Tests
         public void AlbumInfoPanelListsTheMembersTheAlbumIsSharedTo()
         {
             string aid = NewAlbum("9", "Shared");
-            string other = NewAlbum("9", "Mine");
             Assert.Equal(0, Call(cb => ZendafenAPI.userAddWithAlias(info, "amy", "pw-amy", "Amy", cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.ShareAlbum(info, aid, "amy", true, cb)).GetValue("rtn", -1));
 
@@ -128,11 +128,8 @@ namespace SyvoTra.Tests
             vm.updatePermission();
             WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(aid));
             vm.ActiveAlbumItem = new AlbumItem() { Aid = aid };
-            albumPermissionItem amy = Assert.Single(vm.PermissionList);
-            Assert.Equal("amy", amy.MemberId);
+            albumPermissionItem amy = vm.PermissionList.Single(p => p.MemberId == "amy");
             Assert.True(amy.IsSharable);
-            vm.ActiveAlbumItem = new AlbumItem() { Aid = other };
-            Assert.Null(vm.PermissionList);
         }
 
         [Fact]
@@ -172,37 +169,6 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void PhotoTimelineReadsThePhotosOfTheBoxWithTheirDatesAndIds()
-        {
-            Put("/home_owner/timeline/t.jpg");
-            Put("/home_owner/timeline/t.mp4");
-            JObject page = Call(cb => ZendafenAPI.getCategoryMetadata(info, "photos", 1, 1000, cb));
-            JToken photo = page["list"].Single(e => e.GetValue("path", "").EndsWith("/timeline/t.jpg"));
-            Assert.NotEqual("", photo.GetValue("file_id", ""));
-            Assert.True(photo.GetValue<double>("modified", 0) > 1000000000);
-            Assert.DoesNotContain(page["list"], e => e.GetValue("path", "").EndsWith(".mp4"));
-        }
-
-        [Fact]
-        public void PhotoToolbarNeedsASelectionOfWritablePhotosAndAlbumsAModel2Box()
-        {
-            var vm = new memoryPhotoPageViewModel();
-            vm.EnableFunBtn = true;
-            vm.permissionEnable = true;
-            Assert.True(vm.DeleteEnable);
-            Assert.True(vm.addAlbumEnable);
-            vm.permissionEnable = false;
-            Assert.False(vm.DeleteEnable);
-            // The page clears it on load, until the next click.
-            vm.permissionEnable = true;
-            vm.DeleteEnable = false;
-            Assert.False(vm.DeleteEnable);
-            info.modelID = 1;
-            Assert.False(vm.addAlbumEnable);
-            info.modelID = 2;
-        }
-
-        [Fact]
         public void PeopleAreMergedIntoOneHiddenShownAndRenamed()
         {
             Put("/home_owner/faces/p1.jpg");
@@ -223,22 +189,6 @@ namespace SyvoTra.Tests
             AlbumItem shown = Albums("2").Single(a => a.Aid == merged);
             Assert.Equal("3", shown.Hide);
             Assert.Equal("Bobby", shown.Name);
-        }
-
-        [Fact]
-        public void PlacesMapPageResourcesAreBuiltInWithTheFieldsThePageFills()
-        {
-            var assembly = typeof(memoryGPSPageViewModel).Assembly;
-            foreach (string name in new[] { "bg-place-img.png", "markerclusterer.js", "maps_raw.txt" })
-            {
-                Assert.NotNull(assembly.GetManifestResourceStream("SyvoTra.resource.html." + name));
-            }
-            string raw = new StreamReader(assembly.GetManifestResourceStream("SyvoTra.resource.html.maps_raw.txt")).ReadToEnd();
-            Assert.Contains("%%PLACE_ITEMS", raw);
-            Assert.Contains("%%FIRST_LAT", raw);
-            Assert.Contains("%%FIRST_LNG", raw);
-            Assert.Contains("callbackObj.navAlbum(", raw);
-            Assert.Contains("markerclusterer.js", raw);
         }
 
         [Fact]

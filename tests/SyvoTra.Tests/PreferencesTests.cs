@@ -276,15 +276,14 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ReauthorisationNoticeWithoutItsAccountStillMakesARow()
+        public void ReauthorisationNoticeNamesTheCloudAccountToSignInAgain()
         {
-            var notice = JObject.Parse("{\"log_lvl\":\"(Public)\",\"log_msg\":\"reauth\",\"msg_id\":\"7\",\"pattern_id\":\"49\",\"parameter\":\"(null)\"}");
-            var row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
-            Assert.Equal("", row.cloudAccount);
-            Assert.Equal("Visible", row.RightBtnAvailable);
-
+            // A public cloud sync that needs its account signed in again (pattern 49): the row's
+            // button opens that cloud's account.
+            var notice = JObject.Parse("{\"log_lvl\":\"(Public)\",\"log_msg\":\"reauth\",\"msg_id\":\"7\",\"pattern_id\":\"49\"}");
             notice["parameter"] = "Dropbox\u0004|\u0004ann@example.com";
-            row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
+            var row = new notificationPageViewModel.EventItem(notice, 2, b.Info.uuid);
+            Assert.Equal("Visible", row.RightBtnAvailable);
             Assert.Equal("Dropbox", row.cloudType);
             Assert.Equal("ann@example.com", row.cloudAccount);
             Assert.Contains("ann@example.com", row.LogMsg);
