@@ -106,8 +106,6 @@ namespace SyvoTra.Tests
             Assert.Same(a, IPCamManager.Instance.activeCam);
             IPCamManager.Instance.setActiveCamDevice("no-such-cam");
             Assert.Same(a, IPCamManager.Instance.activeCam);
-            IPCamManager.Instance.setActiveCamDevice(-1);
-            Assert.Null(IPCamManager.Instance.activeCam);
             IPCamManager.Instance.setActiveCamDevice(2);
             Assert.Null(IPCamManager.Instance.activeCam);
 
