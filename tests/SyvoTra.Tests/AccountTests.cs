@@ -7,7 +7,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Threading;
-using System.Threading.Tasks;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using StandInServer;
@@ -17,6 +16,7 @@ using SyvoTra.Module.ConnectionMgr;
 using SyvoTra.Module.LoginDevice;
 using SyvoTra.Module.httpAPI;
 using Xunit;
+using static SyvoTra.Tests.HttpApiTests;
 
 namespace SyvoTra.Tests
 {
@@ -66,6 +66,35 @@ namespace SyvoTra.Tests
                 }
             }
 
+            /// <summary>
+            /// A stand-in with the given accounts ("email:password") serving this certificate; the
+            /// program's settings point at its cloud and give the box's ports on its LAN address
+            /// (lanPort for its API and file ports where given); no box is known or connected yet.
+            /// </summary>
+            public Server Start(int lanPort, params string[] accounts)
+            {
+                var options = new ServerOptions { Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-box-" + Guid.NewGuid().ToString("N")), Log = null,
+                    CertPath = Path, CertPassword = "tests" };
+                foreach (string a in accounts)
+                {
+                    options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
+                }
+                Server server = Server.Start(options);
+                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                foreach (var p in new Dictionary<string, string> { { "PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort },
+                    { "DirectZendafenPort", (lanPort > 0 ? lanPort : server.BoxPort).ToString() }, { "DirectFileCruiserPort", (lanPort > 0 ? lanPort : server.WebPort).ToString() },
+                    { "DirectHttpPort", server.HttpPort.ToString() } })
+                {
+                    config.AppSettings.Settings.Remove(p.Key);
+                    config.AppSettings.Settings.Add(p.Key, p.Value);
+                }
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+                serverInfoManager.instance.removeAllServerInfo();
+                ConnMgr.instance.remove_all_fcinfo();
+                return server;
+            }
+
             public void Dispose()
             {
                 using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
@@ -81,45 +110,12 @@ namespace SyvoTra.Tests
 
         static AccountTests()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
-            {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            UseDataFolder();
         }
 
         public AccountTests(TrustedCertificate certificate)
         {
             this.certificate = certificate;
-        }
-
-        Server Start(params string[] accounts)
-        {
-            var options = new ServerOptions { Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-account-" + Guid.NewGuid().ToString("N")), Log = null,
-                CertPath = certificate.Path, CertPassword = "tests" };
-            foreach (string a in accounts)
-            {
-                options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
-            }
-            Server server = Server.Start(options);
-            // The program's settings: the cloud, and the box's own ports on its LAN address.
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            foreach (var p in new Dictionary<string, string> { { "PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort },
-                { "DirectZendafenPort", server.BoxPort.ToString() }, { "DirectFileCruiserPort", server.WebPort.ToString() }, { "DirectHttpPort", server.HttpPort.ToString() } })
-            {
-                config.AppSettings.Settings.Remove(p.Key);
-                config.AppSettings.Settings.Add(p.Key, p.Value);
-            }
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
-            return server;
-        }
-
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
-        {
-            var done = new TaskCompletionSource<JObject>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
         }
 
         static FCInfo SignedIn(Server server, string user, string pwd)
@@ -135,42 +131,57 @@ namespace SyvoTra.Tests
             return ClaimDeviceUtil.check_conn_passowrd(table, pwd);
         }
 
+        /// <summary>
+        /// listApolloPage: the box at the typed address, kept for its claim as the pages keep it;
+        /// returns the status it answers without sign-in.
+        /// </summary>
+        internal static JObject TypedBox(Server server)
+        {
+            serverInfoManager m = serverInfoManager.instance;
+            JObject status = Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(new FCInfo { hostname = "127.0.0.1", zendafenPort = server.BoxPort }, cb));
+            m.claim_device_tkuid = status.GetValue("tkuid", "");
+            m.claim_device_tkuser = status.GetValue("sn", "");
+            m.claim_device_tkpass = "KEY1234";
+            m.claim_device_lanip = "127.0.0.1";
+            m.claim_device_modelID = status.GetValue("model_id", 1).ToString();
+            return status;
+        }
+
+        /// <summary>
+        /// The e-mail's code, the owner binding, then the claim at the host and port of the entry the
+        /// unclaimed box has in serverDic; returns the box as claimed.
+        /// </summary>
+        internal static FCInfo Claim(Server server, string email, string pwd)
+        {
+            serverInfoManager m = serverInfoManager.instance;
+            Assert.Equal(0, Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
+            string code = server.LastCode(email);
+            Assert.Equal("auth ok", Call(cb => PubAPI.validatedEmail(email, code, cb)).GetValue("status", ""));
+            Assert.Equal(0, Call(cb => PubAPI.validatedCodeMapping(new FCInfo { ownerId = email, username = "owner" }, email, code, true, cb)).GetValue("rtn", -1));
+            var target = new FCInfo { hostname = m.serverDic[Uid].hostname, zendafenPort = m.serverDic[Uid].zendafenPort, username = email, password = pwd };
+            Assert.Equal(0, Call(cb => ZendafenAPI.claim(target, ZendafenAPI.RAID_TYPE_LEVEL_1, cb)).GetValue("rtn", -1));
+            return target;
+        }
+
         [Fact]
         public void ClaimingANewBoxMakesTheAccount()
         {
-            using (Server server = Start())
+            using (Server server = certificate.Start(0))
             {
                 string email = "new@example.com";
                 serverInfoManager m = serverInfoManager.instance;
-                m.removeAllServerInfo();
-                ConnMgr.instance.remove_all_fcinfo();
 
                 // listApolloPage: the box at the typed address answers without sign-in.
-                JObject status = Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(new FCInfo { hostname = "127.0.0.1", zendafenPort = server.BoxPort }, cb));
-                Assert.Equal("0", status.GetValue("claimed", ""));
-                m.claim_device_tkuid = status.GetValue("tkuid", "");
-                m.claim_device_tkuser = status.GetValue("sn", "");
-                m.claim_device_tkpass = "KEY1234";
-                m.claim_device_lanip = "127.0.0.1";
-                m.claim_device_modelID = status.GetValue("model_id", 1).ToString();
+                Assert.Equal("0", TypedBox(server).GetValue("claimed", ""));
 
                 // manualFindPage / createPasswordPage: the box is reached as "unclaim".
                 ClaimDeviceUtil.set_unclaim_device_p2p();
-                DateTime end = DateTime.Now.AddSeconds(60);
-                while (!m.serverDic[Uid].accessible && DateTime.Now < end)
-                {
-                    Thread.Sleep(200);
-                }
+                Until(() => m.serverDic[Uid].accessible, 60);
                 Assert.True(m.serverDic[Uid].accessible);
 
                 // createAccountPage → codeVerifyPage → createPasswordPage: code, owner binding, claim.
                 Assert.NotEqual(0, Call(cb => PubAPI.getMapConnTableFromEmail(email, cb)).GetValue("rtn", -1));
-                Assert.Equal(0, Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
-                string code = server.LastCode(email);
-                Assert.Equal("auth ok", Call(cb => PubAPI.validatedEmail(email, code, cb)).GetValue("status", ""));
-                Assert.Equal(0, Call(cb => PubAPI.validatedCodeMapping(new FCInfo { ownerId = email, username = "owner" }, email, code, true, cb)).GetValue("rtn", -1));
-                var target = new FCInfo { hostname = m.serverDic[Uid].hostname, zendafenPort = m.serverDic[Uid].zendafenPort, username = email, password = "pw-new1" };
-                Assert.Equal(0, Call(cb => ZendafenAPI.claim(target, ZendafenAPI.RAID_TYPE_LEVEL_1, cb)).GetValue("rtn", -1));
+                FCInfo target = Claim(server, email, "pw-new1");
                 ClaimDeviceUtil.wait_claim_device_is_ready(Uid);
 
                 // The account now signs in with the chosen password only.
@@ -187,7 +198,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void ChangingTheEmailMovesTheAccountOnlyWithTheCode()
         {
-            using (Server server = Start("old@example.com:pw-1"))
+            using (Server server = certificate.Start(0, "old@example.com:pw-1"))
             {
                 FCInfo info = SignedIn(server, "owner", "pw-1");
                 string email = "moved@example.com";
@@ -204,7 +215,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void ChangingThePasswordSignedInSetsTheBoxTheAccountAndTheSession()
         {
-            using (Server server = Start("owner@example.com:pw-1"))
+            using (Server server = certificate.Start(0, "owner@example.com:pw-1"))
             {
                 FCInfo info = SignedIn(server, "owner", "pw-1");
                 serverInfoManager m = serverInfoManager.instance;
@@ -243,7 +254,7 @@ namespace SyvoTra.Tests
         [Fact]
         public void ProfileAliasAndPictureAreKeptOnTheBox()
         {
-            using (Server server = Start("owner@example.com:pw-1"))
+            using (Server server = certificate.Start(0, "owner@example.com:pw-1"))
             {
                 FCInfo info = SignedIn(server, "owner", "pw-1");
                 // profilePage.UserAliasName sends the alias for the signed-in user ("" as user).

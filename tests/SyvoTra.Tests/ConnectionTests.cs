@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -42,74 +40,27 @@ namespace SyvoTra.Tests
             this.certificate = certificate;
         }
 
-        /// <summary>
-        /// A stand-in with the given accounts; the settings point at its cloud and give the box's
-        /// ports on its LAN address (lanPort for its API and file ports where given).
-        /// </summary>
-        Server Start(int lanPort, params string[] accounts)
-        {
-            var options = new ServerOptions { Root = Path.Combine(Path.GetTempPath(), "syvotra-conn-" + Guid.NewGuid().ToString("N")), Log = null,
-                CertPath = certificate.Path, CertPassword = "tests" };
-            foreach (string a in accounts)
-            {
-                options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
-            }
-            Server server = Server.Start(options);
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            foreach (var p in new Dictionary<string, int> { { "PubAPIBaseUrl", server.CloudPort }, { "DirectZendafenPort", lanPort > 0 ? lanPort : server.BoxPort },
-                { "DirectFileCruiserPort", lanPort > 0 ? lanPort : server.WebPort }, { "DirectHttpPort", server.HttpPort } })
-            {
-                config.AppSettings.Settings.Remove(p.Key);
-                config.AppSettings.Settings.Add(p.Key, p.Key == "PubAPIBaseUrl" ? "https://127.0.0.1:" + p.Value : p.Value.ToString());
-            }
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
-            serverInfoManager.instance.removeAllServerInfo();
-            ConnMgr.instance.remove_all_fcinfo();
-            return server;
-        }
-
-        static bool Until(Func<bool> done, int seconds)
-        {
-            DateTime end = DateTime.Now.AddSeconds(seconds);
-            while (!done() && DateTime.Now < end)
-            {
-                Thread.Sleep(100);
-            }
-            return done();
-        }
-
         [Fact]
         public void AClaimAsThePagesMakeItEndsSignedInAsTheNewOwner()
         {
             serverInfoManager m = serverInfoManager.instance;
-            using (Server server = Start(0))
+            using (Server server = certificate.Start(0))
             {
                 try
                 {
                     string email = "new@example.com", pwd = "pw-new1";
                     // listApolloPage: the box at the typed address.
-                    JObject status = HttpApiTests.Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(new FCInfo { hostname = "127.0.0.1", zendafenPort = server.BoxPort }, cb));
-                    m.claim_device_tkuid = status.GetValue("tkuid", "");
-                    m.claim_device_tkuser = status.GetValue("sn", "");
-                    m.claim_device_tkpass = "KEY1234";
-                    m.claim_device_lanip = "127.0.0.1";
-                    m.claim_device_modelID = status.GetValue("model_id", 1).ToString();
+                    AccountTests.TypedBox(server);
 
                     // raidTypeSelectionPage, then createPasswordPage.navNext: the box as "unclaim", each
                     // time until connectionChecker (30 s) sees the entry serverDic holds accessible.
                     ClaimDeviceUtil.set_unclaim_device_p2p();
-                    Assert.True(Until(() => m.serverDic[Uid].accessible, 30));
+                    Assert.True(HttpApiTests.Until(() => m.serverDic[Uid].accessible, 30));
                     ClaimDeviceUtil.set_unclaim_device_p2p();
-                    Assert.True(Until(() => m.serverDic[Uid].accessible, 30));
+                    Assert.True(HttpApiTests.Until(() => m.serverDic[Uid].accessible, 30));
 
                     // set_email_binding, then claim_device at the entry's host and port.
-                    Assert.Equal(0, HttpApiTests.Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
-                    string code = server.LastCode(email);
-                    Assert.Equal("auth ok", HttpApiTests.Call(cb => PubAPI.validatedEmail(email, code, cb)).GetValue("status", ""));
-                    Assert.Equal(0, HttpApiTests.Call(cb => PubAPI.validatedCodeMapping(new FCInfo { ownerId = email, username = "owner" }, email, code, true, cb)).GetValue("rtn", -1));
-                    var target = new FCInfo { hostname = m.serverDic[Uid].hostname, zendafenPort = m.serverDic[Uid].zendafenPort, username = email, password = pwd };
-                    Assert.Equal(0, HttpApiTests.Call(cb => ZendafenAPI.claim(target, ZendafenAPI.RAID_TYPE_LEVEL_1, cb)).GetValue("rtn", -1));
+                    AccountTests.Claim(server, email, pwd);
 
                     // CBclaim: the owner's credentials into the entry, new tokens, 2 s, the active box.
                     lock (m.serverDic)
@@ -144,7 +95,7 @@ namespace SyvoTra.Tests
         public void ATableRefreshKeepsTheActiveBoxsConnectionUntilItIsConnectedAgain()
         {
             serverInfoManager m = serverInfoManager.instance;
-            using (Server server = Start(0, "owner@example.com:pw-1"))
+            using (Server server = certificate.Start(0, "owner@example.com:pw-1"))
             {
                 try
                 {
@@ -152,7 +103,7 @@ namespace SyvoTra.Tests
                     FCInfo fc = TableEntry("owner@example.com", "pw-1");
                     m.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
                     ConnMgr.instance.add_fcinfo(fc, false);
-                    Assert.True(Until(() => m.serverDic[fc.uuid].accessible, 60));
+                    Assert.True(HttpApiTests.Until(() => m.serverDic[fc.uuid].accessible, 60));
                     m.ActiveServer = m.serverDic[fc.uuid];
                     FCInfo connected = m.ActiveServer.shallowCopy();
 
@@ -162,7 +113,7 @@ namespace SyvoTra.Tests
                     Assert.Equal((connected.hostname, connected.zendafenPort, connected.webport, connected.zendafenToken, connected.authToken),
                         (m.ActiveServer.hostname, m.ActiveServer.zendafenPort, m.ActiveServer.webport, m.ActiveServer.zendafenToken, m.ActiveServer.authToken));
                     ConnMgr.instance.add_fcinfo(again, false);
-                    Assert.True(Until(() => m.ActiveServer.accessible, 60));
+                    Assert.True(HttpApiTests.Until(() => m.ActiveServer.accessible, 60));
                 }
                 finally
                 {
@@ -181,7 +132,7 @@ namespace SyvoTra.Tests
             int lanPort = ((IPEndPoint)closed.LocalEndpoint).Port;
             closed.Stop();
             serverInfoManager m = serverInfoManager.instance;
-            using (Server server = Start(lanPort, "owner@example.com:pw-1"))
+            using (Server server = certificate.Start(lanPort, "owner@example.com:pw-1"))
             {
                 try
                 {
@@ -193,7 +144,7 @@ namespace SyvoTra.Tests
                     m.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
                     ConnMgr.instance.add_fcinfo(fc, false);
                     ConnTbl tbl = ConnMgr.instance.conn_dic[fc.uuid];
-                    Assert.True(Until(() => m.serverDic[fc.uuid].accessible, 60));
+                    Assert.True(HttpApiTests.Until(() => m.serverDic[fc.uuid].accessible, 60));
                     Assert.False(tbl.is_lan_mode);
                     int tunnelPort = m.serverDic[fc.uuid].zendafenPort;
                     Assert.InRange(tunnelPort, 50000, 59980);
@@ -203,7 +154,7 @@ namespace SyvoTra.Tests
                     setenv("TUTK_STANDIN_PORT_889", "0", 1);
                     int errors = tbl.error_cnt;
                     ConnMgr.instance.refresh_p2p_conn(fc.uuid, true);
-                    Assert.True(Until(() => tbl.error_cnt > errors, 60));
+                    Assert.True(HttpApiTests.Until(() => tbl.error_cnt > errors, 60));
                     Assert.False(tbl.is_p2p_ok);
                     Assert.False(m.serverDic[fc.uuid].accessible);
                     Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", tunnelPort).Dispose());
@@ -211,7 +162,7 @@ namespace SyvoTra.Tests
                     // Back again: the next try reaches the box.
                     setenv("TUTK_STANDIN_PORT_889", server.BoxPort.ToString(), 1);
                     ConnMgr.instance.refresh_p2p_conn(fc.uuid, false);
-                    Assert.True(Until(() => m.serverDic[fc.uuid].accessible, 60));
+                    Assert.True(HttpApiTests.Until(() => m.serverDic[fc.uuid].accessible, 60));
                     Assert.True(tbl.is_p2p_ok);
                 }
                 finally

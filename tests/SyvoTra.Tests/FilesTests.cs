@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
@@ -14,6 +13,7 @@ using SyvoTra.Module.NotificationMgr;
 using SyvoTra.Module.UploadMgr;
 using SyvoTra.Module.httpAPI;
 using Xunit;
+using static SyvoTra.Tests.HttpApiTests;
 
 namespace SyvoTra.Tests
 {
@@ -31,10 +31,7 @@ namespace SyvoTra.Tests
 
         static FilesTests()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
-            {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            UseDataFolder();
         }
 
         public FilesTests(HttpApiTests.StandIn standIn)
@@ -64,16 +61,6 @@ namespace SyvoTra.Tests
         string Usb
         {
             get { return Path.Combine(s.Root, ".standin", "usb"); }
-        }
-
-        static void WaitFor(Func<bool> done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(60);
-            while (!done() && DateTime.Now < end)
-            {
-                Thread.Sleep(100);
-            }
-            Assert.True(done(), "timed out");
         }
 
         [Fact]

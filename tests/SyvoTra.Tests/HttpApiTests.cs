@@ -3,12 +3,15 @@ using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
 using System.Net;
+using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using System.Threading;
 using System.Threading.Tasks;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using StandInServer;
+using SyvoTra.Model;
 using SyvoTra.Module.httpAPI;
 using Xunit;
 
@@ -17,7 +20,7 @@ namespace SyvoTra.Tests
     /// <summary>
     /// What the test classes share: the stand-in box and cloud, started in this process on
     /// 127.0.0.1 for each class that takes it as its fixture (a model 2 box, signed in as the
-    /// owner), the accounts it knows, and a call that waits for its reply.
+    /// owner), the accounts it knows, and the set-up, calls and waits the test classes share.
     /// </summary>
     public class HttpApiTests
     {
@@ -87,13 +90,59 @@ namespace SyvoTra.Tests
             }
         }
 
+        /// <summary>Sets the program's data folder to one of this run's own, before any class reads it.</summary>
+        internal static void UseDataFolder()
+        {
+            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
+            {
+                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
+            }
+        }
+
+        /// <summary>
+        /// The box as the sign-in leaves it: a copy of box named by uid, the only and active one,
+        /// signed in with email.
+        /// </summary>
+        internal static FCInfo ActiveBox(FCInfo box, string uid, string email = OwnerEmail)
+        {
+            FCInfo info = box.shallowCopy();
+            info.uuid = uid;
+            serverInfoManager.instance.removeAllServerInfo();
+            serverInfoManager.instance.updateServerInfo(new KeyValuePair<string, FCInfo>(uid, info));
+            serverInfoManager.instance.activeUID = uid;
+            serverInfoManager.instance.login_email = email;
+            return info;
+        }
+
+        /// <summary>Starts a request and waits for its callback's reply and headers.</summary>
+        internal static Tuple<JObject, HttpResponseHeaders> CallFull(Action<httpBaseRequest.requestHandler> start)
+        {
+            var done = new TaskCompletionSource<Tuple<JObject, HttpResponseHeaders>>();
+            start((jObj, headers, wcHeaders) => done.TrySetResult(Tuple.Create(jObj, headers)));
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
+            return done.Task.Result;
+        }
+
         /// <summary>Starts a request and waits for its callback's reply.</summary>
         internal static JObject Call(Action<httpBaseRequest.requestHandler> start)
         {
-            var done = new TaskCompletionSource<JObject>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
+            return CallFull(start).Item1;
+        }
+
+        /// <summary>Whether done holds within the given seconds.</summary>
+        internal static bool Until(Func<bool> done, int seconds)
+        {
+            DateTime end = DateTime.Now.AddSeconds(seconds);
+            while (!done() && DateTime.Now < end)
+            {
+                Thread.Sleep(50);
+            }
+            return done();
+        }
+
+        internal static void WaitFor(Func<bool> done)
+        {
+            Assert.True(Until(done, 60), "not reached in time");
         }
     }
 }

@@ -11,6 +11,7 @@ using SyvoTra.Module.httpAPI;
 using SyvoTra.Module.IPCamMgr;
 using SyvoTra.ViewModel.IPCamPage;
 using Xunit;
+using static SyvoTra.Tests.HttpApiTests;
 
 namespace SyvoTra.Tests
 {
@@ -37,14 +38,6 @@ namespace SyvoTra.Tests
             IPCamManager.Instance.clearActiveCamDevice();
             serverInfoManager.instance.ActiveServer = null;
             serverInfoManager.instance.serverDic.Remove(box.uuid);
-        }
-
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
-        {
-            var done = new System.Threading.Tasks.TaskCompletionSource<JObject>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
         }
 
         /// <summary>

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
-using System.Threading;
-using System.Threading.Tasks;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
@@ -12,19 +10,21 @@ using SyvoTra.Model.baseModel;
 using SyvoTra.Module.httpAPI;
 using SyvoTra.Module.MemoryMgr;
 using SyvoTra.ViewModel;
+using SyvoTra.ViewModel.dialog;
 using SyvoTra.ViewModel.functionPage;
 using Xunit;
+using static SyvoTra.Tests.HttpApiTests;
 
 namespace SyvoTra.Tests
 {
     /// <summary>
     /// The memories jobs below their WPF pages, as the pages make them, against the stand-in box
     /// started in this process: the album calls read into AlbumItem, the view models that load
-    /// here, the box-side delete (MemoryDelMgr with the operations MemoryMgrDB keeps). Photo and
-    /// video rows (PhotoItem, VideoItem) hold a Visibility field, the timeline's grouping
-    /// (MemoryMgrUtil) works on them, and the album cache (MemoryMgrDB) serialises AlbumItem, whose
-    /// members name WPF types: those parts cannot load here, so their jobs are followed down to
-    /// the calls they make.
+    /// here (also sharing an album nobody shares yet from its edit row), the box-side delete
+    /// (MemoryDelMgr with the operations MemoryMgrDB keeps). Photo and video rows (PhotoItem,
+    /// VideoItem) hold a Visibility field, the timeline's grouping (MemoryMgrUtil) works on them,
+    /// and the album cache (MemoryMgrDB) serialises AlbumItem, whose members name WPF types: those
+    /// parts cannot load here, so their jobs are followed down to the calls they make.
     /// </summary>
     public class MemoriesTests : IClassFixture<HttpApiTests.StandIn>
     {
@@ -33,40 +33,14 @@ namespace SyvoTra.Tests
 
         static MemoriesTests()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
-            {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            UseDataFolder();
         }
 
         public MemoriesTests(HttpApiTests.StandIn standIn)
         {
             s = standIn;
-            info = s.Info;
-            info.uuid = "MEMORIESBOX00001";
             // The signed-in box, as the pages find it.
-            serverInfoManager.instance.removeAllServerInfo();
-            serverInfoManager.instance.login_email = HttpApiTests.OwnerEmail;
-            serverInfoManager.instance.updateServerInfo(new KeyValuePair<string, FCInfo>(info.uuid, info));
-            serverInfoManager.instance.activeUID = info.uuid;
-        }
-
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
-        {
-            var done = new TaskCompletionSource<JObject>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
-        }
-
-        static void WaitFor(Func<bool> done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < end)
-            {
-                Thread.Sleep(50);
-            }
-            Assert.True(done());
+            info = ActiveBox(s.Info, "MEMORIESBOX00001");
         }
 
         string Put(string devicePath)
@@ -132,6 +106,31 @@ namespace SyvoTra.Tests
             albumPermissionItem amy = Assert.Single(vm.PermissionList, p => p.Type == albumPermissionItem.ItemType.Normal);
             Assert.Equal("amy", amy.MemberId);
             Assert.True(amy.IsSharable);
+        }
+
+        [Fact]
+        public void AnAlbumNobodySharesYetIsSharedFromItsEditRow()
+        {
+            string aid = NewAlbum("9", "Unshared");
+            memberInfoManager.Instance.updateData();
+            WaitFor(() => memberInfoManager.Instance.Members.Any(m => m.MemberID == "member"));
+
+            // The album page reads the box's album shares when it loads.
+            var vm = new memoryAlbumPageViewModel();
+            var before = sharedAlbumManager.Instance.albumIdToSharedAlbumDic;
+            vm.updatePermission();
+            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic != before);
+            vm.ActiveAlbumItem = new AlbumItem() { Aid = aid, Name = "Unshared" };
+            albumPermissionItem edit = Assert.Single(vm.PermissionList);
+            Assert.Equal(albumPermissionItem.ItemType.Modify, edit.Type);
+
+            // memoryAlbumPage.editPermissionClick hands the row to the permission editor.
+            var editor = new permissionEditorDialogViewModel() { AlbumPermissionItem = edit };
+            editor.MemberList.Single(m => m.MemberId == "member").permission = Permission.Read;
+            editor.applyPermission();
+            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(aid));
+            Assert.Equal(new[] { "member", "" }, vm.PermissionList.Select(p => p.MemberId));
+            Assert.Equal(albumPermissionItem.ItemType.Modify, vm.PermissionList.Last().Type);
         }
 
         [Fact]

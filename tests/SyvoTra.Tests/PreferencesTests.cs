@@ -21,6 +21,7 @@ using SyvoTra.Module.Webdav;
 using SyvoTra.ViewModel;
 using SyvoTra.ViewModel.dialog;
 using Xunit;
+using static SyvoTra.Tests.HttpApiTests;
 
 namespace SyvoTra.Tests
 {
@@ -28,9 +29,11 @@ namespace SyvoTra.Tests
     /// The preferences jobs below their WPF pages, against a stand-in box and cloud of this class
     /// (a new firmware on offer, a folder for the USB drive): the page models and managers that load
     /// here (mirror pages 1 and 2, USB backup and restore, the mount dialog, NotificaitonMgr,
-    /// SysStatusMgr, SyncAgent), else the calls as the pages make them.
+    /// SysStatusMgr, SyncAgent, the notification rows), else the calls as the pages make them. The
+    /// sync agent's passes, the restore list of a stick and the mount list of two new boxes run
+    /// against the stand-in box of HttpApiTests under a box of their own.
     /// </summary>
-    public class PreferencesTests : IClassFixture<PreferencesTests.Box>
+    public class PreferencesTests : IClassFixture<PreferencesTests.Box>, IClassFixture<HttpApiTests.StandIn>
     {
         const string Owner = "owner@example.com";
 
@@ -62,18 +65,18 @@ namespace SyvoTra.Tests
         }
 
         readonly Box b;
+        readonly HttpApiTests.StandIn s;
+        static bool agentStarted;
 
         static PreferencesTests()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
-            {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            UseDataFolder();
         }
 
-        public PreferencesTests(Box box)
+        public PreferencesTests(Box box, HttpApiTests.StandIn standIn)
         {
             b = box;
+            s = standIn;
             // The cloud of this class, and its box as the signed-in account's active one.
             var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
             config.AppSettings.Settings.Remove("PubAPIBaseUrl");
@@ -86,34 +89,41 @@ namespace SyvoTra.Tests
             serverInfoManager.instance.login_email = "Owner@Example.com";
         }
 
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
-        {
-            var done = new TaskCompletionSource<JObject>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(jObj));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
-        }
-
         static void Reached(Task task)
         {
             Assert.True(task.Wait(TimeSpan.FromSeconds(60)), "not reached in time");
         }
 
-        static void Wait(Func<bool> done)
+        /// <summary>The stand-in box of HttpApiTests as the signed-in account's active one, connected.</summary>
+        FCInfo SyncBox()
         {
-            DateTime end = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < end)
+            FCInfo box = ActiveBox(s.Info, "SYNCBOX000000001");
+            box.deviceAlias = "Attic";
+            box.accessible = true;
+            serverInfoManager.instance.login_password = "pw-1";
+            return box;
+        }
+
+        void Pass()
+        {
+            var done = new TaskCompletionSource<bool>();
+            SyncAgent.trayIconEvent synced = st => { if (st == SyncAgent.SyncStatus.synced) done.TrySetResult(true); };
+            SyncAgent.instance.trayIconEventHanlder += synced;
+            if (!agentStarted)
             {
-                Thread.Sleep(50);
+                SyncAgent.instance.init();
+                agentStarted = true;
             }
-            Assert.True(done(), "not reached in time");
+            SyncAgent.instance.sync();
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no pass");
+            SyncAgent.instance.trayIconEventHanlder -= synced;
         }
 
         [Fact]
         public void HubAsksTheBoxForItsState()
         {
             SysStatusMgr.instance.getSysStatus();
-            Wait(() => SysStatusMgr.instance.sysStatus != null);
+            WaitFor(() => SysStatusMgr.instance.sysStatus != null);
             Assert.Equal(SysStatusType.NORMAL, SysStatusMgr.instance.sysStatus.Type);
         }
 
@@ -210,7 +220,7 @@ namespace SyvoTra.Tests
             page1.DailyTimeIndex = 3;
             // A new visit reads the daily schedule back (asked again until the change has landed).
             var again = new usbBkResPage1ViewModel();
-            Wait(() =>
+            WaitFor(() =>
             {
                 again.getUSBTaskSchedule(ZendafenAPI.USB_SCHEDULE_ACT_BACKUP);
                 Thread.Sleep(200);
@@ -220,7 +230,7 @@ namespace SyvoTra.Tests
             int progressPages = 0;
             page1.navUsbBkRes2ProgressEventHandler += () => progressPages++;
             page1.performUSBBackup();
-            Wait(() => progressPages == 1);
+            WaitFor(() => progressPages == 1);
             var progress = new usbBkResPage2ProgressViewModel();
             var done = new TaskCompletionSource<bool>();
             progress.navUsbBkRes3EventHandler += () => done.TrySetResult(true);
@@ -230,9 +240,9 @@ namespace SyvoTra.Tests
 
             File.Delete(Path.Combine(b.Root, "home_owner", "kept.txt"));
             page1.getUSBRestoreList();
-            Wait(() => page1.RestoreList != null && page1.SelectedRestoreIndex == 0);
+            WaitFor(() => page1.RestoreList != null && page1.SelectedRestoreIndex == 0);
             page1.performUSBRestore();
-            Wait(() => progressPages == 2);
+            WaitFor(() => progressPages == 2);
             Assert.True(File.Exists(Path.Combine(b.Root, "home_owner", "kept.txt")));
         }
 
@@ -249,10 +259,24 @@ namespace SyvoTra.Tests
             page1.navUsbBkRes2FailedEventHandler += () => failed++;
             page1.checkUsbProgress();
             page1.performUSBBackup();
-            Wait(() => noUsb == 1 && failed == 1);
+            WaitFor(() => noUsb == 1 && failed == 1);
             // A restore with no backup picked sends nothing and gives the start button back.
             page1.performUSBRestore();
             Assert.True(page1.StartEnable);
+        }
+
+        [Fact]
+        public void RestoreListEnablesStartForAStickWithABackup()
+        {
+            SyncBox();
+            // As the page asks it for a read-only stick, where only the list enables Start.
+            Directory.CreateDirectory(Path.Combine(s.Root, ".standin", "usb", "backup", "20240101"));
+            var page1 = new usbBkResPage1ViewModel();
+            var enabled = new TaskCompletionSource<bool>();
+            page1.PropertyChanged += (o, e) => { if (e.PropertyName == "StartEnable" && page1.StartEnable) enabled.TrySetResult(true); };
+            page1.getUSBRestoreList();
+            Assert.True(enabled.Task.Wait(TimeSpan.FromSeconds(60)), "Start not enabled");
+            Assert.Equal(new[] { "20240101" }, page1.RestoreList);
         }
 
         [Fact]
@@ -287,6 +311,47 @@ namespace SyvoTra.Tests
             Assert.Equal("Dropbox", row.cloudType);
             Assert.Equal("ann@example.com", row.cloudAccount);
             Assert.Contains("ann@example.com", row.LogMsg);
+        }
+
+        [Fact]
+        public void NotificationRowsTellSharesAndCommentsAndDeleteComments()
+        {
+            string name = "notes", dev = "/home_owner/" + name;
+            Directory.CreateDirectory(Path.Combine(b.Root, "home_owner", name));
+            File.WriteAllText(Path.Combine(b.Root, "home_owner", name, "a.txt"), "aa");
+            Assert.Equal(0, Call(cb => ZendafenAPI.shareFile(dev, "member", false, b.Info, cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => FileCruiserAPI.addComment(dev + "/a.txt", "nice " + name, b.Info, cb)).GetValue("rtn", -1));
+            string album = "Album " + name;
+            string aid = Call(cb => ZendafenAPI.addAlbum(b.Info, "", "", "9", album, cb)).GetValue("album_id", "");
+            Assert.Equal(0, Call(cb => ZendafenAPI.ShareAlbum(b.Info, aid, "member", false, cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.addAlbumComment(b.Info, aid, "lovely " + name, cb)).GetValue("rtn", -1));
+
+            // The page's rows, as showNotification makes them from the box's events.
+            var rows = Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"]
+                .Select(e => new notificationPageViewModel.EventItem((JObject)e, 2, b.Info.uuid)).ToList();
+            var share = rows.Single(r => r.LogMsg.Contains("/shared/" + name));
+            Assert.Equal("Visible", share.RightBtnAvailable);
+            var comment = rows.Single(r => r.LogLvl == "(Comment)" && r.LogMsg.Contains("Den/" + name + "/a.txt"));
+            var albumShare = rows.Single(r => r.LogLvl == "(Share) " && r.LogMsg.Contains(album));
+            Assert.Equal("Visible", albumShare.RightBtnAvailable);
+            var albumComment = rows.Single(r => r.LogLvl == "(ALBUM_Comment)" && r.LogMsg.Contains(album));
+
+            // Open goes to the shared folder; a comment row opens its file.
+            var vm = new notificationPageViewModel();
+            var opened = new List<notificationPageViewModel.EventItem>();
+            vm.navSharedEventHandler += e => opened.Add(e);
+            vm.navFilesEventHandler += e => opened.Add(e);
+            vm.checkBtnTriggered(share);
+            vm.eventItemTriggered(comment);
+            Assert.Equal(new[] { share, comment }, opened);
+
+            // Both comments are deleted by the ids the rows hold, with the calls deleteEvent makes
+            // (its answer goes on to the WPF dispatcher).
+            Assert.Equal(0, Call(cb => ZendafenAPI.delEventMsgByID(b.Info, "comment_uid", comment.MsgNum.ToString(), cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.delAlbumMsgByID(b.Info, albumComment.AlbumId.ToString(), albumComment.MsgNum.ToString(), cb)).GetValue("rtn", -1));
+            Func<IEnumerable<string>> texts = () => Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"].Select(e => e.GetValue("log_msg", ""));
+            Assert.DoesNotContain(texts(), t => t.EndsWith("nice " + name) || t.EndsWith("lovely " + name));
+            Assert.Contains(texts(), t => t.EndsWith(") " + name));
         }
 
         [Fact]
@@ -332,6 +397,61 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
+        public void SyncPassCarriesNewFilesAndDeletionsBothWays()
+        {
+            FCInfo box = SyncBox();
+            string remote = Path.Combine(s.Root, "home_owner", "synced");
+            string local = Path.Combine(s.Root, "syncfolder", "Attic", "synced");
+            Directory.CreateDirectory(remote);
+            foreach (string name in new[] { "kept.txt", "local.txt", "gone.txt" })
+            {
+                File.WriteAllText(Path.Combine(remote, name), name);
+            }
+            SyncAgentDB.set_local_syncfolder(Path.Combine(s.Root, "syncfolder"));
+            SyncAgentDB.delete_select_sync(HttpApiTests.OwnerEmail, box.uuid);
+            SyncAgentDB.set_select_sync(HttpApiTests.OwnerEmail, box.uuid, "\\synced");
+            object dblock = new object();
+            try
+            {
+                Pass();
+                Assert.Equal("gone.txt", File.ReadAllText(Path.Combine(local, "gone.txt")));
+
+                // A file made here, one deleted here and one deleted on the box.
+                File.WriteAllText(Path.Combine(local, "new.txt"), "new");
+                File.Delete(Path.Combine(local, "local.txt"));
+                File.Delete(Path.Combine(remote, "gone.txt"));
+                Pass();
+                Assert.False(File.Exists(Path.Combine(remote, "local.txt")));
+                Assert.False(File.Exists(Path.Combine(local, "local.txt")));
+                Assert.True(File.Exists(Path.Combine(local, "kept.txt")) && File.Exists(Path.Combine(remote, "kept.txt")));
+                List<string> failed = SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box);
+                if (OperatingSystem.IsWindows())
+                {
+                    Assert.Equal("new", File.ReadAllText(Path.Combine(remote, "new.txt")));
+                    Assert.False(File.Exists(Path.Combine(local, "gone.txt")));
+                    Assert.Empty(failed);
+                }
+                else
+                {
+                    // The upload reads the file with AlphaFS and the Recycle Bin is the Windows
+                    // shell's: both fail here and are kept for the next pass.
+                    Assert.Contains(failed, l => l.StartsWith("up|\\synced\\new.txt|"));
+                    Assert.Contains(failed, l => l.StartsWith("dell|\\synced\\gone.txt|"));
+                    Assert.Single(SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "up", box));
+                    // The next pass tries the deletion again rather than taking the file for a new one.
+                    Pass();
+                    Assert.False(File.Exists(Path.Combine(remote, "gone.txt")));
+                    Assert.Contains(SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box), l => l.StartsWith("dell|\\synced\\gone.txt|"));
+                }
+            }
+            finally
+            {
+                SyncAgent.instance.pause();
+                SyncAgentDB.delete_select_sync(HttpApiTests.OwnerEmail, box.uuid);
+            }
+        }
+
+        [Fact]
         public void MountDialogListsTheModel2BoxesAndKeepsTheMountChoice()
         {
             var gen1 = new FCInfo { uuid = "PREFSGEN1BOX0001", modelID = 1 };
@@ -348,6 +468,18 @@ namespace SyvoTra.Tests
             Assert.Equal(den.drive, kept.drive);
             dialog.unmountIt(den.uuid);
             Assert.False(new mountStatusDialogViewModel().mountlist.Single().Mount);
+        }
+
+        [Fact]
+        public void MountListGivesTwoNewBoxesTwoLetters()
+        {
+            SyncBox();
+            var second = new FCInfo { uuid = "SYNCBOX000000002", deviceAlias = "Cellar", modelID = 2, webdavPort = 5006 };
+            serverInfoManager.instance.updateServerInfo(new KeyValuePair<string, FCInfo>(second.uuid, second));
+            List<MountItem> list = new mountStatusDialogViewModel().mountlist.ToList();
+            Assert.Equal(2, list.Count);
+            Assert.All(list, m => Assert.Matches("^[D-Z]:$", m.drive));
+            Assert.NotEqual(list[0].drive, list[1].drive);
         }
     }
 }

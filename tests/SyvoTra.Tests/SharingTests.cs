@@ -2,25 +2,28 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Http.Headers;
 using System.Threading;
 using System.Threading.Tasks;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
 using SyvoTra.Model.baseModel;
+using SyvoTra.Module.DownloadMgr;
 using SyvoTra.Module.FileOpMgr;
+using SyvoTra.Module.UploadMgr;
 using SyvoTra.Module.httpAPI;
 using SyvoTra.ViewModel;
 using SyvoTra.ViewModel.dialog;
 using SyvoTra.ViewModel.functionPage;
 using Xunit;
+using static SyvoTra.Tests.HttpApiTests;
 
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// Favourites, shares, links, trash, revisions and the folder picker below their WPF pages, against
-    /// the stand-in box (model 2): the view models where they load here, else the calls the pages make.
+    /// Favourites, shares (also as the member they are shared with sees them), links, trash, revisions
+    /// and the folder picker below their WPF pages, against the stand-in box (model 2): the view models
+    /// where they load here, else the calls the pages make.
     /// </summary>
     public class SharingTests : IClassFixture<HttpApiTests.StandIn>
     {
@@ -32,45 +35,13 @@ namespace SyvoTra.Tests
 
         static SharingTests()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
-            {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            UseDataFolder();
         }
 
         public SharingTests(HttpApiTests.StandIn standIn)
         {
             s = standIn;
-            // The box as the sign-in leaves it: the active one, named by its uid.
-            info = s.Info.shallowCopy();
-            info.uuid = Uid;
-            serverInfoManager.instance.removeAllServerInfo();
-            serverInfoManager.instance.updateServerInfo(new KeyValuePair<string, FCInfo>(Uid, info));
-            serverInfoManager.instance.activeUID = Uid;
-            serverInfoManager.instance.login_email = HttpApiTests.OwnerEmail;
-        }
-
-        static Tuple<JObject, HttpResponseHeaders> CallFull(Action<httpBaseRequest.requestHandler> start)
-        {
-            var done = new TaskCompletionSource<Tuple<JObject, HttpResponseHeaders>>();
-            start((jObj, headers, wcHeaders) => done.TrySetResult(Tuple.Create(jObj, headers)));
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "no callback");
-            return done.Task.Result;
-        }
-
-        static JObject Call(Action<httpBaseRequest.requestHandler> start)
-        {
-            return CallFull(start).Item1;
-        }
-
-        static void WaitFor(Func<bool> done)
-        {
-            DateTime end = DateTime.Now.AddSeconds(30);
-            while (!done() && DateTime.Now < end)
-            {
-                Thread.Sleep(50);
-            }
-            Assert.True(done(), "not reached in time");
+            info = ActiveBox(s.Info, Uid);
         }
 
         /// <summary>Runs start and waits until memberSharedDataManager has taken the box's reply.</summary>
@@ -84,12 +55,28 @@ namespace SyvoTra.Tests
             memberSharedDataManager.Instance.DataUpdatedEventHandler -= handler;
         }
 
-        /// <summary>A folder of the owner with one file; returns the folder's path on the box.</summary>
+        /// <summary>Runs start and waits until publicSharedDataManager has taken the box's reply.</summary>
+        static void LinksLoaded(Action start)
+        {
+            var updated = new TaskCompletionSource<bool>();
+            publicSharedDataManager.DataUpdatedEvent handler = () => updated.TrySetResult(true);
+            publicSharedDataManager.Instance.DataUpdatedEventHandler += handler;
+            start();
+            Assert.True(updated.Task.Wait(TimeSpan.FromSeconds(30)), "no update");
+            publicSharedDataManager.Instance.DataUpdatedEventHandler -= handler;
+        }
+
+        string Box(string devicePath)
+        {
+            return Path.Combine(s.Root, devicePath.TrimStart('/'));
+        }
+
+        /// <summary>A folder of the owner with a.txt in it; returns the folder's path on the box.</summary>
         string Folder(string name)
         {
             string dev = "/home_owner/" + name;
-            Directory.CreateDirectory(Path.Combine(s.Root, dev.TrimStart('/')));
-            File.WriteAllText(Path.Combine(s.Root, dev.TrimStart('/'), "a.txt"), "a");
+            Directory.CreateDirectory(Box(dev));
+            File.WriteAllText(Box(dev + "/a.txt"), "aa");
             return dev;
         }
 
@@ -109,6 +96,25 @@ namespace SyvoTra.Tests
             var removed = CallFull(cb => FileCruiserAPI.removeFavorite(fi.FolderPath + "/" + fi.Name, "", info, cb));
             Assert.Equal("OK", string.Concat(removed.Item2.GetValues("X-Status-Code")));
             Assert.DoesNotContain(Call(cb => ZendafenAPI.zendafenLoadFavorite(info, false, 0, 0, cb))["list"], j => j.GetValue("n", "") == "a.txt");
+        }
+
+        [Fact]
+        public void ARefusedFavouriteReadsAsFailed()
+        {
+            // filesPageViewModel.favoriteOperation judges the reply by X-Status-Code (the other
+            // pages by rtn); a file gone from the box cannot become a favourite.
+            var added = CallFull(cb => FileCruiserAPI.addFavorite("/home_owner/gone.txt", info, cb));
+            string code = string.Concat(added.Item2.GetValues("X-Status-Code"));
+            Assert.NotEqual("OK", code);
+            Assert.NotEqual("Created", code);
+            Assert.NotEqual(0, added.Item1.GetValue("rtn", -1));
+
+            // Nor can a file that is not a favourite stop being one.
+            string dev = Folder("plain");
+            var removed = CallFull(cb => FileCruiserAPI.removeFavorite(dev + "/a.txt", "", info, cb));
+            code = string.Concat(removed.Item2.GetValues("X-Status-Code"));
+            Assert.NotEqual("OK", code);
+            Assert.NotEqual("NoContent", code);
         }
 
         [Fact]
@@ -138,6 +144,51 @@ namespace SyvoTra.Tests
             SharesLoaded(() => detail.IsMemberShared = false);
             Assert.DoesNotContain(page.MemberShareItems, r => r.FullPath == dev);
             Assert.DoesNotContain(Call(cb => ZendafenAPI.getSharedFromList(info, cb))["share_list"], j => j.GetValue("path", "") == dev);
+        }
+
+        [Fact]
+        public void SharedWithMeShowsTheFolderByNameAndReachesItsFiles()
+        {
+            string name = "trip", dev = Folder(name);
+            string local = Path.Combine(Path.GetTempPath(), "syvotra-shares-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(local);
+            try
+            {
+                Directory.CreateDirectory(Box(dev + "/sub"));
+                File.WriteAllText(Box(dev + "/sub/b.txt"), "bbb");
+                Assert.Equal(0, Call(cb => ZendafenAPI.shareFile(dev, "member", true, info, cb)).GetValue("rtn", -1));
+
+                FCInfo member = info.shallowCopy();
+                member.username = "member";
+                member.password = "pw-m";
+                member.zendafenToken = Call(cb => ZendafenAPI.getAccessToken(member, "tests", "tests", cb)).GetValue("token", "");
+                ActiveBox(member, Uid, MemberEmail);
+
+                // filesPageViewModel at the share root: the manager's folders, one row each.
+                SharesLoaded(() => memberSharedDataManager.Instance.updateData(Uid));
+                FileItem row = FileItem.FileItemByShareFolderItem(memberSharedDataManager.Instance.shareToMeFolderList.Single(f => f.FullPath == dev));
+                Assert.Equal(name, row.Name);
+                Assert.True(row.canWrite);
+
+                // Opened and downloaded (downloadCmdImpl), the row is listed and fetched under its own path.
+                var download = new DownloaderGUIItem(Uid, row.FolderPath, row.Name, local, true, 0, "", "0", "");
+                DownloadManager.Instance.addDownlodGUIItem(download);
+                WaitFor(() => download.Status == DownloaderGUIItem.DownloadStatus.FINISHED || download.Status == DownloaderGUIItem.DownloadStatus.FAILED);
+                Assert.Equal(DownloaderGUIItem.DownloadStatus.FINISHED, download.Status);
+                Assert.Equal("aa", File.ReadAllText(Path.Combine(local, name, "a.txt")));
+                Assert.Equal("bbb", File.ReadAllText(Path.Combine(local, name, "sub", "b.txt")));
+
+                // A folder dropped into it (onDropItems) is made in the owner's folder.
+                Directory.CreateDirectory(Path.Combine(local, "up"));
+                var upload = new UploaderGUIItem(Uid, Path.Combine(local, "up"), "up", row.FullPath, true, 0);
+                UploadManager.Instance.addUplodGUIItem(upload, true);
+                WaitFor(() => Directory.Exists(Box(dev + "/up")));
+            }
+            finally
+            {
+                serverInfoManager.instance.removeAllServerInfo();
+                Directory.Delete(local, true);
+            }
         }
 
         [Fact]
@@ -174,18 +225,34 @@ namespace SyvoTra.Tests
             JObject album = Call(cb => ZendafenAPI.getAlbumAnonymousSharedLink(info, "999", "", "0", cb));
             Assert.Equal("The Resource item doesn't belong to this user.", album.GetValue("status", ""));
 
-            var updated = new TaskCompletionSource<bool>();
-            publicSharedDataManager.DataUpdatedEvent handler = () => updated.TrySetResult(true);
-            publicSharedDataManager.Instance.DataUpdatedEventHandler += handler;
-            publicSharedDataManager.Instance.updateList(Uid);
-            Assert.True(updated.Task.Wait(TimeSpan.FromSeconds(30)));
-            publicSharedDataManager.Instance.DataUpdatedEventHandler -= handler;
+            LinksLoaded(() => publicSharedDataManager.Instance.updateList(Uid));
 
             var links = publicSharedDataManager.Instance.PublicSharedFolders;
             Assert.True(links.Single(l => l.objPath == dev).isDir);
             // The expired link is dropped; the other keeps its end, in milliseconds.
             Assert.Equal(soon * 1000, links.Single(l => l.objPath == dev + "/a.txt").expireDate);
             Assert.True(publicSharedDataManager.Instance.unlimitedFolderCount >= 1);
+        }
+
+        [Fact]
+        public void UntickingLinkSharingEndsTheFolderLink()
+        {
+            string dev = "/home_owner/linked";
+            Directory.CreateDirectory(Box(dev));
+            Assert.Equal(0, Call(cb => ZendafenAPI.shareFile(dev, "member", false, info, cb)).GetValue("rtn", -1));
+            Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev, "", "0", cb)).GetValue("rtn", -1));
+
+            var page = new mySharePageViewModel();
+            var detail = new memberShareDetailPageViewModel();
+            page.DetailViewModel = detail;
+            page.reloadData();
+            WaitFor(() => page.MemberShareItems.Any(r => r.FullPath == dev) && page.PublicShareItems.Any(r => r.Data.objPath == dev));
+            page.activeMemberShareItemChanged(page.MemberShareItems.Single(r => r.FullPath == dev));
+            Assert.True(detail.HasPublicLink);
+
+            LinksLoaded(() => detail.stopPublicSharing());
+            Assert.False(detail.HasPublicLink);
+            Assert.DoesNotContain(Call(cb => ZendafenAPI.getAllAnonymousSharedLink(info, cb))["share"], l => l.GetValue("object", "") == dev);
         }
 
         [Fact]

@@ -4,7 +4,6 @@ using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Threading;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using SyvoTra.Model;
@@ -25,7 +24,9 @@ namespace SyvoTra.Tests
     /// <summary>
     /// The shell's jobs below the WPF pages, against the stand-in box and cloud: the sign-in chain
     /// of the landing page (connection table, password check, cached table → ConnMgr → an
-    /// accessible box → LoginDeviceDB), and an apollo:// link with the box it names.
+    /// accessible box → LoginDeviceDB), and an apollo:// link with the box it names; and the
+    /// program with the settings it ships (001_SyvoTra/App.config, built as SyvoTra.exe.config):
+    /// the stored sign-in password and the apollo:// links work with its keys.
     /// </summary>
     public class ShellTests : IClassFixture<HttpApiTests.StandIn>
     {
@@ -33,10 +34,7 @@ namespace SyvoTra.Tests
 
         static ShellTests()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
-            {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
-            }
+            HttpApiTests.UseDataFolder();
         }
 
         public ShellTests(HttpApiTests.StandIn standIn)
@@ -87,11 +85,7 @@ namespace SyvoTra.Tests
             ConnMgr.instance.add_fcinfo(fc, false);
 
             // connectionChecker: waits for the box, then stores the sign-in.
-            DateTime end = DateTime.Now.AddSeconds(60);
-            while (!serverInfoManager.instance.serverDic[fc.uuid].accessible && DateTime.Now < end)
-            {
-                Thread.Sleep(200);
-            }
+            HttpApiTests.Until(() => serverInfoManager.instance.serverDic[fc.uuid].accessible, 60);
             FCInfo box = serverInfoManager.instance.serverDic[fc.uuid];
             Assert.True(box.accessible);
             Assert.NotEqual("", box.zendafenToken);
@@ -132,6 +126,51 @@ namespace SyvoTra.Tests
             Assert.False(EZlinkUtil.parse_uri("apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt("action.+.+.join", key))));
             Assert.Equal("", m.ezlink_tkuid);
             Assert.False(EZlinkUtil.parse_uri("https://example.com/"));
+        }
+
+        [Fact]
+        public void TheShippedKeysStoreThePasswordAndOpenLinks()
+        {
+            var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppContext.BaseDirectory, "SyvoTra.exe.config") };
+            var shipped = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings;
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            string[] keys = { "LoginPasswordKey", "EZLinkKey" };
+            string[] before = Array.ConvertAll(keys, k => config.AppSettings.Settings[k]?.Value);
+            try
+            {
+                foreach (string k in keys)
+                {
+                    Assert.NotNull(shipped[k]);
+                    config.AppSettings.Settings.Remove(k);
+                    config.AppSettings.Settings.Add(k, shipped[k].Value);
+                }
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+
+                // The end of every sign-in (landingPageViewModel's connectionChecker) and the next start.
+                LoginDeviceDB.set_login_password("pw-shipped");
+                Assert.Equal("pw-shipped", LoginDeviceDB.get_login_password());
+
+                // A link the box made with the same key.
+                string key = Encoding.ASCII.GetString(AESCryptHelper.StringToByteArray(shipped["EZLinkKey"].Value));
+                string text = string.Join(".+.+.", "action", "join", "user", "amy", "pass", "pw-a", "owner", "owner@example.com",
+                    "tkuid", "TKUID000000000000002", "tkuser", "tk", "tkpass", "tkpw", "end");
+                Assert.True(EZlinkUtil.parse_uri("apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(text, key))));
+                Assert.Equal("TKUID000000000000002", serverInfoManager.instance.ezlink_tkuid);
+            }
+            finally
+            {
+                for (int i = 0; i < keys.Length; i++)
+                {
+                    config.AppSettings.Settings.Remove(keys[i]);
+                    if (before[i] != null)
+                    {
+                        config.AppSettings.Settings.Add(keys[i], before[i]);
+                    }
+                }
+                config.Save(ConfigurationSaveMode.Modified);
+                ConfigurationManager.RefreshSection("appSettings");
+            }
         }
     }
 }
