@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -18,9 +19,9 @@ namespace SyvoTra.Tests
 {
     /// <summary>
     /// ConnMgr as the pages use it, against a stand-in box and cloud of each test's own: the claim
-    /// of a new box (registered twice as "unclaim", claimed, then signed in again as its owner), the
-    /// connection-table refresh of the active box, and the P2P tunnel when the box's LAN address
-    /// does not answer, through a failed and a restored box end.
+    /// of a new box (registered twice as "unclaim", claimed, then signed in again as its owner), and
+    /// the P2P tunnel when the box's LAN address does not answer, through a connection-table refresh
+    /// of the active box, a failed and a restored box end.
     /// </summary>
     public class ConnectionTests : IClassFixture<AccountTests.TrustedCertificate>
     {
@@ -92,39 +93,6 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ATableRefreshKeepsTheActiveBoxsConnectionUntilItIsConnectedAgain()
-        {
-            serverInfoManager m = serverInfoManager.instance;
-            using (Server server = certificate.Start(0, "owner@example.com:pw-1"))
-            {
-                try
-                {
-                    // landingPageViewModel.CBconntable: the box registered, connected and active.
-                    FCInfo fc = TableEntry("owner@example.com", "pw-1");
-                    m.updateServerInfo(new KeyValuePair<string, FCInfo>(fc.uuid, fc));
-                    ConnMgr.instance.add_fcinfo(fc, false);
-                    Assert.True(HttpApiTests.Until(() => m.serverDic[fc.uuid].accessible, 60));
-                    m.ActiveServer = m.serverDic[fc.uuid];
-                    FCInfo connected = m.ActiveServer.shallowCopy();
-
-                    // mainwindow.CBConnTable: a bare entry from the table takes the box's place.
-                    FCInfo again = TableEntry("owner@example.com", "pw-1");
-                    m.updateServerInfo(new KeyValuePair<string, FCInfo>(again.uuid, again));
-                    Assert.Equal((connected.hostname, connected.zendafenPort, connected.webport, connected.zendafenToken, connected.authToken),
-                        (m.ActiveServer.hostname, m.ActiveServer.zendafenPort, m.ActiveServer.webport, m.ActiveServer.zendafenToken, m.ActiveServer.authToken));
-                    ConnMgr.instance.add_fcinfo(again, false);
-                    Assert.True(HttpApiTests.Until(() => m.ActiveServer.accessible, 60));
-                }
-                finally
-                {
-                    ConnMgr.instance.remove_all_fcinfo();
-                    m.removeAllServerInfo();
-                    m.ActiveServer = null;
-                }
-            }
-        }
-
-        [Fact]
         public void TheTunnelTakesOverFromASilentLanAddressAndFollowsTheBoxEnd()
         {
             var closed = new TcpListener(IPAddress.Loopback, 0);
@@ -148,16 +116,38 @@ namespace SyvoTra.Tests
                     Assert.False(tbl.is_lan_mode);
                     int tunnelPort = m.serverDic[fc.uuid].zendafenPort;
                     Assert.InRange(tunnelPort, 50000, 59980);
+                    m.ActiveServer = m.serverDic[fc.uuid];
+                    FCInfo connected = m.ActiveServer.shallowCopy();
+                    string file = Path.GetTempFileName();
+                    File.WriteAllText(file, "through the tunnel");
+                    Assert.True(ZendafenMisc.isUploadSuccess(HttpApiTests.Call(cb => ZendafenAPI.uploadProfileImage(connected, file, cb))));
+
+                    // mainwindow.CBConnTable: a bare entry from the table takes the box's place and
+                    // is handed to ConnMgr; the box keeps its tunnel, and a download goes through it.
+                    FCInfo again = TableEntry("owner@example.com", "pw-1");
+                    m.updateServerInfo(new KeyValuePair<string, FCInfo>(again.uuid, again));
+                    ConnMgr.instance.add_fcinfo(again, false);
+                    // time for a new connection to show
+                    Thread.Sleep(2000);
+                    Assert.Equal((connected.hostname, connected.zendafenPort, connected.webport, connected.zendafenToken, connected.authToken, true),
+                        (m.ActiveServer.hostname, m.ActiveServer.zendafenPort, m.ActiveServer.webport, m.ActiveServer.zendafenToken, m.ActiveServer.authToken, m.ActiveServer.accessible));
+                    File.Delete(file);
+                    HttpApiTests.Call(cb => ZendafenAPI.getProfileImageData(m.ActiveServer.shallowCopy(), "owner", file, cb));
+                    Assert.Equal("through the tunnel", File.ReadAllText(file));
+                    File.Delete(file);
 
                     // The box's end of its API port is down: a new tunnel is tried in place of the
-                    // old, and without the box port mapped it is not up.
+                    // old, and without the box port mapped it is not up, nor any port it mapped.
                     setenv("TUTK_STANDIN_PORT_889", "0", 1);
                     int errors = tbl.error_cnt;
                     ConnMgr.instance.refresh_p2p_conn(fc.uuid, true);
                     Assert.True(HttpApiTests.Until(() => tbl.error_cnt > errors, 60));
                     Assert.False(tbl.is_p2p_ok);
                     Assert.False(m.serverDic[fc.uuid].accessible);
-                    Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", tunnelPort).Dispose());
+                    foreach (int port in new[] { tunnelPort, tbl.fc.webport, tbl.fc.httpPort, tbl.fc.webdavPort })
+                    {
+                        Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", port).Dispose());
+                    }
 
                     // Back again: the next try reaches the box.
                     setenv("TUTK_STANDIN_PORT_889", server.BoxPort.ToString(), 1);
@@ -169,6 +159,7 @@ namespace SyvoTra.Tests
                 {
                     ConnMgr.instance.remove_all_fcinfo();
                     m.removeAllServerInfo();
+                    m.ActiveServer = null;
                     foreach (string port in new[] { "889", "443", "80" })
                     {
                         unsetenv("TUTK_STANDIN_PORT_" + port);

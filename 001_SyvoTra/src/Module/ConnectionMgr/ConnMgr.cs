@@ -50,7 +50,8 @@ namespace SyvoTra.Module.ConnectionMgr
         }
 
         /// <summary>
-        /// Registers a box (again, with its new info) and connects it in the background.
+        /// Registers a box (again, with its new info) and connects it in the background, unless
+        /// it is reachable now.
         /// is_ezlink marks a box added from an apollo:// link or a claim, before sign-in.
         /// </summary>
         public void add_fcinfo(FCInfo info, bool is_ezlink)
@@ -58,11 +59,14 @@ namespace SyvoTra.Module.ConnectionMgr
             if (info == null || string.IsNullOrEmpty(info.uuid))
                 return;
             ConnTbl tbl;
+            FCInfo connected = null;
             lock (conn_dic)
             {
                 if (conn_dic.ContainsKey(info.uuid))
                 {
                     tbl = conn_dic[info.uuid];
+                    if (tbl.fc.accessible)
+                        connected = tbl.fc;
                     tbl.fc = info;
                 }
                 else
@@ -71,6 +75,12 @@ namespace SyvoTra.Module.ConnectionMgr
                     baseport += 10;
                     conn_dic[info.uuid] = tbl;
                 }
+            }
+            // the new entry takes up the connection; the retry timer connects the others
+            if (connected != null)
+            {
+                publish(connected);
+                return;
             }
             ThreadPool.QueueUserWorkItem(o => connect(tbl));
         }
@@ -207,6 +217,9 @@ namespace SyvoTra.Module.ConnectionMgr
                     Console.WriteLine("P2P connect failed " + fc.uuid + " : " + e.Message);
                     tbl.is_p2p_ok = false;
                 }
+                // the other ports this try mapped are closed again
+                if (!tbl.is_p2p_ok)
+                    stopP2P();
                 if (tbl.is_p2p_ok && signIn(tbl))
                 {
                     tbl.p2p_fail_retry = 0;
