@@ -1,9 +1,8 @@
 // Stand-in for the account cloud (the client's PubAPI, POST forms under /pubapi/v1/): accounts, sign-up and reset
-// codes (mail cannot be sent, so each code is written to the log and kept for Server.LastCode and GET
-// /test/v1/code?email=), the mapping of e-mails to box users, and the connection table that points the client
-// at this machine (127.0.0.1 and the box ports the stand-in listens on). Secrets in the table are made the way
-// the client reads them: OpenSSL "Salted__" AES-256-CBC keyed with the password (MD5 key derivation), in base64
-// with the client's character wrapping.
+// codes (mail cannot be sent, so each code is written to the log and kept for Server.LastCode), the mapping of
+// e-mails to box users, and the connection table that points the client at this machine (127.0.0.1 and the box
+// ports the stand-in listens on). Secrets in the table are made the way the client reads them: OpenSSL "Salted__"
+// AES-256-CBC keyed with the password (MD5 key derivation), in base64 with the client's character wrapping.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -241,8 +240,6 @@ namespace StandInServer
                         string md5 = Convert.ToHexString(MD5.HashData(Encoding.ASCII.GetBytes(name))).ToLowerInvariant();
                         return Reply.Data(Encoding.ASCII.GetBytes(md5 + " " + name + "\n"), "text/plain");
                     }
-                    case "/test/v1/code":
-                        return Reply.Ok(new JsonObject { ["code"] = codes.TryGetValue(email, out Code code) ? code.Value : "" });
                 }
             }
             return Reply.Json(new JsonObject { ["rtn"] = 1, ["status"] = "no such call" }, 404);

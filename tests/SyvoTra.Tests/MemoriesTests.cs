@@ -124,11 +124,15 @@ namespace SyvoTra.Tests
             albumPermissionItem edit = Assert.Single(vm.PermissionList);
             Assert.Equal(albumPermissionItem.ItemType.Modify, edit.Type);
 
-            // memoryAlbumPage.editPermissionClick hands the row to the permission editor.
+            // memoryAlbumPage.editPermissionClick hands the row to the permission editor and, once it
+            // has closed, calls updatePermission; the panel reads PermissionList when it is raised.
+            bool shown = false;
+            vm.PropertyChanged += (o, e) => shown |= e.PropertyName == "PermissionList" && vm.PermissionList.Any(p => p.MemberId == "member");
             var editor = new permissionEditorDialogViewModel() { AlbumPermissionItem = edit };
             editor.MemberList.Single(m => m.MemberId == "member").permission = Permission.Read;
             editor.applyPermission();
-            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(aid));
+            vm.updatePermission();
+            WaitFor(() => shown);
             Assert.Equal(new[] { "member", "" }, vm.PermissionList.Select(p => p.MemberId));
             Assert.Equal(albumPermissionItem.ItemType.Modify, vm.PermissionList.Last().Type);
         }

@@ -253,6 +253,17 @@ namespace SyvoTra.Tests
             LinksLoaded(() => detail.stopPublicSharing());
             Assert.False(detail.HasPublicLink);
             Assert.DoesNotContain(Call(cb => ZendafenAPI.getAllAnonymousSharedLink(info, cb))["share"], l => l.GetValue("object", "") == dev);
+
+            // A file with a link and no member share, as the Files detail panel's view model (whose
+            // Dialog field needs WPF) shows and ends it through publicSharedDataManager.
+            string file = dev + "/b.txt";
+            File.WriteAllText(Box(file), "b");
+            Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, file, "", "0", cb)).GetValue("rtn", -1));
+            LinksLoaded(() => publicSharedDataManager.Instance.updateList(Uid));
+            Assert.True(publicSharedDataManager.Instance.hasLink(file));
+            LinksLoaded(() => publicSharedDataManager.Instance.deleteLink(info, file));
+            Assert.False(publicSharedDataManager.Instance.hasLink(file));
+            Assert.DoesNotContain(Call(cb => ZendafenAPI.getAllAnonymousSharedLink(info, cb))["share"], l => l.GetValue("object", "") == file);
         }
 
         [Fact]

@@ -207,6 +207,30 @@ namespace SyvoTra.Model
         }
 
         /// <summary>
+        /// True while the folder or file at path has a public link.
+        /// </summary>
+        public bool hasLink(string path)
+        {
+            lock (pathToObjDic)
+            {
+                return pathToObjDic.ContainsKey(path);
+            }
+        }
+
+        /// <summary>
+        /// Ends the public link of the folder or file at path, then reloads the links of its box.
+        /// </summary>
+        public void deleteLink(FCInfo info, string path)
+        {
+            publicSharedData link;
+            lock (pathToObjDic)
+            {
+                link = pathToObjDic[path];
+            }
+            ZendafenAPI.deleteAnonymousSharedLink(info, link.token, (jObj, headers, wcHeaders) => updateList(info.uuid));
+        }
+
+        /// <summary>
         /// The counters are reset outside the locks. Each dictionary is cleared together with its
         /// list.
         /// </summary>

@@ -50,10 +50,15 @@ namespace SyvoTra.Model
             albumIdToSharedAlbumDic = new Dictionary<string, sharedAlbumItem>();
         }
 
+        public delegate void DataUpdatedEvent();
+
+        public event DataUpdatedEvent DataUpdatedEventHandler;
+
         /// <summary>
         /// The reply's share_list holds one entry per album and member: album_id, album_name, to_user,
         /// permission ("rw" or "ro"). Each album's permissions end with a Modify entry, as the
-        /// folder permissions do. A failed reply keeps the old albums.
+        /// folder permissions do. A failed reply keeps the old albums; a good one raises
+        /// DataUpdatedEventHandler once the albums are replaced.
         /// </summary>
         public void updateData()
         {
@@ -101,6 +106,7 @@ namespace SyvoTra.Model
                     });
                 }
                 albumIdToSharedAlbumDic = albums;
+                DataUpdatedEventHandler?.Invoke();
             });
         }
     }

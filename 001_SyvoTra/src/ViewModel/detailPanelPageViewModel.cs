@@ -45,6 +45,7 @@ namespace SyvoTra.ViewModel
             shareData.Instance.PropertyChanged += shareData_PropertyChanged;
             vmMediator.Instance.messageEventHandler += mediator_messageEventHandler;
             memberSharedDataManager.Instance.DataUpdatedEventHandler += memberShareDataUpdated;
+            publicSharedDataManager.Instance.DataUpdatedEventHandler += () => RaisePropertyChanged("HasPublicLink");
         }
 
         public void setMainPageType(PRIMARY_TYPE type)
@@ -64,6 +65,7 @@ namespace SyvoTra.ViewModel
                 RaisePropertyChanged("ActiveItem");
                 RaisePropertyChanged("SizeStr");
                 RaisePropertyChanged("ModifiedStr");
+                RaisePropertyChanged("HasPublicLink");
                 updatePermissionList();
             }
         }
@@ -97,6 +99,14 @@ namespace SyvoTra.ViewModel
         public ObservableCollection<folderPermissionItem> PermissionList
         {
             get { return _permissionList; }
+        }
+
+        /// <summary>
+        /// True while the item shown has a public link.
+        /// </summary>
+        public bool HasPublicLink
+        {
+            get { return _activeItem != null && publicSharedDataManager.Instance.hasLink(_activeItem.FullPath); }
         }
 
         public Visibility visPermission
@@ -208,6 +218,16 @@ namespace SyvoTra.ViewModel
             if (serverInfoManager.instance.ActiveServer == null)
                 return;
             memberSharedDataManager.Instance.updateData(serverInfoManager.instance.ActiveServer.uuid);
+        }
+
+        /// <summary>
+        /// Ends the public link of the item shown, then reloads the links; HasPublicLink follows.
+        /// </summary>
+        public void stopPublicSharing()
+        {
+            if (serverInfoManager.instance.ActiveServer == null)
+                return;
+            publicSharedDataManager.Instance.deleteLink(serverInfoManager.instance.ActiveServer.shallowCopy(), _activeItem.FullPath);
         }
 
         private void memberShareDataUpdated()

@@ -1931,9 +1931,8 @@ namespace SyvoTra.ViewModel
                         if (HttpStatusCode.NoContent.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
                             // The listed item is found by folder and name, since it may be another
-                            // instance than the one passed in. It is null when the list no longer
-                            // holds it, or when no files list is shown.
-                            var found = this.Items?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
+                            // instance than the one passed in.
+                            var found = this.Items.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
                             if (found != null)
                             {
                                 // current info panel item
@@ -1964,7 +1963,7 @@ namespace SyvoTra.ViewModel
                         string code = String.Concat(headers.GetValues("X-Status-Code"));
                         if (HttpStatusCode.Created.ToString() == code || HttpStatusCode.OK.ToString() == code)
                         {
-                            var found = this.Items?.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).FirstOrDefault();
+                            var found = this.Items.Where(i => (i.FolderPath == fi.FolderPath && i.Name == fi.Name)).First();
                             if (found != null)
                             {
                                 // current info panel item

@@ -189,15 +189,16 @@ namespace SyvoTra.ViewModel
             cmdPeople = new RelayCommand(o => { if (navPeopleEventHandler != null) navPeopleEventHandler(); });
             cmdFavorite = new RelayCommand(o => { if (navFavoriteEventHandler != null) navFavoriteEventHandler(); });
             cmdPlace = new RelayCommand(o => { if (navPlaceEventHandler != null) navPlaceEventHandler(); });
+            sharedAlbumManager.Instance.DataUpdatedEventHandler += () => RaisePropertyChanged("PermissionList");
         }
 
         /// <summary>
-        /// Reads the album shares again after the permission editor closed; PermissionList follows.
+        /// Reads the album shares again after the permission editor closed; PermissionList follows
+        /// when the box has answered.
         /// </summary>
         public void updatePermission()
         {
             sharedAlbumManager.Instance.updateData();
-            RaisePropertyChanged("PermissionList");
         }
 
         private void updateUSBstatus()

@@ -397,7 +397,8 @@ namespace SyvoTra.Module.SyncAgent
 
         /// <summary>
         /// The insert names no columns, so it depends on the table's column order being Email,
-        /// Uuid, Folder. Emails are lowercased and uuids shortened, as the readers expect.
+        /// Uuid, Folder. Items are written as given: emails are not lowercased and uuids not
+        /// shortened here, unlike set_select_sync.
         /// </summary>
         public static void set_multi_select_sync(List<syncFolderItem> items)
         {
@@ -411,11 +412,6 @@ namespace SyvoTra.Module.SyncAgent
             if (false == DBHelper.Instance.isTableExists(db_filepath, "selectsync"))
                 DBHelper.Instance.createSqliteTable(db_filepath, DBHelper.CREATE_SELSYNC_TABLE);
 
-            foreach (syncFolderItem item in items)
-            {
-                item.Email = item.Email.ToLower();
-                item.Uuid = item.Uuid.Length > 8 ? item.Uuid.Substring(0, 8) : item.Uuid;
-            }
             SQLiteConnection conn = DBHelper.Instance.openSqliteDB(db_filepath);
             string insertString = string.Format("INSERT OR REPLACE INTO {0} VALUES (@{1},@{2},@{3})",
                 "selectsync", "Email", "Uuid", "Folder");

@@ -225,12 +225,25 @@ namespace SyvoTra.View.functionPage
         
 
         /// <summary>
+        /// Items of the shared view toggle through their own command, as in the files page.
+        /// </summary>
+        private void favoriteBtn_Click(object sender, RoutedEventArgs e)
+        {
+            filesPageViewModel files = shareData.Instance.filesVM;
+            object item = ((detailPanelPageViewModel)this.DataContext).ActiveItem;
+            if (files.ContentMode == filesPageViewModel.contentMode.SHARE)
+                files.cmdSharedItemsFavoriteOp.Execute(item);
+            else
+                files.cmdFavoriteOp.Execute(item);
+        }
+
+        /// <summary>
         /// Opens the revisions of the file shown; OK makes a chosen one current.
         /// </summary>
         private void revision_Click(object sender, RoutedEventArgs e)
         {
             detailPanelPageViewModel vm = (detailPanelPageViewModel)this.DataContext;
-            if (vm == null || vm.ActiveItem == null || vm.ActiveItem.IsDir)
+            if (vm.ActiveItem == null || vm.ActiveItem.IsDir)
                 return;
             revisionEditorDialog dlg = new revisionEditorDialog();
             dlg.Owner = App.Current.MainWindow;
@@ -239,15 +252,19 @@ namespace SyvoTra.View.functionPage
         }
 
         /// <summary>
-        /// Opens the public link settings of the item shown, which make the link, copy it and
-        /// reload the link list.
+        /// Unticked, ends the public link of the item shown; ticked, opens the public link
+        /// settings, which make the link, copy it and reload the link list.
         /// </summary>
         private void linkSharingBtn_Click(object sender, RoutedEventArgs e)
         {
             detailPanelPageViewModel vm = (detailPanelPageViewModel)this.DataContext;
-            linkSharingBtn.IsChecked = false;
-            if (vm == null || vm.ActiveItem == null)
+            if (vm.ActiveItem == null)
                 return;
+            if (vm.HasPublicLink)
+            {
+                vm.stopPublicSharing();
+                return;
+            }
             publicShareSettingDialog dlg = new publicShareSettingDialog();
             dlg.Owner = App.Current.MainWindow;
             dlg.serverUid = vm.ActiveItem.ServerUid;
@@ -258,6 +275,8 @@ namespace SyvoTra.View.functionPage
             // Assigned after type: the maximum follows the number of unlimited links of that kind.
             dlg.ShareDaysMaximum = 0;
             dlg.ShowDialog();
+            // SetCurrentValue keeps the box bound to HasPublicLink.
+            linkSharingBtn.SetCurrentValue(CheckBox.IsCheckedProperty, vm.HasPublicLink);
         }
 
         private void Vm_activateNameEditEventHandler()

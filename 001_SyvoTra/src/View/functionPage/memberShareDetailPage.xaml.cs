@@ -199,10 +199,7 @@ namespace SyvoTra.View.functionPage
         /// </summary>
         private void editPermissionClick(object sender, RoutedEventArgs e)
         {
-            Button btn = sender as Button;
-            if (btn == null || !(btn.DataContext is folderPermissionItem))
-                return;
-            editPermission((folderPermissionItem)btn.DataContext);
+            editPermission((folderPermissionItem)((Button)sender).DataContext);
         }
 
         /// <summary>

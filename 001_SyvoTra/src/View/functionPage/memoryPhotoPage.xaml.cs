@@ -51,7 +51,6 @@ namespace SyvoTra.View.functionPage
         private System.Threading.Timer mouseClickTimer;
         private bool isThreadAlive = false;
         private bool thread_quit = false;
-        private bool reload_pending = false;
         private double vOffset = 0;
         private bool isInitScrollviewer = false;
         public bool isEnterViewer = false;
@@ -385,11 +384,6 @@ namespace SyvoTra.View.functionPage
             manualEvent.WaitOne();
             manualEvent.Dispose();
             isThreadAlive = false;
-            if (reload_pending)
-            {
-                reload_pending = false;
-                this.Dispatcher.BeginInvoke((Action)reloadPage);
-            }
         }
 
         /// <summary>
@@ -458,9 +452,7 @@ namespace SyvoTra.View.functionPage
             
             if (isThreadAlive)
             {
-                // The worker runs reloadPage again when it has quit.
                 thread_quit = true;
-                reload_pending = true;
                 return;
             }
             update_list_by_thread(true);

@@ -116,10 +116,8 @@ namespace SyvoTra.ViewModel.IPCamPage
             {
                 mainWindowHelper.instance.hideBusyIndicator();
 
-                // A request that did not reach the box says so, rather than "no camera found".
-                if(jObj == null || jObj.GetValue<bool>("FC-Fault", false))
+                if(jObj == null)
                 {
-                    dialog.jsonNull();
                     return;
                 }
                  

@@ -59,10 +59,6 @@ namespace SyvoTra.ViewModel.dialog
 
 		public RelayCommand cmdItemTriggerd { get; set; }
 
-		public RelayCommand cmdPrevPath { get; set; }
-
-		public RelayCommand cmdNextPath { get; set; }
-
 		private ObservableCollection<pathItem> _items;
 
 		public ObservableCollection<pathItem> Items
@@ -138,8 +134,6 @@ namespace SyvoTra.ViewModel.dialog
 		{
 			cmdItemTriggerd = new RelayCommand(itemTriggerdImpl);
 			cmdPathItemTriggerd = new RelayCommand(pathItemTriggerdImpl);
-			cmdPrevPath = new RelayCommand(prevPathImpl);
-			cmdNextPath = new RelayCommand(nextPathImpl);
 			folderlist = new ObservableCollection<vfolderItem>();
 			_pathList = new ObservableCollection<pathItem>();
 			memberSharedDataManager.Instance.DataUpdatedEventHandler += sharedFolderUpdatedHandler;
@@ -179,7 +173,8 @@ namespace SyvoTra.ViewModel.dialog
 		/// <summary>
 		/// Jumps to a previously visited folder. Entries before the first match are kept, and the
 		/// match and everything after it are dropped. The match is then reloaded through
-		/// processFolderItem, which adds it back. Example: A(0),B(1),C(2) and "B" leaves [A] with
+		/// processPathItem as a PATH_BUTTON, whose loader adds it back and which cuts the
+		/// breadcrumb after it. Example: A(0),B(1),C(2) and "B" leaves [A] with
 		/// folderIndex 1. Reloading re-adds B as 1 and folderIndex becomes 2. If the path occurs
 		/// twice, the last match supplies the item and index.
 		/// </summary>
@@ -209,7 +204,7 @@ namespace SyvoTra.ViewModel.dialog
 			{
 				folderlist = tempfplist;
 				RaisePropertyChanged("folderlist");
-				processFolderItem(outpi, TriggerType.DOUBLECLICK);
+				processPathItem(outpi, TriggerType.PATH_BUTTON);
 			}
 		}
 

@@ -115,16 +115,7 @@ namespace SyvoTra.ViewModel.functionPage
         /// </summary>
         public bool HasPublicLink
         {
-            get
-            {
-                if (_activeItem == null)
-                    return false;
-                publicSharedDataManager mgr = publicSharedDataManager.Instance;
-                lock (mgr.pathToObjDic)
-                {
-                    return mgr.pathToObjDic.ContainsKey(_activeItem.FullPath);
-                }
-            }
+            get { return _activeItem != null && publicSharedDataManager.Instance.hasLink(_activeItem.FullPath); }
         }
 
         /// <summary>
@@ -267,13 +258,7 @@ namespace SyvoTra.ViewModel.functionPage
             FCInfo info = serverOf(_activeItem);
             if (info == null)
                 return;
-            publicSharedDataManager mgr = publicSharedDataManager.Instance;
-            publicSharedData link;
-            lock (mgr.pathToObjDic)
-            {
-                link = mgr.pathToObjDic[_activeItem.FullPath];
-            }
-            ZendafenAPI.deleteAnonymousSharedLink(info, link.token, (jObj, headers, wcHeaders) => mgr.updateList(info.uuid));
+            publicSharedDataManager.Instance.deleteLink(info, _activeItem.FullPath);
         }
 
         /// <summary>
