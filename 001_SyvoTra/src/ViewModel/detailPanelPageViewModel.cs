@@ -225,8 +225,6 @@ namespace SyvoTra.ViewModel
         /// </summary>
         public void stopPublicSharing()
         {
-            if (serverInfoManager.instance.ActiveServer == null)
-                return;
             publicSharedDataManager.Instance.deleteLink(serverInfoManager.instance.ActiveServer.shallowCopy(), _activeItem.FullPath);
         }
 
