@@ -397,13 +397,13 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void SyncPassCarriesNewFilesAndDeletionsBothWays()
+        public void SyncPassCarriesChangesBothWaysThroughARenameAndAConflict()
         {
             FCInfo box = SyncBox();
             string remote = Path.Combine(s.Root, "home_owner", "synced");
             string local = Path.Combine(s.Root, "syncfolder", "Attic", "synced");
             Directory.CreateDirectory(remote);
-            foreach (string name in new[] { "kept.txt", "local.txt", "gone.txt" })
+            foreach (string name in new[] { "kept.txt", "local.txt", "gone.txt", "both.txt" })
             {
                 File.WriteAllText(Path.Combine(remote, name), name);
             }
@@ -416,8 +416,10 @@ namespace SyvoTra.Tests
                 Pass();
                 Assert.Equal("gone.txt", File.ReadAllText(Path.Combine(local, "gone.txt")));
 
-                // A file made here, one deleted here and one deleted on the box.
+                // A file made here (its time between two seconds), one deleted here and one deleted on the box.
+                DateTime made = new DateTime(2024, 1, 1, 0, 0, 0, 500, DateTimeKind.Utc);
                 File.WriteAllText(Path.Combine(local, "new.txt"), "new");
+                File.SetLastWriteTimeUtc(Path.Combine(local, "new.txt"), made);
                 File.Delete(Path.Combine(local, "local.txt"));
                 File.Delete(Path.Combine(remote, "gone.txt"));
                 Pass();
@@ -425,23 +427,56 @@ namespace SyvoTra.Tests
                 Assert.False(File.Exists(Path.Combine(local, "local.txt")));
                 Assert.True(File.Exists(Path.Combine(local, "kept.txt")) && File.Exists(Path.Combine(remote, "kept.txt")));
                 List<string> failed = SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box);
-                if (OperatingSystem.IsWindows())
-                {
-                    Assert.Equal("new", File.ReadAllText(Path.Combine(remote, "new.txt")));
-                    Assert.False(File.Exists(Path.Combine(local, "gone.txt")));
-                    Assert.Empty(failed);
-                }
-                else
+                if (!OperatingSystem.IsWindows())
                 {
                     // The upload reads the file with AlphaFS and the Recycle Bin is the Windows
                     // shell's: both fail here and are kept for the next pass.
                     Assert.Contains(failed, l => l.StartsWith("up|\\synced\\new.txt|"));
                     Assert.Contains(failed, l => l.StartsWith("dell|\\synced\\gone.txt|"));
-                    Assert.Single(SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "up", box));
                     // The next pass tries the deletion again rather than taking the file for a new one.
                     Pass();
-                    Assert.False(File.Exists(Path.Combine(remote, "gone.txt")));
                     Assert.Contains(SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box), l => l.StartsWith("dell|\\synced\\gone.txt|"));
+                    // What the Recycle Bin and the upload do there (the box keeps the file's time).
+                    File.Delete(Path.Combine(local, "gone.txt"));
+                    File.Copy(Path.Combine(local, "new.txt"), Path.Combine(remote, "new.txt"));
+                    File.SetLastWriteTimeUtc(Path.Combine(remote, "new.txt"), made);
+                    Pass();
+                }
+                Assert.Equal("new", File.ReadAllText(Path.Combine(remote, "new.txt")));
+                Assert.False(File.Exists(Path.Combine(local, "gone.txt")) || File.Exists(Path.Combine(remote, "gone.txt")));
+                Assert.Empty(SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box));
+
+                // A pass with no change moves nothing: the uploaded file does not come down again.
+                Pass();
+                Assert.Equal(made, File.GetLastWriteTimeUtc(Path.Combine(local, "new.txt")));
+                Assert.Empty(SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box));
+
+                // The box renamed elsewhere, the uploaded file edited here, a file changed on both sides.
+                box.deviceAlias = "Loft";
+                File.WriteAllText(Path.Combine(local, "new.txt"), "edited");
+                File.WriteAllText(Path.Combine(local, "both.txt"), "mine");
+                File.WriteAllText(Path.Combine(remote, "both.txt"), "theirs");
+                Pass();
+                local = Path.Combine(s.Root, "syncfolder", "Loft", "synced");
+                Assert.Equal("kept.txt", File.ReadAllText(Path.Combine(remote, "kept.txt")));
+                Assert.Equal("kept.txt", File.ReadAllText(Path.Combine(local, "kept.txt")));
+                Assert.False(Directory.Exists(Path.Combine(s.Root, "syncfolder", "Attic")));
+                Assert.Equal("theirs", File.ReadAllText(Path.Combine(local, "both.txt")));
+                Assert.Equal("theirs", File.ReadAllText(Path.Combine(remote, "both.txt")));
+                Assert.Equal("mine", File.ReadAllText(Path.Combine(local, "both(conflict-1).txt")));
+                Assert.Equal("edited", File.ReadAllText(Path.Combine(local, "new.txt")));
+                if (OperatingSystem.IsWindows())
+                {
+                    Assert.Equal("edited", File.ReadAllText(Path.Combine(remote, "new.txt")));
+                    Assert.Equal("mine", File.ReadAllText(Path.Combine(remote, "both(conflict-1).txt")));
+                }
+                else
+                {
+                    Assert.Equal("new", File.ReadAllText(Path.Combine(remote, "new.txt")));
+                    failed = SyncAgent.instance.SyncUtilComm.read_db_content(ref dblock, "failed", box);
+                    Assert.Equal(2, failed.Count);
+                    Assert.Contains(failed, l => l.StartsWith("up|\\synced\\new.txt|"));
+                    Assert.Contains(failed, l => l.StartsWith("up|\\synced\\both(conflict-1).txt|"));
                 }
             }
             finally

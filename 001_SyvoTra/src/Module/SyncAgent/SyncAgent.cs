@@ -1,7 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Linq;
+using System.Net;
+using System.Net.Http.Headers;
 using System.Threading;
 using CommonClass;
 using Newtonsoft.Json.Linq;
@@ -187,10 +188,14 @@ namespace SyvoTra.Module.SyncAgent
                 if (force_quit || root == "" || !serverInfoManager.instance.isLogin() || string.IsNullOrEmpty(email))
                     return;
                 setStatus(SyncStatus.syncing);
-                List<FCInfo> servers;
+                List<FCInfo> servers = new List<FCInfo>();
                 lock (serverInfoManager.instance.serverDic)
                 {
-                    servers = serverInfoManager.instance.serverDic.Values.Where(f => f.accessible && f.mirrorRole != "Standby").Select(f => f.shallowCopy()).ToList();
+                    foreach (FCInfo f in serverInfoManager.instance.serverDic.Values)
+                    {
+                        if (f.accessible && f.mirrorRole != "Standby")
+                            servers.Add(f.shallowCopy());
+                    }
                 }
                 SyncUtilComm.checkContentDBVersion(ref dblock, servers);
                 foreach (FCInfo fc in servers)
@@ -198,15 +203,16 @@ namespace SyvoTra.Module.SyncAgent
                     List<string> folders = SyncAgentDB.get_select_sync(email, fc.uuid);
                     if (folders == null || folders.Count == 0)
                         continue;
-                    string devname = SyncUtilComm.getDeviceAliasWindowsName(fc);
-                    SyncAgentDB.set_devname(email, fc.uuid, devname);
+                    // A box renamed since the last pass takes its old folder over first.
+                    ChangeDeviceName(fc.uuid);
+                    string localRoot = Path.Combine(root, SyncUtilComm.getDeviceAliasWindowsName(fc));
                     List<string> save = SyncUtilComm.read_db_content(ref dblock, "save", fc);
                     List<string> saved = new List<string>();
-                    Dictionary<string, List<string>> todo = QUEUES.ToDictionary(t => t, t => new List<string>());
+                    List<string> todo = new List<string>();
                     remove_select_folder_list.Clear();
                     foreach (string folder in folders)
                     {
-                        syncFolder(fc, Path.Combine(root, devname), folder, save, saved, todo);
+                        syncFolder(fc, localRoot, folder, save, saved, todo);
                     }
                     foreach (string folder in remove_select_folder_list)
                     {
@@ -215,16 +221,14 @@ namespace SyvoTra.Module.SyncAgent
                     List<string> failed = new List<string>();
                     foreach (string type in QUEUES)
                     {
-                        SyncUtilComm.write_db_content(ref dblock, type, todo[type], fc, false);
-                        foreach (string line in todo[type].ToList())
+                        foreach (string line in todo)
                         {
                             string name = "", mtime = "", size = "";
-                            if (SyncUtilComm.parse_syncdb(line, ref name, ref mtime, ref size) && apply(fc, Path.Combine(root, devname), type, name, mtime, size, save, saved))
-                                SyncUtilComm.remove_list_byname(todo[type], name);
-                            else
-                                failed.Add(type + "|" + line);
+                            if (!line.StartsWith(type + "|"))
+                                continue;
+                            if (!SyncUtilComm.parse_syncdb(line.Substring(type.Length + 1), ref name, ref mtime, ref size) || !apply(fc, localRoot, type, name, mtime, size, save, saved))
+                                failed.Add(line);
                         }
-                        SyncUtilComm.write_db_content(ref dblock, type, todo[type], fc, false);
                     }
                     SyncUtilComm.write_db_content(ref dblock, "failed", failed, fc, false);
                     SyncUtilComm.write_db_content(ref dblock, "save", saved, fc, false);
@@ -244,12 +248,13 @@ namespace SyvoTra.Module.SyncAgent
 
         /// <summary>
         /// Compares one box folder ("\docs\a"), its local copy and the last pass's "save" list
-        /// (name|mtime|size), goes into its sub-folders and queues each difference: a file deleted
-        /// on one side since the last pass is deleted on the other ("delr" on the box, "dell" to
-        /// the Recycle Bin), a new or changed local file goes up, and a new or changed box file, or
-        /// one changed on both sides, comes down.
+        /// (name|mtime|size, mtime in whole seconds as the box keeps it), goes into its sub-folders
+        /// and queues each difference as "type|name|mtime|size": a file deleted on one side since
+        /// the last pass is deleted on the other ("delr" on the box, "dell" to the Recycle Bin), a
+        /// new or changed local file goes up, and a new or changed box file comes down. A file
+        /// changed on both sides is first kept here as name(conflict-N), which goes up.
         /// </summary>
-        private void syncFolder(FCInfo fc, string localRoot, string folder, List<string> save, List<string> saved, Dictionary<string, List<string>> todo)
+        private void syncFolder(FCInfo fc, string localRoot, string folder, List<string> save, List<string> saved, List<string> todo)
         {
             if (force_quit || CommonDBHelper.get_value("syncpause") == "1")
                 return;
@@ -257,9 +262,10 @@ namespace SyvoTra.Module.SyncAgent
             if (!SyncUtilComm.mkdir(localFolder))
                 return;
             List<JObject> pages = fc.modelID == 2 ? SyncUtilComm.zendafenLoadMetadata(folder, fc) : SyncUtilComm.zendafenGen1LoadMetadata(folder, fc);
+            string parent = folder.TrimEnd('\\');
             if (pages == null || remove_select_folder_list.Contains(folder))
             {
-                saved.AddRange(save.Where(l => l.StartsWith(folder.TrimEnd('\\') + "\\")));
+                keep(save, saved, parent);
                 return;
             }
             string remoteFolder = remotePath(fc, folder);
@@ -272,36 +278,52 @@ namespace SyvoTra.Module.SyncAgent
                 foreach (JObject jItem in list)
                 {
                     FileItem fi = FileItem.FileItemByMetadataResponse(jItem, fc.uuid, remoteFolder, fc.modelID == 2);
-                    string sub = folder.TrimEnd('\\') + "\\" + fi.Name;
+                    string sub = parent + "\\" + fi.Name;
                     string localPath = Path.Combine(localFolder, fi.Name);
                     seen.Add(fi.Name);
                     if (fi.IsDir)
                     {
-                        if (!Directory.Exists(localPath) && save.Any(l => l.StartsWith(sub + "\\")))
-                        {
-                            saved.AddRange(save.Where(l => l.StartsWith(sub + "\\")));
-                            todo["delr"].Add(sub + "|0|0");
-                        }
+                        if (!Directory.Exists(localPath) && keep(save, saved, sub))
+                            todo.Add("delr|" + sub + "|0|0");
                         else
                             syncFolder(fc, localRoot, sub, save, saved, todo);
                         continue;
                     }
-                    string entry = sub + "|" + (long)fi.ModifiedTime + "|" + (long)fi.FileSize;
+                    string entry = sub + "|" + fi.ModifiedTime / 1000 + "|" + fi.FileSize;
+                    string local = localEntry(sub, localPath);
                     saved.Add(entry);
-                    if (!File.Exists(localPath))
-                        todo[save.Contains(entry) ? "delr" : "down"].Add(entry);
-                    else if (localEntry(sub, localPath) != entry)
-                        todo[save.Contains(entry) ? "up" : "down"].Add(save.Contains(entry) ? localEntry(sub, localPath) : entry);
+                    if (!File.Exists(localPath) && save.Contains(entry))
+                        todo.Add("delr|" + entry);
+                    else if (!File.Exists(localPath))
+                        todo.Add("down|" + entry);
+                    else if (local != entry && save.Contains(entry))
+                        todo.Add("up|" + local);
+                    else if (local != entry)
+                    {
+                        // Changed here as well: the local copy keeps a conflict name and goes up.
+                        if (!save.Contains(local))
+                            File.Move(localPath, Path.Combine(localFolder, SyncUtilComm.get_hyphen_name(localFolder, fi.Name)));
+                        todo.Add("down|" + entry);
+                    }
                 }
             }
-            foreach (string path in Directory.GetFileSystemEntries(localFolder).Where(p => !seen.Contains(Path.GetFileName(p))))
+            foreach (string path in Directory.GetFileSystemEntries(localFolder))
             {
-                string sub = folder.TrimEnd('\\') + "\\" + Path.GetFileName(path);
-                if (save.Any(l => l.StartsWith(sub + "|") || l.StartsWith(sub + "\\")))
-                    todo["dell"].Add(sub + "|0|0");
-                else
-                    todo["up"].AddRange(new[] { path }.Concat(Directory.Exists(path) ? Directory.GetFileSystemEntries(path, "*", SearchOption.AllDirectories) : new string[0])
-                        .Select(p => localEntry(sub + p.Substring(path.Length).Replace(Path.DirectorySeparatorChar, '\\'), p)));
+                string sub = parent + "\\" + Path.GetFileName(path);
+                if (seen.Contains(Path.GetFileName(path)))
+                    continue;
+                if (keep(save, saved, sub))
+                {
+                    todo.Add("dell|" + sub + "|0|0");
+                    continue;
+                }
+                todo.Add("up|" + localEntry(sub, path));
+                if (!Directory.Exists(path))
+                    continue;
+                foreach (string p in Directory.GetFileSystemEntries(path, "*", SearchOption.AllDirectories))
+                {
+                    todo.Add("up|" + localEntry(sub + p.Substring(path.Length).Replace(Path.DirectorySeparatorChar, '\\'), p));
+                }
             }
         }
 
@@ -313,13 +335,24 @@ namespace SyvoTra.Module.SyncAgent
             string localPath = localRoot + name.Replace('\\', Path.DirectorySeparatorChar);
             string remote = remotePath(fc, name);
             bool ok = false;
+            JObject reply = null;
+            WebHeaderCollection replyHeaders = null;
+            ManualResetEvent done = new ManualResetEvent(false);
+            httpBaseRequest.requestHandler handler = delegate (JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders)
+            {
+                reply = jObj;
+                replyHeaders = wcHeaders;
+                done.Set();
+            };
             if (type == "down")
             {
-                ok = call(cb => FileCruiserAPI.loadFile(remote, "", localPath, long.Parse(size), fc, null, cb), (jObj, wcHeaders) => ZendafenMisc.isDownloadSuccess(wcHeaders));
+                if (FileCruiserAPI.loadFile(remote, "", localPath, long.Parse(size), fc, null, handler) != null)
+                    done.WaitOne();
+                ok = ZendafenMisc.isDownloadSuccess(replyHeaders);
                 if (ok)
-                    File.SetLastWriteTime(localPath, CommonClass.TimeStamp.UnixTimeStampUTCMS_DataTime(mtime));
+                    File.SetLastWriteTime(localPath, TimeStamp.UnixTimeStampUTC_DataTime(mtime));
                 else
-                    SyncUtilComm.remove_list_byname(saved, name);
+                    keep(save, SyncUtilComm.remove_list_byname(saved, name), name);
             }
             else if (type == "up" && Directory.Exists(localPath))
             {
@@ -327,15 +360,17 @@ namespace SyvoTra.Module.SyncAgent
             }
             else if (type == "up" && !SyncUtilComm.is_file_locked(localPath))
             {
-                ok = call(cb => FileCruiserAPI.uploadFile(Path.GetFileName(localPath), remote.Substring(0, remote.LastIndexOf('/')), null, localPath, fc, null, cb), (jObj, wcHeaders) => ZendafenMisc.isUploadSuccess(jObj));
+                if (FileCruiserAPI.uploadFile(Path.GetFileName(localPath), remote.Substring(0, remote.LastIndexOf('/')), null, localPath, fc, null, handler) != null)
+                    done.WaitOne();
+                ok = ZendafenMisc.isUploadSuccess(reply);
                 if (ok)
                     SyncUtilComm.remove_list_byname(saved, name).Add(name + "|" + mtime + "|" + size);
             }
             else if (type == "delr")
             {
-                ok = call(cb => FileCruiserAPI.deletePath(remote, fc, cb), (jObj, wcHeaders) => jObj != null && !jObj.ContainsKey("FC-Fault"));
-                if (ok)
-                    SyncUtilComm.remove_folderlist_byname(saved, name);
+                if (FileCruiserAPI.deletePath(remote, fc, handler) != null)
+                    done.WaitOne();
+                ok = reply != null && !reply.ContainsKey("FC-Fault");
             }
             else if (type == "dell")
             {
@@ -346,11 +381,30 @@ namespace SyvoTra.Module.SyncAgent
                 }
                 catch
                 {
-                    saved.AddRange(save.Where(l => l.StartsWith(name + "|") || l.StartsWith(name + "\\")));
                 }
             }
+            if (ok && (type == "delr" || type == "dell"))
+                SyncUtilComm.remove_folderlist_byname(saved, name);
             sync_log(type + (ok ? " done " : " failed ") + remote);
             return ok;
+        }
+
+        /// <summary>
+        /// Copies the last pass's lines of a file or folder (name| or name\) to this pass's list;
+        /// false when it has none.
+        /// </summary>
+        private static bool keep(List<string> save, List<string> saved, string name)
+        {
+            bool found = false;
+            foreach (string line in save)
+            {
+                if (line.StartsWith(name + "|") || line.StartsWith(name + "\\"))
+                {
+                    saved.Add(line);
+                    found = true;
+                }
+            }
+            return found;
         }
 
         private string localEntry(string sub, string localPath)
@@ -358,26 +412,13 @@ namespace SyvoTra.Module.SyncAgent
             bool isDir = false;
             string mtime = "0", size = "0";
             SyncUtilComm.get_file_info(localPath, ref isDir, ref mtime, ref size);
-            return sub + "|" + mtime + "|" + size;
+            return sub + "|" + SyncUtilComm.getFCmtime(mtime) + "|" + size;
         }
 
         private static string remotePath(FCInfo fc, string sub)
         {
             string path = sub.Replace("\\", "/");
             return path.StartsWith("/shared/") ? path : fc.rootFolder + path;
-        }
-
-        private static bool call(Func<httpBaseRequest.requestHandler, httpBaseRequest> start, Func<JObject, System.Net.WebHeaderCollection, bool> success)
-        {
-            ManualResetEvent done = new ManualResetEvent(false);
-            bool ok = false;
-            if (start(delegate (JObject jObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
-            {
-                ok = success(jObj, wcHeaders);
-                done.Set();
-            }) != null)
-                done.WaitOne();
-            return ok;
         }
     }
 }
