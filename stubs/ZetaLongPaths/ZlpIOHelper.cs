@@ -10,7 +10,8 @@ namespace ZetaLongPaths
     {
         public static bool FileExists(string filePath)
         {
-            return File.Exists(filePath);
+            // The library takes Windows paths: a backslash separates folders on any system.
+            return File.Exists(filePath.Replace('\\', Path.DirectorySeparatorChar));
         }
 
         public static bool DirectoryExists(string folderPath)

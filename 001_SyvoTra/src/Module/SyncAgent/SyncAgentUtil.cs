@@ -295,7 +295,7 @@ namespace SyvoTra.Module.SyncAgent
             // removed first, so "a(conflict-2).txt" leads to "a(conflict-1).txt" and not
             // "a(conflict-2)(conflict-1).txt". Returns "" if the folder is missing or all 99999
             // numbers are taken.
-            if (!ZlpIOHelper.FileExists(Path.Combine(folder, filename)))
+            if (!ZlpIOHelper.FileExists(folder + "\\" + filename))
             {
                 return filename;
             }
@@ -323,7 +323,7 @@ namespace SyvoTra.Module.SyncAgent
             for (int i = 1; i < 100000; i++)
             {
                 string newname = basename + "(conflict-" + i.ToString() + ")" + filetype;
-                if (!ZlpIOHelper.FileExists(Path.Combine(folder, newname)))
+                if (!ZlpIOHelper.FileExists(folder + "\\" + newname))
                 {
                     return newname;
                 }
