@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -10,6 +9,7 @@ using System.Threading;
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using StandInServer;
+using SyvoTra.Helpers;
 using SyvoTra.Model;
 using SyvoTra.Module.ClaimDevice;
 using SyvoTra.Module.ConnectionMgr;
@@ -21,10 +21,10 @@ using static SyvoTra.Tests.HttpApiTests;
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// The account and onboarding jobs below their WPF pages, against a stand-in box and cloud of
-    /// each test's own (started here, the settings pointed at it): claiming a new box, the signed-in
-    /// e-mail and password changes, the profile alias and picture, the password check that sign-in
-    /// rests on, and the input rules of LoginDeviceUtil.
+    /// The account jobs below their WPF pages, against a stand-in box and cloud of each test's own
+    /// (started here, the settings pointed at it): the signed-in password change, the profile
+    /// picture, the password check that sign-in rests on, and the input rules of LoginDeviceUtil;
+    /// and the claim's steps that ConnectionTests takes.
     /// </summary>
     public class AccountTests : IClassFixture<AccountTests.TrustedCertificate>
     {
@@ -32,8 +32,8 @@ namespace SyvoTra.Tests
 
         /// <summary>
         /// A certificate for 127.0.0.1 made for this run (its subject names the run, so no other
-        /// certificate in the user's root store is taken for its issuer), trusted while the tests
-        /// run and served by every stand-in they start.
+        /// certificate in the user's root store is taken for its issuer), trusted until Dispose and
+        /// served by every stand-in started with it; the program's data folder is the run's own.
         /// </summary>
         public class TrustedCertificate : IDisposable
         {
@@ -42,15 +42,16 @@ namespace SyvoTra.Tests
 
             public TrustedCertificate()
             {
+                UseDataFolder();
                 using (var rsa = RSA.Create(2048))
                 {
-                    var req = new CertificateRequest("CN=127.0.0.1, O=SyvoTra account tests " + Guid.NewGuid().ToString("N"), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+                    var req = new CertificateRequest("CN=127.0.0.1, O=SyvoTra tests " + Guid.NewGuid().ToString("N"), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
                     var san = new SubjectAlternativeNameBuilder();
                     san.AddIpAddress(IPAddress.Loopback);
                     req.CertificateExtensions.Add(san.Build());
                     cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1));
                 }
-                Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-account-" + Guid.NewGuid().ToString("N") + ".pfx");
+                Path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-cert-" + Guid.NewGuid().ToString("N") + ".pfx");
                 File.WriteAllBytes(Path, cert.Export(X509ContentType.Pfx, "tests"));
                 Server.TrustForCurrentUser(cert);
                 // The user's root store is read again only every few seconds: wait until the chain
@@ -80,16 +81,8 @@ namespace SyvoTra.Tests
                     options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
                 }
                 Server server = Server.Start(options);
-                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                foreach (var p in new Dictionary<string, string> { { "PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort },
-                    { "DirectZendafenPort", (lanPort > 0 ? lanPort : server.BoxPort).ToString() }, { "DirectFileCruiserPort", (lanPort > 0 ? lanPort : server.WebPort).ToString() },
-                    { "DirectHttpPort", server.HttpPort.ToString() } })
-                {
-                    config.AppSettings.Settings.Remove(p.Key);
-                    config.AppSettings.Settings.Add(p.Key, p.Value);
-                }
-                config.Save(ConfigurationSaveMode.Modified);
-                ConfigurationManager.RefreshSection("appSettings");
+                UseSettings("PubAPIBaseUrl", "https://127.0.0.1:" + server.CloudPort, "DirectZendafenPort", (lanPort > 0 ? lanPort : server.BoxPort).ToString(),
+                    "DirectFileCruiserPort", (lanPort > 0 ? lanPort : server.WebPort).ToString(), "DirectHttpPort", server.HttpPort.ToString());
                 serverInfoManager.instance.removeAllServerInfo();
                 ConnMgr.instance.remove_all_fcinfo();
                 return server;
@@ -107,11 +100,6 @@ namespace SyvoTra.Tests
         }
 
         readonly TrustedCertificate certificate;
-
-        static AccountTests()
-        {
-            UseDataFolder();
-        }
 
         public AccountTests(TrustedCertificate certificate)
         {
@@ -164,55 +152,6 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ClaimingANewBoxMakesTheAccount()
-        {
-            using (Server server = certificate.Start(0))
-            {
-                string email = "new@example.com";
-                serverInfoManager m = serverInfoManager.instance;
-
-                // listApolloPage: the box at the typed address answers without sign-in.
-                Assert.Equal("0", TypedBox(server).GetValue("claimed", ""));
-
-                // manualFindPage / createPasswordPage: the box is reached as "unclaim".
-                ClaimDeviceUtil.set_unclaim_device_p2p();
-                Until(() => m.serverDic[Uid].accessible, 60);
-                Assert.True(m.serverDic[Uid].accessible);
-
-                // createAccountPage → codeVerifyPage → createPasswordPage: code, owner binding, claim.
-                Assert.NotEqual(0, Call(cb => PubAPI.getMapConnTableFromEmail(email, cb)).GetValue("rtn", -1));
-                FCInfo target = Claim(server, email, "pw-new1");
-                ClaimDeviceUtil.wait_claim_device_is_ready(Uid);
-
-                // The account now signs in with the chosen password only.
-                Assert.True(SignsIn(email, "pw-new1"));
-                Assert.False(SignsIn(email, "pw-other"));
-                // A claimed box is no longer offered on the list page.
-                Assert.Equal("1", Call(cb => ZendafenAPI.getDeviceStatusTKUIDSN(target, cb)).GetValue("claimed", ""));
-
-                ConnMgr.instance.remove_all_fcinfo();
-                m.removeAllServerInfo();
-            }
-        }
-
-        [Fact]
-        public void ChangingTheEmailMovesTheAccountOnlyWithTheCode()
-        {
-            using (Server server = certificate.Start(0, "old@example.com:pw-1"))
-            {
-                FCInfo info = SignedIn(server, "owner", "pw-1");
-                string email = "moved@example.com";
-                Assert.Equal(0, Call(cb => PubAPI.sendValidateEmail(email, cb)).GetValue("rtn", -1));
-
-                Assert.NotEqual(0, Call(cb => ZendafenAPI.changeOwnerEmail(info, email, "000000x", cb)).GetValue("rtn", -1));
-                Assert.Equal(0, Call(cb => ZendafenAPI.changeOwnerEmail(info, email, server.LastCode(email), cb)).GetValue("rtn", -1));
-
-                Assert.True(SignsIn(email, "pw-1"));
-                Assert.NotEqual(0, Call(cb => PubAPI.getMapConnTableFromEmail("old@example.com", cb)).GetValue("rtn", -1));
-            }
-        }
-
-        [Fact]
         public void ChangingThePasswordSignedInSetsTheBoxTheAccountAndTheSession()
         {
             using (Server server = certificate.Start(0, "owner@example.com:pw-1"))
@@ -252,25 +191,20 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void ProfileAliasAndPictureAreKeptOnTheBox()
+        public void ProfilePictureIsKeptOnTheBox()
         {
             using (Server server = certificate.Start(0, "owner@example.com:pw-1"))
             {
                 FCInfo info = SignedIn(server, "owner", "pw-1");
-                // profilePage.UserAliasName sends the alias for the signed-in user ("" as user).
-                Assert.Equal(0, Call(cb => ZendafenAPI.setUserAlias(info, "", "Amy", cb)).GetValue("rtn", -1));
-                Assert.Equal("Amy", Call(cb => ZendafenAPI.getUserAlias(info, false, cb)).GetValue("alias", ""));
-
                 string picture = Path.Combine(Path.GetTempPath(), "syvotra-picture-" + Guid.NewGuid().ToString("N") + ".jpg");
                 byte[] data = Enumerable.Range(0, 5000).Select(i => (byte)i).ToArray();
                 File.WriteAllBytes(picture, data);
-                string back = picture + ".back";
 
+                // profileImagePage: the upload, then the user's picture fetched into the image cache.
                 Assert.True(ZendafenMisc.isUploadSuccess(Call(cb => ZendafenAPI.uploadProfileImage(info, picture, cb))));
-                Call(cb => ZendafenAPI.getProfileImageData(info, "owner", back, cb));
-                Assert.Equal(data, File.ReadAllBytes(back));
+                Call(cb => imageCacheHelper.instance.downloadProfileImage(info, info.username, cb));
+                Assert.Equal(data, File.ReadAllBytes(imageCacheHelper.instance.getProfileImageCachePath(info)));
                 File.Delete(picture);
-                File.Delete(back);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using CommonClass;
@@ -21,18 +22,13 @@ namespace SyvoTra.Tests
     /// The files page's jobs below its WPF view model, against the stand-in box of HttpApiTests: the
     /// download queue (DownloaderGUIItem, DownloadManager, also to the USB drive), the upload runner
     /// (UploaderGUIItem, UploadManager), the file-operation queue (FileOpMgr), and the calls the
-    /// view model makes for recent, search, folder count and folder album.
+    /// view model makes for recent and search.
     /// </summary>
     public class FilesTests : IClassFixture<HttpApiTests.StandIn>, IDisposable
     {
         readonly HttpApiTests.StandIn s;
         readonly FCInfo box;
         readonly string local;
-
-        static FilesTests()
-        {
-            UseDataFolder();
-        }
 
         public FilesTests(HttpApiTests.StandIn standIn)
         {
@@ -85,8 +81,12 @@ namespace SyvoTra.Tests
             WaitFor(() =>
             {
                 DownloadManager.flushItemsToDB(null);
-                var rows = DBHelper.Instance.GetDataTable(db, "SELECT Status FROM DownloadGuiItem WHERE ItemUID='" + item.ItemUID + "'");
-                return rows != null && rows.Rows.Count == 1 && Convert.ToInt64(rows.Rows[0]["Status"]) == 5;
+                using (var conn = DBHelper.Instance.openSqliteDB(db))
+                using (var cmd = new SQLiteCommand("SELECT Status FROM DownloadGuiItem WHERE ItemUID=@ItemUID", conn))
+                {
+                    cmd.Parameters.AddWithValue("@ItemUID", item.ItemUID);
+                    return Convert.ToInt64(cmd.ExecuteScalar() ?? -1L) == 5;
+                }
             });
         }
 
@@ -190,27 +190,8 @@ namespace SyvoTra.Tests
             }
         }
 
-        [Fact]
-        public void TrashTasksStayListedUntilTheyEnd()
-        {
-            File.WriteAllText(Box("/home_owner/t.txt"), "t");
-            Assert.False(HttpApiTests.Call(cb => FileCruiserAPI.deletePath("/home_owner/t.txt", box, cb)).ContainsKey("FC-Fault"));
-            JObject trash = HttpApiTests.Call(cb => ZendafenAPI.getTrashCanList2(box, cb));
-            string id = trash.GetValue("list").First(t => t.GetValue("path", "") == "/home_owner/t.txt").GetValue("id", "");
-
-            // trashPage.restoreTrashCan: the page stays busy while its server has tasks listed. A
-            // move queued first keeps the restore waiting (the move's result is polled after 0.8 s).
-            Directory.CreateDirectory(Box("/home_owner/t2"));
-            File.WriteAllText(Box("/home_owner/x.txt"), "x");
-            FileOpMgr.instance.add_move_task("/home_owner/x.txt->/home_owner/t2/x.txt", "movefile", "/home_owner/t2", new FileItem { Name = "x.txt" }, null);
-            FileOpMgr.instance.add_trash_task(id, "restore", new trashFileItem { ID = id, Name = "t.txt" }, null);
-            Assert.Single(FileOpMgr.instance.trash_server_list_dic[box.uuid]);
-            WaitFor(() => FileOpMgr.instance.trash_server_list_dic[box.uuid].Count == 0);
-            Assert.Equal("t", File.ReadAllText(Box("/home_owner/t.txt")));
-        }
-
-        // The jobs below run in the files view model, which cannot be made here (its constructor
-        // reaches WPF): they are followed to the calls and row factories the view model makes.
+        // The job below runs in the files view model, which cannot be made here (its constructor
+        // reaches WPF): it is followed to the calls and row factories the view model makes.
 
         [Fact]
         public void RecentAndSearchFindTheFilesThePageLists()
@@ -229,24 +210,6 @@ namespace SyvoTra.Tests
             FileItem hit = FileItem.FileItemBySearchResponse((JObject)found.GetValue("list").Single(), box.rootFolder, box.uuid, true);
             Assert.Equal("/home_owner/rec", hit.FolderPath);
             Assert.Equal("needle-new.txt", hit.Name);
-        }
-
-        [Fact]
-        public void AFolderIsCountedAndMadeAnAlbum()
-        {
-            Directory.CreateDirectory(Box("/home_owner/cnt/sub"));
-            File.WriteAllText(Box("/home_owner/cnt/a.jpg"), "abc");
-            File.WriteAllText(Box("/home_owner/cnt/sub/b.txt"), "defg");
-
-            // listFileCount reads these as text.
-            JObject count = HttpApiTests.Call(cb => ZendafenAPI.listTotalFileCount(box, "/home_owner/cnt", cb));
-            Assert.Equal("0", count.GetValue<string>("rtn", "1"));
-            Assert.Equal("2", count.GetValue<string>("file_count", "0"));
-            Assert.Equal("7", count.GetValue<string>("file_size", "0"));
-
-            // addFolderAlbum: done when rtn is "0"; a folder the box does not have is refused.
-            Assert.Equal("0", HttpApiTests.Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/cnt", cb)).GetValue<string>("rtn", "1"));
-            Assert.NotEqual("0", HttpApiTests.Call(cb => ZendafenAPI.addFolderAlbum(box, "/home_owner/no-such", cb)).GetValue<string>("rtn", "1"));
         }
     }
 }

@@ -2,10 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Configuration;
 using System.IO;
-using System.Net;
 using System.Net.Http.Headers;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Threading;
 using System.Threading.Tasks;
 using CommonClass;
@@ -32,26 +29,17 @@ namespace SyvoTra.Tests
             public Server Server;
             public string Root;
             public FCInfo Info;
+            readonly AccountTests.TrustedCertificate cert = new AccountTests.TrustedCertificate();
 
             public StandIn()
             {
                 Root = Path.Combine(Path.GetTempPath(), "syvotra-http-" + Guid.NewGuid().ToString("N"));
-                // A certificate of this run's own (its subject names the run), trusted for this user
-                // while the tests run.
-                Directory.CreateDirectory(Root);
-                var options = new ServerOptions { Root = Root, Log = null, CertPath = MakeCertificate(Root), CertPassword = "tests" };
+                var options = new ServerOptions { Root = Root, Log = null, CertPath = cert.Path, CertPassword = "tests" };
                 options.Accounts.Add(new KeyValuePair<string, string>(OwnerEmail, "pw-1"));
                 options.Accounts.Add(new KeyValuePair<string, string>(MemberEmail, "pw-m"));
                 Server = Server.Start(options);
-                Server.TrustForCurrentUser(Server.Certificate);
-                trusted = Server.Certificate;
-
                 // The program's own setting points PubAPI at the stand-in cloud.
-                var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                config.AppSettings.Settings.Remove("PubAPIBaseUrl");
-                config.AppSettings.Settings.Add("PubAPIBaseUrl", "https://127.0.0.1:" + Server.CloudPort);
-                config.Save(ConfigurationSaveMode.Modified);
-                ConfigurationManager.RefreshSection("appSettings");
+                UseSettings("PubAPIBaseUrl", "https://127.0.0.1:" + Server.CloudPort);
 
                 // Host and port as the tunnel fills them in; the token as the connection manager gets it.
                 Info = new FCInfo { hostname = "127.0.0.1", zendafenPort = Server.BoxPort, webport = Server.WebPort, modelID = 2,
@@ -59,44 +47,37 @@ namespace SyvoTra.Tests
                 Info.zendafenToken = Call(cb => ZendafenAPI.getAccessToken(Info, "tests", "tests", cb)).GetValue("token", "");
             }
 
-            X509Certificate2 trusted;
-
-            static string MakeCertificate(string folder)
-            {
-                using (var rsa = RSA.Create(2048))
-                {
-                    var req = new CertificateRequest("CN=127.0.0.1, O=SyvoTra tests " + Guid.NewGuid().ToString("N"), rsa, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
-                    var san = new SubjectAlternativeNameBuilder();
-                    san.AddIpAddress(IPAddress.Loopback);
-                    req.CertificateExtensions.Add(san.Build());
-                    using (var cert = req.CreateSelfSigned(DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddDays(1)))
-                    {
-                        string path = Path.Combine(folder, "cert.pfx");
-                        File.WriteAllBytes(path, cert.Export(X509ContentType.Pfx, "tests"));
-                        return path;
-                    }
-                }
-            }
-
             public void Dispose()
             {
-                using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
-                {
-                    store.Open(OpenFlags.ReadWrite);
-                    store.Remove(trusted);
-                }
+                cert.Dispose();
                 Server.Dispose();
                 Directory.Delete(Root, true);
             }
         }
 
-        /// <summary>Sets the program's data folder to one of this run's own, before any class reads it.</summary>
+        static bool dataFolderSet;
+
+        /// <summary>Sets the program's data folder (its DataFolder setting) to one of this run's own, once.</summary>
         internal static void UseDataFolder()
         {
-            if (Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER") == null)
+            if (!dataFolderSet)
             {
-                Environment.SetEnvironmentVariable("SYVOTRA_DATA_FOLDER", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
+                UseSettings("DataFolder", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
+                dataFolderSet = true;
             }
+        }
+
+        /// <summary>Writes the program's settings (key, value, key, value …) and has them read again.</summary>
+        internal static void UseSettings(params string[] pairs)
+        {
+            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                config.AppSettings.Settings.Remove(pairs[i]);
+                config.AppSettings.Settings.Add(pairs[i], pairs[i + 1]);
+            }
+            config.Save(ConfigurationSaveMode.Modified);
+            ConfigurationManager.RefreshSection("appSettings");
         }
 
         /// <summary>

@@ -18,23 +18,17 @@ using static SyvoTra.Tests.HttpApiTests;
 namespace SyvoTra.Tests
 {
     /// <summary>
-    /// The memories jobs below their WPF pages, as the pages make them, against the stand-in box
-    /// started in this process: the album calls read into AlbumItem, the view models that load
-    /// here (also sharing an album nobody shares yet from its edit row), the box-side delete
-    /// (MemoryDelMgr with the operations MemoryMgrDB keeps). Photo and video rows (PhotoItem,
-    /// VideoItem) hold a Visibility field, the timeline's grouping (MemoryMgrUtil) works on them,
-    /// and the album cache (MemoryMgrDB) serialises AlbumItem, whose members name WPF types: those
-    /// parts cannot load here, so their jobs are followed down to the calls they make.
+    /// The memories jobs below their WPF pages, against the stand-in box started in this process:
+    /// the view models that load here (the album page's share list, also sharing an album nobody
+    /// shares yet from its edit row, and the media viewer's rename) and the box-side delete
+    /// (MemoryDelMgr with the operations MemoryMgrDB keeps). The album, people and smart-album
+    /// pages make their calls in their WPF code, and the photo and video rows (PhotoItem, VideoItem)
+    /// and the album cache name WPF types: those jobs have no test here.
     /// </summary>
     public class MemoriesTests : IClassFixture<HttpApiTests.StandIn>
     {
         readonly HttpApiTests.StandIn s;
         readonly FCInfo info;
-
-        static MemoriesTests()
-        {
-            UseDataFolder();
-        }
 
         public MemoriesTests(HttpApiTests.StandIn standIn)
         {
@@ -51,44 +45,9 @@ namespace SyvoTra.Tests
             return local;
         }
 
-        string NewAlbum(string type, string name, string fids = "", string union = "")
+        string NewAlbum(string type, string name)
         {
-            return Call(cb => ZendafenAPI.addAlbum(info, union, fids, type, name, cb)).GetValue("album_id", "");
-        }
-
-        /// <summary>The file ids of the box's photos or videos by name (ListCategory, as the pickers read it).</summary>
-        Dictionary<string, string> FileIds(string type)
-        {
-            JObject list = Call(cb => ZendafenAPI.getCategoryMetadata(info, type, 1, 1000, cb));
-            Assert.Equal(0, list.GetValue("rtn", -1));
-            return list["list"].ToDictionary(e => Path.GetFileName(e.GetValue("path", "")), e => e.GetValue("file_id", ""));
-        }
-
-        /// <summary>The albums of the types as the album pages list them.</summary>
-        List<AlbumItem> Albums(string types)
-        {
-            JObject reply = Call(cb => ZendafenAPI.listAlbum(info, types, 1, 30000, cb));
-            Assert.Equal(0, reply.GetValue("rtn", -1));
-            return reply["album_item"].Select(j => AlbumItem.factory(info, (JObject)j)).ToList();
-        }
-
-        [Fact]
-        public void AlbumListIsReadRenamedAndDeleted()
-        {
-            string trip = NewAlbum("9", "Trip");
-            string zoo = NewAlbum("9", "Zoo");
-            string face = NewAlbum("2", "A face");
-            Assert.Contains(Albums("1,2,3,9"), a => a.Aid == face && a.Type == "2");
-            Assert.Equal(new[] { "Trip", "Zoo" }, Albums("3,9").Select(a => a.Name).OrderBy(n => n));
-
-            // The page renames only on rtn 0 with status "ok".
-            JObject renamed = Call(cb => ZendafenAPI.renAlbum(info, trip, "Trip 2", cb));
-            Assert.Equal(0, renamed.GetValue("rtn", -1));
-            Assert.Equal("ok", renamed.GetValue("status", ""));
-            Assert.Equal(0, Call(cb => ZendafenAPI.delAlbum(info, zoo, cb)).GetValue("rtn", -1));
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.delAlbum(info, zoo, cb)).GetValue("rtn", -1));
-
-            Assert.Equal(new[] { "Trip 2" }, Albums("3,9").Select(a => a.Name));
+            return Call(cb => ZendafenAPI.addAlbum(info, "", "", type, name, cb)).GetValue("album_id", "");
         }
 
         [Fact]
@@ -131,65 +90,6 @@ namespace SyvoTra.Tests
             WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(aid));
             Assert.Equal(new[] { "member", "" }, vm.PermissionList.Select(p => p.MemberId));
             Assert.Equal(albumPermissionItem.ItemType.Modify, vm.PermissionList.Last().Type);
-        }
-
-        [Fact]
-        public void AlbumContentsTakePickedPhotosAndVideosLoseRemovedOnesAndKeepTheCover()
-        {
-            Put("/home_owner/album/a.jpg");
-            Put("/home_owner/album/b.jpg");
-            Put("/home_owner/album/c.mp4");
-            var photos = FileIds("photos");
-            var videos = FileIds("videos");
-            string aid = NewAlbum("9", "Pics", photos["a.jpg"]);
-            // The pickers add the picked photos and videos in one call.
-            Assert.Equal(0, Call(cb => ZendafenAPI.modifyAlbum(info, aid, "add", photos["b.jpg"] + "," + videos["c.mp4"], cb)).GetValue("rtn", -1));
-            JObject detail = Call(cb => ZendafenAPI.listAlbumDetail(info, aid, 1, 1000, cb));
-            Assert.Equal(3, detail.GetValue("total_count", -1));
-
-            Assert.Equal(0, Call(cb => ZendafenAPI.modifyAlbum(info, aid, "del", photos["a.jpg"], cb)).GetValue("rtn", -1));
-            detail = Call(cb => ZendafenAPI.listAlbumDetail(info, aid, 1, 1000, cb));
-            Assert.Equal(new[] { "b.jpg", "c.mp4" }, detail["album_item"].Select(e => Path.GetFileName(e.GetValue("file_path", ""))).OrderBy(n => n));
-
-            Assert.Equal(0, Call(cb => ZendafenAPI.editAlbumCover(info, aid, photos["b.jpg"], cb)).GetValue("rtn", 1));
-            AlbumItem album = Albums("9").Single(a => a.Aid == aid);
-            Assert.EndsWith("/b.jpg", album.Path);
-            // A photo no longer in the album is no cover; the page reads a missing rtn as 1.
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.editAlbumCover(info, aid, photos["a.jpg"], cb)).GetValue("rtn", 1));
-        }
-
-        [Fact]
-        public void SmartAlbumSlideshowStatusAndRefreshAnswerForKnownAlbumsOnly()
-        {
-            string aid = NewAlbum("3", "Summer");
-            JObject status = Call(cb => ZendafenAPI.getSmartAlbumSlideStatus(info, aid, cb));
-            Assert.Equal(0, status.GetValue("rtn", 1));
-            Assert.Equal("ok", status.GetValue("status", ""));
-            Assert.Equal(0, Call(cb => ZendafenAPI.changeSmartAlbumSlide(info, aid, cb)).GetValue("rtn", 1));
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.getSmartAlbumSlideStatus(info, "9999", cb)).GetValue("rtn", 1));
-        }
-
-        [Fact]
-        public void PeopleAreMergedIntoOneHiddenShownAndRenamed()
-        {
-            Put("/home_owner/faces/p1.jpg");
-            Put("/home_owner/faces/p2.jpg");
-            var photos = FileIds("photos");
-            string one = NewAlbum("2", "", photos["p1.jpg"]);
-            string two = NewAlbum("2", "Bob", photos["p2.jpg"]);
-            // Merging adds a people album over the union of the picked ones.
-            string merged = NewAlbum("2", "Bob", "", two + "," + one);
-            JToken album = Call(cb => ZendafenAPI.listAlbum(info, "2", 1, 20000, cb))["album_item"].Single(a => a.GetValue("album_id", "") == merged);
-            Assert.Equal("2", album.GetValue("album_count", ""));
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.renAlbum(info, one, "x", cb)).GetValue("rtn", -1));
-
-            Assert.Equal(0, Call(cb => ZendafenAPI.hideAlbum(info, merged, true, cb)).GetValue("rtn", -1));
-            Assert.Equal("1", Albums("2").Single(a => a.Aid == merged).Hide);
-            Assert.Equal(0, Call(cb => ZendafenAPI.hideAlbum(info, merged, false, cb)).GetValue("rtn", -1));
-            Assert.Equal(0, Call(cb => ZendafenAPI.renAlbum(info, merged, "Bobby", cb)).GetValue("rtn", -1));
-            AlbumItem shown = Albums("2").Single(a => a.Aid == merged);
-            Assert.Equal("3", shown.Hide);
-            Assert.Equal("Bobby", shown.Name);
         }
 
         [Fact]

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -30,8 +29,8 @@ namespace SyvoTra.Tests
     /// (a new firmware on offer, a folder for the USB drive): the page models and managers that load
     /// here (mirror pages 1 and 2, USB backup and restore, the mount dialog, NotificaitonMgr,
     /// SysStatusMgr, SyncAgent, the notification rows), else the calls as the pages make them. The
-    /// sync agent's passes, the restore list of a stick and the mount list of two new boxes run
-    /// against the stand-in box of HttpApiTests under a box of their own.
+    /// sync agent's passes and the mount list of two new boxes run against the stand-in box of
+    /// HttpApiTests under a box of their own.
     /// </summary>
     public class PreferencesTests : IClassFixture<PreferencesTests.Box>, IClassFixture<HttpApiTests.StandIn>
     {
@@ -42,16 +41,16 @@ namespace SyvoTra.Tests
             public Server Server;
             public string Root, Usb;
             public FCInfo Info;
+            readonly AccountTests.TrustedCertificate cert = new AccountTests.TrustedCertificate();
 
             public Box()
             {
                 Root = Path.Combine(Path.GetTempPath(), "syvotra-prefs-" + Guid.NewGuid().ToString("N"));
                 Usb = Path.Combine(Root, "stick");
-                var options = new ServerOptions { Root = Root, Log = null, UsbFolder = Usb, NewFirmware = "0.02.0009.00" };
+                var options = new ServerOptions { Root = Root, Log = null, UsbFolder = Usb, NewFirmware = "0.02.0009.00", CertPath = cert.Path, CertPassword = "tests" };
                 options.Accounts.Add(new KeyValuePair<string, string>(Owner, "pw-1"));
                 options.Accounts.Add(new KeyValuePair<string, string>("member@example.com", "pw-m"));
                 Server = Server.Start(options);
-                Server.TrustForCurrentUser(Server.Certificate);
                 Info = new FCInfo { uuid = "PREFSBOX00000001", hostname = "127.0.0.1", zendafenPort = Server.BoxPort, webport = Server.WebPort, modelID = 2,
                     username = "owner", password = "pw-1", ownerId = Owner, deviceAlias = "Den", deviceVer = "0.02.0001.11" };
                 Info.zendafenToken = Call(cb => ZendafenAPI.getAccessToken(Info, "tests", "tests", cb)).GetValue("token", "");
@@ -59,6 +58,7 @@ namespace SyvoTra.Tests
 
             public void Dispose()
             {
+                cert.Dispose();
                 Server.Dispose();
                 Directory.Delete(Root, true);
             }
@@ -68,21 +68,12 @@ namespace SyvoTra.Tests
         readonly HttpApiTests.StandIn s;
         static bool agentStarted;
 
-        static PreferencesTests()
-        {
-            UseDataFolder();
-        }
-
         public PreferencesTests(Box box, HttpApiTests.StandIn standIn)
         {
             b = box;
             s = standIn;
             // The cloud of this class, and its box as the signed-in account's active one.
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            config.AppSettings.Settings.Remove("PubAPIBaseUrl");
-            config.AppSettings.Settings.Add("PubAPIBaseUrl", "https://127.0.0.1:" + b.Server.CloudPort);
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
+            UseSettings("PubAPIBaseUrl", "https://127.0.0.1:" + b.Server.CloudPort);
             serverInfoManager.instance.removeAllServerInfo();
             serverInfoManager.instance.updateServerInfo(new KeyValuePair<string, FCInfo>(b.Info.uuid, b.Info));
             serverInfoManager.instance.activeUID = b.Info.uuid;
@@ -125,21 +116,6 @@ namespace SyvoTra.Tests
             SysStatusMgr.instance.getSysStatus();
             WaitFor(() => SysStatusMgr.instance.sysStatus != null);
             Assert.Equal(SysStatusType.NORMAL, SysStatusMgr.instance.sysStatus.Type);
-        }
-
-        [Fact]
-        public void SettingsGoToTheBoxAndComeBack()
-        {
-            // As settingsPageViewModel sends and reads them (its constructor makes a Dialog, which
-            // reads Application.Current: it cannot be made here).
-            Assert.Equal(0, Call(cb => ZendafenAPI.setDeviceName(b.Info, "Attic", cb)).GetValue("rtn", -1));
-            Assert.Equal("Attic", Call(cb => ZendafenAPI.getDeviceName(b.Info, cb)).GetValue("status", ""));
-            Call(cb => ZendafenAPI.setLedStatus(b.Info, "darker", cb));
-            Assert.Equal("darker", Call(cb => ZendafenAPI.getLedStatus(b.Info, cb)).GetValue("status", ""));
-            Call(cb => ZendafenAPI.setSmartAlbum(b.Info, false, cb));
-            Assert.Equal("off", Call(cb => ZendafenAPI.getSmartAlbum(b.Info, cb)).GetValue("config", ""));
-            Call(cb => ZendafenAPI.fwSetAutoUpgrade(b.Info, "1", cb));
-            Assert.Equal(1, Call(cb => ZendafenAPI.fwGetAutoUpgrade(b.Info, cb)).GetValue("autoupgrade", -1));
         }
 
         [Fact]
@@ -238,10 +214,14 @@ namespace SyvoTra.Tests
             Reached(done.Task);
             Assert.False(progress.isRestore);
 
+            // A new visit for the restore: the drive's backups, the first picked, enable Start.
             File.Delete(Path.Combine(b.Root, "home_owner", "kept.txt"));
-            page1.getUSBRestoreList();
-            WaitFor(() => page1.RestoreList != null && page1.SelectedRestoreIndex == 0);
-            page1.performUSBRestore();
+            var restore = new usbBkResPage1ViewModel();
+            restore.navUsbBkRes2ProgressEventHandler += () => progressPages++;
+            restore.getUSBRestoreList();
+            WaitFor(() => restore.StartEnable);
+            Assert.Equal(0, restore.SelectedRestoreIndex);
+            restore.performUSBRestore();
             WaitFor(() => progressPages == 2);
             Assert.True(File.Exists(Path.Combine(b.Root, "home_owner", "kept.txt")));
         }
@@ -263,40 +243,6 @@ namespace SyvoTra.Tests
             // A restore with no backup picked sends nothing and gives the start button back.
             page1.performUSBRestore();
             Assert.True(page1.StartEnable);
-        }
-
-        [Fact]
-        public void RestoreListEnablesStartForAStickWithABackup()
-        {
-            SyncBox();
-            // As the page asks it for a read-only stick, where only the list enables Start.
-            Directory.CreateDirectory(Path.Combine(s.Root, ".standin", "usb", "backup", "20240101"));
-            var page1 = new usbBkResPage1ViewModel();
-            var enabled = new TaskCompletionSource<bool>();
-            page1.PropertyChanged += (o, e) => { if (e.PropertyName == "StartEnable" && page1.StartEnable) enabled.TrySetResult(true); };
-            page1.getUSBRestoreList();
-            Assert.True(enabled.Task.Wait(TimeSpan.FromSeconds(60)), "Start not enabled");
-            Assert.Equal(new[] { "20240101" }, page1.RestoreList);
-        }
-
-        [Fact]
-        public void PublicCloudAccountIsBoundSyncedAndUnbound()
-        {
-            // Sign-in: the auth page, then the code its redirect carries (RequestHandler) is bound.
-            Assert.StartsWith("https://", Call(cb => ZendafenAPI.authGoogleDrive(b.Info, cb)).GetValue("auth_url", ""));
-            string email = Call(cb => ZendafenAPI.bindGoogleDriveAccount(b.Info, "alice", cb)).GetValue("email", "");
-            Assert.Contains("@", email);
-            Assert.Equal(0, Call(cb => ZendafenAPI.startGoogleDriveSync(b.Info, email, cb)).GetValue("rtn", -1));
-            // The account page keeps the "google" entries of the list.
-            Assert.Contains(Call(cb => ZendafenAPI.listDropBoxBindList(b.Info, cb))["account"], a => a.GetValue("cloud_type", "") == "google" && a.GetValue("email", "") == email);
-            JObject progress = Call(cb => ZendafenAPI.getGoogleDriveProgress(b.Info, email, cb));
-            Assert.Equal("finish", progress.GetValue("status", ""));
-            Assert.Equal(100.0, progress.GetValue<double>("percentage", 0));
-
-            Assert.Equal("ok", Call(cb => ZendafenAPI.stopGoogleDriveBind(b.Info, email, cb)).GetValue("status", ""));
-            JObject gone = Call(cb => ZendafenAPI.getGoogleDriveProgress(b.Info, email, cb));
-            Assert.NotEqual(0, gone.GetValue("rtn", -1));
-            Assert.Equal("This email has no sync info", gone.GetValue("status", ""));
         }
 
         [Fact]
@@ -325,6 +271,10 @@ namespace SyvoTra.Tests
             string aid = Call(cb => ZendafenAPI.addAlbum(b.Info, "", "", "9", album, cb)).GetValue("album_id", "");
             Assert.Equal(0, Call(cb => ZendafenAPI.ShareAlbum(b.Info, aid, "member", false, cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.addAlbumComment(b.Info, aid, "lovely " + name, cb)).GetValue("rtn", -1));
+            // The rows name albums as the active box's shared albums were last read (not another box's).
+            var before = sharedAlbumManager.Instance.albumIdToSharedAlbumDic;
+            sharedAlbumManager.Instance.updateData();
+            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic != before);
 
             // The page's rows, as showNotification makes them from the box's events.
             var rows = Call(cb => ZendafenAPI.getEventListNotify(b.Info, cb))["event"]

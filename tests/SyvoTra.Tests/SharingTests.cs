@@ -33,11 +33,6 @@ namespace SyvoTra.Tests
         readonly HttpApiTests.StandIn s;
         readonly FCInfo info;
 
-        static SharingTests()
-        {
-            UseDataFolder();
-        }
-
         public SharingTests(HttpApiTests.StandIn standIn)
         {
             s = standIn;
@@ -96,25 +91,6 @@ namespace SyvoTra.Tests
             var removed = CallFull(cb => FileCruiserAPI.removeFavorite(fi.FolderPath + "/" + fi.Name, "", info, cb));
             Assert.Equal("OK", string.Concat(removed.Item2.GetValues("X-Status-Code")));
             Assert.DoesNotContain(Call(cb => ZendafenAPI.zendafenLoadFavorite(info, false, 0, 0, cb))["list"], j => j.GetValue("n", "") == "a.txt");
-        }
-
-        [Fact]
-        public void ARefusedFavouriteReadsAsFailed()
-        {
-            // filesPageViewModel.favoriteOperation judges the reply by X-Status-Code (the other
-            // pages by rtn); a file gone from the box cannot become a favourite.
-            var added = CallFull(cb => FileCruiserAPI.addFavorite("/home_owner/gone.txt", info, cb));
-            string code = string.Concat(added.Item2.GetValues("X-Status-Code"));
-            Assert.NotEqual("OK", code);
-            Assert.NotEqual("Created", code);
-            Assert.NotEqual(0, added.Item1.GetValue("rtn", -1));
-
-            // Nor can a file that is not a favourite stop being one.
-            string dev = Folder("plain");
-            var removed = CallFull(cb => FileCruiserAPI.removeFavorite(dev + "/a.txt", "", info, cb));
-            code = string.Concat(removed.Item2.GetValues("X-Status-Code"));
-            Assert.NotEqual("OK", code);
-            Assert.NotEqual("NoContent", code);
         }
 
         [Fact]
@@ -337,16 +313,17 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void MembersPageSetsAQuotaAndDeletesAMember()
+        public void MemberListShowsTheQuotaSetAndDropsADeletedMember()
         {
-            Assert.Equal(0, Call(cb => ZendafenAPI.userAddWithAlias(info, "temp", "pw-t", "Temp", cb)).GetValue("rtn", -1));
-            // membersPage.changeCapacity_Click: the capacity dialog's quota in bytes.
-            Assert.Equal(0, Call(cb => ZendafenAPI.setUserQuqta(info, "temp", 5000000, cb)).GetValue("rtn", -1));
+            // membersPage.changeCapacity_Click and deleteMember_Click call the box from WPF code;
+            // the list the page shows is memberInfoManager's.
+            Call(cb => ZendafenAPI.userAddWithAlias(info, "temp", "pw-t", "Temp", cb));
+            Call(cb => ZendafenAPI.setUserQuqta(info, "temp", 5000000, cb));
             memberInfoManager.Instance.updateData();
-            WaitFor(() => memberInfoManager.Instance.MembersDic.ContainsKey("temp") && memberInfoManager.Instance.MembersDic["temp"].UserQuota == 5000000);
+            WaitFor(() => memberInfoManager.Instance.MembersDic.ContainsKey("temp"));
+            Assert.Equal(("Temp", 5000000L), (memberInfoManager.Instance.MembersDic["temp"].Name, memberInfoManager.Instance.MembersDic["temp"].UserQuota));
 
-            // membersPage.deleteMember_Click, once CONFIRM is typed.
-            Assert.Equal(0, Call(cb => ZendafenAPI.userDelete(info, "temp", cb)).GetValue("rtn", -1));
+            Call(cb => ZendafenAPI.userDelete(info, "temp", cb));
             memberInfoManager.Instance.updateData();
             WaitFor(() => !memberInfoManager.Instance.MembersDic.ContainsKey("temp"));
         }

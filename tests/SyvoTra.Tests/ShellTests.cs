@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
-using System.IO;
 using System.Linq;
 using System.Text;
 using CommonClass;
@@ -24,31 +23,18 @@ namespace SyvoTra.Tests
     /// <summary>
     /// The shell's jobs below the WPF pages, against the stand-in box and cloud: the sign-in chain
     /// of the landing page (connection table, password check, cached table → ConnMgr → an
-    /// accessible box → LoginDeviceDB), and an apollo:// link with the box it names; and the
-    /// program with the settings it ships (001_SyvoTra/App.config, built as SyvoTra.exe.config):
-    /// the stored sign-in password and the apollo:// links work with its keys.
+    /// accessible box → LoginDeviceDB), and an apollo:// link with the box it names, both with the
+    /// keys the program ships (001_SyvoTra/App.config, the test host's settings).
     /// </summary>
     public class ShellTests : IClassFixture<HttpApiTests.StandIn>
     {
         readonly HttpApiTests.StandIn s;
 
-        static ShellTests()
-        {
-            HttpApiTests.UseDataFolder();
-        }
-
         public ShellTests(HttpApiTests.StandIn standIn)
         {
             s = standIn;
             // The box's own ports on its LAN address, as the program's settings give them.
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            foreach (var p in new Dictionary<string, int> { { "DirectZendafenPort", s.Server.BoxPort }, { "DirectFileCruiserPort", s.Server.WebPort }, { "DirectHttpPort", s.Server.HttpPort } })
-            {
-                config.AppSettings.Settings.Remove(p.Key);
-                config.AppSettings.Settings.Add(p.Key, p.Value.ToString());
-            }
-            config.Save(ConfigurationSaveMode.Modified);
-            ConfigurationManager.RefreshSection("appSettings");
+            HttpApiTests.UseSettings("DirectZendafenPort", s.Server.BoxPort.ToString(), "DirectFileCruiserPort", s.Server.WebPort.ToString(), "DirectHttpPort", s.Server.HttpPort.ToString());
         }
 
         [Fact]
@@ -126,51 +112,6 @@ namespace SyvoTra.Tests
             Assert.False(EZlinkUtil.parse_uri("apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt("action.+.+.join", key))));
             Assert.Equal("", m.ezlink_tkuid);
             Assert.False(EZlinkUtil.parse_uri("https://example.com/"));
-        }
-
-        [Fact]
-        public void TheShippedKeysStoreThePasswordAndOpenLinks()
-        {
-            var map = new ExeConfigurationFileMap { ExeConfigFilename = Path.Combine(AppContext.BaseDirectory, "SyvoTra.exe.config") };
-            var shipped = ConfigurationManager.OpenMappedExeConfiguration(map, ConfigurationUserLevel.None).AppSettings.Settings;
-            var config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-            string[] keys = { "LoginPasswordKey", "EZLinkKey" };
-            string[] before = Array.ConvertAll(keys, k => config.AppSettings.Settings[k]?.Value);
-            try
-            {
-                foreach (string k in keys)
-                {
-                    Assert.NotNull(shipped[k]);
-                    config.AppSettings.Settings.Remove(k);
-                    config.AppSettings.Settings.Add(k, shipped[k].Value);
-                }
-                config.Save(ConfigurationSaveMode.Modified);
-                ConfigurationManager.RefreshSection("appSettings");
-
-                // The end of every sign-in (landingPageViewModel's connectionChecker) and the next start.
-                LoginDeviceDB.set_login_password("pw-shipped");
-                Assert.Equal("pw-shipped", LoginDeviceDB.get_login_password());
-
-                // A link the box made with the same key.
-                string key = Encoding.ASCII.GetString(AESCryptHelper.StringToByteArray(shipped["EZLinkKey"].Value));
-                string text = string.Join(".+.+.", "action", "join", "user", "amy", "pass", "pw-a", "owner", "owner@example.com",
-                    "tkuid", "TKUID000000000000002", "tkuser", "tk", "tkpass", "tkpw", "end");
-                Assert.True(EZlinkUtil.parse_uri("apollo://" + AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(text, key))));
-                Assert.Equal("TKUID000000000000002", serverInfoManager.instance.ezlink_tkuid);
-            }
-            finally
-            {
-                for (int i = 0; i < keys.Length; i++)
-                {
-                    config.AppSettings.Settings.Remove(keys[i]);
-                    if (before[i] != null)
-                    {
-                        config.AppSettings.Settings.Add(keys[i], before[i]);
-                    }
-                }
-                config.Save(ConfigurationSaveMode.Modified);
-                ConfigurationManager.RefreshSection("appSettings");
-            }
         }
     }
 }

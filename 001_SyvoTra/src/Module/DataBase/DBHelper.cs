@@ -75,16 +75,12 @@ namespace SyvoTra.Module.DataBase
         // paths
 
         /// <summary>
-        /// The folder of all local databases: the DataFolder setting or the SYVOTRA_DATA_FOLDER
-        /// environment variable when given, else SyvoTra under the user's application data.
+        /// The folder of all local databases: the DataFolder setting when given, else SyvoTra
+        /// under the user's application data.
         /// </summary>
         public string getBaseFolder()
         {
-            string folder = Environment.GetEnvironmentVariable("SYVOTRA_DATA_FOLDER");
-            if (string.IsNullOrEmpty(folder))
-            {
-                folder = System.Configuration.ConfigurationManager.AppSettings["DataFolder"];
-            }
+            string folder = System.Configuration.ConfigurationManager.AppSettings["DataFolder"];
             if (string.IsNullOrEmpty(folder))
             {
                 folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "SyvoTra");
