@@ -39,6 +39,8 @@ namespace SyvoTra.Tests
         {
             public string Path;
             readonly X509Certificate2 cert;
+            /// <summary>The stand-ins' folders that Start made, removed with the certificate.</summary>
+            readonly List<string> roots = new List<string>();
 
             public TrustedCertificate()
             {
@@ -74,8 +76,9 @@ namespace SyvoTra.Tests
             /// </summary>
             public Server Start(int lanPort, params string[] accounts)
             {
-                var options = new ServerOptions { Root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-box-" + Guid.NewGuid().ToString("N")), Log = null,
-                    CertPath = Path, CertPassword = "tests" };
+                string root = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "syvotra-box-" + Guid.NewGuid().ToString("N"));
+                roots.Add(root);
+                var options = new ServerOptions { Root = root, Log = null, CertPath = Path, CertPassword = "tests" };
                 foreach (string a in accounts)
                 {
                     options.Accounts.Add(new KeyValuePair<string, string>(a.Split(':')[0], a.Split(':')[1]));
@@ -96,6 +99,10 @@ namespace SyvoTra.Tests
                     store.Remove(cert);
                 }
                 File.Delete(Path);
+                foreach (string root in roots)
+                {
+                    Directory.Delete(root, true);
+                }
             }
         }
 

@@ -57,12 +57,21 @@ namespace SyvoTra.Tests
 
         static bool dataFolderSet;
 
-        /// <summary>Sets the program's data folder (its DataFolder setting) to one of this run's own, once.</summary>
+        /// <summary>
+        /// Sets the program's data folder (its DataFolder setting) to one of this run's own, once;
+        /// it is removed when the test process ends.
+        /// </summary>
         internal static void UseDataFolder()
         {
             if (!dataFolderSet)
             {
-                UseSettings("DataFolder", Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N")));
+                string folder = Path.Combine(Path.GetTempPath(), "syvotra-tests-" + Guid.NewGuid().ToString("N"));
+                UseSettings("DataFolder", folder);
+                AppDomain.CurrentDomain.ProcessExit += (o, e) =>
+                {
+                    if (Directory.Exists(folder))
+                        Directory.Delete(folder, true);
+                };
                 dataFolderSet = true;
             }
         }

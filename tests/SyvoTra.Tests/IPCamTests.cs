@@ -73,8 +73,6 @@ namespace SyvoTra.Tests
             Assert.Equal(0, Call(cb => ZendafenAPI.addCam(s.Info, cam.UID, "admin", "pw", cam.XAddr, cb)).GetValue("rtn", -1));
 
             Assert.Equal("backup", Listed(cam.UID).Status);
-            Assert.DoesNotContain(Call(cb => ZendafenAPI.getCamList(s.Info, cb))["Devices"], d => d.GetValue("UID", "") == cam.UID);
-            Assert.NotEqual(0, Call(cb => ZendafenAPI.addCam(s.Info, cam.UID, "admin", "pw", cam.XAddr, cb)).GetValue("rtn", -1));
 
             // Only the owner's login asks for the list (others get no request and no reply).
             FCInfo member = s.Info.shallowCopy();

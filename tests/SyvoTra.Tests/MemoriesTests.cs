@@ -19,8 +19,8 @@ namespace SyvoTra.Tests
 {
     /// <summary>
     /// The memories jobs below their WPF pages, against the stand-in box started in this process:
-    /// the view models that load here (the album page's share list, also sharing an album nobody
-    /// shares yet from its edit row, and the media viewer's rename) and the box-side delete
+    /// the view models that load here (sharing an album nobody shares yet from its edit row, and
+    /// the media viewer's rename and share list) and the box-side delete
     /// (MemoryDelMgr with the operations MemoryMgrDB keeps). The album, people and smart-album
     /// pages make their calls in their WPF code, and the photo and video rows (PhotoItem, VideoItem)
     /// and the album cache name WPF types: those jobs have no test here.
@@ -51,28 +51,11 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void AlbumInfoPanelListsTheMembersTheAlbumIsSharedTo()
-        {
-            string aid = NewAlbum("9", "Shared");
-            Assert.Equal(0, Call(cb => ZendafenAPI.userAddWithAlias(info, "amy", "pw-amy", "Amy", cb)).GetValue("rtn", -1));
-            Assert.Equal(0, Call(cb => ZendafenAPI.ShareAlbum(info, aid, "amy", true, cb)).GetValue("rtn", -1));
-
-            var vm = new memoryAlbumPageViewModel();
-            var before = sharedAlbumManager.Instance.albumIdToSharedAlbumDic;
-            vm.updatePermission();
-            WaitFor(() => sharedAlbumManager.Instance.albumIdToSharedAlbumDic != before);
-            vm.ActiveAlbumItem = new AlbumItem() { Aid = aid };
-            albumPermissionItem amy = Assert.Single(vm.PermissionList, p => p.Type == albumPermissionItem.ItemType.Normal);
-            Assert.Equal("amy", amy.MemberId);
-            Assert.True(amy.IsSharable);
-        }
-
-        [Fact]
         public void AnAlbumNobodySharesYetIsSharedFromItsEditRow()
         {
             string aid = NewAlbum("9", "Unshared");
             memberInfoManager.Instance.updateData();
-            WaitFor(() => memberInfoManager.Instance.Members.Any(m => m.MemberID == "member"));
+            WaitFor(() => memberInfoManager.Instance.Members.Any(m => m.MemberID == "member" && m.ServerUID == info.uuid));
 
             // The album page reads the box's album shares when it loads.
             var vm = new memoryAlbumPageViewModel();
@@ -88,11 +71,12 @@ namespace SyvoTra.Tests
             bool shown = false;
             vm.PropertyChanged += (o, e) => shown |= e.PropertyName == "PermissionList" && vm.PermissionList.Any(p => p.MemberId == "member");
             var editor = new permissionEditorDialogViewModel() { AlbumPermissionItem = edit };
-            editor.MemberList.Single(m => m.MemberId == "member").permission = Permission.Read;
+            editor.MemberList.Single(m => m.MemberId == "member").permission = Permission.ReadWrite;
             editor.applyPermission();
             vm.updatePermission();
             WaitFor(() => shown);
             Assert.Equal(new[] { "member", "" }, vm.PermissionList.Select(p => p.MemberId));
+            Assert.True(vm.PermissionList.First().IsSharable);
             Assert.Equal(albumPermissionItem.ItemType.Modify, vm.PermissionList.Last().Type);
         }
 
@@ -124,6 +108,23 @@ namespace SyvoTra.Tests
 
             Assert.False(vm.changeItemName("taken.jpg"));
             Assert.Equal("f.jpg", vm.ActiveItem.Name);
+
+            // The panel's permission editor shares the folder; once it has closed, updatePermission
+            // raises PermissionList when the box has answered, and the list then holds the share.
+            memberInfoManager.Instance.updateData();
+            WaitFor(() => memberInfoManager.Instance.Members.Any(m => m.MemberID == "member" && m.ServerUID == info.uuid));
+            var editor = new permissionEditorDialogViewModel() { PermissionItem = folderPermissionItem.getModifyItem(info.uuid, "/home_owner/viewer") };
+            editor.MemberList.Single(m => m.MemberId == "member").permission = Permission.ReadWrite;
+            editor.applyPermission();
+            List<string> shown = null;
+            vm.PropertyChanged += (o, e) =>
+            {
+                if (e.PropertyName == "PermissionList")
+                    shown = (vm.PermissionList ?? new List<folderPermissionItem>()).Select(p => p.MemberId + ":" + p.permission).ToList();
+            };
+            vm.updatePermission();
+            WaitFor(() => shown != null);
+            Assert.Contains("member:ReadWrite", shown);
         }
     }
 }

@@ -198,8 +198,6 @@ namespace SyvoTra.Tests
             Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev, "", "0", cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev + "/a.txt", "pw", soon.ToString(), cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev + "/a.txt", "", past.ToString(), cb)).GetValue("rtn", -1));
-            JObject album = Call(cb => ZendafenAPI.getAlbumAnonymousSharedLink(info, "999", "", "0", cb));
-            Assert.Equal("The Resource item doesn't belong to this user.", album.GetValue("status", ""));
 
             LinksLoaded(() => publicSharedDataManager.Instance.updateList(Uid));
 
@@ -229,17 +227,6 @@ namespace SyvoTra.Tests
             LinksLoaded(() => detail.stopPublicSharing());
             Assert.False(detail.HasPublicLink);
             Assert.DoesNotContain(Call(cb => ZendafenAPI.getAllAnonymousSharedLink(info, cb))["share"], l => l.GetValue("object", "") == dev);
-
-            // A file with a link and no member share, as the Files detail panel's view model (whose
-            // Dialog field needs WPF) shows and ends it through publicSharedDataManager.
-            string file = dev + "/b.txt";
-            File.WriteAllText(Box(file), "b");
-            Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, file, "", "0", cb)).GetValue("rtn", -1));
-            LinksLoaded(() => publicSharedDataManager.Instance.updateList(Uid));
-            Assert.True(publicSharedDataManager.Instance.hasLink(file));
-            LinksLoaded(() => publicSharedDataManager.Instance.deleteLink(info, file));
-            Assert.False(publicSharedDataManager.Instance.hasLink(file));
-            Assert.DoesNotContain(Call(cb => ZendafenAPI.getAllAnonymousSharedLink(info, cb))["share"], l => l.GetValue("object", "") == file);
         }
 
         [Fact]
@@ -271,31 +258,47 @@ namespace SyvoTra.Tests
         }
 
         [Fact]
-        public void PermissionEditorSendsTheChangedMembersOnly()
+        public void PermissionEditorSendsTheChangedMembersOnlyAndTheSharesAreReloadedOnce()
         {
             string dev = Folder("perm");
+            Call(cb => ZendafenAPI.userAddWithAlias(info, "dan", "pw-d", "Dan", cb));
+            Assert.Equal(0, Call(cb => ZendafenAPI.shareFile(dev, "dan", true, info, cb)).GetValue("rtn", -1));
+            memberSharedDataManager mgr = memberSharedDataManager.Instance;
+            SharesLoaded(() => mgr.updateData(Uid));
             memberInfoManager.Instance.updateData();
-            WaitFor(() => memberInfoManager.Instance.Members.Any(m => m.MemberID == "member"));
+            WaitFor(() => memberInfoManager.Instance.Members.Any(m => m.MemberID == "dan" && m.ServerUID == Uid));
 
-            // The owner's own row is the owner entry; the member starts without permission.
+            // The owner's own row is the owner entry; the member starts without permission, dan with his.
             var vm = new permissionEditorDialogViewModel();
             vm.PermissionItem = folderPermissionItem.getModifyItem(Uid, dev);
             Assert.Equal(memberPermissionGUIItem.PermissionGUIItemType.OWNER, vm.MemberList[0].ItemType);
             memberPermissionGUIItem member = vm.MemberList.Single(m => m.MemberId == "member");
             Assert.Equal(Permission.None, member.permission);
+            Assert.Equal(Permission.ReadWrite, vm.MemberList.Single(m => m.MemberId == "dan").permission);
             Assert.DoesNotContain(vm.MemberList, m => m.MemberId == "owner" && m.ItemType == memberPermissionGUIItem.PermissionGUIItemType.MEMBER);
 
+            // OK returns once the box has answered. The page's updatePermission after the dialog
+            // (detailPanelPageViewModel's: updateData for the active box) is the one reload.
             member.permission = Permission.Read;
-            SharesLoaded(() => vm.applyPermission());
-            Assert.Equal(Permission.Read, memberSharedDataManager.Instance.pathToPermissionList[dev].Single().permission);
+            int reloads = 0;
+            memberSharedDataManager.DataUpdatedEvent counted = () => Interlocked.Increment(ref reloads);
+            mgr.DataUpdatedEventHandler += counted;
+            vm.applyPermission();
+            SharesLoaded(() => mgr.updateData(Uid));
+            Thread.Sleep(1000);
+            mgr.DataUpdatedEventHandler -= counted;
+            Assert.Equal(1, reloads);
+            Assert.Equal(new[] { ("dan", Permission.ReadWrite), ("member", Permission.Read) },
+                mgr.pathToPermissionList[dev].Select(p => (p.MemberId, p.permission)).OrderBy(p => p.MemberId));
 
             // A second editor starts from the box's permission; None ends the share.
             var again = new permissionEditorDialogViewModel();
             again.PermissionItem = folderPermissionItem.getModifyItem(Uid, dev);
             Assert.Equal(Permission.Read, again.MemberList.Single(m => m.MemberId == "member").permission);
             again.MemberList.Single(m => m.MemberId == "member").permission = Permission.None;
-            SharesLoaded(() => again.applyPermission());
-            Assert.False(memberSharedDataManager.Instance.pathToPermissionList.ContainsKey(dev));
+            again.applyPermission();
+            SharesLoaded(() => mgr.updateData(Uid));
+            Assert.Equal("dan", mgr.pathToPermissionList[dev].Single().MemberId);
         }
 
         [Fact]

@@ -601,7 +601,7 @@ namespace SyvoTra.Properties {
         }
         
         /// <summary>
-        ///   Looks up a localized string similar to The camera is disconnected.
+        ///   Looks up a localized string similar to The camera did not accept its account.
         /// </summary>
         public static string errorcodemsg3024 {
             get {

@@ -53,6 +53,11 @@ namespace SyvoTra.ViewModel
             _type = type;
         }
 
+        public PRIMARY_TYPE MainPageType
+        {
+            get { return _type; }
+        }
+
         /// <summary>
         /// The item shown: the selected item of the list this panel belongs to.
         /// </summary>

@@ -162,17 +162,18 @@ namespace SyvoTra.ViewModel
             cmdDownloadUSBOp = new RelayCommand(o => { if (navDLUSBEventHandler != null) navDLUSBEventHandler(); });
             cmdAlbum = new RelayCommand(o => { if (navAlbumEventHandler != null) navAlbumEventHandler(); });
             cmdVideo = new RelayCommand(o => { if (navVideoEventHandler != null) navVideoEventHandler(); });
+            memberSharedDataManager.Instance.DataUpdatedEventHandler += () => RaisePropertyChanged("PermissionList");
         }
 
         /// <summary>
-        /// Reads the shares again after the permission editor closed.
+        /// Reads the shares again after the permission editor closed; PermissionList follows when
+        /// the box has answered.
         /// </summary>
         public void updatePermission()
         {
             if (serverInfoManager.instance.ActiveServer == null)
                 return;
             memberSharedDataManager.Instance.updateData(serverInfoManager.instance.ActiveServer.uuid);
-            RaisePropertyChanged("PermissionList");
         }
 
         private void updateUSBstatus()

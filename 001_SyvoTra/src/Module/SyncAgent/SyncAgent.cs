@@ -121,26 +121,37 @@ namespace SyvoTra.Module.SyncAgent
         }
 
         /// <summary>
-        /// The box was renamed: its local folder takes the new name.
+        /// The box was renamed: its local folder takes the new name. Returns the folder name the
+        /// box now has, or null when its old folder stands and could not be taken over (a folder
+        /// of the new name stands already, or the move failed); the old name then stays recorded.
         /// </summary>
-        public void ChangeDeviceName(string uuid)
+        public string ChangeDeviceName(string uuid)
         {
             FCInfo fc = getServer(uuid);
             string root = SyncAgentDB.get_local_syncfolder();
             string email = serverInfoManager.instance.login_email;
             if (fc == null || root == "" || string.IsNullOrEmpty(email))
-                return;
+                return null;
             string oldName = SyncAgentDB.get_devname(email, uuid);
             string newName = SyncUtilComm.getDeviceAliasWindowsName(fc);
             try
             {
-                if (oldName != null && oldName != newName && Directory.Exists(Path.Combine(root, oldName)) && !Directory.Exists(Path.Combine(root, newName)))
+                if (oldName != null && oldName != newName && Directory.Exists(Path.Combine(root, oldName)))
+                {
+                    if (Directory.Exists(Path.Combine(root, newName)))
+                    {
+                        sync_log("rename device folder failed : " + newName + " exists");
+                        return null;
+                    }
                     Directory.Move(Path.Combine(root, oldName), Path.Combine(root, newName));
+                }
                 SyncAgentDB.set_devname(email, uuid, newName);
+                return newName;
             }
             catch (Exception e)
             {
                 sync_log("rename device folder failed : " + e.Message);
+                return null;
             }
         }
 
@@ -203,9 +214,12 @@ namespace SyvoTra.Module.SyncAgent
                     List<string> folders = SyncAgentDB.get_select_sync(email, fc.uuid);
                     if (folders == null || folders.Count == 0)
                         continue;
-                    // A box renamed since the last pass takes its old folder over first.
-                    ChangeDeviceName(fc.uuid);
-                    string localRoot = Path.Combine(root, SyncUtilComm.getDeviceAliasWindowsName(fc));
+                    // A box renamed since the last pass takes its old folder over first; one whose
+                    // old folder could not be taken over waits for the next pass.
+                    string devName = ChangeDeviceName(fc.uuid);
+                    if (devName == null)
+                        continue;
+                    string localRoot = Path.Combine(root, devName);
                     List<string> save = SyncUtilComm.read_db_content(ref dblock, "save", fc);
                     List<string> saved = new List<string>();
                     List<string> todo = new List<string>();

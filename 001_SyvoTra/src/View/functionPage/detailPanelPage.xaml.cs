@@ -225,13 +225,17 @@ namespace SyvoTra.View.functionPage
         
 
         /// <summary>
-        /// Items of the shared view toggle through their own command, as in the files page.
+        /// The Favourites page's panel unfavourites through that page's command; items of the
+        /// shared view toggle through their own command, as in the files page.
         /// </summary>
         private void favoriteBtn_Click(object sender, RoutedEventArgs e)
         {
             filesPageViewModel files = shareData.Instance.filesVM;
-            object item = ((detailPanelPageViewModel)this.DataContext).ActiveItem;
-            if (files.ContentMode == filesPageViewModel.contentMode.SHARE)
+            detailPanelPageViewModel vm = (detailPanelPageViewModel)this.DataContext;
+            object item = vm.ActiveItem;
+            if (vm.MainPageType == detailPanelPageViewModel.PRIMARY_TYPE.FAVORITE)
+                ((favoritePageViewModel)Helpers.vmMediator.Instance.FavoriteVM).cmdFavoriteOp.Execute(item);
+            else if (files.ContentMode == filesPageViewModel.contentMode.SHARE)
                 files.cmdSharedItemsFavoriteOp.Execute(item);
             else
                 files.cmdFavoriteOp.Execute(item);

@@ -167,8 +167,8 @@ namespace SyvoTra.ViewModel.dialog
 
         /// <summary>
         /// Sends each member row whose permission was changed: None ends the member's share,
-        /// View or View&amp;Edit shares with that permission. Once every reply is in, the shares
-        /// of the box are loaded again.
+        /// View or View&amp;Edit shares with that permission. It returns once every reply is in;
+        /// the page that opened the editor then loads the shares again.
         /// </summary>
         public void applyPermission()
         {
@@ -188,19 +188,12 @@ namespace SyvoTra.ViewModel.dialog
             CommonClass.FCInfo info = serverInfoManager.instance.serverDic[serverUid].shallowCopy();
 
             int left = changed.Count;
+            ManualResetEvent manualEvent = new ManualResetEvent(false);
             httpBaseRequest.requestHandler callback = delegate (Newtonsoft.Json.Linq.JObject jObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
             {
-                if (Interlocked.Decrement(ref left) > 0)
+                if (Interlocked.Decrement(ref left) == 0)
                 {
-                    return;
-                }
-                if (_apItem != null)
-                {
-                    sharedAlbumManager.Instance.updateData();
-                }
-                else
-                {
-                    memberSharedDataManager.Instance.updateData(serverUid);
+                    Utilities.safeSetManualEvent(ref manualEvent);
                 }
             };
             foreach (memberPermissionGUIItem item in changed)
@@ -221,6 +214,7 @@ namespace SyvoTra.ViewModel.dialog
                         ZendafenAPI.shareFile(item.FolderPath, item.MemberId, canWrite, info, callback);
                 }
             }
+            manualEvent.WaitOne();
         }
     }
 }

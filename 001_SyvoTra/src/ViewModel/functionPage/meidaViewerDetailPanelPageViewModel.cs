@@ -26,6 +26,11 @@ namespace SyvoTra.ViewModel.functionPage
         }
         #endregion events
 
+        public meidaViewerDetailPanelPageViewModel()
+        {
+            memberSharedDataManager.Instance.DataUpdatedEventHandler += () => RaisePropertyChanged("PermissionList");
+        }
+
         private mediaItem _activeItem;
         public mediaItem ActiveItem
         {
@@ -60,14 +65,14 @@ namespace SyvoTra.ViewModel.functionPage
         }
 
         /// <summary>
-        /// Reads the shares again after the permission editor closed.
+        /// Reads the shares again after the permission editor closed; PermissionList follows when
+        /// the box has answered.
         /// </summary>
         public void updatePermission()
         {
             if (serverInfoManager.instance.ActiveServer == null)
                 return;
             memberSharedDataManager.Instance.updateData(serverInfoManager.instance.ActiveServer.uuid);
-            RaisePropertyChanged("PermissionList");
         }
 
         /// <summary>
