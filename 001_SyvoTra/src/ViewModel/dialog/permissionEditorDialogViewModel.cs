@@ -201,10 +201,14 @@ namespace SyvoTra.ViewModel.dialog
                 bool canWrite = item.permission == Permission.ReadWrite;
                 if (item.SourceItem == memberPermissionGUIItem.SourceItemType.ALBUM)
                 {
+                    httpBaseRequest sent;
                     if (item.permission == Permission.None)
-                        ZendafenAPI.removeSharedAlbum(info, item.AlbumId, item.MemberId, callback);
+                        sent = ZendafenAPI.removeSharedAlbum(info, item.AlbumId, item.MemberId, callback);
                     else
-                        ZendafenAPI.ShareAlbum(info, item.AlbumId, item.MemberId, canWrite, callback);
+                        sent = ZendafenAPI.ShareAlbum(info, item.AlbumId, item.MemberId, canWrite, callback);
+                    // Nothing is sent for an album without an ID, so no reply will come.
+                    if (sent == null)
+                        callback(null, null, null);
                 }
                 else
                 {
