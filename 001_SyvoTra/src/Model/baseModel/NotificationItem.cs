@@ -178,6 +178,10 @@ namespace SyvoTra.Model.baseModel
             if (pid == NotificationEvent.EVENT_DMZ_REQ)
             {
                 // For DMZ requests the member id is the second parameter field.
+                if (this.ParameterEvent.Length < 2)
+                {
+                    return defaultImage;
+                }
                 target = this.ParameterEvent[1];
             }
             else
