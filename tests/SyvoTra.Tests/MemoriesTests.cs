@@ -86,6 +86,21 @@ namespace SyvoTra.Tests
             string local = Put("/home_owner/del/d.jpg");
             var ops = new ObservableCollection<OPItem>();
             ops.Add(new OPItem() { Path1 = "/home_owner/del/d.jpg", Path2 = "", Local = "", Type = "photo" });
+
+            // The row's thumbnail binding reads ImagePath again whenever it is raised. A thumbnail
+            // too small to show is fetched once and not raised, so it is not fetched over and over.
+            int raised = 0;
+            ops[0].PropertyChanged += (o, e) =>
+            {
+                if (e.PropertyName == "ImagePath")
+                {
+                    raised++;
+                    _ = ops[0].ImagePath;
+                }
+            };
+            Assert.NotNull(ops[0].ImagePath);
+            WaitFor(() => File.Exists(SyvoTra.Helpers.imageCacheHelper.instance.getImageCachePath2(info.uuid, ops[0].Path1, ops[0].Cache, SyvoTra.Helpers.imageCacheHelper.ThumbnailType.Normal)));
+            Assert.False(Until(() => raised > 0, 2));
             MemoryMgrDB.update_op_list(info.uuid, ops, "delete");
 
             MemoryDelMgr.instance.action = true;

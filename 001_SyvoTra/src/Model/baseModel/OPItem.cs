@@ -159,17 +159,26 @@ namespace SyvoTra.Model.baseModel
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
         }
         /// <summary>
-        /// ImagePath is raised only when X-Status-Code joins to exactly "OK", so bindings re-read
-        /// and find the cached file. Two "OK" values join to "OKOK" and do nothing, as do null
+        /// ImagePath is raised only when X-Status-Code joins to exactly "OK" and the cached file
+        /// exceeds 512 bytes, so bindings re-read and find the cached file. Two "OK" values join
+        /// to "OKOK" and do nothing, as do null
         /// headers.
         /// </summary>
         private void thumbnailDownloadHandler(Newtonsoft.Json.Linq.JObject jObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders) {
             if (headers != null) {
                 string xHeader = string.Concat(headers.GetValues("X-Status-Code"));
-                if (xHeader != null && "OK" == xHeader) {
+                if (xHeader != null && "OK" == xHeader && hasUsableThumbnail()) {
                     RaisePropertyChanged("ImagePath");
                 }
             }
+        }
+        private bool hasUsableThumbnail() {
+            var appInfo = serverInfoManager.instance.ActiveServer;
+            if (appInfo == null) {
+                return false;
+            }
+            string image = imageCacheHelper.instance.getImageCachePath2(appInfo.uuid, Path1, Cache, ThumbnailType.Normal);
+            return System.IO.File.Exists(image) && new ZlpFileInfo(image).Length > 512;
         }
     }
 }
