@@ -54,7 +54,7 @@ namespace SyvoTra.Model.baseModel
                 imageCacheHelper.instance.downloadProfileImage(info, userId.ToString(), (jObj, headers, wcHeaders) =>
                 {
                     string isSuccess = wcHeaders["X-Status-Code"];
-                    if (isSuccess != null && "OK" == isSuccess)
+                    if (isSuccess != null && "OK" == isSuccess && System.IO.File.Exists(cachePath) && new ZetaLongPaths.ZlpFileInfo(cachePath).Length > 1024)
                     {
                         // After a successful download, raising profileImage makes the binding read
                         // this getter again and pick up the cached file.
