@@ -156,20 +156,25 @@ namespace SyvoTra.Model.baseModel
         }
         private void removeItemDic(FCInfo info, String memberId)
         {
+            List<memberItem> toNotify = null;
             lock (downloadDicLock)
             {
                 if (downloadingList != null && downloadingList.Keys.Contains(memberId)
                     && downloadingList[memberId] != null && downloadingList[memberId].Count > 0)
                 {
-                    foreach (memberItem pt in downloadingList[memberId])
-                    {
-                        pt.RaisePropertyChanged("MemberImage");
-                    }
+                    toNotify = new List<memberItem>(downloadingList[memberId]);
                     // The list is cleared and removed so that later completions do not notify
                     // these items again.
                     downloadingList[memberId].Clear();
                     List<memberItem> removeOne;
                     downloadingList.TryRemove(memberId, out removeOne);
+                }
+            }
+            if (toNotify != null)
+            {
+                foreach (memberItem pt in toNotify)
+                {
+                    pt.RaisePropertyChanged("MemberImage");
                 }
             }
         }
