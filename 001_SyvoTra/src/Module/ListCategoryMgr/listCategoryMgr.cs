@@ -7,6 +7,7 @@ using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.ObjectModel;
+using System.Linq;
 using System.Net;
 using System.Net.Http.Headers;
 using System.Threading;
@@ -161,9 +162,9 @@ namespace SyvoTra.Module.ListCategoryMgr {
                                 collection.Add(photoItem);
                             }
                         }
-                        // Counts only items that parsed, so a page with fewer than QUERY_SIZE
-                        // usable entries ends the pass.
-                        mgrData[type].isLastIndex = (collection.Count < QUERY_SIZE);
+                        // Counts every entry the server returned, so only a page with fewer than
+                        // QUERY_SIZE entries ends the pass.
+                        mgrData[type].isLastIndex = (items.Count() < QUERY_SIZE);
                         MemoryMgrDB.update_photo_list(fcInfo.uuid, collection, false);
                     }
                     break;
@@ -175,7 +176,7 @@ namespace SyvoTra.Module.ListCategoryMgr {
                                 collection.Add(videoItem);
                             }
                         }
-                        mgrData[type].isLastIndex = (collection.Count < QUERY_SIZE);
+                        mgrData[type].isLastIndex = (items.Count() < QUERY_SIZE);
                         MemoryMgrDB.update_video_list(fcInfo.uuid, collection);
                     }
                     break;
