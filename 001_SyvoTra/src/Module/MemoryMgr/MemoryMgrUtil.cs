@@ -141,10 +141,8 @@ namespace SyvoTra.Module.MemoryMgr
                 {
                     last.dupList = new List<CategoryItem>();
                 }
-                if (last.dupList.Count == 0)
-                {
-                    last.dupList.Add(last);
-                }
+                last.dupList.Clear();
+                last.dupList.Add(last);
                 // DuplicatedNum excludes the head itself. A head with two matching neighbours ends
                 // with dupList.Count 3 and DuplicatedNum 2.
                 last.DuplicatedNum = last.dupList.Count - 1;
@@ -601,10 +599,8 @@ namespace SyvoTra.Module.MemoryMgr
                 {
                     last.dupList = new List<CategoryItem>();
                 }
-                if (last.dupList.Count == 0)
-                {
-                    last.dupList.Add(last);
-                }
+                last.dupList.Clear();
+                last.dupList.Add(last);
                 last.DuplicatedNum = last.dupList.Count - 1;
                 ObservableCollection<VideoItem> photos = new ObservableCollection<VideoItem>();
                 for (int i = 1; i < list.Count; i++)
