@@ -408,15 +408,17 @@ namespace SyvoTra.Module.SyncAgent
                                     manualEvent.Set();
                                 }
                                 SyncAgent.instance.sync_log(" get empty metadata 3 , path = " + unix_filepath + "\n" + jObj.ToString());
-                                get_meta = false;
+                                if (json_list.Count == 0)
+                                {
+                                    get_meta = false;
+                                }
                                 queryEnd = true;
                                 return;
                             }
 
                             // A page with fewer or more than 1000 entries is taken as the last
                             // one. A folder holding an exact multiple of 1000 costs one more
-                            // request, which ends the loop through the empty-list branch and makes
-                            // the method return null.
+                            // request, which ends the loop through the empty-list branch.
                             if (getlist.Count() != 1000)
                             {
                                 queryEnd = true;
@@ -679,10 +681,9 @@ namespace SyvoTra.Module.SyncAgent
         {
             for (int i = 0; i < inlist.Count; i++)
             {
-                // This matches "name|" anywhere in the entry, not just at the start, so a longer
-                // name ending in the same text can be replaced. When nothing matches, a new entry
-                // is added.
-                if (inlist[i].IndexOf(name + "|") >= 0)
+                // This matches "name|" at the start of the entry. When nothing matches, a new
+                // entry is added.
+                if (inlist[i].IndexOf(name + "|") == 0)
                 {
                     inlist[i] = name + "|" + data;
                     return inlist;
@@ -1099,8 +1100,8 @@ namespace SyvoTra.Module.SyncAgent
                     {
                         rotateBmp = new Bitmap(image, thumbnailSize);
                         // EXIF rotation is only read for files over 50000 bytes, so smaller files
-                        // are never rotated. Turning 90 or 270 degrees swaps width and height
-                        // after the crop offsets were worked out from the unrotated size.
+                        // are never rotated. Turning 90 or 270 degrees swaps width and height,
+                        // so the crop offsets below use the rotated size.
                         if (orientation == "90")
                         {
                             rotateBmp.RotateFlip(System.Drawing.RotateFlipType.Rotate270FlipNone);
@@ -1118,8 +1119,8 @@ namespace SyvoTra.Module.SyncAgent
                         // offset is (53, 0). The DrawImage call below takes its destination first
                         // and its source second, so this rectangle is the source region it reads
                         // from.
-                        Rectangle destRect = new Rectangle((thumbnailSize.Width - imageSize) / 2,
-                           (thumbnailSize.Height - imageSize) / 2, imageSize, imageSize);
+                        Rectangle destRect = new Rectangle((rotateBmp.Width - imageSize) / 2,
+                           (rotateBmp.Height - imageSize) / 2, imageSize, imageSize);
                         
                         Bitmap thumbnail = new System.Drawing.Bitmap(imageSize, imageSize);
                         using (System.Drawing.Graphics g =
