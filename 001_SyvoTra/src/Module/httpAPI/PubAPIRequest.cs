@@ -226,9 +226,10 @@ namespace SyvoTra.Module.httpAPI
             var uri = new Uri(this.accessUrl);
             using (var wbc = new WebClient())
             {
-                // Uses the shared client's headers, so any headers set through setHeaders are
-                // sent. It also means the fault markers are written into that shared collection.
-                wbc.Headers = webClient.Headers;
+                // Copies the shared client's headers, so any headers set through setHeaders are
+                // sent. The fault markers are written only into this client's own copy.
+                wbc.Headers = new WebHeaderCollection();
+                wbc.Headers.Add(webClient.Headers);
                 wbc.UploadFileCompleted += WebClient_UploadFileCompleted;
                 wbc.UploadProgressChanged += uploadProgressChanged;
                 // The continuation runs after the completed handler has set the fault headers, and
