@@ -99,7 +99,7 @@ namespace SyvoTra.Module.httpAPI
                 new JProperty("newauto_en", 1),
                 new JProperty("synclastdays", 1)
             };
-            request.sendRequsetUTF8(ZendafenAPIURL.setDropBoxSyncAuto_Url(email), CommonClass.httpBaseRequest.HttpMethodKind.Post, null, callback);
+            request.sendRequsetUTF8(ZendafenAPIURL.setDropBoxSyncAuto_Url(email), CommonClass.httpBaseRequest.HttpMethodKind.Post, parameter, callback);
         }
 
         /// <summary>
