@@ -576,6 +576,13 @@ namespace SyvoTra.Module.httpAPI
                     bCancel = true;
                     Console.WriteLine("get task cancel exception : {0}", tce.Message);
                 }
+                catch ( Exception ex )
+                {
+                    Console.WriteLine("get task exception : {0}", ex.Message);
+                    whc.Add("X-SMB-Download", "Fault");
+                    this.OnRequestCallback(null, null, whc);
+                    return;
+                }
 
                 // A cancel during the request leaves response null. The bCancel check comes first
                 // so the null response is never dereferenced.
