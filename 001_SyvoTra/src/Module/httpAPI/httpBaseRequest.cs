@@ -276,10 +276,14 @@ namespace SyvoTra.Module.httpAPI
                             response.EnsureSuccessStatusCode();
 
                             // The continuation runs however the file write ends, faulted or not,
-                            // and the callback receives an empty JObject plus the response
-                            // headers.
+                            // and the callback receives the response headers plus a JObject that
+                            // is empty, or carries FC-Fault when the write failed.
                             response.Content.ReadAsFileAsync(localPath, true).ContinueWith(readTask => {
                                 HttpResponseHeaders header = response.Headers;
+                                if (readTask.Exception != null || readTask.IsCanceled)
+                                {
+                                    jsonObj.Add(new JProperty("FC-Fault", true));
+                                }
                                 requestCallback?.Invoke(jsonObj, header);
                             });
                         }
@@ -563,11 +567,11 @@ namespace SyvoTra.Module.httpAPI
                         try
                         {
                             response.EnsureSuccessStatusCode();
-                            // The continuation runs however the write task ends, so X-SMB-Download
-                            // is "OK" whenever the status check passed.
+                            // The continuation runs however the write task ends; X-SMB-Download
+                            // is "OK" only when the file write completed.
                             response.Content.ReadAsFileAsync(localPath, true).ContinueWith(readTask => {
                                 HttpResponseHeaders readHeader = response.Headers;
-                                whc.Add("X-SMB-Download", "OK");
+                                whc.Add("X-SMB-Download", (readTask.Exception != null || readTask.IsCanceled) ? "Fault" : "OK");
                                 requestCallback?.Invoke(jsonObj, readHeader, whc);
                             });
                         }
@@ -625,7 +629,7 @@ namespace SyvoTra.Module.httpAPI
                                 OnProgressCallback(100);
                         
                                 HttpResponseHeaders readHeader = response.Headers;
-                                whc.Add("X-SMB-Download", "OK");
+                                whc.Add("X-SMB-Download", (readTask.Exception != null || readTask.IsCanceled) ? "Fault" : "OK");
                                 requestCallback?.Invoke(jsonObj, readHeader, whc);
                             });
                         }
