@@ -522,6 +522,17 @@ namespace SyvoTra.View.IPCamPage
 
             controlPopup.IsOpen = true;
 
+            applicationHelper.instance.applicationActivatedHandler -= new applicationActivated(applicationActivatedHandler);
+            applicationHelper.instance.applicationDeactivatedHandler -= new applicationDeactivated(applicationDeactivatedHandler);
+            mainWindowHelper.instance.mainWindowStateChangedHandler -= new mainWindowStateChangedEvent(windowsMinHandler);
+            mainWindowHelper.instance.mainWindowHideHandler -= new mainWindowHideEvent(mainWindowHideHandler);
+            mainWindowHelper.instance.mainWindowShowHandler -= new mainWindowHideEvent(mainWindowShowHandler);
+            applicationHelper.instance.applicationActivatedHandler += new applicationActivated(applicationActivatedHandler);
+            applicationHelper.instance.applicationDeactivatedHandler += new applicationDeactivated(applicationDeactivatedHandler);
+            mainWindowHelper.instance.mainWindowStateChangedHandler += new mainWindowStateChangedEvent(windowsMinHandler);
+            mainWindowHelper.instance.mainWindowHideHandler += new mainWindowHideEvent(mainWindowHideHandler);
+            mainWindowHelper.instance.mainWindowShowHandler += new mainWindowHideEvent(mainWindowShowHandler);
+
             //Sync Camera selection.
             foreach (var it in this.comboCam.Items)
             {
@@ -549,6 +560,12 @@ namespace SyvoTra.View.IPCamPage
             }
 
             controlPopup.IsOpen = false;
+
+            applicationHelper.instance.applicationActivatedHandler -= new applicationActivated(applicationActivatedHandler);
+            applicationHelper.instance.applicationDeactivatedHandler -= new applicationDeactivated(applicationDeactivatedHandler);
+            mainWindowHelper.instance.mainWindowStateChangedHandler -= new mainWindowStateChangedEvent(windowsMinHandler);
+            mainWindowHelper.instance.mainWindowHideHandler -= new mainWindowHideEvent(mainWindowHideHandler);
+            mainWindowHelper.instance.mainWindowShowHandler -= new mainWindowHideEvent(mainWindowShowHandler);
 
             IsSlowPlay = false;
 
@@ -682,7 +699,7 @@ namespace SyvoTra.View.IPCamPage
             if (nextNewItem != null)
             {
                 IPCamDayItem nextNewCamDayItem = (IPCamDayItem)nextNewItem.Content;
-                if (nextNewCamDayItem.YearMonth == currentCamDayItem.YearMonth)
+                if (currentCamDayItem != null && nextNewCamDayItem.YearMonth == currentCamDayItem.YearMonth)
                 {
                     textRightMonth.Visibility = Visibility.Hidden;
                 }
