@@ -611,7 +611,7 @@ namespace SyvoTra.View.IPCamPage
 			if (newMonthDayItem != null)
 			{
 				IPCamDayItem item = (IPCamDayItem)newMonthDayItem.Content;
-				if (item.YearMonth == topItem.YearMonth)
+				if (topItem != null && item.YearMonth == topItem.YearMonth)
 				{
 					textRightMonth.Visibility = Visibility.Collapsed;
 				}
@@ -944,11 +944,12 @@ namespace SyvoTra.View.IPCamPage
 			}
 			int small = 0;
 			int big = offsetList.Count - 1;
+			seekIdx = Math.Min(seekIdx, big - 1);
 			while (true)
 			{
-				if (small == seekIdx)
+				if (seekIdx < small)
 				{
-					return seekIdx;
+					return small;
 				}
 				// Reaching the last entry, which is the day's total rather than an item start,
 				// means the last item, so one is taken off. Example: offsets [0, 60, 105] and pos
