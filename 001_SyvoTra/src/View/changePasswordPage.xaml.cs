@@ -100,14 +100,14 @@ namespace SyvoTra.View
             // what CBvalid later forwards.
             code = txtCode.Text;
 
-            PubAPI.validatedRestPasswordEmail(serverInfoManager.instance.login_email, code, CBvalid);
-
-            // The busy indicator is shown after the request is started; CBvalid hides it on
-            // success.
+            // The busy indicator is shown before the request is started; CBvalid hides it on
+            // every outcome.
             Application.Current.Dispatcher.BeginInvoke(new Action(() =>
             {
                 mainWindowHelper.instance.showBusyIndicator();
             }));
+
+            PubAPI.validatedRestPasswordEmail(serverInfoManager.instance.login_email, code, CBvalid);
         }
 
         #endregion
@@ -120,10 +120,11 @@ namespace SyvoTra.View
         #region Callback
         public void CBvalid(JObject jsonObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
         {
-            // On a null response or a rejected code this method returns without hiding the busy
-            // indicator.
+            // On a null response or a rejected code this method hides the busy indicator and
+            // returns.
             if (jsonObj == null)
             {
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => mainWindowHelper.instance.hideBusyIndicator()));
                 dialog.jsonNull();
                 return;
             }
@@ -135,6 +136,7 @@ namespace SyvoTra.View
             // key defaults to -1 or "" and counts as failure.
             if (rtn != 0 || status != "auth ok")
             {
+                Application.Current.Dispatcher.BeginInvoke(new Action(() => mainWindowHelper.instance.hideBusyIndicator()));
                 dialog.Msg(Properties.Resources.login_vcode_fail, Properties.Resources.login_wrongvcode);
                 return;
             }
