@@ -118,6 +118,7 @@ namespace SyvoTra.View
             if (jsonObj == null)
             {
                 dialog.jsonNull();
+                mainWindowHelper.instance.hideBusyIndicator();
                 return;
             }
 
@@ -128,6 +129,7 @@ namespace SyvoTra.View
             if (rtn != 0)
             {
                 dialog.Msg("Password change fail", "Please re-try again.");
+                mainWindowHelper.instance.hideBusyIndicator();
                 return;
             }
             // The code verified earlier authorizes the cloud reset to the same new password.
@@ -139,6 +141,7 @@ namespace SyvoTra.View
             if (jsonObj == null)
             {
                 dialog.jsonNull();
+                mainWindowHelper.instance.hideBusyIndicator();
                 return;
             }
 
