@@ -439,6 +439,7 @@ namespace SyvoTra.View
                 {
                     if (jObj == null)
                     {
+                        navMainPage(true);
                         return;
                     }
 
