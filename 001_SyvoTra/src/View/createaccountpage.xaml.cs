@@ -68,7 +68,7 @@ namespace SyvoTra.View {
         /// <summary>
         /// Stores the address in both the shared server info and the field, because CBconn and
         /// CBvalid read it after the request returns. The busy indicator is shown here and hidden
-        /// only on the success path of CBvalid.
+        /// when CBconn or CBvalid finishes.
         /// </summary>
         void navVerifyCode() {
             serverInfoManager.instance.claim_device_email = txtBoxEmail2.Text;
@@ -79,6 +79,7 @@ namespace SyvoTra.View {
 
         public void CBconn(JObject jsonObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders) {
             if (jsonObj == null) {
+                mainWindowHelper.instance.hideBusyIndicator();
                 this.dialog.jsonNull(); return;
             }
             // A return code of 0 from the lookup means the address already maps to a connection,
@@ -91,6 +92,7 @@ namespace SyvoTra.View {
                 } else {
                     this.dialog.Msg1btn(SyvoTra.Properties.Resources.com_error, SyvoTra.Properties.Resources.login_emailrepeat);
                 }
+                mainWindowHelper.instance.hideBusyIndicator();
                 return;
             }
             // The verification code is requested only after the address is known to be unused, so
@@ -100,6 +102,7 @@ namespace SyvoTra.View {
 
         public void CBvalid(JObject jsonObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders) {
             if (jsonObj == null) {
+                mainWindowHelper.instance.hideBusyIndicator();
                 this.dialog.jsonNull(); return;
             }
             int rtn = jsonObj.GetValue("rtn", -1);
@@ -112,6 +115,7 @@ namespace SyvoTra.View {
                 } else {
                     this.dialog.Msg1btn(SyvoTra.Properties.Resources.login_sendcode_fail, SyvoTra.Properties.Resources.login_tryagainlater);
                 }
+                mainWindowHelper.instance.hideBusyIndicator();
                 return;
             }
             mainWindowHelper.instance.hideBusyIndicator();
