@@ -226,6 +226,7 @@ namespace SyvoTra.View.dialog
         public AlbumItem getSelectedAlbumItem()
         {
             int index_album = -1;
+            if (catelist == null) return null;
             foreach (AlbumItem ca in catelist)
             {
                 if (ca.Perm != "ro")
