@@ -63,11 +63,14 @@ namespace SyvoTra.View.dialog
         }
 
         /// <summary>
-        /// Empties the box and switches to black text whenever it gains focus.
+        /// Empties the box when it holds the placeholder, and switches to black text, whenever it gains focus.
         /// </summary>
         private void txtResponseBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            ResponseText = "";
+            if (SyvoTra.Properties.Resources.more_sendreport_des == ResponseText)
+            {
+                ResponseText = "";
+            }
             txtResponseBox.Foreground = new SolidColorBrush(Colors.Black);
         }
 
