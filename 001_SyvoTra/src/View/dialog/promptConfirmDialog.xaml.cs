@@ -92,7 +92,7 @@ namespace SyvoTra.View.dialog
         /// </summary>
         private void ResponseTextBox_TextChanged(object sender, TextChangedEventArgs e)
         {
-            if (this.ResponseTextBox.Text.ToUpper().Equals("CONFIRM"))
+            if (this.ResponseTextBox.Text.ToUpperInvariant().Equals("CONFIRM"))
             {
                 this.btnOK.IsEnabled = true;
             }
