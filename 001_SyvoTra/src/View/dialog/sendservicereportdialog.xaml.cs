@@ -65,12 +65,15 @@ namespace SyvoTra.View.dialog
         }
 
         /// <summary>
-        /// The box starts with the grey resource text as a placeholder. Focus clears the box and
-        /// switches to black so typed text is told apart from the placeholder.
+        /// The box starts with the grey resource text as a placeholder. Focus clears the placeholder
+        /// and switches to black so typed text is told apart from the placeholder.
         /// </summary>
         private void txtResponseBox_GotFocus(object sender, RoutedEventArgs e)
         {
-            ResponseText = "";
+            if (ResponseText == SyvoTra.Properties.Resources.more_sendreport_des)
+            {
+                ResponseText = "";
+            }
             txtResponseBox.Foreground = new SolidColorBrush(Colors.Black); 
         }
 
