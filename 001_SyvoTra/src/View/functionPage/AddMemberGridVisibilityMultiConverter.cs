@@ -9,8 +9,11 @@ namespace SyvoTra.View.functionPage
     {
         public object Convert(object[] value, Type targetType, object parameter, CultureInfo culture)
         {
-            // Both values are unboxed without checks; a missing binding or unset value throws
-            // here.
+            // Until both sources supply a bool and an int, no visibility is produced.
+            if (!(value[0] is bool) || !(value[1] is int))
+            {
+                return DependencyProperty.UnsetValue;
+            }
             bool isFolder = (bool)value[0];
             int selecteditem = (int)value[1];
 
