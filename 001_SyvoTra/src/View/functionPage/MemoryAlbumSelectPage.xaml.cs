@@ -215,19 +215,10 @@ namespace SyvoTra.View.functionPage
                     lv_photo.Visibility = Visibility.Visible;
 
                     // The same row count on the same server keeps the bound collection and only
-                    // clears the selection flags. Otherwise the list is replaced.
+                    // restores the selection flags from total_select_dic. Otherwise the list is replaced.
                     if (vm.photolist != null && vm.photolist.Count == result.Count && old_uuid == serverInfoManager.instance.ActiveServer.uuid)
                     {
-                        lock (vm.photolist)
-                        {
-                            foreach (PhotoItem p in vm.photolist)
-                            {
-                                if (p.isSelect)
-                                {
-                                    p.isSelect = false;
-                                }
-                            }
-                        }
+                        update_isselect(vm.photolist);
                     }
                     else
                     {
