@@ -172,7 +172,7 @@ namespace SyvoTra.View.functionPage
         private void Next(object sender, RoutedEventArgs e)
         {
             // The result arrives in CBconn; the busy indicator is shown right after the request is
-            // issued and is hidden only on the success path of CBvalid.
+            // issued and is hidden when either callback finishes.
             PubAPI.getMapConnTableFromEmail(input1, new httpBaseRequest.requestHandler(this.CBconn));
 
             mainWindowHelper.instance.showBusyIndicator();
@@ -187,6 +187,7 @@ namespace SyvoTra.View.functionPage
 
             if (jsonObj == null)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.jsonNull();
                 return;
             }
@@ -203,6 +204,7 @@ namespace SyvoTra.View.functionPage
             }
             else
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.Msg(Properties.Resources.com_warning, Properties.Resources.login_emailrepeat);
 
             }
@@ -213,6 +215,7 @@ namespace SyvoTra.View.functionPage
         {
             if (jsonObj == null)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.jsonNull();
                 return;
             }
@@ -222,6 +225,7 @@ namespace SyvoTra.View.functionPage
 
             if (rtn != 0)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 // This exact debug text is the server's reply when a code was requested too
                 // recently, shown as the wait-five-minutes warning.
                 if (debug == "ignore request")
