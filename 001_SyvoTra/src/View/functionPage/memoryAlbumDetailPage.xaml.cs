@@ -86,6 +86,10 @@ namespace SyvoTra.View.functionPage
 
         private bool forAlbumModOrCreate = false;
 
+        private static bool rightClickHandlerRegistered = false;
+
+        private volatile int load_generation = 0;
+
         public void RaisePropertyChanged(string propertyName)
         {
             if (PropertyChanged != null)
@@ -116,12 +120,16 @@ namespace SyvoTra.View.functionPage
             old_uuid = serverInfoManager.instance.activeUID;
             MemoryDownloadMgr.instance.action = true;
 
-            // Class-wide handler: right-clicking any ListViewItem refreshes USBUploadEnable before
-            // the context menu shows.
-            EventManager.RegisterClassHandler(
-               typeof(ListViewItem),
-               UIElement.MouseRightButtonDownEvent,
-               new RoutedEventHandler(OnMouseRightButtonDown));
+            // Class-wide handler, registered once: right-clicking a ListViewItem refreshes
+            // USBUploadEnable on the page that holds it before the context menu shows.
+            if (!rightClickHandlerRegistered)
+            {
+                rightClickHandlerRegistered = true;
+                EventManager.RegisterClassHandler(
+                   typeof(ListViewItem),
+                   UIElement.MouseRightButtonDownEvent,
+                   new RoutedEventHandler(OnListViewItemRightButtonDown));
+            }
         }
 
         public memoryAlbumDetailPage(bool showAddItem, AlbumItem aitem, bool forModfied = false)
@@ -183,11 +191,22 @@ namespace SyvoTra.View.functionPage
             fcc = serverInfoManager.instance.ActiveServer.shallowCopy();           
             // Ranges are 1-based and inclusive. The first call asks for 1..1000 and the next for
             // 1001..2000. Later pages are requested from CBalbd, not from this thread.
-            ZendafenAPI.listAlbumDetail(fcc, _aitem.Aid, current_photo_idx + 1, current_photo_idx + query_size, CBalbd);
+            requestAlbumPage(load_generation);
+        }
+
+        private void requestAlbumPage(int gen)
+        {
+            ZendafenAPI.listAlbumDetail(fcc, _aitem.Aid, current_photo_idx + 1, current_photo_idx + query_size, (jObj, headers, wcHeaders) =>
+            {
+                // Replies for a load that has since been replaced are dropped.
+                if (gen != load_generation) return;
+                CBalbd(jObj, headers, wcHeaders);
+            });
         }
 
         public void CBalbd(JObject jsonObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
         {
+            int gen = load_generation;
             if (null == jsonObj)
             {
                 dialog.jsonNull();
@@ -397,7 +416,7 @@ namespace SyvoTra.View.functionPage
             current_photo_idx += query_size;
             if (query_size <= count)
             {
-                ZendafenAPI.listAlbumDetail(fcc, _aitem.Aid, current_photo_idx + 1, current_photo_idx + query_size, CBalbd);
+                if (gen == load_generation) requestAlbumPage(gen);
                 return;
             }
 
@@ -489,6 +508,7 @@ namespace SyvoTra.View.functionPage
         {
             // Paging state is reset before the thread starts, because each page callback appends
             // to catelist_t and advances current_photo_idx.
+            load_generation++;
             catelist_t = new ObservableCollection<PhotoItem>();
             current_photo_idx = 0;
             photo_worker = new Thread(update_albumdetaillist);
@@ -861,6 +881,7 @@ namespace SyvoTra.View.functionPage
 
         public void CBeditA(JObject jsonObj, HttpResponseHeaders headers,System.Net.WebHeaderCollection wcHeaders)
         {
+            mainWindowHelper.instance.hideBusyIndicator();
             if (null == jsonObj)
             {
                 dialog.jsonNull();
@@ -873,7 +894,6 @@ namespace SyvoTra.View.functionPage
                 dialog.Msg(Properties.Resources.mem_delete_fail, Properties.Resources.login_tryagainlater);
                 return;
             }
-            mainWindowHelper.instance.hideBusyIndicator();
             update_list_by_thread();
         }
 
@@ -998,6 +1018,7 @@ namespace SyvoTra.View.functionPage
 
         public void CBeditAlbum(JObject jsonObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
         {
+            mainWindowHelper.instance.hideBusyIndicator();
             if (null == jsonObj)
             {
                 dialog.jsonNull();
@@ -1021,6 +1042,7 @@ namespace SyvoTra.View.functionPage
 
         public void CBalbum(JObject jsonObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
         {
+            mainWindowHelper.instance.hideBusyIndicator();
             if (null == jsonObj)
             {
                 dialog.jsonNull();
@@ -1231,6 +1253,20 @@ namespace SyvoTra.View.functionPage
         private void OnMouseRightButtonDown(object sender, RoutedEventArgs e)
         {
             vm.RaisePropertyChanged("USBUploadEnable");
+        }
+
+        private static void OnListViewItemRightButtonDown(object sender, RoutedEventArgs e)
+        {
+            DependencyObject node = sender as DependencyObject;
+            while (node != null && !(node is memoryAlbumDetailPage))
+            {
+                node = VisualTreeHelper.GetParent(node);
+            }
+            memoryAlbumDetailPage page = node as memoryAlbumDetailPage;
+            if (page != null)
+            {
+                page.OnMouseRightButtonDown(sender, e);
+            }
         }
 
         private void delFromAPOL_Click(object sender, RoutedEventArgs e)
