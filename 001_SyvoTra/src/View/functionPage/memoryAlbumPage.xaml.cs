@@ -630,7 +630,7 @@ namespace SyvoTra.View.functionPage
                 (JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders) =>
                 {
                     // A non-zero rtn does not stop the flow. The path dialog still opens.
-                    int ret = jObj.GetValue<int>("rtn", -1);
+                    int ret = jObj == null ? -1 : jObj.GetValue<int>("rtn", -1);
                     if (ret == 0)
                     {
                         string result = jObj.GetValue<string>("result", "");
@@ -1189,8 +1189,8 @@ namespace SyvoTra.View.functionPage
             ZendafenAPI.renAlbum(info, album_id, rename_det, (JObject jObj, HttpResponseHeaders fcheaders, WebHeaderCollection wcHeaders) =>
             {
                 mainWindowHelper.instance.hideBusyIndicator();
-                int ret = jObj.GetValue<int>("rtn", -1);
-                String status = jObj.GetValue<String>("status", "");
+                int ret = jObj == null ? -1 : jObj.GetValue<int>("rtn", -1);
+                String status = jObj == null ? "" : jObj.GetValue<String>("status", "");
                 if (ret == 0 && "ok" == status)
                 {
                     this.Dispatcher.BeginInvoke(
@@ -1380,6 +1380,7 @@ namespace SyvoTra.View.functionPage
 
         public void CBeditA(JObject jsonObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders)
         {
+            mainWindowHelper.instance.hideBusyIndicator();
             if (jsonObj == null)
             {
                 dialog.jsonNull();
