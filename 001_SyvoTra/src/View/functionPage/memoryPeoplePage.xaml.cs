@@ -104,10 +104,16 @@ namespace SyvoTra.View.functionPage
             if (serverInfoManager.instance.ActiveServer == null) return;
             // The callback reads fcc.uuid after the request returns. Taking a copy here keeps that
             // uuid tied to the server this request went to.
-            fcc = serverInfoManager.instance.ActiveServer.shallowCopy();
+            var request = serverInfoManager.instance.ActiveServer.shallowCopy();
+            fcc = request;
             // The server list is requested with type "2" and a page size of 20000 from page 1. The
             // same type "2" is used when reading and pruning the local cache.
-            ZendafenAPI.listAlbum(fcc, "2", 1, 20000, CBLAlbum);
+            ZendafenAPI.listAlbum(fcc, "2", 1, 20000, (JObject jsonObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders) =>
+            {
+                // A reply to an older request is dropped, since fcc and update_key now belong to the newer one.
+                if (!ReferenceEquals(request, fcc)) return;
+                CBLAlbum(jsonObj, headers, wcHeaders);
+            });
         }
 
         public void CBLAlbum(JObject jsonObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders)
@@ -455,12 +461,14 @@ namespace SyvoTra.View.functionPage
         {
             if (jsonObj == null)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.jsonNull();
                 return;
             }
             int rtn = jsonObj.GetValue("rtn", -1);
             if (rtn != 0)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.Msg(Properties.Resources.files_rename_fail, Properties.Resources.login_tryagainlater);
                 return;
             }
@@ -764,12 +772,14 @@ namespace SyvoTra.View.functionPage
         {
             if (jsonObj == null)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.jsonNull();
                 return;
             }
             int rtn = jsonObj.GetValue("rtn", -1);
             if (rtn != 0)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.Msg(Properties.Resources.mem_merge_fail, Properties.Resources.login_tryagainlater);
                 return;
             }
