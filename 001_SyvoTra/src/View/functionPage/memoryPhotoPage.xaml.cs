@@ -209,7 +209,7 @@ namespace SyvoTra.View.functionPage
             // request starts. Every exit path in the callback sets this event; otherwise WaitOne
             // would block the worker forever.
             ManualResetEvent manualEvent = new ManualResetEvent(false);
-            if (serverInfoManager.instance.ActiveServer == null) return;
+            if (serverInfoManager.instance.ActiveServer == null) { manualEvent.Dispose(); isThreadAlive = false; return; }
             
             // A null working list means no paging pass is under way, so fetching restarts from the
             // first item.
@@ -1205,8 +1205,8 @@ namespace SyvoTra.View.functionPage
                 ZendafenAPI.rename(info, oldpath, newpath, (JObject jObj, HttpResponseHeaders fcheaders, System.Net.WebHeaderCollection wcHeaders) =>
                 {
                     mainWindowHelper.instance.hideBusyIndicator();
-                    int rtn = jObj.GetValue<int>("rtn", -1);
-                    string status = jObj.GetValue<string>("status", "");
+                    int rtn = jObj == null ? -1 : jObj.GetValue<int>("rtn", -1);
+                    string status = jObj == null ? "" : jObj.GetValue<string>("status", "");
                     if (rtn == 0 && "ok" == status)
                     {
                         this.Dispatcher.BeginInvoke(new Action(() =>
@@ -1429,7 +1429,7 @@ namespace SyvoTra.View.functionPage
             var info = serverInfoManager.instance.ActiveServer.shallowCopy();            
             ZendafenAPI.getUSBProgress(info, (jObj, headers, wcHeaders) =>
             {
-                int rtn = jObj.GetValue<int>("rtn", -1);
+                int rtn = jObj == null ? -1 : jObj.GetValue<int>("rtn", -1);
                 if (rtn == 0)
                 {
                     string result = jObj.GetValue<string>("result", "");
@@ -1838,6 +1838,7 @@ namespace SyvoTra.View.functionPage
 
         public void CBeditA(JObject jsonObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
         {
+            mainWindowHelper.instance.hideBusyIndicator();
             if (jsonObj == null)
             {
                 dialog.jsonNull();
@@ -1860,6 +1861,7 @@ namespace SyvoTra.View.functionPage
 
         public void CBalbum(JObject jsonObj, System.Net.Http.Headers.HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
         {
+            mainWindowHelper.instance.hideBusyIndicator();
             if (jsonObj == null)
             {
                 dialog.jsonNull();
