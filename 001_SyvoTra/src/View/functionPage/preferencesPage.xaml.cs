@@ -94,6 +94,17 @@ namespace SyvoTra.View.functionPage
             // Every branch hides the busy indicator that is shown after this request is sent.
             ZendafenAPI.getMirrorStatus(Info, (jObj, headers, wcHeaders) =>
             {                
+                if (jObj == null)
+                {
+                    Application.Current.Dispatcher.BeginInvoke(
+                    new Action(() =>
+                    {
+                        mainWindowHelper.instance.hideBusyIndicator();
+                    })
+                    );
+                    dialog.jsonNull();
+                    return;
+                }
                 // Both fields have fallbacks: rtn defaults to -1 and status to an empty string, so
                 // a reply missing either field opens the plain mirror page.
                 int     rtn     = jObj.GetValue<int>("rtn", -1);                
@@ -229,12 +240,17 @@ namespace SyvoTra.View.functionPage
             if (serverInfoManager.instance.ActiveServer == null)
                 return;
 
-            // A null reply shows the error dialog and returns without hiding the busy indicator
-            // shown below.
+            // A null reply hides the busy indicator shown below, shows the error dialog and
+            // returns.
             ZendafenAPI.checkUSBStatus(serverInfoManager.instance.ActiveServer.shallowCopy(), (jObj, headers, wcHeaders) =>
             {
                 if (jObj == null)
                 {
+                    Application.Current.Dispatcher.BeginInvoke(
+                    new Action(() =>
+                    {
+                        mainWindowHelper.instance.hideBusyIndicator();
+                    }));
                     dialog.jsonNull();
                     return;
                 }
@@ -303,6 +319,11 @@ namespace SyvoTra.View.functionPage
             {
                 if (jObj == null)
                 {
+                    Application.Current.Dispatcher.BeginInvoke(
+                    new Action(() =>
+                    {
+                        mainWindowHelper.instance.hideBusyIndicator();
+                    }));
                     dialog.jsonNull();
                     return;
                 }
