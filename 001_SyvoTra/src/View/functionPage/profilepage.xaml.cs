@@ -256,7 +256,7 @@ namespace SyvoTra.View.functionPage
             bool? dlg_result = checkforgetpwd.DialogResult;
             if (dlg_result.HasValue && dlg_result.Value == true)
             {
-                // Shown here and hidden only on the success path of CBvalid.
+                // Shown here and hidden by CBvalid on every path.
                 mainWindowHelper.instance.showBusyIndicator();
                 PubAPI.sendResetPasswordEmail(serverInfoManager.instance.login_email, this.CBvalid);
             }
@@ -266,6 +266,7 @@ namespace SyvoTra.View.functionPage
         {
             if (jsonObj == null)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 this.dialog.jsonNull();
                 return;
             }
@@ -274,6 +275,7 @@ namespace SyvoTra.View.functionPage
             string debugMsg = jsonObj.GetValue("debug", "");
             if (setState != 0)
             {
+                mainWindowHelper.instance.hideBusyIndicator();
                 // A debug text of "ignore request" means the server rejected a repeat send and
                 // gets its own warning message.
                 if (debugMsg == "ignore request")
