@@ -563,6 +563,16 @@ namespace SyvoTra.ViewModel.dialog
 						}
 					}));
 				}
+				else
+				{
+					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
+					{
+						if (this.busyChangeEventHandler != null)
+						{
+							this.busyChangeEventHandler(false);
+						}
+					}));
+				}
 			});
 		}
 
@@ -617,6 +627,16 @@ namespace SyvoTra.ViewModel.dialog
 						if (this.pathChangedEventHandler != null)
 						{
 							this.pathChangedEventHandler(pi.FolderPath);
+						}
+					}));
+				}
+				else
+				{
+					Application.Current.Dispatcher.BeginInvoke(new Action(delegate
+					{
+						if (this.busyChangeEventHandler != null)
+						{
+							this.busyChangeEventHandler(false);
 						}
 					}));
 				}
@@ -836,7 +856,7 @@ namespace SyvoTra.ViewModel.dialog
 				}
 				else
 				{
-					// The busy indicator is hidden by CBnewfolder on success.
+					// The busy indicator is hidden by CBnewfolder.
 					mainWindowHelper.instance.showBusyIndicator();
 					FileCruiserAPI.createFolder(CurPathItem.FolderPath + "/" + folderName, fcinfo, CBnewfolder);
 				}
@@ -847,6 +867,7 @@ namespace SyvoTra.ViewModel.dialog
 		{
 			if (jsonObj == null)
 			{
+				mainWindowHelper.instance.hideBusyIndicator();
 				dlg.jsonNull();
 				return;
 			}
@@ -856,6 +877,7 @@ namespace SyvoTra.ViewModel.dialog
 			// rtn "1" or FC-Fault "True" fail.
 			if (((checkrtn == null) ? "" : jsonObj.GetValue("rtn", "1")) == "1" || FCfault == "True")
 			{
+				mainWindowHelper.instance.hideBusyIndicator();
 				dlg.Msg(Resources.com_error, Resources.files_createfolder_fail);
 				return;
 			}
