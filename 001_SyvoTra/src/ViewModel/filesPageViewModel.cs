@@ -1007,7 +1007,7 @@ namespace SyvoTra.ViewModel
                         fsize = fileinfo.Length;
                     }
                     var fname = ZlpPathHelper.GetFileNameFromFilePath(itemPath);
-                    UploaderGUIItem upItem = new UploaderGUIItem(fc.uuid, itemPath, fname, CurrentPath, isAttr, fsize);
+                    UploaderGUIItem upItem = new UploaderGUIItem(fc.uuid, itemPath, fname, getNonTypePath(CurrentPath), isAttr, fsize);
                     batchList.Add(upItem);
                     UploadManager.Instance.addUplodGUIItem(upItem, false);
                 }
@@ -1056,7 +1056,7 @@ namespace SyvoTra.ViewModel
             if (strPath.Length > 1)
                 strPath = strPath.Substring(0, strPath.Length - 3);
 
-            UploaderGUIItem upItem = new UploaderGUIItem(fc.uuid, strPath, CurrentPath);
+            UploaderGUIItem upItem = new UploaderGUIItem(fc.uuid, strPath, getNonTypePath(CurrentPath));
             UploadManager.Instance.addUplodGUIItem(upItem, true);
             ((mainPage2)pageManager.Instance.getPageByType(pageManager.PAGE_TYPE.MAINPAGE)).showUpload(Visibility.Visible);
             RaisePropertyChanged("UploadItems");
@@ -2669,7 +2669,7 @@ namespace SyvoTra.ViewModel
                         Console.WriteLine("copy item from {0} to {1}", srcPath, targetPath);
                         FileCruiserAPI.copyPath(srcPath, targetPath, info, delegate (JObject jObj, HttpResponseHeaders fcheaders, System.Net.WebHeaderCollection wcHeaders)
                         {
-                            var hardConflict = jObj.GetValue<String>("FC-Fault", "");
+                            var hardConflict = jObj == null ? "True" : jObj.GetValue<String>("FC-Fault", "");
                             if ("True" != hardConflict)
                             {
                                 var item = it.shallowCopy();
@@ -3268,9 +3268,9 @@ namespace SyvoTra.ViewModel
                             return;
                         }
 
-                        int rtn = jObj.GetValue<int>("rtn", -1);
-                        string status = jObj.GetValue<string>("status", "");
-                        String strResPath = jObj.GetValue<String>("path", "");
+                        int rtn = jObj == null ? -1 : jObj.GetValue<int>("rtn", -1);
+                        string status = jObj == null ? "" : jObj.GetValue<string>("status", "");
+                        String strResPath = jObj == null ? "" : jObj.GetValue<String>("path", "");
                         if (rtn == 0 && "ok" == status)
                         {
 
