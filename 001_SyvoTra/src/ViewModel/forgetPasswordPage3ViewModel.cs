@@ -59,6 +59,8 @@ namespace SyvoTra.ViewModel
                 }
 
                 RaisePropertyChanged("visPassword");
+                _visPassword2 = checkPass(_strPass2) && (_strPass1 == _strPass2);
+                RaisePropertyChanged("visPassword2");
                 compare_password();
             }
         }
