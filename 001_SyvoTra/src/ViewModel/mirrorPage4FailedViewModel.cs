@@ -126,13 +126,13 @@ namespace SyvoTra.ViewModel
                     JToken euid_list = jsonObj.GetValue("euid_list");
                     if (euid_list == null)
                     {
-                        return;
+                        euid_list = new JArray();
                     }
                     foreach (JObject json_v in euid_list)
                     {
                         if (serverInfoManager.instance.ActiveServer == null)
                         {
-                            return;
+                            break;
                         }
                         FCInfo fc = serverInfoManager.instance.ActiveServer.shallowCopy();
                         // Every entry is parsed with the active server's password, not a
@@ -196,7 +196,7 @@ namespace SyvoTra.ViewModel
                         && activeFC.mirrorRole == "Standby")
                     {
                         activeFC.mirrorRole = "";
-                        activeFC.deviceAlias = string.Format(fc.deviceAlias + "-M");
+                        activeFC.deviceAlias = string.Format("{0}-M", fc.deviceAlias);
                         break;
                     }
                 } //end foreach
