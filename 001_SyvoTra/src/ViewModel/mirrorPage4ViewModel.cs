@@ -343,7 +343,7 @@ namespace SyvoTra.ViewModel
 					JToken euid_list = jsonObj.GetValue("euid_list");
 					if (euid_list == null)
 					{
-						return;
+						euid_list = new JArray();
 					}
 					foreach (JObject json_v in euid_list)
 					{
@@ -391,8 +391,8 @@ namespace SyvoTra.ViewModel
 				{
 					Console.WriteLine(jObj.ToString());
 				}
-				int rtn = jObj.GetValue<int>("rtn", -1);
-				string status = jObj.GetValue<string>("status", "");
+				int rtn = jObj != null ? jObj.GetValue<int>("rtn", -1) : -1;
+				string status = jObj != null ? jObj.GetValue<string>("status", "") : "";
 				if (rtn == 0 && status == "ok")
 				{
 					mirrorConnStatus = Properties.Resources.more_online;
