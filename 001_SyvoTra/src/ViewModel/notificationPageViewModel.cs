@@ -36,7 +36,7 @@ namespace SyvoTra.ViewModel
         /// One row on the page, built either from a local notice text or from a device event JSON
         /// object.
         /// </summary>
-        public class EventItem
+        public class EventItem : INotifyPropertyChanged
         {
             private string rBtnAvailable = "Hidden";
 
@@ -300,8 +300,11 @@ namespace SyvoTra.ViewModel
                         RightBtnAvailable = "Visible";
                         // Pattern 49 needs at least two parameters: index 0 is the cloud type and
                         // index 1 the account, and both are kept for the reauthorization action.
-                        cloudType = AddInfoAry[0];
-                        cloudAccount = AddInfoAry[1];
+                        if (AddInfoAry != null)
+                        {
+                            cloudType = AddInfoAry[0];
+                            cloudAccount = AddInfoAry[1];
+                        }
                     }
                     DeleteBtnAvailable = "Visible";
                 }
@@ -1048,6 +1051,7 @@ namespace SyvoTra.ViewModel
         {
             lock (handlingList)
             {
+                handlingList.Clear();
                 foreach (KeyValuePair<int, EventItem> selected in selectedList)
                 {
                     handlingList.Add(selected.Key, selected.Value);
