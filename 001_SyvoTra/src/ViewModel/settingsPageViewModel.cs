@@ -64,6 +64,10 @@ namespace SyvoTra.ViewModel
         /// request timed out.
         /// </summary>
         private int timeoutCount = 0;
+        /// <summary>
+        /// Set when progress polling has given up, so the current tick does not re-arm the timer.
+        /// </summary>
+        private bool fwPollingStopped = false;
         private FCInfo upFWInfo;
         #endregion private or temp variable
 
@@ -491,15 +495,16 @@ namespace SyvoTra.ViewModel
 
             //Check first if alias name is used by other Apollo.
             mainWindowHelper.instance.showBusyIndicator();
-            // The busy indicator is hidden in the setDeviceName callback once the rename request
-            // returns.
+            // The busy indicator is hidden when the name check fails, or in the setDeviceName
+            // callback once the rename request returns.
             PubAPI.getMapConnTableFromEmail(serverInfoManager.instance.login_email, delegate (JObject jObj2, HttpResponseHeaders headers2, System.Net.WebHeaderCollection wcHeaders2) 
             {
-                string rtn2 = jObj2.GetValue<string>("rtn", "-1");
-                JToken devList = jObj2.GetValue("euid_list");
+                string rtn2 = jObj2 == null ? "-1" : jObj2.GetValue<string>("rtn", "-1");
+                JToken devList = jObj2?.GetValue("euid_list");
 
                 if (devList == null || rtn2 != "0")
                 {
+                    mainWindowHelper.instance.hideBusyIndicator();
                     this.dialog.Msg(Properties.Resources.login_nonetwork, Properties.Resources.login_tryagainlater);
                 }
                 else
@@ -511,6 +516,7 @@ namespace SyvoTra.ViewModel
                         if (jDev.GetValue<string>("devname", "").ToLower() == newDevName.ToLower())
                         {
                             this.dialog.Msg(Properties.Resources.more_changedevicename_fail, Properties.Resources.more_changedevicename_inuse);
+                            mainWindowHelper.instance.hideBusyIndicator();
                             return;
                         }
                     }
@@ -615,7 +621,11 @@ namespace SyvoTra.ViewModel
             ZendafenAPI.fwSetAutoUpgrade(_info, yes ? "1" : "0",
                  delegate (JObject jObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
                  {
-                     if (jObj == null) return;
+                     if (jObj == null)
+                     {
+                         mainWindowHelper.instance.hideBusyIndicator();
+                         return;
+                     }
 
                      string status = jObj.GetValue<string>("status", "");
                      int rtn = jObj.GetValue<int>("rtn", -1);
@@ -675,6 +685,7 @@ namespace SyvoTra.ViewModel
                         if (rtn == "0" && result.IndexOf("finish") < 0 && job == "USB restore")
                         {
                             this.dialog.Msg(Properties.Resources.more_updatefw_fail, Properties.Resources.more_usbrestoring, false, null);
+                            mainWindowHelper.instance.hideBusyIndicator();
                             return;
                         }
                     }
@@ -684,6 +695,11 @@ namespace SyvoTra.ViewModel
                         _info,
                         delegate (JObject jObj2, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders2)
                         {
+                            if (jObj2 == null)
+                            {
+                                mainWindowHelper.instance.hideBusyIndicator();
+                                return;
+                            }
                             string status = jObj2.GetValue<string>("status", "");
                             int rtn = jObj2.GetValue<int>("rtn", -1);
 
@@ -896,6 +912,11 @@ namespace SyvoTra.ViewModel
             // least 10 s apart.
             deactivateFwProgressTimer();
             retrieveFwProgress();
+            if (this.fwPollingStopped)
+            {
+                this.fwPollingStopped = false;
+                return;
+            }
 
             // Simulate progress.
             int progress = 0;
@@ -939,6 +960,8 @@ namespace SyvoTra.ViewModel
                     // The field is reset without a change notification so the next upgrade starts
                     // counting from 0.
                     this.fwUpgradeProgress = "0";
+                    this.timeoutCount = 0;
+                    this.fwPollingStopped = true;
                 }
                 else if (timeoutCount > 2)
                 {
@@ -954,6 +977,7 @@ namespace SyvoTra.ViewModel
                 _info,
                 delegate (JObject jObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
                 {
+                    if (jObj == null) return;
                     int rtn = jObj.GetValue<int>("rtn", -1);
                     if (rtn == 0)
                     {
@@ -1005,6 +1029,7 @@ namespace SyvoTra.ViewModel
                                 System.Threading.Thread.Sleep(3 * 1000); /*@For testing: need 3 seconds to waiting for the GW keep loss communications.*/
                                 this.FWUpgrading = "Hidden";
                                 this.fwUpgradeProgress = "0";
+                                this.timeoutCount = 0;
                             }
                             else if (timeoutCount > 2)
                             {
@@ -1076,6 +1101,7 @@ namespace SyvoTra.ViewModel
                 enable_smartalbum,
                 delegate (JObject jObj, HttpResponseHeaders headers, System.Net.WebHeaderCollection wcHeaders)
                 {
+                    mainWindowHelper.instance.hideBusyIndicator();
                     if (jObj == null)
                     {
                         this.dialog.jsonNull();
