@@ -131,7 +131,8 @@ namespace SyvoTra.ViewModel
         /// </summary>
         public void refreshSyncData()
         {
-            _selectedFoldersInDB = SyncAgentDB.get_multi_select_sync(serverInfoManager.instance.login_email, serverInfoManager.instance.ActiveServer.uuid);
+            if (serverInfoManager.instance.ActiveServer != null)
+                _selectedFoldersInDB = SyncAgentDB.get_multi_select_sync(serverInfoManager.instance.login_email, serverInfoManager.instance.ActiveServer.uuid);
             if (serverInfoManager.instance.ActiveServer != null)
                 memberSharedDataManager.Instance.updateData(serverInfoManager.instance.ActiveServer.uuid);
             getRootFolders();
