@@ -269,12 +269,12 @@ namespace SyvoTra.ViewModel
                     }
                     DevStr = JObjectExt.GetValue(jsonObject, "device_id", "");
                     PatternNum = JObjectExt.GetValue(jsonObject, "pattern_id", -1);
-                    string text = JObjectExt.GetValue(jsonObject, "parameter", "");
+                    string parameter = JObjectExt.GetValue(jsonObject, "parameter", "");
                     // The literal "(null)" means no parameters. AddInfoAry then stays null, and
                     // every reader checks for that.
-                    if (text != "(null)")
+                    if (parameter != "(null)")
                     {
-                        parameterParser(PatternNum, text);
+                        parameterParser(PatternNum, parameter);
                     }
                     serverUID = uid;
                     // Share events carry the subject member id at the front of log_msg, wrapped as
@@ -360,13 +360,13 @@ namespace SyvoTra.ViewModel
                                         // under the device alias. With username "amy" and alias
                                         // "MyBox", "/home_amy/Photos/a.jpg" becomes
                                         // "MyBox/Photos/a.jpg".
-                                        string text = $"/home_{fCInfo.username}";
-                                        if (extraPara[0].StartsWith(text))
+                                        string homeFolder = $"/home_{fCInfo.username}";
+                                        if (extraPara[0].StartsWith(homeFolder))
                                         {
-                                            string text2 = string.Copy(extraPara[0]);
-                                            text2 = text2.Substring(text.Length);
-                                            text2 = fCInfo.deviceAlias + text2;
-                                            arg = string.Format(Resources.notify_getcomment, arg2, text2);
+                                            string shownPath = string.Copy(extraPara[0]);
+                                            shownPath = shownPath.Substring(homeFolder.Length);
+                                            shownPath = fCInfo.deviceAlias + shownPath;
+                                            arg = string.Format(Resources.notify_getcomment, arg2, shownPath);
                                             // Leaving the switch here skips the generic format
                                             // below, which would otherwise overwrite the alias
                                             // form.
@@ -580,12 +580,12 @@ namespace SyvoTra.ViewModel
                         arg = Resources.notify_getinvitation_album;
                         if (extraPara != null && extraPara.Length == 3)
                         {
-                            string text3 = (!memberInfoManager.Instance.MembersDic.ContainsKey(extraPara[0])) ? extraPara[0] : memberInfoManager.Instance.MembersDic[extraPara[0]].Name;
+                            string memberName = (!memberInfoManager.Instance.MembersDic.ContainsKey(extraPara[0])) ? extraPara[0] : memberInfoManager.Instance.MembersDic[extraPara[0]].Name;
                             // The album name comes from the local shared-album table, keyed by the
                             // id in the third parameter. If the id is not in the table, the name
                             // sent with the event in the second parameter is used.
                             string arg7 = (!sharedAlbumManager.Instance.albumIdToSharedAlbumDic.ContainsKey(extraPara[2])) ? extraPara[1] : sharedAlbumManager.Instance.albumIdToSharedAlbumDic[extraPara[2]].albumName;
-                            arg = string.Format(arg, text3, arg7);
+                            arg = string.Format(arg, memberName, arg7);
                         }
                         break;
                     case 204:
@@ -656,8 +656,8 @@ namespace SyvoTra.ViewModel
                 defaultSysIconPath = imageCacheHelper.instance.getDefaultProfileImagePath();
                 // For comments the member id is the second parameter; for share events it is the
                 // id taken from log_msg.
-                string text = (PatternNum == 0) ? AddInfoAry[1] : evntSubjMbrId;
-                string profileImageCachePath = imageCacheHelper.instance.getProfileImageCachePath(fCInfo, text);
+                string memberId = (PatternNum == 0) ? AddInfoAry[1] : evntSubjMbrId;
+                string profileImageCachePath = imageCacheHelper.instance.getProfileImageCachePath(fCInfo, memberId);
                 // A zero-length cache file counts as missing.
                 if (File.Exists(profileImageCachePath) && new ZlpFileInfo(profileImageCachePath).Length != 0L)
                 {
@@ -665,10 +665,10 @@ namespace SyvoTra.ViewModel
                 }
                 if (fCInfo != null)
                 {
-                    imageCacheHelper.instance.downloadProfileImage(fCInfo, text, delegate (JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders)
+                    imageCacheHelper.instance.downloadProfileImage(fCInfo, memberId, delegate (JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders)
                     {
-                        string text2 = wcHeaders["X-Status-Code"];
-                        if (text2 != null && "OK" == text2)
+                        string statusCode = wcHeaders["X-Status-Code"];
+                        if (statusCode != null && "OK" == statusCode)
                         {
                             // Raising this makes the binding call the getter again, and the getter
                             // then finds the downloaded file in the cache.
@@ -681,8 +681,8 @@ namespace SyvoTra.ViewModel
 
             private void onProfileImageDownloaded(JObject jObj, HttpResponseHeaders headers, WebHeaderCollection wcHeaders)
             {
-                string text = wcHeaders["X-Status-Code"];
-                if (text != null && "OK" == text)
+                string statusCode = wcHeaders["X-Status-Code"];
+                if (statusCode != null && "OK" == statusCode)
                 {
                     RaisePropertyChanged("NotiMemberImage");
                 }
@@ -785,13 +785,13 @@ namespace SyvoTra.ViewModel
                     return;
                 }
                 Console.WriteLine(jObj);
-                string text = JObjectExt.GetValue(jObj, "status", "");
-                int value6 = JObjectExt.GetValue(jObj, "rtn", -1);
-                if (value6 == 0)
+                string status = JObjectExt.GetValue(jObj, "status", "");
+                int rtn = JObjectExt.GetValue(jObj, "rtn", -1);
+                if (rtn == 0)
                 {
-                    if (text.StartsWith("new firmware available = "))
+                    if (status.StartsWith("new firmware available = "))
                     {
-                        string fwVersion = text.Substring("new firmware available = ".Length);
+                        string fwVersion = status.Substring("new firmware available = ".Length);
                         Application.Current.Dispatcher.BeginInvoke(new Action(delegate
                         {
                             string logMsg = string.Format(Resources.notify_newfwfound, fwVersion);
@@ -803,7 +803,7 @@ namespace SyvoTra.ViewModel
                     }
                     else
                     {
-                        _ = text == "up-to-date firmware";
+                        _ = status == "up-to-date firmware";
                     }
                 }
                 // checkEventCount queues its work behind the insert queued just above. The count
@@ -827,24 +827,24 @@ namespace SyvoTra.ViewModel
                         Match match = regex.Match(input);
                         if (match.Success)
                         {
-                            string value9 = "";
+                            string swVersion = "";
                             try
                             {
                                 // Converting each part to an integer drops leading zeros, so "02"
                                 // becomes "2" and the string compares cleanly with the assembly
                                 // version. If conversion fails, the raw group text is used
                                 // instead.
-                                value9 = Convert2.ToInt32(match.Groups[2].Value) + "." + Convert2.ToInt32(match.Groups[3].Value) + "." + Convert2.ToInt32(match.Groups[4].Value) + "." + Convert2.ToInt32(match.Groups[5].Value);
-                                Console.WriteLine("sw version is " + value9);
+                                swVersion = Convert2.ToInt32(match.Groups[2].Value) + "." + Convert2.ToInt32(match.Groups[3].Value) + "." + Convert2.ToInt32(match.Groups[4].Value) + "." + Convert2.ToInt32(match.Groups[5].Value);
+                                Console.WriteLine("sw version is " + swVersion);
                             }
                             catch
                             {
-                                value9 = match.Groups[2].Value + "." + match.Groups[3].Value + "." + match.Groups[4].Value + "." + match.Groups[5].Value;
-                                Console.WriteLine("corrected sw version is " + value9);
+                                swVersion = match.Groups[2].Value + "." + match.Groups[3].Value + "." + match.Groups[4].Value + "." + match.Groups[5].Value;
+                                Console.WriteLine("corrected sw version is " + swVersion);
                             }
                             // A notice is added only when PubSWverComp returns true for the
                             // published version against the running assembly version.
-                            if (SettingMgrUtil.PubSWverComp(value9, curVer))
+                            if (SettingMgrUtil.PubSWverComp(swVersion, curVer))
                             {
                                 Application.Current.Dispatcher.BeginInvoke(new Action(delegate
                                 {
@@ -877,18 +877,18 @@ namespace SyvoTra.ViewModel
                 {
                     return;
                 }
-                int value7 = JObjectExt.GetValue(jObj, "rtn", -1);
-                string text = JObjectExt.GetValue(jObj, "status", "");
-                if (value7 == 0 && "ok" == text)
+                int rtn = JObjectExt.GetValue(jObj, "rtn", -1);
+                string status = JObjectExt.GetValue(jObj, "status", "");
+                if (rtn == 0 && "ok" == status)
                 {
                     JToken token = jObj.GetValue("event");
                     if (token == null)
                     {
                         return;
                     }
-                    foreach (JToken item3 in token)
+                    foreach (JToken eventJson in token)
                     {
-                        EventItem eventItem = new EventItem((JObject)item3, info.modelID, info.uuid);
+                        EventItem eventItem = new EventItem((JObject)eventJson, info.modelID, info.uuid);
                         // Pattern 10 entries are never listed, even though msgMapper has a text
                         // for them.
                         if (eventItem != null && eventItem.PatternNum != 10)
@@ -1092,9 +1092,9 @@ namespace SyvoTra.ViewModel
                         return;
                     }
                     Console.WriteLine(jObj);
-                    int value5 = JObjectExt.GetValue(jObj, "rtn", -1);
-                    string text = JObjectExt.GetValue(jObj, "status", "");
-                    if (value5 == 0 && "ok" == text)
+                    int rtn = JObjectExt.GetValue(jObj, "rtn", -1);
+                    string status = JObjectExt.GetValue(jObj, "status", "");
+                    if (rtn == 0 && "ok" == status)
                     {
                         Application.Current.Dispatcher.BeginInvoke(new Action(delegate
                         {
@@ -1122,9 +1122,9 @@ namespace SyvoTra.ViewModel
                         }
                         else
                         {
-                            int value4 = JObjectExt.GetValue(jObj, "rtn", -1);
-                            string text = JObjectExt.GetValue(jObj, "status", "");
-                            if (value4 == 0 && "ok" == text)
+                            int rtn = JObjectExt.GetValue(jObj, "rtn", -1);
+                            string status = JObjectExt.GetValue(jObj, "status", "");
+                            if (rtn == 0 && "ok" == status)
                             {
                                 Application.Current.Dispatcher.BeginInvoke(new Action(delegate
                                 {
@@ -1158,9 +1158,9 @@ namespace SyvoTra.ViewModel
                     }
                     else
                     {
-                        int value4 = JObjectExt.GetValue(jObj, "rtn", -1);
-                        string text2 = JObjectExt.GetValue(jObj, "status", "");
-                        if (value4 == 0 && "ok" == text2)
+                        int rtn = JObjectExt.GetValue(jObj, "rtn", -1);
+                        string status = JObjectExt.GetValue(jObj, "status", "");
+                        if (rtn == 0 && "ok" == status)
                         {
                             Application.Current.Dispatcher.BeginInvoke(new Action(delegate
                             {
@@ -1209,9 +1209,9 @@ namespace SyvoTra.ViewModel
                 if (jObj != null)
                 {
                     Console.WriteLine("callback event setCursor: " + jObj);
-                    int value2 = JObjectExt.GetValue(jObj, "rtn", -1);
-                    string text = JObjectExt.GetValue(jObj, "status", "");
-                    if (value2 == 0 && "ok" == text)
+                    int rtn = JObjectExt.GetValue(jObj, "rtn", -1);
+                    string status = JObjectExt.GetValue(jObj, "status", "");
+                    if (rtn == 0 && "ok" == status)
                     {
                         NotificaitonMgr.instance.updateList();
                     }

@@ -189,7 +189,7 @@ namespace SyvoTra.Model.baseModel
             if (aid == null || aid == "") {
                 return null;
             }
-            var item2 = new AlbumItem() {
+            var album = new AlbumItem() {
                 Aid = aid,
                 Type = item.GetValue<string>("album_type", ""),
                 Owner = item.GetValue<string>("album_owner", ""),
@@ -212,15 +212,15 @@ namespace SyvoTra.Model.baseModel
             string countStr = item.GetValue<string>("album_count", "");
             // An empty string becomes 0. The date fields are parsed as Int32 and then stored in
             // doubles.
-            item2.Count = (countStr == "") ? 0 : Utilities.Convert2.ToInt32(countStr);
+            album.Count = (countStr == "") ? 0 : Utilities.Convert2.ToInt32(countStr);
             string dateStr = item.GetValue<string>("file_date", "");
-            item2.Date = (dateStr == "") ? 0 : Utilities.Convert2.ToInt32(dateStr);
+            album.Date = (dateStr == "") ? 0 : Utilities.Convert2.ToInt32(dateStr);
             string upDateStr = item.GetValue<string>("album_update", "");
-            item2.UpdateDate = (upDateStr == "") ? 0 : Utilities.Convert2.ToInt32(upDateStr);
-            item2.uuid = info.uuid;
+            album.UpdateDate = (upDateStr == "") ? 0 : Utilities.Convert2.ToInt32(upDateStr);
+            album.uuid = info.uuid;
             // The MD5 of Path is the Cache key passed to getImageCachePath2.
-            item2.Cache = imageCacheHelper.getMD5(item2.Path);
-            return item2;
+            album.Cache = imageCacheHelper.getMD5(album.Path);
+            return album;
         }
 
         public event PropertyChangedEventHandler PropertyChanged;

@@ -40,8 +40,8 @@ namespace SyvoTra.Model.baseModel
             item.mesg = obj.GetValue<string>("mesg", "");
             // Time follows the same rule as uid: null or empty text gives 0. Album comments come
             // in seconds, like the other album times, and TimeAgo reads milliseconds.
-            string str2 = obj.GetValue<string>("time", "");
-            item.time = ((str2 == null) || ("" == str2)) ? 0L : Convert2.ToInt64(str2) * 1000;
+            string timeStr = obj.GetValue<string>("time", "");
+            item.time = ((timeStr == null) || ("" == timeStr)) ? 0L : Convert2.ToInt64(timeStr) * 1000;
             item.userId = obj.GetValue<string>("user", "");
             item.coverPath = obj.GetValue<string>("file_path", "");
             return item;

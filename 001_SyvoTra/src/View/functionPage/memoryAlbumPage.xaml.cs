@@ -1000,9 +1000,9 @@ namespace SyvoTra.View.functionPage
                     // This handler keeps at most one album selected. Clicking the album that is
                     // already selected clears the selection. Clicking another album replaces the
                     // selection.
-                    var item2 = total_select_dic.First();
+                    var selected = total_select_dic.First();
 
-                    if (item2.Value.Aid == albumId)
+                    if (selected.Value.Aid == albumId)
                     {
                         total_select_dic.Clear();
                         foreach (AlbumItem item in catelist)

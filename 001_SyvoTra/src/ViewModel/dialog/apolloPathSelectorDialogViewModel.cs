@@ -714,9 +714,9 @@ namespace SyvoTra.ViewModel.dialog
 			{
 				return;
 			}
-			foreach (Newtonsoft.Json.Linq.JObject item2 in jToken)
+			foreach (Newtonsoft.Json.Linq.JObject entry in jToken)
 			{
-				pathItem item = new pathItem(pathItem.PathType.PATH, item2, path, false);
+				pathItem item = new pathItem(pathItem.PathType.PATH, entry, path, false);
 				bool canAdd = true;
 				// At the root, "::ALBUMS" and "Camera_Upload" are always hidden, and "videos" only
 				// on servers with modelID 1.
