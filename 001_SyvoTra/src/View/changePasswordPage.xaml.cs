@@ -124,7 +124,7 @@ namespace SyvoTra.View
             // returns.
             if (jsonObj == null)
             {
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => mainWindowHelper.instance.hideBusyIndicator()));
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.jsonNull();
                 return;
             }
@@ -136,7 +136,7 @@ namespace SyvoTra.View
             // key defaults to -1 or "" and counts as failure.
             if (rtn != 0 || status != "auth ok")
             {
-                Application.Current.Dispatcher.BeginInvoke(new Action(() => mainWindowHelper.instance.hideBusyIndicator()));
+                mainWindowHelper.instance.hideBusyIndicator();
                 dialog.Msg(Properties.Resources.login_vcode_fail, Properties.Resources.login_wrongvcode);
                 return;
             }

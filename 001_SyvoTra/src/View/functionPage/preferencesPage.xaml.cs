@@ -96,12 +96,7 @@ namespace SyvoTra.View.functionPage
             {                
                 if (jObj == null)
                 {
-                    Application.Current.Dispatcher.BeginInvoke(
-                    new Action(() =>
-                    {
-                        mainWindowHelper.instance.hideBusyIndicator();
-                    })
-                    );
+                    mainWindowHelper.instance.hideBusyIndicator();
                     dialog.jsonNull();
                     return;
                 }
@@ -246,11 +241,7 @@ namespace SyvoTra.View.functionPage
             {
                 if (jObj == null)
                 {
-                    Application.Current.Dispatcher.BeginInvoke(
-                    new Action(() =>
-                    {
-                        mainWindowHelper.instance.hideBusyIndicator();
-                    }));
+                    mainWindowHelper.instance.hideBusyIndicator();
                     dialog.jsonNull();
                     return;
                 }
@@ -319,11 +310,7 @@ namespace SyvoTra.View.functionPage
             {
                 if (jObj == null)
                 {
-                    Application.Current.Dispatcher.BeginInvoke(
-                    new Action(() =>
-                    {
-                        mainWindowHelper.instance.hideBusyIndicator();
-                    }));
+                    mainWindowHelper.instance.hideBusyIndicator();
                     dialog.jsonNull();
                     return;
                 }
