@@ -139,7 +139,8 @@ namespace TutkBridge
 
         /// <summary>
         /// byebye is set first so the status side treats the tunnel as ended. Mapping indices of 0
-        /// and a sid of 0 or less are skipped, because those values mean nothing was opened.
+        /// and a negative sid are skipped, because those values mean nothing was opened; startP2P
+        /// takes a sid of 0 as a session.
         /// Stopped indices are set to 0, so each tells whether the next start mapped its port.
         /// </summary>
         public static void stopP2P()
@@ -152,7 +153,7 @@ namespace TutkBridge
             if (webdav_portmap > 0) P2PTunnelAgent_StopPortMapping(webdav_portmap);
             zendafen_portmap = file_cruiser_portmap = http_portmap = webdav_portmap = 0;
 
-            if (sid > 0) P2PTunnelAgent_Disconnect(sid);
+            if (sid >= 0) P2PTunnelAgent_Disconnect(sid);
         }
 
         /// <summary>

@@ -145,6 +145,8 @@ namespace SyvoTra.ViewModel
                 }
 
                 RaisePropertyChanged("visPassword");
+                _visPassword2 = LoginDeviceUtil.check_valid_password_symbol(_password2) && _password == _password2;
+                RaisePropertyChanged("visPassword2");
                 compare_password();
             }
         }
@@ -156,8 +158,8 @@ namespace SyvoTra.ViewModel
             {
                 _password2 = value;
 
-                // This match check runs only when the second entry changes. Editing the first
-                // entry recomputes only visPassword.
+                // This match check runs again when the first entry changes, so an edit there
+                // clears a match that no longer holds.
                 _visPassword2 = false;
                 if (LoginDeviceUtil.check_valid_password_symbol(_password2)
                     && _password == _password2)

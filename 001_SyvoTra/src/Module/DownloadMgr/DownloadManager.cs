@@ -134,7 +134,7 @@ namespace SyvoTra.Module.DownloadMgr
                                     // The task is marked DOWNLOADING before it is started, so a
                                     // later tick will not start it a second time.
                                     dlItem.setStatus(DownloaderTaskItem.DownloadTaskStatus.DOWNLOADING);
-                                    _concurrentDlThreads++;
+                                    Interlocked.Increment(ref _concurrentDlThreads);
                                     // ContinueWith runs whether ExecuteDownload returned or threw,
                                     // so the slot counter is always decremented. On success the
                                     // finished group leaves the dictionary but stays visible in
@@ -161,7 +161,7 @@ namespace SyvoTra.Module.DownloadMgr
                                         {
                                             guiItem.setStatus(DownloaderGUIItem.DownloadStatus.FAILED);
                                         }
-                                        _concurrentDlThreads--;
+                                        Interlocked.Decrement(ref _concurrentDlThreads);
                                         // Firing the checker at once lets a freed slot be refilled
                                         // without waiting up to 3 s for the next tick.
                                         _downloadCheckerTimer.Change(0, 3000);

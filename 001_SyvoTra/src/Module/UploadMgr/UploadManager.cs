@@ -148,7 +148,7 @@ namespace SyvoTra.Module.UploadMgr
                                 guiItem.setStatus(UploaderGUIItem.UploadStatus.UPLOADING);
 
                             ulItem.setStatus(UploaderTaskItem.UploadTaskStatus.UPLOADING);
-                            _concurrentUlThreads++;
+                            Interlocked.Increment(ref _concurrentUlThreads);
                             ulItem.fileUploadedHandler += onFileUploaded;
                             Task.Run(() => { ulItem.ExecuteUpload(); }).ContinueWith(task => {
                                 ulItem.fileUploadedHandler -= onFileUploaded;
@@ -167,7 +167,7 @@ namespace SyvoTra.Module.UploadMgr
                                         removeUploadGUIItem(guiItem);
                                     }
                                 }
-                                _concurrentUlThreads--;
+                                Interlocked.Decrement(ref _concurrentUlThreads);
                                 _uploadCheckerTimer.Change(0, 3000);
                             });
                             if (_concurrentUlThreads >= MaxConcurrentUploadThreads)

@@ -451,8 +451,8 @@ namespace SyvoTra.Module.httpAPI
 
             if (ZendafenMisc.isFileBaseOP(info, path))
             {
-                // Only the file-based branch makes sure path ends in "/" before the file name is
-                // appended. The Gen1 branch below concatenates path and fileName as they are.
+                // path is made to end in "/" before the file name is appended, here and in the
+                // Gen1 branch below.
                 if (!path.EndsWith("/"))
                 {
                     path = path + "/";
@@ -465,7 +465,7 @@ namespace SyvoTra.Module.httpAPI
             if (ZendafenMisc.isGen1SMBShare(info, path))
             {
 
-                return ZendafenAPI.smbUploadFile(info, path + fileName, parentRev, sourcePath, progressCallback, callback);
+                return ZendafenAPI.smbUploadFile(info, path.TrimEnd('/') + "/" + fileName, parentRev, sourcePath, progressCallback, callback);
 
             }
 

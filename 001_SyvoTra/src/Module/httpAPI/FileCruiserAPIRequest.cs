@@ -560,10 +560,20 @@ namespace SyvoTra.Module.httpAPI
                         return;
                     }
                     byte[] aa = uploadTask.Result;
-                    // The response is decoded as UTF-8 and must be a JSON object.
+                    // The response is decoded as UTF-8 and must be a JSON object; any other body
+                    // ends the chain as a fault.
                     string responseStr = System.Text.Encoding.UTF8.GetString(aa);
 
-                    json = JObject.Parse(responseStr);
+                    try
+                    {
+                        json = JObject.Parse(responseStr);
+                    }
+                    catch
+                    {
+                        json.Add("X-FC-Upload", "Fault");
+                        OnRequestCallback(json, null, null);
+                        return;
+                    }
 
                     // A non-empty upload_id means the server expects more chunks, so the next
                     // chunk (chunkIdx + 1) is sent on this same request object along with the
@@ -812,11 +822,12 @@ namespace SyvoTra.Module.httpAPI
                                             {
                                             }
                                         }
+                                        string result = "OK";
                                         try
                                         {
                                             // The move overwrites any existing file at destPath.
-                                            // If it fails, the temp file is deleted and only a
-                                            // console line records the failure.
+                                            // If it fails, the temp file is deleted and the
+                                            // download is reported as a fault.
                                             ZetaLongPaths.ZlpIOHelper.MoveFile(savefile, destPath, true);
                                         }
                                         catch (Exception e)
@@ -829,11 +840,10 @@ namespace SyvoTra.Module.httpAPI
                                             {
                                             }
                                             Console.WriteLine("can not move download temp file " + savefile + " to " + destPath);
+                                            result = "Fault";
                                         }
 
-                                        // OK is reported after the move step whether or not the
-                                        // move succeeded.
-                                        headerCollection.Add("X-FC-Download", "OK");
+                                        headerCollection.Add("X-FC-Download", result);
                                         OnRequestCallback(null, null, headerCollection);
                                     }
                                     else
@@ -1120,9 +1130,9 @@ namespace SyvoTra.Module.httpAPI
                             }
                             catch
                             {
-                                // A failed move is logged only, and the callback still carries
-                                // X-FC-Download OK.
+                                // A failed move turns the reply into a fault.
                                 Console.WriteLine("can not move download temp file " + savefile + " to " + localPath);
+                                headerCollection.Set("X-FC-Download", "Fault");
                             }
                         }
                         else

@@ -1495,6 +1495,10 @@ namespace SyvoTra.View.functionPage
         {
             try
             {
+                if (serverInfoManager.instance.ActiveServer == null)
+                {
+                    return;
+                }
                 ZendafenAPI.getSmartAlbumSlideStatus(serverInfoManager.instance.ActiveServer.shallowCopy(), vm.ActiveAlbumItem.Aid, (Newtonsoft.Json.Linq.JObject jObj, System.Net.Http.Headers.HttpResponseHeaders fcheaders, System.Net.WebHeaderCollection wcHeaders) =>
                 {
                     if (jObj == null)
@@ -1525,8 +1529,8 @@ namespace SyvoTra.View.functionPage
             }
             finally
             {
-                // This sits in finally so the 60 s re-arm happens even if starting the request
-                // throws, for example when there is no active server.
+                // This sits in finally so the 60 s re-arm happens also when there is no active
+                // server.
                 smartAlbumRefreshTimer.Change(60 * 1000, Timeout.Infinite);
             }
         }

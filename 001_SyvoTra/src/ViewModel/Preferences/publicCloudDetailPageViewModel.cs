@@ -444,7 +444,7 @@ namespace SyvoTra.ViewModel.Preferences
             FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 
             // The start button stays disabled until a callback re-enables it. On Google Drive that
-            // happens only on rtn 0, so a null or failed reply leaves it disabled.
+            // happens on any non-null reply, as for stop; a null reply leaves it disabled.
             enabledStartSync = false;
 
             if (cloudType == CloudType.GoogleDrive)
@@ -459,10 +459,9 @@ namespace SyvoTra.ViewModel.Preferences
                             System.Threading.Thread.Sleep(3000);
 
                             getProgress(true);
-
-                            enabledStartSync = true;
                         }
 
+                        enabledStartSync = true;
                     });
             else if (cloudType == CloudType.DropBox)
             {
