@@ -457,13 +457,15 @@ namespace SyvoTra
             {
                 System.Threading.Timer timer = null;
                 // A one-shot timer runs the alignment 2 ms later, off the message loop. The timer
-                // disposes of itself, and the captured variable lets the callback reach it.
+                // disposes of itself, and the captured variable lets the callback reach it: it is
+                // made stopped and started once the variable holds it.
                 timer = new System.Threading.Timer((x) =>
                 {
                     //re-aline start menu popup menu
                     Utilities.SetAlignment();
                     timer.Dispose();
-                }, null, TimeSpan.FromMilliseconds(2), TimeSpan.FromMilliseconds(-1));
+                }, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+                timer.Change(TimeSpan.FromMilliseconds(2), TimeSpan.FromMilliseconds(-1));
             }
 
             return IntPtr.Zero;

@@ -118,9 +118,10 @@ namespace SyvoTra.Tests
         public void UploadsAFolderMakingItsFoldersOnTheBox()
         {
             string src = Path.Combine(local, "up");
-            Directory.CreateDirectory(Path.Combine(src, "inner"));
+            // The box's reply names the folder made; a name holding "fault" is no failure.
+            Directory.CreateDirectory(Path.Combine(src, "default"));
             File.WriteAllText(Path.Combine(src, "a.txt"), "a");
-            File.WriteAllText(Path.Combine(src, "inner", "b.txt"), "bb");
+            File.WriteAllText(Path.Combine(src, "default", "b.txt"), "bb");
             var made = new List<string>();
             UploadManager.folderCreateEvent onFolder = path => { lock (made) made.Add(path); };
             UploadManager.Instance.folderCreateEventHandler += onFolder;
@@ -132,9 +133,9 @@ namespace SyvoTra.Tests
                 WaitFor(() => item.Status == UploaderGUIItem.UploadStatus.FINISHED || item.Status == UploaderGUIItem.UploadStatus.FAILED);
 
                 // The folders are made on the box first, and the files page hears of each.
-                Assert.Equal(new[] { "/home_owner/up", "/home_owner/up/inner" }, made);
-                Assert.True(Directory.Exists(Box("/home_owner/up/inner")));
-                Assert.Equal(new[] { "/home_owner/up/a.txt", "/home_owner/up/inner/b.txt" },
+                Assert.Equal(new[] { "/home_owner/up", "/home_owner/up/default" }, made);
+                Assert.True(Directory.Exists(Box("/home_owner/up/default")));
+                Assert.Equal(new[] { "/home_owner/up/a.txt", "/home_owner/up/default/b.txt" },
                     item.UploadTaskList.Select(t => t.DestinationPath + "/" + t.FileName).OrderBy(p => p));
                 Assert.Equal(3, item.FileSize);
                 if (OperatingSystem.IsWindows())
@@ -142,7 +143,7 @@ namespace SyvoTra.Tests
                     // The upload reads its files with AlphaFS, which calls Windows itself.
                     Assert.Equal(UploaderGUIItem.UploadStatus.FINISHED, item.Status);
                     Assert.Equal("a", File.ReadAllText(Box("/home_owner/up/a.txt")));
-                    Assert.Equal("bb", File.ReadAllText(Box("/home_owner/up/inner/b.txt")));
+                    Assert.Equal("bb", File.ReadAllText(Box("/home_owner/up/default/b.txt")));
                     Assert.Equal(3, item.UploadedSize);
                 }
             }

@@ -399,6 +399,10 @@ namespace SyvoTra.ViewModel
 			{
 				return;
 			}
+			if (IPCamManager.Instance.activeCam == null)
+			{
+				return;
+			}
 
 			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 			IPCamDeviceItem camInfo = IPCamManager.Instance.activeCam;
@@ -435,6 +439,10 @@ namespace SyvoTra.ViewModel
 		/// </summary>
 		public void setQuality(int quality)
 		{
+			if (serverInfoManager.instance.ActiveServer == null || IPCamManager.Instance.activeCam == null)
+			{
+				return;
+			}
 			CommonClass.FCInfo info = serverInfoManager.instance.ActiveServer.shallowCopy();
 			IPCamDeviceItem camInfo = IPCamManager.Instance.activeCam;
 

@@ -587,11 +587,9 @@ namespace SyvoTra.Module.httpAPI
                     }
                     else
                     {
-                        // The final response counts as a failure if "fault" or "error_code"
-                        // appears anywhere in it, ignoring case, including inside values.
-                        if (responseStr.IndexOf("fault", StringComparison.OrdinalIgnoreCase) >= 0
-                            || responseStr.IndexOf("error_code", StringComparison.OrdinalIgnoreCase) >= 0
-                            )
+                        // The final response counts as a failure if one of its keys holds
+                        // "fault" or "error_code", ignoring case (isFaultReply).
+                        if (isFaultReply(responseStr))
                         {
                             json.Add("X-FC-Upload", "Fault");
                         }
@@ -685,9 +683,7 @@ namespace SyvoTra.Module.httpAPI
                             try
                             {
                                 json = JObject.Parse(responseStr);
-                                if (responseStr.IndexOf("fault", StringComparison.OrdinalIgnoreCase) >= 0
-                                    || responseStr.IndexOf("error_code", StringComparison.OrdinalIgnoreCase) >= 0
-                                    )
+                                if (isFaultReply(responseStr))
                                 {
                                     json.Add("X-FC-Upload", "Fault");
                                 }

@@ -1,6 +1,8 @@
 using CommonClass;
 using Newtonsoft.Json.Linq;
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -225,11 +227,8 @@ namespace SyvoTra.Module.httpAPI
                                 jsonObj = JObject.Parse(jsonString.Result);
                             }
 
-                            // This scans the raw text case-insensitively, so "fault" or
-                            // "error_code" anywhere in the body, including inside a value, sets
-                            // FC-Fault.
-                            if (jsonString.Result.IndexOf("fault", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                jsonString.Result.IndexOf("error_code", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                            // A key holding "fault" or "error_code" sets FC-Fault (isFaultReply).
+                            if (isFaultReply(jsonString.Result))
                             {
                                 jsonObj.Add(new JProperty("FC-Fault", true));
                             }
@@ -343,8 +342,7 @@ namespace SyvoTra.Module.httpAPI
                             {                                                                
                                 jsonObj = JObject.Parse(jsonString.Result);
 
-                                if (jsonString.Result.IndexOf("fault", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                    jsonString.Result.IndexOf("error_code", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                                if (isFaultReply(jsonString.Result))
                                 {
                                     jsonObj.Add(new JProperty("FC-Fault", true));
                                 }
@@ -362,6 +360,29 @@ namespace SyvoTra.Module.httpAPI
                         requestCallback?.Invoke(jsonObj, header);
                     });
             }
+        }
+
+        /// <summary>
+        /// A reply signals a fault when one of its keys holds "fault" or "error_code", ignoring
+        /// case. Values, such as the names and paths of files, are not read. A body that is not a
+        /// JSON object or array is searched whole.
+        /// </summary>
+        public static bool isFaultReply(string body)
+        {
+            IEnumerable<string> texts = new[] { body };
+            try
+            {
+                JContainer json = JToken.Parse(body) as JContainer;
+                if (json != null)
+                {
+                    texts = json.Descendants().OfType<JProperty>().Select(p => p.Name).ToList();
+                }
+            }
+            catch (Newtonsoft.Json.JsonReaderException)
+            {
+            }
+            return texts.Any(t => t.IndexOf("fault", StringComparison.OrdinalIgnoreCase) >= 0
+                || t.IndexOf("error_code", StringComparison.OrdinalIgnoreCase) >= 0);
         }
 
         public static bool ValidateServerCertificate(object sender, System.Security.Cryptography.X509Certificates.X509Certificate certificate, System.Security.Cryptography.X509Certificates.X509Chain chain, System.Net.Security.SslPolicyErrors sslPolicyErrors)
@@ -418,8 +439,7 @@ namespace SyvoTra.Module.httpAPI
                                 jsonObj.Add(new JProperty("X-Auth-Fail", true));
                             }
 
-                            if (jsonString.Result.IndexOf("fault", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                jsonString.Result.IndexOf("error_code", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (isFaultReply(jsonString.Result))
                             {
                                 jsonObj.Add(new JProperty("FC-Fault", true));
                             }
@@ -506,8 +526,7 @@ namespace SyvoTra.Module.httpAPI
                                 jsonObj = JObject.Parse(jsonString.Result);
                             }
 
-                            if (jsonString.Result.IndexOf("fault", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                jsonString.Result.IndexOf("error_code", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                            if (isFaultReply(jsonString.Result))
                             {
                                 jsonObj.Add(new JProperty("FC-Fault", true));
                             }
@@ -779,8 +798,7 @@ namespace SyvoTra.Module.httpAPI
                             {
                                 jsonObj = JObject.Parse(jsonString.Result);
 
-                                if (jsonString.Result.IndexOf("fault", System.StringComparison.OrdinalIgnoreCase) >= 0 ||
-                                    jsonString.Result.IndexOf("error_code", System.StringComparison.OrdinalIgnoreCase) >= 0)
+                                if (isFaultReply(jsonString.Result))
                                 {
                                     jsonObj.Add(new JProperty("FC-Fault", true));
                                 }
