@@ -589,7 +589,7 @@ namespace SyvoTra.Module.httpAPI
                     {
                         // The final response counts as a failure if one of its keys holds
                         // "fault" or "error_code", ignoring case (isFaultReply).
-                        if (isFaultReply(responseStr))
+                        if (isFaultReply(json, responseStr))
                         {
                             json.Add("X-FC-Upload", "Fault");
                         }
@@ -683,7 +683,7 @@ namespace SyvoTra.Module.httpAPI
                             try
                             {
                                 json = JObject.Parse(responseStr);
-                                if (isFaultReply(responseStr))
+                                if (isFaultReply(json, responseStr))
                                 {
                                     json.Add("X-FC-Upload", "Fault");
                                 }

@@ -228,7 +228,7 @@ namespace SyvoTra.Module.httpAPI
                             }
 
                             // A key holding "fault" or "error_code" sets FC-Fault (isFaultReply).
-                            if (isFaultReply(jsonString.Result))
+                            if (isFaultReply(jsonObj, jsonString.Result))
                             {
                                 jsonObj.Add(new JProperty("FC-Fault", true));
                             }
@@ -342,7 +342,7 @@ namespace SyvoTra.Module.httpAPI
                             {                                                                
                                 jsonObj = JObject.Parse(jsonString.Result);
 
-                                if (isFaultReply(jsonString.Result))
+                                if (isFaultReply(jsonObj, jsonString.Result))
                                 {
                                     jsonObj.Add(new JProperty("FC-Fault", true));
                                 }
@@ -363,24 +363,13 @@ namespace SyvoTra.Module.httpAPI
         }
 
         /// <summary>
-        /// A reply signals a fault when one of its keys holds "fault" or "error_code", ignoring
-        /// case. Values, such as the names and paths of files, are not read. A body that is not a
-        /// JSON object or array is searched whole.
+        /// A reply signals a fault when one of the keys of json, the body as read, holds "fault" or
+        /// "error_code", ignoring case. Values, such as the names and paths of files, are not read.
+        /// A body that was not read as JSON (json null) is searched whole.
         /// </summary>
-        public static bool isFaultReply(string body)
+        public static bool isFaultReply(JObject json, string body)
         {
-            IEnumerable<string> texts = new[] { body };
-            try
-            {
-                JContainer json = JToken.Parse(body) as JContainer;
-                if (json != null)
-                {
-                    texts = json.Descendants().OfType<JProperty>().Select(p => p.Name).ToList();
-                }
-            }
-            catch (Newtonsoft.Json.JsonReaderException)
-            {
-            }
+            IEnumerable<string> texts = json == null ? new[] { body } : json.Descendants().OfType<JProperty>().Select(p => p.Name);
             return texts.Any(t => t.IndexOf("fault", StringComparison.OrdinalIgnoreCase) >= 0
                 || t.IndexOf("error_code", StringComparison.OrdinalIgnoreCase) >= 0);
         }
@@ -439,7 +428,7 @@ namespace SyvoTra.Module.httpAPI
                                 jsonObj.Add(new JProperty("X-Auth-Fail", true));
                             }
 
-                            if (isFaultReply(jsonString.Result))
+                            if (isFaultReply(jsonObj, jsonString.Result))
                             {
                                 jsonObj.Add(new JProperty("FC-Fault", true));
                             }
@@ -526,7 +515,7 @@ namespace SyvoTra.Module.httpAPI
                                 jsonObj = JObject.Parse(jsonString.Result);
                             }
 
-                            if (isFaultReply(jsonString.Result))
+                            if (isFaultReply(jsonObj, jsonString.Result))
                             {
                                 jsonObj.Add(new JProperty("FC-Fault", true));
                             }
@@ -798,7 +787,7 @@ namespace SyvoTra.Module.httpAPI
                             {
                                 jsonObj = JObject.Parse(jsonString.Result);
 
-                                if (isFaultReply(jsonString.Result))
+                                if (isFaultReply(jsonObj, jsonString.Result))
                                 {
                                     jsonObj.Add(new JProperty("FC-Fault", true));
                                 }
