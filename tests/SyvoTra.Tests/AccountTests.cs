@@ -220,16 +220,21 @@ namespace SyvoTra.Tests
             return AESCryptHelper.zendafenEncoder(AESCryptHelper.encrypt(text, pwd));
         }
 
+        // Secret(Uid, "pw-1") and Secret("account", "pw-2"), made once. A fresh salt lets the other
+        // password pass the padding check about 1 time in 256; with these salts it never does.
+        const string UidPw1 = "U2FsdGVkX19jCw97JyFaJOv9Mc=cmGvTixEYbTF1QpFS2ZxHjhlqb0HgQkSVotrsKh";
+        const string AccountPw2 = "U2FsdGVkX199hqYszBfeeOV9R8xOYqD5I8WqNE9m1TU=";
+
         [Fact]
         public void PasswordCheckUsesEncstrElseTheFirstBox()
         {
-            var list = new JArray(new JObject { ["euid"] = "" }, new JObject { ["euid"] = Secret(Uid, "pw-1") }, new JObject { ["euid"] = Secret(Uid, "pw-2") });
+            var list = new JArray(new JObject { ["euid"] = "" }, new JObject { ["euid"] = UidPw1 }, new JObject { ["euid"] = Secret(Uid, "pw-2") });
             Assert.True(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["euid_list"] = list }, "pw-1"));
             // Only the first box with an id counts.
             Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["euid_list"] = list }, "pw-2"));
             // encstr, when there, decides alone.
             Assert.True(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["encstr"] = Secret("account", "pw-2"), ["euid_list"] = list }, "pw-2"));
-            Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["encstr"] = Secret("account", "pw-2") }, "pw-1"));
+            Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0, ["encstr"] = AccountPw2 }, "pw-1"));
             // An unknown account, or one without boxes, never passes.
             Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 1, ["encstr"] = Secret("account", "pw-1") }, "pw-1"));
             Assert.False(ClaimDeviceUtil.check_conn_passowrd(new JObject { ["rtn"] = 0 }, "pw-1"));

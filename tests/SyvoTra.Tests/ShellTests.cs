@@ -46,9 +46,11 @@ namespace SyvoTra.Tests
             Assert.Equal(0, table.GetValue("rtn", -1));
             string encstr = table.GetValue("encstr", "");
             Assert.NotEqual("", encstr);
-            // A wrong password: no entry has a uuid and encstr does not decrypt ("no device found").
-            Assert.Equal("", FCInfo.getInfoFromObject((JObject)table["euid_list"].Single(), "not-the-password").uuid);
-            Assert.Equal("", ClaimDeviceUtil.decrypt_conn(encstr, "not-the-password"));
+            // A wrong password gives neither the box's uuid nor encstr's text. Its padding check fails
+            // ("no device found") but for about 1 time in 256; AccountTests checks that refusal.
+            JObject entry = (JObject)table["euid_list"].Single();
+            Assert.NotEqual(FCInfo.getInfoFromObject(entry, "pw-1").uuid, FCInfo.getInfoFromObject(entry, "not-the-password").uuid);
+            Assert.NotEqual(ClaimDeviceUtil.decrypt_conn(encstr, "pw-1"), ClaimDeviceUtil.decrypt_conn(encstr, "not-the-password"));
             List<FCInfo> boxes = table["euid_list"].Select(e => FCInfo.getInfoFromObject((JObject)e, "pw-1")).ToList();
             connectionTableHelper.instance.deleteConnectionItemsFromDB(typed);
             connectionTableHelper.instance.saveConnectionItemToDB(typed, boxes);
