@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -61,6 +62,60 @@ namespace SyvoTra.Tests
             publicSharedDataManager.Instance.DataUpdatedEventHandler -= handler;
         }
 
+        /// <summary>
+        /// The page's UI thread. View models made on it post their updates back to it, so each
+        /// runs after the call that was running there, as on the program's dispatcher.
+        /// </summary>
+        sealed class UiThread : SynchronizationContext
+        {
+            readonly BlockingCollection<Action> queue = new BlockingCollection<Action>();
+
+            public UiThread()
+            {
+                new Thread(() =>
+                {
+                    SetSynchronizationContext(this);
+                    foreach (Action action in queue.GetConsumingEnumerable())
+                    {
+                        action();
+                    }
+                }) { IsBackground = true }.Start();
+            }
+
+            public override void Post(SendOrPostCallback d, object state)
+            {
+                queue.Add(() => d(state));
+            }
+
+            /// <summary>Runs the call on the UI thread, after everything posted before it.</summary>
+            public T Run<T>(Func<T> call)
+            {
+                var done = new TaskCompletionSource<T>();
+                queue.Add(() =>
+                {
+                    try { done.SetResult(call()); }
+                    catch (Exception e) { done.SetException(e); }
+                });
+                Assert.True(done.Task.Wait(TimeSpan.FromSeconds(60)), "UI thread busy");
+                return done.Task.Result;
+            }
+
+            public void Run(Action call)
+            {
+                Run(() => { call(); return true; });
+            }
+        }
+
+        /// <summary>
+        /// The page's reload on its UI thread; returns once both managers have taken the box's
+        /// replies and the rows they rebuilt are in place.
+        /// </summary>
+        static void Reloaded(UiThread ui, mySharePageViewModel page)
+        {
+            SharesLoaded(() => LinksLoaded(() => ui.Run(page.reloadData)));
+            ui.Run(() => { });
+        }
+
         string Box(string devicePath)
         {
             return Path.Combine(s.Root, devicePath.TrimStart('/'));
@@ -101,23 +156,24 @@ namespace SyvoTra.Tests
             Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev + "/a.txt", "", "0", cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => FileCruiserAPI.addComment(dev, "hello", info, cb)).GetValue("rtn", -1));
 
-            var page = new mySharePageViewModel();
-            var detail = new memberShareDetailPageViewModel();
+            var ui = new UiThread();
+            var page = ui.Run(() => new mySharePageViewModel());
+            var detail = ui.Run(() => new memberShareDetailPageViewModel());
             page.DetailViewModel = detail;
-            page.reloadData();
-            WaitFor(() => page.MemberShareItems.Any(r => r.FullPath == dev) && page.PublicShareItems.Any(r => r.Data.objPath == dev + "/a.txt"));
+            Reloaded(ui, page);
             memberShareGUIItem row = page.MemberShareItems.Single(r => r.FullPath == dev);
             Assert.Equal(1, row.memberCount);
             Assert.Equal(Properties.Resources.home_unlimited, page.PublicShareItems.Single(r => r.Data.objPath == dev + "/a.txt").expireTimeStr);
 
             // Choosing the row fills the detail panel: members (and the edit entry), comments.
-            page.activeMemberShareItemChanged(row);
+            ui.Run(() => page.activeMemberShareItemChanged(row));
             Assert.Equal(dev, detail.ActiveItem.FullPath);
             Assert.Equal(new[] { "member", "" }, detail.PermissionList.Select(p => p.MemberId));
             WaitFor(() => detail.Comments.Any(c => c.mesg == "hello"));
 
             // Clearing member sharing ends the share on the box; the list follows.
-            SharesLoaded(() => detail.IsMemberShared = false);
+            SharesLoaded(() => ui.Run(() => detail.IsMemberShared = false));
+            ui.Run(() => { });
             Assert.DoesNotContain(page.MemberShareItems, r => r.FullPath == dev);
             Assert.DoesNotContain(Call(cb => ZendafenAPI.getSharedFromList(info, cb))["share_list"], j => j.GetValue("path", "") == dev);
         }
@@ -177,9 +233,9 @@ namespace SyvoTra.Tests
                 Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev + "/" + name, "", "0", cb)).GetValue("rtn", -1));
                 Thread.Sleep(1100);
             }
-            var page = new mySharePageViewModel();
-            page.reloadData();
-            WaitFor(() => page.PublicShareItems.Count(r => r.Data.objPath.StartsWith(dev)) == 3);
+            var ui = new UiThread();
+            var page = ui.Run(() => new mySharePageViewModel());
+            Reloaded(ui, page);
             Assert.Equal(new[] { "a.txt", "b.txt", "c.txt" }, page.PublicShareItems.Where(r => r.Data.objPath.StartsWith(dev)).Select(r => r.Name));
             page.ShowAll = true;
             Assert.Equal(new[] { "a.txt", "b.txt", "c.txt" }, page.PublicShareItems.Where(r => r.Data.objPath.StartsWith(dev)).Select(r => r.Name));
@@ -216,15 +272,15 @@ namespace SyvoTra.Tests
             Assert.Equal(0, Call(cb => ZendafenAPI.shareFile(dev, "member", false, info, cb)).GetValue("rtn", -1));
             Assert.Equal(0, Call(cb => ZendafenAPI.getAnonymousSharedLink(info, dev, "", "0", cb)).GetValue("rtn", -1));
 
-            var page = new mySharePageViewModel();
-            var detail = new memberShareDetailPageViewModel();
+            var ui = new UiThread();
+            var page = ui.Run(() => new mySharePageViewModel());
+            var detail = ui.Run(() => new memberShareDetailPageViewModel());
             page.DetailViewModel = detail;
-            page.reloadData();
-            WaitFor(() => page.MemberShareItems.Any(r => r.FullPath == dev) && page.PublicShareItems.Any(r => r.Data.objPath == dev));
-            page.activeMemberShareItemChanged(page.MemberShareItems.Single(r => r.FullPath == dev));
+            Reloaded(ui, page);
+            ui.Run(() => page.activeMemberShareItemChanged(page.MemberShareItems.Single(r => r.FullPath == dev)));
             Assert.True(detail.HasPublicLink);
 
-            LinksLoaded(() => detail.stopPublicSharing());
+            LinksLoaded(() => ui.Run(detail.stopPublicSharing));
             Assert.False(detail.HasPublicLink);
             Assert.DoesNotContain(Call(cb => ZendafenAPI.getAllAnonymousSharedLink(info, cb))["share"], l => l.GetValue("object", "") == dev);
         }
