@@ -145,9 +145,8 @@ namespace SyvoTra.ViewModel
                 }
 
                 RaisePropertyChanged("visPassword");
-                _visPassword2 = LoginDeviceUtil.check_valid_password_symbol(_password2) && _password == _password2;
-                RaisePropertyChanged("visPassword2");
-                compare_password();
+                // The second entry's setter checks the match again and ends in compare_password.
+                strPassword2 = _password2;
             }
         }
 
